@@ -1,0 +1,154 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Collections;
+using Microsoft.VisualStudio.Text.Classification;
+using System.Text.RegularExpressions;
+using Microsoft.VisualStudio.Text;
+
+namespace IxreLix
+{
+	/// <summary>
+	/// Tokens of one editor line: the classifier's spans plus any non-blank text between them.
+	/// </summary>
+	class LineTokens
+	{
+		public int Count;
+
+		private List<TokenSpan> tokens = new List<TokenSpan>();
+
+		public LineTokens(ITextSnapshotLine line, IClassifier classifier, string contentType)
+		{
+			string line_text = line.Extent.GetText();
+			SnapshotSpan line_span = line.Extent;
+
+			IList<ClassificationSpan> spans = classifier.GetClassificationSpans(line_span);
+
+			for (int i = 0; i < spans.Count; ++i)
+			{
+				TokenSpan token = new TokenSpan();
+
+				ClassificationSpan span = spans[i];
+
+				token.Text = span.Span.GetText();
+				token.Classification = NormalizeClassification(span.ClassificationType.Classification);
+
+				token.Start = span.Span.Start;
+				token.End = span.Span.End;
+
+				// In plain text, .js and .ts count as identifiers.
+				if (contentType == "plaintext") {
+					if (token.Text == ".js" || token.Text == ".ts") {
+						token.Classification = "identifier";
+					}
+				}
+
+				tokens.Add(token);
+
+				int line_start = line_span.Start.Position;
+				int next_start = (i == (spans.Count - 1))
+					? (line_text.Length + line_start)
+					: spans[i + 1].Span.Start.Position;
+				int span_end = token.End.Position;
+
+				// A gap of exactly one space is skipped. Any other gap becomes a trimmed token
+				// whose start moves past leading blanks, e.g. gap " ( " at 10..13 gives "(" at
+				// 11..12.
+				if (next_start != span_end && (next_start != span_end + 1 || line_text[span_end - line_start] != ' '))
+				{
+					string tt = line_text.Substring(span_end - line_start, next_start - span_end);
+					string tt_2 = tt.TrimStart();
+					int o_l = tt.Length - tt_2.Length;
+					tt = tt_2;
+					tt_2 = tt.TrimEnd();
+
+					int o_r = tt.Length - tt_2.Length;
+					tt = tt_2;
+					if (tt != "")
+					{
+						TokenSpan gg = new TokenSpan();
+						gg.Text = tt;
+						gg.Start = token.End.Add(o_l);
+						gg.End = gg.Start.Add(tt.Length);
+
+						// Only brackets and text starting with <=> become operators. Other gap
+						// text gets an empty class, which the scanner treats as unknown.
+						if (tt == "(" || tt == ")" || tt == "[]" || tt == "[" || tt.StartsWith("<=>"))
+						{
+							gg.Classification = "operator";
+						}
+						else
+						{
+							gg.Classification = "";
+						}
+						tokens.Add(gg);
+					}
+				}
+			}
+			Count = tokens.Count;
+		}
+
+		public void GetToken(int i, out SnapshotPoint start, out SnapshotPoint end, out string token, out string className, out string nextToken, out string nextClassName)
+		{
+			TokenSpan entry = tokens[i];
+			token = entry.Text;
+			className = entry.Classification;
+			start = entry.Start;
+			end = entry.End;
+
+			// A null next token tells ExpressionScanner that the line has ended.
+			if (i == (Count - 1))
+			{
+				nextToken = null;
+				nextClassName = null;
+			}
+			else
+			{
+				TokenSpan gg = tokens[i + 1];
+
+				nextToken = gg.Text;
+				nextClassName = gg.Classification;
+			}
+		}
+
+		private string NormalizeClassification(string cls)
+		{
+			cls = cls.ToLower();
+
+			// Wrapping in c...c makes the tests match whole names, e.g. "operator" but not
+			// "operators".
+			string key = "c" + cls + "c";
+
+			if (classPattern.Match(key).Success)
+			{
+				return "identifier";
+			}
+
+			if (key.Contains("coperatorc"))
+			{
+				return "operator";
+			}
+
+			if (key.Contains("cnumberc"))
+			{
+				return "number";
+			}
+
+			return cls;
+		}
+
+		static Dictionary<int, string> lineCache = new Dictionary<int, string>();
+		static Dictionary<int, string> classCache = new Dictionary<int, string>();
+
+		public SnapshotPoint GetStart(int i)
+		{
+			return tokens[i].Start;
+		}
+
+		/// <summary>
+		/// IgnoreCase is needed because keys are lowercased but the pattern contains an uppercase
+		/// M.
+		/// </summary>
+		static Regex classPattern = new Regex("c(s)?M(bin|bool|char|unspecified|int|short|oct|hex|dec|float|var|rat|real|r8|r4|i8|i4|i1|u8|u4|u2|u1|byte|word|sbyte|sword)(u|l|lf)?c", RegexOptions.IgnoreCase);
+	}
+}

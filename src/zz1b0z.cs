@@ -1,0 +1,1623 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Windows.Threading;
+using EnvDTE;
+using EnvDTE80;
+using Microsoft.VisualStudio;
+using Microsoft.VisualStudio.Debugger.Interop;
+using Microsoft.VisualStudio.Shell;
+using Microsoft.VisualStudio.Shell.Interop;
+using Microsoft.VisualStudio.Text;
+using Microsoft.VisualStudio.Text.Classification;
+using Microsoft.VisualStudio.Text.Editor;
+using Microsoft.VisualStudio.Text.Tagging;
+using Timer = System.Windows.Forms.Timer;
+
+namespace IxreLix
+{
+    /// <summary>
+    /// A tagger that generates tags that represent Watch values (or what are
+    /// believed to be Watch values).
+    /// </summary>
+    class zz1b0z : ITagger<ValueTag>, zzf8z, IDisposable
+    {
+        #region Private Fields
+
+        private static Regex regexFindWithinWholeIdentifier = new Regex(zzc7z.zz1af4zz("V1VsJF9 o a1VsI1Uh"));
+
+        public static zz1eez zz1bbz = new zz1eez();
+
+        // The classifier for the code within the snapshot/buffer associated with
+        // this tagger.
+        private IClassifier textClassifier;
+
+        // Our text buffer.
+        private ITextBuffer textBuffer;
+        private ITextView view;
+        private DTE2 dte;
+        private string filePath;
+
+        // Are the tags stale?  If so, then they no longer really serve any purpose
+        // but it is still nice to allow the user to look at them. We dim them.
+        bool tagsStale;
+
+        // The locals reported by the debugger for this file.
+        Dictionary<string, zzd6z> knownLocals;
+
+        // Map from identifier to its first line number.
+        Dictionary<string, int> firstLineOfIdentifier;
+
+        zzdcz lexer;
+        // True iff code has been changed since the last known snapshot.
+        bool codeChanged;
+
+        // Timer used to throttle tag updates.
+        Timer updateTimer;
+
+        internal TimeSpan zz1bcz = TimeSpan.FromSeconds(.4);
+
+        EvaluationBatch evaluation;
+        int evaluationDepth;
+
+        // The statement line/column the debugger last stopped at.
+        int currentLine = -1;
+        int currentColumn = -1;
+
+        // The range of lines that were the most recent source of tags.
+        int firstLine = -1;
+        int lastLine = -1;
+
+        // Name of the function holding the current statement.
+        string functionName = "";
+
+        // Map from expression to all the data we know about it.
+        Dictionary<string, zz1a8z> expressions = new Dictionary<string, zz1a8z>();
+
+        DateTime createdAt = DateTime.Now;
+
+        bool backgroundScanEnabled = true;
+
+        // Used to trigger a scan of the visible values.
+        Timer scanTimer;
+
+        // The statement line whose text was last sent.
+        static int lastSentLine = -1;
+
+        // Start debug attributes we do not want to see.
+        const enum_DBG_ATTRIB_FLAGS ExcludeTypes = (enum_DBG_ATTRIB_FLAGS)0xFA0000000020UL;
+        // End debug attributes we do not want to see.
+
+        static Regex valueSummaryRegex = new Regex(
+            zzc7z.zz1af4zz("ISlxVCkmMlo mX1lW JFVs IyI4V XQhOD M nIzY nIzZ1 VSdVJ1UnVXYi"));
+
+        /// <summary>
+        /// useUserOverride false keeps the decimal separator independent of the user's regional
+        /// settings.
+        /// </summary>
+        static NumberFormatInfo numberFormat = new CultureInfo(
+            zzc7z.zz1af4zz("XmcmT kw."),
+            false).NumberFormat;
+
+        static Regex abbreviateRegex = new Regex(
+            zzc7z.zz1af4zz("V 1 V0 VWwj VFomc1hWVFo m cykmM l hWI1Vs I zZVbCMhVFc2ViR1G 1RXG1YjG yJVbCNVdlVsIx0."),
+            RegexOptions.IgnoreCase);
+
+        static Regex typeSpacingRegex = new Regex(
+            zzc7z.zz1af4zz("V1R a J nM6JlNWV FomczomUykm M lhVJ 1YkVFom czomUykmMlhWV XQhJyMiVXYd"));
+
+        static Regex memberPrefixRegex = new Regex(
+            zzc7z.zz1af4zz("VylxV CkmMlomX1 lWd D E ldlV sJHRU VxpWJBpUV3ZWJHY."));
+
+        static Regex structNameRegex = new Regex(
+            zzc7z.zz1af4zz("VylxVC k mMlomX1l WdDEl dlVsJA.."));
+
+        static Regex leadingZeroRegex = new Regex(
+            zzc7z.zz1af4zz("KX F UK SYyWi ZfWVZ 0MSV2GSE 4NnR1G3VFGyI."));
+
+        static Regex valueSuffixRegex = new Regex(
+            zzc7z.zz1af4zz("VV spcSE4Myl0LXZ ZOCI kIVRaJl8pJjJWJCI."));
+
+        static Regex openBraceRegex = new Regex(
+            zzc7z.zz1af4zz("d Bk hVFd2ViQiGXY."));
+
+        public event EventHandler<SnapshotSpanEventArgs> TagsChanged;
+        #endregion
+
+        #region Nested types
+        // A value shown in the view, sorted by its position in the text.
+        private class InlineValue : IComparable
+        {
+            public int Position;
+            public string value;
+            public int CompareTo(object obj)
+            {
+                // Positions are non-negative buffer offsets, so the subtraction cannot overflow.
+                return Position - ((InlineValue)obj).Position;
+            }
+        }
+
+        /// <summary>
+        /// The state of one round of evaluation started by OnExpressionsDirty.
+        /// </summary>
+        private class EvaluationBatch
+        {
+            public IDebugExpressionContext2 Context;
+
+            // expression to evaluation results.
+            public Dictionary<string, zz1a4z> Results = new Dictionary<string, zz1a4z>();
+
+            // Lines scheduled for update.
+            public HashSet<int> DirtyLines = new HashSet<int>();
+
+            // Expressions already submitted for evaluation.
+            public HashSet<string> Submitted = new HashSet<string>();
+
+            public bool FirstPass = true;
+
+            public DateTime LastFlush = DateTime.Now;
+
+            public EvaluationBatch(IDebugExpressionContext2 context) { Context = context; }
+        }
+        #endregion
+
+        #region Constructor
+        /// <summary>
+        /// A factory invokes us and gives us our access to Visual Studio
+        /// </summary>
+        /// <param name="classifier">classifier that returns the different
+        /// types of lexical items for you.</param>
+        /// <param name="textView">text view containing the text buffer.</param>
+        /// <param name="buffer">the text buffer containing the code we
+        /// analyze.</param>
+        internal zz1b0z(IClassifier classifier, ITextView textView, ITextBuffer buffer)
+        {
+            textClassifier = classifier;
+            textBuffer = buffer;
+            view = textView;
+            if (zz51z.zz54z)
+                return;
+
+            try
+            {
+                zzdfz.zze4z(zzc7z.zz1af4zz("PGhnbG1rb lxtY m dgGU 9aZ W5eTV pgYF5rJycn"));
+                textBuffer.Changed += OnBufferChanged;
+
+                // If this lookup fails or yields null, the catch at 205 handles it and nothing
+                // after it is wired up.
+                ITextDocument document = buffer.Properties.GetProperty(typeof(ITextDocument)) as ITextDocument;
+                filePath = document.FilePath;
+                zzdfz.zze4z(string.Format(zzc7z.zz1af4zz("GRlf a GsZdCl2Jycn"), filePath));
+
+                dte = Package.GetGlobalService(typeof(SDTE)) as DTE2;
+                view.Closed += OnViewClosed;
+
+                scanTimer = new Timer();
+                // The scan timer is enabled only at 871 and disables itself in its tick, so each
+                // enable yields a single send.
+                scanTimer.Interval = 40; /*ms*/
+                scanTimer.Tick += OnScanTimerTick;
+                scanTimer.Enabled = false;
+
+                // The tagger is registered under its file path. OnViewClosed removes it.
+                zzf9z.Instance.zz116z(filePath, this);
+                zzf9z.Instance.zz11cz(100);
+
+                zzdfz.zze4z(zzc7z.zz1af4zz("T1 plbl5NWmBgXm sZ XGh nbG1rb lxtY mhnG V1oZ14nJyc."));
+            }
+            catch (Exception ex)
+            {
+                zz51z.zz67z(ex);
+            }
+        }
+
+        private void OnBufferChanged(object sender, TextContentChangedEventArgs e)
+        {
+            if (zz51z.zz54z)
+                return;
+            try
+            {
+                zzdfz.zze4z(string.Format(zzc7z.zz1af4zz("WFtuX19ea1g8Y VpnYF5dGV9oaxl0KXYn Jyc."), filePath));
+
+                codeChanged = true;
+
+                zzdfz.zze4z(string.Format(zzc7z.zz1af4zz("WF tuX19ea1g8Y VpnYF5dG V9 o axl0KXYZX2JnYmxhXl0n"), filePath));
+            }
+            catch (Exception ex)
+            {
+                zz51z.zz67z(ex);
+            }
+        }
+
+        void OnViewClosed(object sender, EventArgs e)
+        {
+            if (zz51z.zz54z)
+                return;
+
+            try
+            {
+                zzdfz.zze4z(string.Format(zzc7z.zz1af4zz("WG1ecW1 PYl 5wW Dx laGxeXRlfaGs ZdCl2Jycn"), filePath));
+
+                zzf9z.Instance.zz117z(filePath);
+
+                zzdfz.zze4z(string.Format(zzc7z.zz1af4zz("WG1ecW1 P Yl5 wW Dxl a GxeXRlf aGsZdC l2 GV9iZ2JsYV5dJw.."), filePath));
+            }
+            catch (Exception ex)
+            {
+                zz51z.zz67z(ex);
+            }
+        }
+        #endregion
+
+        /// <summary>
+        /// Get the time left until the value of the identifier counts as settled.
+        /// </summary>
+        /// <param name="identifier"></param>
+        /// <returns></returns>
+        public TimeSpan? zz1dez(string identifier)
+        {
+            zz1a8z entry;
+            if (expressions.TryGetValue(identifier, out entry))
+            {
+                var age = DateTime.Now - entry.zz1aaz;
+                if (age < zz1bcz)
+                {
+                    // Remaining settle time is the update time plus 0.4 s minus now. Example:
+                    // updated 0.1 s ago leaves 0.3 s. Returns null for unknown entries or ones
+                    // older than 0.4 s.
+                    return entry.zz1aaz + zz1bcz - DateTime.Now;
+                }
+            }
+            return null;
+        }
+
+        public bool WantsLocals()
+        {
+            return textBuffer.ContentType.ToString() == zzc7z.zz1af4zz("PC g8JCQ.");
+        }
+
+        /// <summary>
+        /// Parses the code around the current statement to identify which
+        /// names are there and where, so that Watch data can be displayed
+        /// while the program runs under the debugger.
+        /// </summary>
+        /// <param name="statementLineNumber">line number of the statement</param>
+        /// <param name="statementColumn">column number of the statement</param>
+        /// <param name="expressionContext">for use in evaluating variables.</param>
+        /// <param name="localVariables">the variables which are in scope.</param>
+        public void OnExpressionsDirty(
+            uint statementLineNumber,
+            uint statementColumn,
+            IDebugExpressionContext2 expressionContext,
+            zzd6z[] localVariables)
+        {
+            if (zz51z.zz54z)
+                return;
+
+            try
+            {
+                zzdfz.zze4z(string.Format(zzc7z.zz1af4zz("SGc,cW l rXmxsYmhn bD1ia21yMxl0KX YzdCp 2M 3QrdicnJw.."), filePath, statementLineNumber, statementColumn));
+
+                // Order matters. The pending dim or removal tick is cancelled, tags are un-dimmed,
+                // and the previous batch is dropped before a new one starts.
+                StopUpdateTimer();
+                zz8cz(false);
+                CancelEvaluation();
+
+                bool relexed = false;
+                // Relexing happens only on the first stop or after a buffer edit. OnBufferChanged
+                // just sets the flag.
+                if (lexer == null || codeChanged)
+                {
+                    lexer = new zzdcz(
+                        textBuffer.ContentType.ToString(),
+                        textBuffer.CurrentSnapshot.GetText(),
+                        filePath);
+                    codeChanged = false;
+                    relexed = true;
+                }
+
+                currentLine = (int)statementLineNumber;
+                currentColumn = (int)statementColumn;
+
+                // The cached range is kept only when the code was not relexed and the new
+                // statement lies inside it. Otherwise it is rebuilt below.
+                if (relexed || firstLine > currentLine || currentLine > lastLine)
+                {
+                    firstLine = -1;
+                    lastLine = -1;
+                    functionName = "";
+                }
+                else
+                {
+                    zzdfz.zze4z(string.Format(
+                        zzc7z.zz1af4zz("TFx oaV4 ZX2 hrG XQp dhlrXmZaY md s GW1hX hlsWmZeGV9o axllYmdeGXQqdjMZdCt2GW1oGXQsdg.."),
+                        filePath, currentLine, firstLine, lastLine));
+                }
+
+                // If we do not have bounds around the current statement, then
+                // determine the start/end of the current function.
+                if (firstLine == -1
+                    && zz15bz.zz18bz >= 2 // repeated problems
+                    )
+                {
+                    zzdfz.zze4z(string.Format(
+                        zzc7z.zz1af4zz("Qm B naG tiZ2AZPGhdXj1IR h lfaG sZd C l2GV1 uXhltaB le cV xebGxib14ZZVpgbCc."),
+                        filePath
+                        ));
+                }
+                else if (firstLine == -1)
+                {
+                    zzdfz.zze4z(string.Format(
+                        zzc7z.zz1af4zz("RWh oZGJnYBlu aRk8aF1e PUh GGV9oa xl 0KXYnJyc."), filePath
+                        ));
+
+                    var stopwatch = Stopwatch.StartNew();
+
+                    try
+                    {
+                        CodeElement function = null;
+                        Window codeWindow = dte.ItemOperations.OpenFile(filePath, zzc7z.zz1af4zz("dDAvLio6 M Ck sJi kv Pi 4mKio9KiYxPjs9Ji kpOik 8 Mik-Ky8,OnY."));
+                        if (codeWindow != null)
+                        {
+                            var codeModel = codeWindow.Document.ProjectItem.FileCodeModel;
+                            var selection = (TextSelection)codeWindow.Document.Selection;
+                            var editPoint = selection.ActivePoint.CreateEditPoint();
+                            // since C++ doesn't treat the newline following a function close curly
+                            // as part of the function, it isn't clear which of the lines is part
+                            // of the function, so we try both to find the element.
+                            for (int offset = 0; function == null && offset <= 1; offset++)
+                            {
+                                // The debugger line is 0-based and EnvDTE is 1-based, hence +1.
+                                // Offset 1 retries on the next line.
+                                editPoint.MoveToLineAndOffset((int)statementLineNumber + offset + 1, 1);
+                                if (offset == 0)
+                                {
+                                    // Only the first attempt swallows its exception. A throw on
+                                    // the second reaches the catch at 410, which leaves firstLine
+                                    // at -1 so the lexer range is used.
+                                    try
+                                    {
+                                        function = codeModel.CodeElementFromPoint(editPoint, vsCMElement.vsCMElementFunction);
+                                    }
+                                    catch (Exception) { }
+                                    continue;
+                                }
+                                function = codeModel.CodeElementFromPoint(editPoint, vsCMElement.vsCMElementFunction);
+                            }
+                        }
+                        else
+                        {
+                            zzdfz.zze4z(string.Format(
+                                zzc7z.zz1af4zz("Qm1eZkhpXmt abWJoZ2wnSGleZ z9 iZV4ZX1piZW5rX hl faGsZdCl2"),
+                                filePath
+                                ));
+                        }
+                        if (function == null)
+                        {
+                            if (codeWindow != null)
+                                zzdfz.zze4z(string.Format(
+                                    zzc7z.zz1af4zz("PG hdXj1I Rhl laGh kbm kZX1piZW5rXhlf aGsZdCl2"),
+                                    filePath
+                                    ));
+                        }
+                        else if (function.Kind != vsCMElement.vsCMElementFunction)
+                        {
+                            zzdfz.zze4z(string.Format(
+                                zzc7z.zz1af4zz("PGhdX j 1IR h lmYmxmW m1cYRlf a GsZdCl2Mxl0KnYZbWg ZdC t2 GSFkYmddGXQsdiI."),
+                                filePath,
+                                function.GetStartPoint(vsCMPart.vsCMPartWholeWithAttributes).Line - 1,
+                                function.GetEndPoint(vsCMPart.vsCMPartWholeWithAttributes).Line,
+                                function.Kind.ToString()
+                            ));
+                        }
+                        else
+                        {
+                            firstLine = function.GetStartPoint(vsCMPart.vsCMPartWholeWithAttributes).Line - 1;
+                            lastLine = function.GetEndPoint(vsCMPart.vsCMPartWholeWithAttributes).Line;
+                            functionName = function.FullName;
+
+                            zzdfz.zze4z(string.Format(
+                                zzc7z.zz1af4zz("P G hd Xj1I Rhll a G hk bmkZbG5cXF5 s bBlfaGsZdC l2Mxl0KnY ZbWg ZdCt2G SF kYmd dGXQsdjMZdC12NBl0LnYi"),
+                                filePath, firstLine, lastLine, function.Kind.ToString(), function.Name, function.FullName
+                            ));
+                            // Keeps lastLine a valid snapshot line number for the loops at 472 and
+                            // 1183.
+                            lastLine = Math.Min(lastLine, textBuffer.CurrentSnapshot.LineCount - 1);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        zzdfz.zze4z(string.Format(
+                            zzc7z.zz1af4zz("PG hdXj1I RhllaGhk bmkZXnF cXmltYm hnGV9oaxl0KXYzGXQqdg.."), filePath, ex.ToString()
+                            ));
+                    }
+                    stopwatch.Stop();
+
+                    // Ticks are converted to whole milliseconds. Example: 25,000,000 ticks at a
+                    // frequency of 10,000,000 gives 2500.
+                    var elapsedMs = (stopwatch.ElapsedTicks * 1000 / Stopwatch.Frequency);
+                    zzdfz.zze4z(string.Format(
+                        zzc7z.zz1af4zz("PG hd Xj1 IR hllaGhkbmkZX2hrGXQ pdhltaG h kGXQqdmZsAw.."),
+                        filePath, elapsedMs
+                        ));
+                    // The elapsed time is logged above and compared below.
+                    createdAt.AddMilliseconds(elapsedMs);
+                    // A lookup over 10 s bumps the counter tested at 329. Once it reaches 2, the
+                    // code-model lookup is skipped and the lexer decides the range.
+                    if (elapsedMs > 10000)
+                    {
+                        zz15bz.zz18bz++;
+                    }
+                }
+
+                if (firstLine == -1)
+                {
+                    // Let the lexer find the range around the statement.
+                    int lineCount = textBuffer.CurrentSnapshot.LineCount;
+                    // The lexer takes a 1-based line. An end of -1 is treated as running to the
+                    // last line of the buffer.
+                    zzdaz range = lexer.zzdez((int)statementLineNumber + 1, lineCount);
+                    firstLine = range.zzccz - 1;
+                    lastLine = (range.zzcdz == -1 ? lineCount : range.zzcdz) - 1;
+                    zzdfz.zze4z(string.Format(
+                        zzc7z.zz1af4zz("SVprbF5rGV9oaxl 0KXYZZWJn Xhl0KnYZbFpybDMZdC t2GW1oGX Qsdg.."),
+                        filePath, statementLineNumber, firstLine, lastLine
+                        ));
+                }
+
+                if (firstLine == -1)
+                {
+                    // Default to +-40 lines around the statement.
+                    firstLine = Math.Max(0, currentLine - 40);
+                    lastLine = Math.Min(currentLine + 40, textBuffer.CurrentSnapshot.LineCount - 1);
+                    zzdfz.zze4z(string.Format(
+                        zzc7z.zz1af4zz("P1plZVtaXG Q ZX 2hrGXQpdhllYmdeGXQqdj MZ dCt 2GW 1oGXQsdg.."),
+                        filePath, currentLine, firstLine, lastLine
+                        ));
+                }
+
+                zz123z.Instance.zz14cz(filePath, functionName);
+
+                // Locals are rebuilt only on the first stop or after a relex. On later stops, new
+                // locals are merged in the else branch at 542.
+                if (knownLocals == null | relexed)
+                {
+                    knownLocals = new Dictionary<string, zzd6z>();
+                    foreach (var local in localVariables)
+                    {
+                        knownLocals[local.zzd7z] = local;
+                    }
+                }
+
+                zzaez parser = new zzaez();
+                // The full identifier scan runs only when expressions is empty, meaning after
+                // construction or RemoveAllTags. A stop that comes before the tags are removed
+                // reuses the existing entries.
+                if (expressions.Count == 0)
+                {
+                    int identifiersFound = 0;
+
+                    firstLineOfIdentifier = new Dictionary<string, int>();
+
+                    for (int lineNumber = firstLine; lineNumber < lastLine; lineNumber++)
+                    {
+                        ITextSnapshotLine line = textBuffer.CurrentSnapshot.GetLineFromLineNumber(lineNumber);
+
+                        var tokens = new zzcez(
+                            line,
+                            textClassifier,
+                            textBuffer.ContentType.ToString());
+
+                        for (int j = 0; j < tokens.zzd1z; j++)
+                        {
+                            SnapshotPoint start, end;
+                            string token, className, nextToken, nextClassName;
+                            tokens.zzd3z(j, out start, out end, out token, out className, out nextToken, out nextClassName);
+                            // Records the first line where a token of the checked class follows a
+                            // token that ends with neither checked string.
+                            if (nextToken != null && nextClassName == zzc7z.zz1af4zz("Yl1 eZ21iX2Jeaw..")
+                                && !token.EndsWith(zzc7z.zz1af4zz("Jw.."))
+                                && !token.EndsWith(zzc7z.zz1af4zz("Jjc."))
+                                )
+                            {
+                                if (!firstLineOfIdentifier.ContainsKey(nextToken))
+                                    firstLineOfIdentifier[nextToken] = lineNumber;
+                                zzd6z local;
+                                if (knownLocals.TryGetValue(nextToken, out local))
+                                {
+                                    if (local.zzd9z == 0)
+                                        local.zzd9z = lineNumber;
+                                }
+                            }
+
+                            int backtrack = 0;
+                            int overhang = 0;
+                            string expression = ParseExpression(parser, lineNumber, token, className, nextToken, nextClassName, out backtrack, out overhang);
+                            if (expression != "")
+                            {
+                                // The parser may have looked ahead. Stepping the index back and
+                                // reloading the token data lets the loop resume at the right
+                                // token.
+                                if (backtrack != 0)
+                                {
+                                    j -= backtrack;
+                                    tokens.zzd3z(j, out start, out end, out token, out className, out nextToken, out nextClassName);
+                                }
+                                var entry = GetOrAddExpression(expression, line, lineNumber, ref identifiersFound);
+
+                                entry.zz1abz.Add(lineNumber);
+                                zzdfz.zze4z(string.Format(
+                                   zzc7z.zz1af4zz("P2hu Z 10ZdCl2GWhnG WViZ1 4ZdCp2Aw.."),
+                                   expression, lineNumber
+                                   ));
+
+                                // The stem is registered too, so its value can stand in for this
+                                // expression in GetTags.
+                                if (expression.EndsWith(zzc7z.zz1af4zz("ISI.")))
+                                {
+                                    var stemEntry = GetOrAddExpression(entry.zz1a9z, line, lineNumber, ref identifiersFound);
+                                    stemEntry.zz1abz.Add(lineNumber);
+                                    zzdfz.zze4z(string.Format(
+                                        zzc7z.zz1af4zz("P2huZ10ZdCl 2GS FbWmxe Ql1e Z21iX2Jea y I ZaGcZZWJnXhl0KnYD"),
+                                        entry.zz1a9z, lineNumber
+                                        ));
+                                }
+                            }
+                        }
+                    }
+
+                    zzdfz.zze4z(string.Format(
+                        zzc7z.zz1af4zz("P2 huZ10ZdCl2 GV5xaWteb Gx iaG chbCIZW15t cF 5eZ xllYmd eG XQ qdhlaZ10ZZWJnXhl0K3YD"),
+                        identifiersFound, firstLine, lastLine
+                        ));
+                    // Once this turns false it never turns back on. It stays true only while no
+                    // identifiers have been found and the tagger is less than 20 s old.
+                    backgroundScanEnabled = backgroundScanEnabled && identifiersFound == 0 && createdAt.AddSeconds(20) > DateTime.Now;
+                    if (backgroundScanEnabled)
+                        zzf9z.Instance.zz11cz(250);
+                }
+                else
+                {
+                    foreach (var local in localVariables)
+                    {
+                        int lineOfLocal;
+                        if (!knownLocals.ContainsKey(local.zzd7z))
+                        {
+                            if (firstLineOfIdentifier.TryGetValue(local.zzd7z, out lineOfLocal))
+                            {
+                                local.zzd9z = lineOfLocal;
+                                knownLocals[local.zzd7z] = local;
+
+                                // (Progressively update the first line it occurs
+                                // on.)
+                                zz1a8z entry;
+                                if (local.zzd8z && expressions.TryGetValue(
+                                    local.zzd7z,
+                                    out entry))
+                                {
+                                    entry.zz1abz.Add(lineOfLocal);
+                                    // Moves the entry's start line earlier when a later stop
+                                    // reports the local on an earlier line.
+                                    entry.zz1acz = Math.Min(
+                                        entry.zz1acz,
+                                        lineOfLocal);
+                                }
+                            }
+                        }
+                    }
+                }
+
+                // For each pinned popup entered by the user, if it isn't already
+                // in our list of values, then add it back in again.
+                Dictionary<string, PinnedPopup> pinnedPopups;
+                if (zz15bz.zz16ez.TryGetValue(
+                    zz1f1z.zz203z(filePath, functionName),
+                    out pinnedPopups))
+                {
+                    foreach (var kvp in pinnedPopups)
+                    {
+                        var identifier = kvp.Value.identifier;
+                        zz1a8z entry;
+                        if (kvp.Value.isUserEntered &&
+                            !expressions.TryGetValue(identifier, out entry))
+                        {
+                            // User-entered pinned expressions missing from the scan are anchored
+                            // at the range's first line.
+                            entry = new zz1a8z(identifier);
+                            entry.zz1abz = new HashSet<int>();
+                            entry.zz1abz.Add(firstLine);
+                            entry.zz1acz = firstLine;
+                            expressions[identifier] = entry;
+                            zzdfz.zze4z(string.Format(
+                                zzc7z.zz1af4zz("O l 1dXl0ZbmxeayZeZ2 1ea1 5dGWJdX md t Yl 9i XmsZd Cl2GV9 oaxllYmdeGXQqdgM."),
+                                identifier, firstLine
+                                ));
+                        }
+                    }
+                }
+
+                // Start evaluating the collected expressions.
+                BeginEvaluation(expressionContext);
+
+                zzdfz.zze4z(zzc7z.zz1af4zz("SGc,cWlrXmxsYmhn bD1ia21yGV9i Z2JsYV 5dJw.."));
+            }
+            catch (Exception ex)
+            {
+                zz51z.zz67z(ex);
+            }
+        }
+
+        private zz1a8z GetOrAddExpression(
+            string expression,
+            ITextSnapshotLine line,
+            int lineNumber,
+            ref int numIdentifiersFound)
+        {
+            zz1a8z entry;
+            if (!expressions.TryGetValue(expression, out entry))
+            {
+                entry = new zz1a8z(expression);
+                entry.zz1abz = new HashSet<int>();
+
+                // A compound expression takes its start line from its stem if known, otherwise
+                // from the range start. A plain identifier uses its own line and records whether
+                // the regex matched that line.
+                if (entry.zz1a9z != expression)
+                {
+                    zz1a8z stem;
+                    if (expressions.TryGetValue(entry.zz1a9z, out stem))
+                    {
+                        entry.zz1acz = stem.zz1acz;
+                    }
+                    else
+                    {
+                        entry.zz1acz = firstLine;
+                    }
+                }
+                else
+                {
+                    entry.zz1acz = lineNumber;
+                    entry.zz1adz = regexFindWithinWholeIdentifier.Match(
+                        line.Extent.GetText()
+                        ).Success;
+                }
+                expressions[expression] = entry;
+
+                // Only new entries are counted.
+                ++numIdentifiersFound;
+            }
+            return entry;
+        }
+
+        public bool zz1e0z()
+        {
+            return tagsStale;
+        }
+
+        public void zz8cz(bool isStale)
+        {
+            tagsStale = isStale;
+            var wpfView = this.view as IWpfTextView;
+            if (wpfView != null)
+            {
+                var layer = wpfView.GetAdornmentLayer(zzc7z.zz1af4zz("Pmd t a2JaZ0JnZ WJnXlBa bVxhOl 1 o a 2dmX mdtRVpyXms."));
+                if (layer != null)
+                {
+                    foreach (var element in layer.Elements)
+                    {
+                        var adornment = element.Adornment as zz82z;
+                        if (adornment != null)
+                        {
+                            adornment.zz8cz(isStale);
+                        }
+                    }
+                }
+            }
+            zz123z.Instance.zz8cz(isStale);
+        }
+
+        void OnScanTimerTick(object sender, EventArgs e)
+        {
+            if (zz51z.zz54z)
+                return;
+
+            try
+            {
+                // Disabled before sending so the 40 ms timer does not fire again while zz1e2z
+                // runs.
+                scanTimer.Enabled = false;
+                zz1e2z();
+            }
+            catch (Exception ex)
+            {
+                zz51z.zz67z(ex);
+            }
+        }
+
+        /// <summary>
+        /// Sends the text of the file with the values currently shown in the
+        /// view inserted after their expressions.
+        /// </summary>
+        public void zz1e2z()
+        {
+            var shownValues = new List<InlineValue>();
+            var wpfView = view as IWpfTextView;
+            if (wpfView != null)
+            {
+                var layer = wpfView.GetAdornmentLayer(zzc7z.zz1af4zz("Pmdta2J aZ 0Jn ZWJnXlBa bVxhOl1o a2dmXmd tRVpyXms."));
+                if (layer != null)
+                {
+                    foreach (var element in layer.Elements)
+                    {
+                        var adornment = element.Adornment as zz82z;
+                        if (adornment != null)
+                        {
+                            shownValues.Add(new InlineValue()
+                            {
+                                Position = adornment.zz83z._tagSpan.GetEndPoint(wpfView.TextSnapshot).Position,
+                                value = adornment.zz83z._value
+                            });
+                        }
+                    }
+                }
+            }
+            shownValues.Sort();
+            string text = textBuffer.CurrentSnapshot.GetText();
+            int shift = 0;
+            foreach (var shown in shownValues)
+            {
+                text = text.Insert(shown.Position + shift, zzc7z.zz1af4zz("GTU1 NRk.") + shown.value + zzc7z.zz1af4zz("GTc 3Nxk."));
+                // The 10 must equal the combined length of the two strings wrapped around each
+                // value. Positions come from the unmodified snapshot, so each insert is shifted by
+                // everything inserted before it. That only holds because the list was sorted
+                // ascending at 715.
+                shift += shown.value.Length + 10;
+            }
+
+            if (!zzf9z.Instance.zzfbz.IsConnected)
+                zzf9z.Instance.zzfbz.Connect();
+
+            // Text is written only when the statement line differs from the last one written.
+            // lastSentLine is static, so all taggers share it: a send from one file suppresses a
+            // send from another file stopped on the same line number.
+            if (lastSentLine != currentLine)
+            {
+                byte[] textBytes = Encoding.UTF8.GetBytes(text);
+                // Framing is a 4-byte length in machine byte order, then the UTF-8 bytes. The
+                // reader must split messages the same way.
+                byte[] lengthBytes = BitConverter.GetBytes(textBytes.Length);
+                zzf9z.Instance.zzfbz.Write(lengthBytes, 0, lengthBytes.Length);
+                zzf9z.Instance.zzfbz.Write(textBytes, 0, textBytes.Length);
+            }
+            lastSentLine = currentLine;
+        }
+
+        #region Accessors/Reset
+        public void OnExitBreakMode()
+        {
+            if (zz51z.zz54z)
+                return;
+
+            try
+            {
+                zzdfz.zze4z(zzc7z.zz1af4zz("SGc,c WJtO2te Wm R GaF1eJycn"));
+
+                CancelEvaluation();
+
+                StartUpdateTimer();
+
+                zzdfz.zze4z(zzc7z.zz1af4zz("S Gc, cW JtO 2t eWmRGaF1eGV9 iZ 2 JsYV5dJw.."));
+            }
+            catch (Exception ex)
+            {
+                zz51z.zz67z(ex);
+            }
+        }
+
+        void StartUpdateTimer()
+        {
+            StopUpdateTimer();
+            updateTimer = new Timer();
+            // Update the tags in a little while.
+            updateTimer.Interval = tagsStale ? 1100 : 400; // ms
+            updateTimer.Tick += OnUpdateTimerTick;
+            updateTimer.Enabled = true;
+        }
+
+        void StopUpdateTimer()
+        {
+            if (updateTimer != null)
+            {
+                updateTimer.Stop();
+                updateTimer.Dispose();
+                updateTimer = null;
+            }
+        }
+
+        /// <summary>
+        /// Invoked when the timer goes off: first dims the tags, then removes
+        /// them.
+        /// </summary>
+        /// <param name="sender"></param>
+        /// <param name="e"></param>
+        void OnUpdateTimerTick(object sender, EventArgs e)
+        {
+            if (zz51z.zz54z)
+                return;
+
+            try
+            {
+                zzdfz.zze4z(zzc7z.zz1af4zz("T1plbl5NWmBgXmsn WG1iZ l5rWE1 iXGQ."));
+
+                StopUpdateTimer();
+                if (!tagsStale)
+                {
+                    zz8cz(true);
+                    StartUpdateTimer();
+                }
+                else
+                    RemoveAllTags();
+            }
+            catch (Exception ex)
+            {
+                zz51z.zz67z(ex);
+            }
+        }
+        #endregion
+
+        #region Helper Methods
+        private string ParseExpression(
+            zzaez parser,
+            int lineNumber,
+            string token,
+            string className,
+            string nextToken,
+            string nextClassName,
+            out int backtrack,
+            out int overhang)
+        {
+            zzd6z local = null;
+            // A known local on its first line is taken as a single token. zzc0z is called on the
+            // parser before returning, and no backtrack or overhang is reported.
+            if (knownLocals.TryGetValue(token, out local) && local.zzd8z && lineNumber == local.zzd9z)
+            {
+                backtrack = 0;
+                overhang = 0;
+                parser.zzc0z();
+                return token;
+            }
+            return parser.zzc4z(token, className, nextToken, nextClassName, out backtrack, out overhang);
+        }
+
+        private void BeginEvaluation(IDebugExpressionContext2 expressionContext)
+        {
+            zzdfz.zze4z(zzc7z.zz1af4zz("TG1aa21AXm1 PWmV uXmxQaGtkXmsn"));
+            evaluation = new EvaluationBatch(expressionContext);
+
+            // The Input priority gives the UI a chance to run while we
+            // continue evaluating.
+            Dispatcher.CurrentDispatcher.BeginInvoke(
+                DispatcherPriority.Input,
+                new System.Action(ContinueEvaluation));
+        }
+
+        private void CancelEvaluation()
+        {
+            zzdfz.zze4z(zzc7z.zz1af4zz("T G1oaUB eb U9aZW5ebFBoa2Reayc."));
+            // A queued ContinueEvaluation sees null and stops, so a cancelled batch never touches
+            // expressions again.
+            evaluation = null;
+        }
+
+        private void ContinueEvaluation()
+        {
+            if (zz51z.zz54z)
+                return;
+
+            try
+            {
+                if (evaluation != null)
+                {
+                    // guard against another invocation of ourself
+                    if (evaluationDepth > 0)
+                        return;
+                    ++evaluationDepth;
+                    try
+                    {
+                        zzdfz.zze4z(zzc7z.zz1af4zz("SG dC X WV eGVxa ZWJnYBlAXm1PWmVuXmx QaGtkXmtFaGhpJw.."));
+                        EvaluatePending();
+                        // The batch ends once every expression is in Submitted, including those
+                        // skipped or failed via continue. Until then, another pass is queued.
+                        if (evaluation.Submitted.Count == expressions.Count)
+                        {
+                            zzdfz.zze4z(zzc7z.zz1af4zz("SGdCXW V eGVxl XlprYmdg G XBoa2R eaxlsbVptXic."));
+                            evaluation = null; // termination
+                            if (dte.Globals.get_VariableExists(zzc7z.zz1af4zz("Pmdta2JaZ0JnZW JnXlBabVxhTV5s bUZoXV4.")) && !backgroundScanEnabled)
+                                scanTimer.Enabled = true;
+                        }
+                        else
+                        {
+                            Dispatcher.CurrentDispatcher.BeginInvoke(
+                            DispatcherPriority.Input,
+                            new System.Action(ContinueEvaluation));
+                        }
+                    }
+                    finally
+                    {
+                        --evaluationDepth;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                evaluation = null;
+                zz51z.zz67z(ex);
+            }
+        }
+
+        private void EvaluatePending()
+        {
+            bool timedOut = false;
+            Stopwatch total = Stopwatch.StartNew();
+
+            foreach (var pair in expressions)
+            {
+                // Each dispatcher callback spends at most about 12 ms here. The remaining
+                // expressions are picked up by the next ContinueEvaluation queued at 876.
+                if (total.ElapsedMilliseconds > 12)
+                {
+                    timedOut = true;
+                    break;  // Give up the CPU and come back later.
+                }
+
+                string error;
+                uint errorIndex;
+                var expression = pair.Key;
+                var identifier = pair.Value;
+
+                if (!evaluation.Submitted.Contains(expression))
+                {
+                    // Two passes. While FirstPass is set, only expressions that already show a
+                    // value are submitted, so visible values refresh first. Afterwards, only those
+                    // with an empty value are submitted. An entry that gained a value is never
+                    // submitted again in the same batch.
+                    if ((!evaluation.FirstPass || identifier.value != "") &&
+                        (evaluation.FirstPass || identifier.value == ""))
+                    {
+                        if (expression == zzc7z.zz1af4zz("XGta bG FYXmdta2JaZ1hiZ2ViZ15YcFptXGE."))
+                        {
+                            int zero = 0, one = 1;
+                            int quotient = one / zero;
+                        }
+
+                        evaluation.Submitted.Add(expression);
+
+                        // Before the statement reaches an identifier's first line, a known local
+                        // gets an empty result instead of being evaluated. With zz1aez set, the
+                        // first line itself must be passed. Without it, the statement must be past
+                        // that line.
+                        if (identifier.zz1aez && currentLine < identifier.zz1acz ||
+                            !identifier.zz1aez && currentLine <= identifier.zz1acz)
+                            if (knownLocals.ContainsKey(identifier.zz1a9z))
+                            {
+                                evaluation.Results[expression] = new zz1a4z("", "", "");
+                                continue;
+                            }
+
+                        string value = null;
+                        string fullValue = null;
+
+                        var stopwatch = Stopwatch.StartNew();
+
+                        string textToParse = expression;
+                        if (expression.EndsWith(zzc7z.zz1af4zz("ISI.")))
+                        {
+                            // Starts three from the end to skip the two-character ending checked
+                            // at 939, then walks back over the identifier. Example: in a
+                            // 10-character expression whose last identifier covers indices 4 to 7,
+                            // position stops at 3, suffixStart is 4, and the suffix length is 10 -
+                            // 3 - 3 = 4.
+                            int position = expression.Length - 3;
+                            while (position >= 0 && (expression[position] == '_' || char.IsLetterOrDigit(expression[position])))
+                            {
+                                position--;
+                            }
+                            int suffixStart = position + 1;
+                            string identifierSuffix = expression.Substring(suffixStart, expression.Length - position - 3);
+
+                            if (zz15bz.zz199z(identifierSuffix))
+                            {
+                                // Walks back over '.', '-' and '>' so the accessor text between
+                                // the object and the member can be compared below.
+                                while (position >= 0 && (expression[position] == '.' || expression[position] == '-' || expression[position] == '>'))
+                                {
+                                    position--;
+                                }
+                                int accessorStart = position + 1;
+                                string accessor = expression.Substring(accessorStart, suffixStart - accessorStart);
+                                if (accessor == zzc7z.zz1af4zz("Jw..")
+                                    || accessor == zzc7z.zz1af4zz("Jjc."))
+                                {
+                                    string theObject = expression.Substring(0, accessorStart);
+
+                                    IDebugExpression2 objectExpression;
+                                    if (evaluation.Context.ParseText(
+                                        theObject,
+                                        enum_PARSEFLAGS.PARSE_EXPRESSION,
+                                        10,
+                                        out objectExpression,
+                                        out error,
+                                        out errorIndex) == VSConstants.S_OK)
+                                    {
+                                        IDebugProperty2 property = null;
+                                        if (objectExpression.EvaluateSync(
+                                                zz1f1z.zz1fez,
+                                                uint.MaxValue,
+                                                null,
+                                                out property) == VSConstants.S_OK)
+                                        {
+                                            var info = new DEBUG_PROPERTY_INFO[1];
+                                            if (property.GetPropertyInfo(
+                                                    enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_TYPE
+                                                    | enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_VALUE,
+                                                    10,
+                                                    250,
+                                                    null,
+                                                    0,
+                                                    info) == VSConstants.S_OK
+                                                && info[0].bstrType != null
+                                                && info[0].bstrType != ""
+                                                && info[0].bstrValue != null
+                                                && info[0].bstrValue != zzc7z.zz1af4zz("Z25lZQ..")
+                                                && info[0].bstrValue != zzc7z.zz1af4zz("R 2htYWJnYA.."))
+                                            {
+                                                EvaluateWithRule(theObject, identifierSuffix, info, ref value, ref fullValue);
+                                            }
+                                        }
+                                    }
+                                }
+                            }
+                            // An expression with this ending is only shown through the rule path.
+                            // Without a rule value it is dropped, and it stays counted as
+                            // submitted.
+                            if (value == null)
+                            {
+                                continue;
+                            }
+                        }
+
+                        string type = "";
+                        long typeFlags = 0;
+                        if (value == null)
+                        {
+                            IDebugExpression2 parsed;
+                            if (evaluation.Context.ParseText(
+                                textToParse,
+                                enum_PARSEFLAGS.PARSE_EXPRESSION,
+                                10,
+                                out parsed,
+                                out error,
+                                out errorIndex)
+                                != VSConstants.S_OK)
+                            {
+                                zzdfz.zze4z(string.Format(zzc7z.zz1af4zz("P1piZV 5d GW1o GWlaa 2xeG V 5xa Wteb Gx i aGcZdCl2Jw.."), textToParse));
+                                continue;
+                            }
+
+                            value = EvaluateToString(expression, parsed, 0, ref type, ref fullValue, ref typeFlags);
+                        }
+
+                        // A result whose full value matches the stored one is not recorded. This
+                        // avoids a TagsChanged for that expression's lines.
+                        if (fullValue != identifier.zz1a5z)
+                        {
+                            evaluation.Results[expression] = new zz1a4z(value, fullValue, type);
+                            zzdfz.zze4z(string.Format(
+                                zzc7z.zz1af4zz("R1 5w GW9aZ W5eG V9oaxl0KXYZIX Qqd i U ZdCt2I jM ZdCx2GWhnGXQtdhl lY mdebBkhdC52ZmwiJwM."),
+                                expression, type, typeFlags.ToString(zzc7z.zz1af4zz("cQ..")), value, identifier.zz1abz.Count, stopwatch.ElapsedMilliseconds));
+                        }
+                        else
+                        {
+                            zzdfz.zze4z(string.Format(
+                                zzc7z.zz1af4zz("TFpmXhlvW mVuXhlfaGsZdCl2Mxl0 KnYZ aGc ZdCt 2GW V i Z15 sG SF0LHZmbCInAw.."),
+                                expression, value, identifier.zz1abz.Count, stopwatch.ElapsedMilliseconds));
+                        }
+                    }
+                }
+            }
+
+            // Results are pushed to the entries only in two cases. One is when this call got
+            // through all expressions inside the 12 ms budget. The other is on a later pass that
+            // has results and either has submitted everything or last flushed over 500 ms ago. So
+            // a first pass split over several calls shows nothing until one call finishes without
+            // timing out.
+            if (!timedOut
+                || !evaluation.FirstPass && evaluation.Results.Count > 0
+                   && (evaluation.Submitted.Count == expressions.Count
+                       || evaluation.LastFlush.AddMilliseconds(500) < DateTime.Now))
+            {
+                evaluation.FirstPass = false;
+                evaluation.LastFlush = DateTime.Now;
+
+                zz123z.Instance.zz14bz(evaluation.Results);
+                foreach (var kvp in evaluation.Results)
+                {
+                    var expression = kvp.Key;
+                    var identifier = expressions[expression];
+                    // Copying the result, time-stamping it for zz1dez and collecting its lines
+                    // must happen together. Only lines gathered here are re-tagged below.
+                    identifier.value = kvp.Value.value;
+                    identifier.zz1a5z = kvp.Value.zz1a5z;
+                    identifier.type = kvp.Value.type;
+                    identifier.zz1aaz = DateTime.Now; // last time the value was updated
+                    evaluation.DirtyLines.UnionWith(identifier.zz1abz);
+                }
+                evaluation.Results.Clear();
+
+                EventHandler<SnapshotSpanEventArgs> tagsChanged = TagsChanged;
+                // Notify the editor, and thereby the user, that the tags have changed.
+                if (tagsChanged != null && evaluation.DirtyLines.Count > 0)
+                {
+                    foreach (int lineNumber in evaluation.DirtyLines)
+                    {
+                        var snapshot = textBuffer.CurrentSnapshot;
+                        var line = snapshot.GetLineFromLineNumber(lineNumber);
+                        int start = line.Start.Position, lineEnd = line.End.Position;
+                        var lineSpan = new SnapshotSpan(snapshot, start, lineEnd - start);
+                        zzdfz.zze4z(string.Format(zzc7z.zz1af4zz("P2JrYmd gGU1aYGw8 YVpn YF5dGV 9oaxllYmdeGXQpdicD"), lineNumber));
+                        tagsChanged(this, new SnapshotSpanEventArgs(lineSpan));
+                    }
+                    evaluation.DirtyLines.Clear();
+                }
+            }
+        }
+
+        private zz1f1z.zz1f2z EvaluateWithRule(
+            string objectExpression,
+            string accessor,
+            DEBUG_PROPERTY_INFO[] info,
+            ref string value,
+            ref string fullValue
+        )
+        {
+            var result = zz1f1z.zz208z(
+                objectExpression,
+                info[0].bstrType,
+                accessor,
+                evaluation.Context,
+                ref value,
+                true,
+                ref fullValue);
+
+            // Empty means "no value" to GetTags (1219, 1252). So a rule that matched but produced
+            // nothing gets fixed text instead, and the value still appears.
+            if (result == zz1f1z.zz1f2z.RuleFound)
+            {
+                if (value == "") value = zzc7z.zz1af4zz("Gxs.");
+                if (fullValue == "") fullValue = zzc7z.zz1af4zz("Gxs.");
+            }
+
+            return result;
+        }
+        #endregion
+
+        #region Tagger
+        public void RemoveAllTags()
+        {
+            if (zz51z.zz54z)
+                return;
+
+            try
+            {
+                zzdfz.zze4z(zzc7z.zz1af4zz("S15maG9eOmVlTVp g b CcnJw.."));
+
+                CancelEvaluation(); // terminate evaluation before clearing dict
+
+                // Read before Clear, so the event fires only if something was shown.
+                bool hadTags = expressions.Count > 0;
+                // -1 makes GetTags yield nothing until the next stop.
+                currentLine = -1;
+                expressions.Clear();
+                // Nulling these forces the locals rebuild at 456. The cleared expressions force
+                // the rescan at 466.
+                knownLocals = null;
+                firstLineOfIdentifier = null;
+
+                if (hadTags)
+                {
+                    EventHandler<SnapshotSpanEventArgs> tagsChanged = TagsChanged;
+                    if (tagsChanged != null)
+                    {
+                        // Raise a single tags changed event over the whole extent of the
+                        // buffer.
+                        SnapshotSpan span = new SnapshotSpan(
+                            textBuffer.CurrentSnapshot,
+                            0,
+                            textBuffer.CurrentSnapshot.Length);
+
+                        TagsChanged(this, new SnapshotSpanEventArgs(span));
+                    }
+                }
+                zz123z.Instance.zz14ez();
+
+                // Stops a pending dim or removal tick from firing after the reset.
+                StopUpdateTimer();
+                zzdfz.zze4z(zzc7z.zz1af4zz("S15maG9 eOmV lTVpgbBl fYmd i bGFeXSc."));
+            }
+            catch (Exception ex)
+            {
+                zz51z.zz67z(ex);
+            }
+        }
+
+        /// <summary>
+        /// Removes all tags and forces the code to be lexed again.
+        /// </summary>
+        public void HardReset()
+        {
+            RemoveAllTags();
+            // Set after RemoveAllTags so the next stop relexes the whole buffer.
+            codeChanged = true;
+        }
+
+        IEnumerable<ITagSpan<ValueTag>> ITagger<ValueTag>.GetTags(NormalizedSnapshotSpanCollection spans)
+        {
+            // No tags until a stop has set both the statement line and the range.
+            if (currentLine == -1
+                || firstLine == -1
+                || zz51z.zz54z)
+                yield break;
+
+            zzdfz.zze4z(zzc7z.zz1af4zz("QF5tTVpg bCc nJw.."));
+
+            zzaez parser = new zzaez();
+
+            foreach (SnapshotSpan span in spans)
+            {
+                string lineText = null;
+                ITextSnapshotLine snapshotLine = span.Start.GetContainingLine();
+                int lineNumber = snapshotLine.LineNumber;
+
+                zzdfz.zze4z(string.Format(
+                    zzc7z.zz1af4zz("QF5tTVpgb CUZ ZWJnXhl0KXYnAw.."),
+                    lineNumber));
+
+                // firstLine is inclusive and lastLine exclusive, the same bounds as the scan at
+                // 472.
+                if (lineNumber < firstLine || lineNumber >= lastLine)
+                    continue;
+
+                var tokens = new zzcez(
+                    snapshotLine,
+                    textClassifier,
+                    textBuffer.ContentType.ToString());
+
+                for (int index = 0; index < tokens.zzd1z; index++)
+                {
+                    TagSpan<ValueTag> tagSpan = null;
+                    bool failed = false;
+                    try
+                    {
+                        SnapshotPoint rhsPosition, endPosition;
+                        string token, className, nextToken, nextClassName;
+                        tokens.zzd3z(index, out rhsPosition, out endPosition, out token, out className, out nextToken, out nextClassName);
+
+                        int backtrack = 0;
+                        int overhang = 0;
+                        string expression = ParseExpression(parser, lineNumber, token, className, nextToken, nextClassName, out backtrack, out overhang);
+
+                        if (expression != "")
+                        {
+                            if (backtrack != 0)
+                            {
+                                index -= backtrack;
+                                tokens.zzd3z(index, out rhsPosition, out endPosition, out token, out className, out nextToken, out nextClassName);
+                            }
+                            if (overhang != 0)
+                            {
+                                endPosition = endPosition.Subtract(overhang);
+                            }
+
+                            int padding = 0;
+                            zz1a8z entry;
+                            if (expressions.TryGetValue(expression, out entry)
+                                && entry.value != "")
+                            {
+                                if (lineText == null)
+                                {
+                                    lineText = snapshotLine.GetText();
+                                }
+
+                                // Count the spaces up to the next token.
+                                if (index < tokens.zzd1z - 1)
+                                {
+                                    var nextStart = tokens.zzd4z(index + 1);
+                                    for (int position = (int)endPosition; position < (int)nextStart; position++)
+                                    {
+                                        if (lineText[position - (int)snapshotLine.Start] != ' ')
+                                        {
+                                            break;
+                                        }
+                                        padding++;
+                                    }
+                                }
+                            }
+                            else if (entry != null
+                                && expression.EndsWith(zzc7z.zz1af4zz("I SI."))
+                                && expressions.TryGetValue(entry.zz1a9z, out entry)
+                                && entry.value != "")
+                            {
+                                // Moves the start back by the expression length minus the ending,
+                                // and the end to the stem's length. Example: a 12-character
+                                // expression with a 2-character ending moves the start back 10.
+                                rhsPosition = rhsPosition.Subtract(
+                                    expression.Length - zzc7z.zz1af4zz("ISI.").Length);
+                                endPosition = rhsPosition.Add(entry.zz1a9z.Length);
+                                expression = entry.zz1a9z;
+                            }
+
+                            // Only tags that overlap the requested span are yielded. Lines outside
+                            // firstLine..lastLine were already skipped.
+                            if (entry != null
+                                && entry.value != ""
+                                && (int)endPosition > (int)span.Start
+                                && (int)rhsPosition < (int)span.End)
+                            {
+                                string value = entry.value;
+
+                                value = zz1edz(value, entry.type);
+
+                                // The tag itself has zero length at the expression's end. The
+                                // EdgeInclusive tracking span covers the expression and grows with
+                                // edits at its edges.
+                                SnapshotSpan tagPosition = new SnapshotSpan(endPosition, 0);
+                                var trackingSpan = snapshotLine.Snapshot.CreateTrackingSpan(
+                                    new SnapshotSpan(rhsPosition, endPosition),
+                                    SpanTrackingMode.EdgeInclusive);
+                                tagSpan = new TagSpan<ValueTag>(
+                                    tagPosition,
+                                    new ValueTag(
+                                        new ValueTagPayload(
+                                            expression,
+                                            value,
+                                            entry.zz1a5z,
+                                            entry.type,
+                                            padding,
+                                            trackingSpan)));
+
+                                // The flag copied here changes the first-line test at 925 from "at
+                                // or before" to "before".
+                                entry.zz1aez = entry.zz1adz;
+                            }
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        zz51z.zz67z(ex);
+                        failed = true;
+                    }
+
+                    // C# forbids yield return inside a try block that has a catch, so the failure
+                    // is carried out in a flag. One failing token ends the whole enumeration for
+                    // this request.
+                    if (failed)
+                        yield break;
+
+                    if (tagSpan != null)
+                        yield return tagSpan;
+                }
+            }
+
+            zzdfz.zze4z(zzc7z.zz1af4zz("Q F5 tTVpg bBlfYmdibGFeXSc."));
+        }
+
+        #region ToString expression values
+        private string EvaluateToString(string identifier,
+            IDebugExpression2 expression,
+            int lineNumber,
+            ref string type,
+            ref string fullValue,
+            ref long typeFlags)
+        {
+            fullValue = "";
+            string value = "";
+            bool ruleApplied = false;
+
+            try
+            {
+                IDebugProperty2 property = null;
+                if (expression.EvaluateSync(
+                    zz1f1z.zz1fez,
+                    500,
+                    null,
+                    out property
+                    ) != VSConstants.S_OK)
+                {
+                    // Returns an empty value on failure, with a 500 ms limit on the evaluation.
+                    return "";
+                }
+
+                var info = new DEBUG_PROPERTY_INFO[1];
+                if (property.GetPropertyInfo(
+                        enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_NAME
+                        | enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_TYPE
+                        | enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_VALUE
+                        | enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_ATTRIB
+                        | enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_VALUE_AUTOEXPAND,
+                        10,
+                        250,
+                        null,
+                        0,
+                        info
+                    ) != VSConstants.S_OK)
+                {
+                    return "";
+                }
+                typeFlags = (long)info[0].dwAttrib;
+
+                // A property is usable only with a non-empty type and none of the ExcludeTypes
+                // attribute bits.
+                bool usable =
+                    info[0].bstrType != null
+                    && info[0].bstrType.Length > 0
+                    && ((long)info[0].dwAttrib & (long)ExcludeTypes) == 0;
+                if (usable)
+                {
+                    type = zz1f1z.zz206z(info[0].bstrType);
+                    if (zz1f1z.zz207z(info)
+                        && new Regex(zzc7z.zz1af4zz("Vylx KSR VWw..")).Match(info[0].bstrValue.Replace(zzc7z.zz1af4zz("WQ.."), "")).Success)
+                    {
+                        fullValue = value = zzc7z.zz1af4zz("Z 25 lZQ..");
+                        usable = false;
+                    }
+                }
+                if (usable && value != zzc7z.zz1af4zz("Z25lZQ..")
+                    && info[0].bstrValue != zzc7z.zz1af4zz("Z25lZQ..")
+                    && info[0].bstrValue != zzc7z.zz1af4zz("R2htYW JnYA.."))
+                {
+                    // When a rule produces the value, the raw-value path below is skipped.
+                    // ruleApplied also keeps the struct-name and suffix rewrites at 1405 and 1408
+                    // away from rule output.
+                    usable = EvaluateWithRule(identifier, "", info, ref value, ref fullValue) == zz1f1z.zz1f2z.RuleNotFound;
+                    ruleApplied = !usable;
+                }
+
+                usable = usable && info[0].bstrValue != null && info[0].bstrValue.Length > 0;
+                if (usable)
+                {
+                    var summary = valueSummaryRegex.Match(info[0].bstrValue);
+                    // No summary match means the raw debugger value is shown. With a match, group
+                    // 1 is used only when that group matched and the zz15bz.zz160z setting is on;
+                    // otherwise value is left as it was.
+                    if (!summary.Success)
+                    {
+                        fullValue = value = info[0].bstrValue;
+                        type = zz1f1z.zz206z(info[0].bstrType);
+                        zz1f1z.zz20az(
+                            property, info, ref value, ref fullValue);
+                    }
+                    else if (summary.Groups[1].Success && zz15bz.zz160z)
+                    {
+                        fullValue = info[0].bstrValue;
+                        value = summary.Groups[1].Value.Trim();
+                        type = zz1f1z.zz206z(info[0].bstrType);
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+
+            #region Trim result
+            string noQuotesVal = value.Replace(zzc7z.zz1af4zz("GQ.."), ""),
+                noQuotesTyp = typeSpacingRegex.Replace(type.Replace(zzc7z.zz1af4zz("GQ.."), ""), zzc7z.zz1af4zz("HSo."));
+            // A value that only restates its type, wrapped in the two fixed strings, is cleared.
+            if (noQuotesVal == zzc7z.zz1af4zz("dA..") + noQuotesTyp + zzc7z.zz1af4zz("dg.."))
+            {
+                value = "";
+            }
+            // If the value just repeats the member name of the expression,
+            // drop it.
+            int index = identifier.LastIndexOf('.');
+            if (index > 0)
+            {
+                string object1 = identifier.Substring(0, index);
+                string accessor = identifier.Substring(index + 1);
+                if (value == accessor && type.EndsWith(object1))
+                {
+                    value = "";
+                }
+            }
+            value = memberPrefixRegex.Replace(value, "");
+            if (!ruleApplied)
+                value = structNameRegex.Replace(value, "");
+            value = leadingZeroRegex.Replace(value, "");
+            if (!ruleApplied)
+                value = valueSuffixRegex.Replace(value, zzc7z.zz1af4zz("KXEdK g.."));
+
+            var directPortionRegex = zzc7z.zz1af4zz("IVd1GiIhV FomczomUykmM lhWJDMzIjg.") + Regex.Escape(identifier) + zzc7z.zz1af4zz("V SE.");
+            if (new Regex(directPortionRegex).Match(value).Success)
+            {
+                value = "";
+            }
+
+            value = new Regex(zzc7z.zz1af4zz("Vw..") + Regex.Escape(identifier) + zzc7z.zz1af4zz("GThV I SFVXSQ iVSId"))
+                .Replace(value, zzc7z.zz1af4zz("H So."));
+
+            // Only the first brace is rewritten, and only when no quote comes before it, so braces
+            // inside string values are left alone.
+            int index1 = value.IndexOf('"');
+            int index2 = value.IndexOf('{');
+            if (index2 >= 0)
+                if (index1 == -1 || index1 > index2)
+                    value = openBraceRegex.Replace(value, zzc7z.zz1af4zz("d B0qdg.."), 1);
+            value = value.Replace(zzc7z.zz1af4zz("Ag.."), zzc7z.zz1af4zz("VW0."));
+
+            value = value.Replace(zzc7z.zz1af4zz("Bg.."), "")
+                .Replace(zzc7z.zz1af4zz("Aw.."), zzc7z.zz1af4zz("VWc."));
+            #endregion
+
+            return value;
+        }
+
+        internal static string zz1edz(string value, string type)
+        {
+            value = zz1f1z.zz164z(value, type, zz15bz.zz164z, zz15bz.zz165z);
+            Match numberMatch = zz1f1z.zz1faz.Match(value);
+            // A suffix counts only when group 1 matched at an index past 0.
+            bool hasSuffix = numberMatch.Success && numberMatch.Groups.Count >= 2 && numberMatch.Groups[1].Index > 0;
+            // Trailing zeros are trimmed only for a suffix-free number containing the separator of
+            // the culture built at 101. If trimming leaves the separator last, the fixed text is
+            // appended back.
+            if (numberMatch.Success && !hasSuffix
+                && value.EndsWith(zzc7z.zz1af4zz("KQ.."))
+                && value.IndexOf(numberFormat.NumberDecimalSeparator) != -1)
+            {
+                value = value.TrimEnd('0');
+                if (value.EndsWith(numberFormat.NumberDecimalSeparator))
+                    value += zzc7z.zz1af4zz("KQ..");
+            }
+            if (value.Length <= zz15bz.zz163z)
+                return value;
+
+            if (numberMatch.Success)
+            {
+                if (hasSuffix)
+                {
+                    int suffixStart = numberMatch.Groups[1].Index;
+                    int suffixLength = value.Length - suffixStart;
+                    // The suffix is kept and the head shortened to make room. Example: with a
+                    // limit of 20 and a 2-character suffix, the head is 20 - 2 - 2 = 16
+                    // characters.
+                    string head = value.Substring(0, zz15bz.zz163z - suffixLength - 2);
+                    string tail = value.Substring(suffixStart);
+                    return head + zzc7z.zz1af4zz("Jycn") + tail;
+                }
+                return value.Substring(0, zz15bz.zz163z) + zzc7z.zz1af4zz("Jycn");
+            }
+
+            Match abbreviated = abbreviateRegex.Match(value);
+            if (abbreviated.Success)
+                value = zzc7z.zz1af4zz("dA..") + abbreviated.Groups[1].Value + zzc7z.zz1af4zz("d g..");
+            if (value.Length <= zz15bz.zz163z)
+                return value;
+            // Keeps the first and last limit/2 - 1 characters. Example: a limit of 20 keeps 9 at
+            // each end around the marker.
+            return value.Substring(0, zz15bz.zz163z / 2 - 1) + zzc7z.zz1af4zz("Jycn") + value.Substring(value.Length - zz15bz.zz163z / 2 + 1);
+        }
+        #endregion
+        #endregion
+
+        /// <summary>
+        /// Only the update timer is released here.
+        /// </summary>
+        public void Dispose()
+        {
+            StopUpdateTimer();
+        }
+    }
+}
