@@ -70,8 +70,8 @@ namespace IxreLix
 			// The message box appears only when dialogs are already suppressed. Callers use the
 			// return value to skip their own reporting.
 			if ( suppressDlgs )
-				MessageBox.Show(Util.Decr("Pmd ta 2J aZxlCZ 2 ViZ14 ZUFptXGEZYVpsGW xuX19ea 1 5dG VoZ X1 ptWmUZ XG t abGEn GR l SaG4gZWUZZ15eXRlt aBlrX mx tWm ttGU9 i bG5aZRl MbW5d YmgZW1 5faGt eGXJ obhlcWmc ZbmxeG T5 nbWtiWmcZQmdlYmdeGVBabVxhGVpgWmJnJw.."),
-					Util.Decr("S15sbVprbRlrXm puYmteXQ.."), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+				MessageBox.Show(Protection.Decode("Pmd ta 2J aZxlCZ 2 ViZ14 ZUFptXGEZYVpsGW xuX19ea 1 5dG VoZ X1 ptWmUZ XG t abGEn GR l SaG4gZWUZZ15eXRlt aBlrX mx tWm ttGU9 i bG5aZRl MbW5d YmgZW1 5faGt eGXJ obhlcWmc ZbmxeG T5 nbWtiWmcZQmdlYmdeGVBabVxhGVpgWmJnJw.."),
+					Protection.Decode("S15sbVprbRlrXm puYmteXQ.."), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 			return suppressDlgs;
 		}
 
@@ -82,7 +82,7 @@ namespace IxreLix
 		/// </summary>
 		public static void Show(Exception e)
 		{
-			Logger.Error(Util.Decr("TGFocDx rWmxhPWJaZWhgWEdoZz9abVplISI."));
+			Logger.Write(Protection.Decode("TGFocDx rWmxhPWJaZWhgWEdoZz9abVplISI."));
 
 			HandleException(e, /*isFatal*/false);
 		}
@@ -94,7 +94,7 @@ namespace IxreLix
 		/// </summary>
 		public static void ShowFatal(Exception e)
 		{
-			Logger.Error(Util.Decr("TGFoc DxrW mxhPWJaZWhgWD9abVplISI."));
+			Logger.Write(Protection.Decode("TGFoc DxrW mxhPWJaZWhgWD9abVplISI."));
 
 			HandleException(e, /*isFatal*/true);
 		}
@@ -138,7 +138,7 @@ namespace IxreLix
 				// reflect a state the user cannot undo.
 				c.cbSuppressDlgs.Checked = true;
 				c.cbSuppressDlgs.Enabled = false;
-				c.cbSuppressDlgs.Text = Util.Decr("Pmdta 2JaZ xlCZ2ViZ14ZUFptXGEZcGJl ZR l naHA ZW14ZXWJsWltlX l 0Z X2hr G W1hY mwZbF 5sbGJoZx khW 15cWm 5sXhlt YV4ZXGtab GEZcFpsGVoZX1ptWmUZaGdeIg..");
+				c.cbSuppressDlgs.Text = Protection.Decode("Pmdta 2JaZ xlCZ2ViZ14ZUFptXGEZcGJl ZR l naHA ZW14ZXWJsWltlX l 0Z X2hr G W1hY mwZbF 5sbGJoZx khW 15cWm 5sXhlt YV4ZXGtab GEZcFpsGVoZX1ptWmUZaGdeIg..");
 			}
 
 			// Clipboard.SetText in btnCopyErr_Click requires an STA thread, so the form must run
@@ -161,9 +161,9 @@ namespace IxreLix
 				try
 				{
 					// Log info about this exception:
-					exText += e.Source + Util.Decr("G V xabmxeXRlaZx lecVxeaW1iaGcZIQ..") + e.GetType().Name
+					exText += e.Source + Protection.Decode("G V xabmxeXRlaZx lecVxeaW1iaGcZIQ..") + e.GetType().Name
 + 
-Util.Decr
+Protection.Decode
 (
 
 
@@ -176,7 +176,7 @@ Util.Decr
 
 + e.Message
 + 
-Util.Decr
+Protection.Decode
 (
 
 
@@ -219,7 +219,7 @@ Util.Decr
 								ParameterInfo parm = paramInfos[parmDisplayIdx];
 								parms += parm.ParameterType.Name
 									+ 
-Util.Decr
+Protection.Decode
 (
 
 
@@ -236,7 +236,7 @@ Util.Decr
 								// gets one separator and none after b.
 								if ( parmDisplayIdx < paramInfos.Length-1 )
 									parms +=
-Util.Decr
+Protection.Decode
 (
 
 
@@ -256,7 +256,7 @@ Util.Decr
 							if ( frameWithBogusInfo.GetFileName() != null )
 								uselessFilePath = frameWithBogusInfo.GetFileName()
 									+ 
-Util.Decr
+Protection.Decode
 (
 
 
@@ -269,7 +269,7 @@ Util.Decr
 
  + frameWithBogusInfo.GetFileLineNumber() 
 									+ 
-Util.Decr
+Protection.Decode
 (
 
 
@@ -282,10 +282,10 @@ Util.Decr
 
 ;		// This cruft is useless except for the Line Number
 
-							exText += Util.Decr("GRk ZGQ..") + uselessFilePath
+							exText += Protection.Decode("GRk ZGQ..") + uselessFilePath
 								+ frameMethod.DeclaringType.FullName
 								+ 
-Util.Decr
+Protection.Decode
 (
 
 
@@ -298,7 +298,7 @@ Util.Decr
 
  + frameMethod.Name
 								+ 
-Util.Decr
+Protection.Decode
 (
 
 
@@ -310,8 +310,8 @@ Util.Decr
 )
 
  + parms 
-								+ Util.Decr("IhkkG Slx") + frameWithBogusInfo.GetILOffset().ToString(
-Util.Decr
+								+ Protection.Decode("IhkkG Slx") + frameWithBogusInfo.GetILOffset().ToString(
+Protection.Decode
 (
 
 
@@ -324,7 +324,7 @@ Util.Decr
 
 )
 								+ 
-Util.Decr
+Protection.Decode
 (
 
 
@@ -339,9 +339,9 @@ Util.Decr
 						}
 						catch ( Exception errDuringDispFn )
 						{
-							exText += Util.Decr("GRk ZG SFMX lxo Z11 aa3 IZXnFcXm ltYmhnGSFiZ2deayIzGQ..") + errDuringDispFn.GetType().Name
+							exText += Protection.Decode("GRk ZG SFMX lxo Z11 aa3 IZXnFcXm ltYmhnGSFiZ2deayIzGQ..") + errDuringDispFn.GetType().Name
 								+ 
-Util.Decr
+Protection.Decode
 (
 
 
@@ -354,7 +354,7 @@ Util.Decr
 
  + errDuringDispFn.Message 
 								+ 
-Util.Decr
+Protection.Decode
 (
 
 
@@ -371,7 +371,7 @@ Util.Decr
 
 					// end of record for this exception's stack data
 					exText +=
-Util.Decr
+Protection.Decode
 (
 
 
@@ -389,7 +389,7 @@ Util.Decr
 				catch ( Exception errWhileLogSingleE )
 				{
 					exText += 
-Util.Decr
+Protection.Decode
 (
 
 
@@ -412,9 +412,9 @@ Util.Decr
 )
 
 + errWhileLogSingleE.GetType().Name
-						+ Util.Decr("M xk.") + errWhileLogSingleE.Message
+						+ Protection.Decode("M xk.") + errWhileLogSingleE.Message
 						+ 
-Util.Decr
+Protection.Decode
 (
 
 
@@ -431,9 +431,9 @@ Util.Decr
 
 			// Environment details and the recent log are appended even if every exception above
 			// failed to format.
-			exText += Util.Decr("BgM6 W 2hu bRk,Z 21rYlpnGUJ nZWJn XhlQWm1 cYTMGAw..") + EnvInfo.GetErrorDescSuffix();
+			exText += Protection.Decode("BgM6 W 2hu bRk,Z 21rYlpnGUJ nZWJn XhlQWm1 cYTMGAw..") + EnvInfo.GetErrorDescSuffix();
 
-			exText += Util.Decr("B gNLXl xeZ20Z XV5bbmAZZWhgGV 5nbWtiXmwzBgM.") + Logger.GetRecentLog();
+			exText += Protection.Decode("B gNLXl xeZ20Z XV5bbmAZZWhgGV 5nbWtiXmwzBgM.") + Logger.GetRecent();
 
 			tbExText.Text = exText;
 		}
@@ -447,7 +447,7 @@ Util.Decr
 			if ( cbSuppressDlgs.Checked )
 				suppressDlgs = true;
 
-			btnSend.Text = Util.Decr("TF5 nX WJ nYCcnJw..");
+			btnSend.Text = Protection.Decode("TF5 nX WJ nYCcnJw..");
 			// The request runs synchronously on the UI thread, so without this the new caption
 			// would not paint until the handler returns.
 			btnSend.Refresh();
@@ -457,7 +457,7 @@ Util.Decr
 				// Only an exactly empty field gets the placeholder. Whitespace-only input is sent
 				// as typed, unlike the trimmed check in btnCopyErr_Click.
 				string name = tbName.Text == "" ? 
-Util.Decr
+Protection.Decode
 (
 
 
@@ -472,7 +472,7 @@ Util.Decr
 
  : tbName.Text;
 				string email = tbEmailAddr.Text == "" ? 
-Util.Decr
+Protection.Decode
 (
 
 
@@ -489,17 +489,17 @@ Util.Decr
 
 				// Each value is URL-encoded so that '&' or '=' in the report cannot split fields.
 				// The encoded text is ASCII, so ContentLength equals the character count.
-				string textToSend = Util.Decr("XW5maTY.") + HttpUtility.UrlEncode(tbExText.Text);
-				textToSend += Util.Decr("H15mWmJl Ng..") + HttpUtility.UrlEncode(name);
-				textToSend += Util.Decr("H1x oZmZ eZ21sNg..") + HttpUtility.UrlEncode(email);
+				string textToSend = Protection.Decode("XW5maTY.") + HttpUtility.UrlEncode(tbExText.Text);
+				textToSend += Protection.Decode("H15mWmJl Ng..") + HttpUtility.UrlEncode(name);
+				textToSend += Protection.Decode("H1x oZmZ eZ21sNg..") + HttpUtility.UrlEncode(email);
 				byte[] textBytes = Encoding.GetEncoding(CODE_PAGE).GetBytes(textToSend);
 
-				HttpWebRequest req = (HttpWebRequest) WebRequest.Create(Util.Decr("YW1taT MoKF5nb WtiWmcnXGhmKFxgYiZ bYm coXGtabGEnaXI."));
-				req.Method = Util.Decr("SUhMTQ..");
+				HttpWebRequest req = (HttpWebRequest) WebRequest.Create(Protection.Decode("YW1taT MoKF5nb WtiWmcnXGhmKFxgYiZ bYm coXGtabGEnaXI."));
+				req.Method = Protection.Decode("SUhMTQ..");
 				// 18 s. The dialog stays unresponsive for up to this long, since the request
 				// blocks the UI thread.
 				req.Timeout = 18*1000;
-				req.ContentType = Util.Decr("WmlpZWJc Wm1iaGcocSZwcHAmX2hrZiZ u a 2VeZ1xoXV5d");
+				req.ContentType = Protection.Decode("WmlpZWJc Wm1iaGcocSZwcHAmX2hrZiZ u a 2VeZ1xoXV5d");
 				req.ContentLength = textBytes.Length;
 				Stream postBodyStm = req.GetRequestStream();
 				postBodyStm.Write(textBytes, 0, textBytes.Length);
@@ -514,16 +514,16 @@ Util.Decr
 				res.Close();
 				resReader.Close();
 
-				MessageBox.Show(resTxt, Util.Decr("Pmdt a2JaZxlCZ2ViZ1 4Z UFptXGE."), MessageBoxButtons.OK, MessageBoxIcon.Information);
+				MessageBox.Show(resTxt, Protection.Decode("Pmdt a2JaZxlCZ2ViZ1 4Z UFptXGE."), MessageBoxButtons.OK, MessageBoxIcon.Information);
 				// The dialog closes only for a reply with this prefix. Otherwise it stays open so
 				// the user can retry or copy the report.
-				if ( resTxt.StartsWith(Util.Decr("PGtab GEZ a15paGtt GWteXF5ib15d")) )
+				if ( resTxt.StartsWith(Protection.Decode("PGtab GEZ a15paGtt GWteXF5ib15d")) )
 					Close();
 			}
 			catch ( WebException )
 			{
-				MessageBox.Show(Util.Decr("T WF ea14Z cFpsGV oZaWtoW2VeZ hlsXmd dYmdgGW 1hXhl c a1p sYRlrXml oa 20ZJhlcaG5 lXRlyaG4Z aWV eWmxeGV5mWmJlGW1hXh lca1psYR lrXmloa20ZYm dsbV5aXSUZWmddG W1hXm cZXGV iXGQ Z G z1 oZyBtGWxeZ10bOBkZTWFaZ2RsGg.."),
-					Util.Decr("Pmdta2JaZ x l CZ2Vi Z14ZUFptXGE."), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+				MessageBox.Show(Protection.Decode("T WF ea14Z cFpsGV oZaWtoW2VeZ hlsXmd dYmdgGW 1hXhl c a1p sYRlrXml oa 20ZJhlcaG5 lXRlyaG4Z aWV eWmxeGV5mWmJlGW1hXh lca1psYR lrXmloa20ZYm dsbV5aXSUZWmddG W1hXm cZXGV iXGQ Z G z1 oZyBtGWxeZ10bOBkZTWFaZ2RsGg.."),
+					Protection.Decode("Pmdta2JaZ x l CZ2Vi Z14ZUFptXGE."), MessageBoxButtons.OK, MessageBoxIcon.Warning);
 			}
 		}
 
@@ -545,7 +545,7 @@ Util.Decr
 			// Only the name is added to the copied text. The e-mail field is not.
 			if ( tbName.Text.Trim() != "" )
 				s += 
-Util.Decr
+Protection.Decode
 (
 
 
@@ -569,10 +569,10 @@ Util.Decr
 			LinkLabel linkLbl = (LinkLabel) sender;
 			// The link label's own text is placed in the URL, so editing that label changes the
 			// target.
-			string url = Util.Decr("ZlpiZW1o Mw..") + linkLbl.Text + Util.Decr("OGxuW2NeXG02Pmdta2Ja Zx 4rKUJnZW JnXh4rKVBabV xh HispXGtabGEfW2hdcj ZBYiUeKV0 eKVoeK V0eKVo,Z21rYlpnH ispQmdlYmd e Hi sp UFptXGEe Ky lh WmweKyljbmxtHispX Gt abGFeXT MeKV0eK VoeKV0 e KVo2NjYeKy lJZV5 abF4eKylpWmx tX h4rKW1h Xh4r KVxrWmxhHispX W5maR 4r KWFea14lHil dHila GRk ZG X BibWEeKylaZ 3IeKy l ma G teHis pYm dfa GtmWm1ia G ceKyltYVptHispZmJgYW0eKylhXmVpJx4rKTY2Nh4pXR4pWg..");
+			string url = Protection.Decode("ZlpiZW1o Mw..") + linkLbl.Text + Protection.Decode("OGxuW2NeXG02Pmdta2Ja Zx 4rKUJnZW JnXh4rKVBabV xh HispXGtabGEfW2hdcj ZBYiUeKV0 eKVoeK V0eKVo,Z21rYlpnH ispQmdlYmd e Hi sp UFptXGEe Ky lh WmweKyljbmxtHispX Gt abGFeXT MeKV0eK VoeKV0 e KVo2NjYeKy lJZV5 abF4eKylpWmx tX h4rKW1h Xh4r KVxrWmxhHispX W5maR 4r KWFea14lHil dHila GRk ZG X BibWEeKylaZ 3IeKy l ma G teHis pYm dfa GtmWm1ia G ceKyltYVptHispZmJgYW0eKylhXmVpJx4rKTY2Nh4pXR4pWg..");
 			// A showCmd of 4 is SW_SHOWNOACTIVATE, so the mail client opens without taking focus.
 			ShellExecuteA(IntPtr.Zero,
-Util.Decr
+Protection.Decode
 (
 
 
@@ -656,10 +656,10 @@ Util.Decr
 			this.label1.BackColor = System.Drawing.Color.Transparent;
 			this.label1.Location = new System.Drawing.Point(98, 38);
 			this.label1.MinimumSize = new System.Drawing.Size(450, 0);
-			this.label1.Name = Util.Decr("XnFpZVpnWm1 iaGc.");
+			this.label1.Name = Protection.Decode("XnFpZVpnWm1 iaGc.");
 			this.label1.Size = new System.Drawing.Size(464, 18);
 			this.label1.TabIndex = 3;
-			this.label1.Text = Util.Decr("Pmd ta2JaZxlCZ 2V iZ 14ZUFptX GEZYVpsGVxrWmxhX l0 n G RkhPWhnIG0ZcGhra3IZJ hlPYmxuW m UZT G1u XWJoGW JsGWxtYmVlGUhEJyI.");
+			this.label1.Text = Protection.Decode("Pmd ta2JaZxlCZ 2V iZ 14ZUFptX GEZYVpsGVxrWmxhX l0 n G RkhPWhnIG0ZcGhra3IZJ hlPYmxuW m UZT G1u XWJoGW JsGWxtYmVlGUhEJyI.");
 			// 
 			// label2
 			// 
@@ -668,10 +668,10 @@ Util.Decr
 			this.label2.AutoSize = true;
 			this.label2.BackColor = System.Drawing.Color.Transparent;
 			this.label2.Location = new System.Drawing.Point(98, 60);
-			this.label2.Name = Util.Decr("a W VeWmxePmZaYmUq");
+			this.label2.Name = Protection.Decode("a W VeWmxePmZaYmUq");
 			this.label2.Size = new System.Drawing.Size(462, 13);
 			this.label2.TabIndex = 4;
-			this.label2.Text = Util.Decr("O1 5laHA ZYmw ZWh lca1 ps YRldbmZpGW xh a HBiZ 2AZc G Fe a14ZbWF eGVxr Wm xhG WFa aWleZ1 5 dJxkZQl8ZcmhuGVxobmVdGWxeZ10ZYm0 ZbWgZbmwZW3IZXGViXGRiZ2A.");
+			this.label2.Text = Protection.Decode("O1 5laHA ZYmw ZWh lca1 ps YRldbmZpGW xh a HBiZ 2AZc G Fe a14ZbWF eGVxr Wm xhG WFa aWleZ1 5 dJxkZQl8ZcmhuGVxobmVdGWxeZ10ZYm0 ZbWgZbmwZW3IZXGViXGRiZ2A.");
 			// 
 			// lblSendTroubleUrl
 			// 
@@ -680,11 +680,11 @@ Util.Decr
 			this.lblSendTroubleUrl.LinkColor = System.Drawing.Color.DodgerBlue;
 			this.lblSendTroubleUrl.Location = new System.Drawing.Point(198, 86);
 			this.lblSendTroubleUrl.Margin = new System.Windows.Forms.Padding(3, 0, 0, 0);
-			this.lblSendTroubleUrl.Name = Util.Decr("Xm ZaYmVF Ymdk");
+			this.lblSendTroubleUrl.Name = Protection.Decode("Xm ZaYmVF Ymdk");
 			this.lblSendTroubleUrl.Size = new System.Drawing.Size(99, 13);
 			this.lblSendTroubleUrl.TabIndex = 7;
 			this.lblSendTroubleUrl.TabStop = true;
-			this.lblSendTroubleUrl.Text = Util.Decr("XGt abGE5Xmdta2Ja Z ydcaGY.");
+			this.lblSendTroubleUrl.Text = Protection.Decode("XGt abGE5Xmdta2Ja Z ydcaGY.");
 			this.lblSendTroubleUrl.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.LinkLabel_LinkClicked);
 			// 
 			// label4
@@ -694,7 +694,7 @@ Util.Decr
 			this.label4.Location = new System.Drawing.Point(98, 86);
 			this.label4.Margin = new System.Windows.Forms.Padding(0);
 			this.label4.Name = 
-Util.Decr
+Protection.Decode
 (
 
 
@@ -711,7 +711,7 @@ Util.Decr
 ;
 			this.label4.Size = new System.Drawing.Size(103, 13);
 			this.label4.TabIndex = 6;
-			this.label4.Text = Util.Decr("cmhuGVxo b mVdGV5mWmJlGWJtGW 1oMw..");
+			this.label4.Text = Protection.Decode("cmhuGVxo b mVdGV5mWmJlGWJtGW 1oMw..");
 			// 
 			// tbExText
 			// 
@@ -723,7 +723,7 @@ Util.Decr
 			this.tbExText.Location = new System.Drawing.Point(101, 109);
 			this.tbExText.Multiline = true;
 			this.tbExText.Name = 
-Util.Decr
+Protection.Decode
 (
 
 
@@ -746,22 +746,22 @@ Util.Decr
 			this.btnCopyErr.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
 			this.btnCopyErr.AutoSize = true;
 			this.btnCopyErr.Location = new System.Drawing.Point(98, 395);
-			this.btnCopyErr.Name = Util.Decr("XGhpc j tubW1oZw..");
+			this.btnCopyErr.Name = Protection.Decode("XGhpc j tubW1oZw..");
 			this.btnCopyErr.Size = new System.Drawing.Size(159, 23);
 			this.btnCopyErr.TabIndex = 15;
-			this.btnCopyErr.Text = Util.Decr("HzxoaXI ZXGt abGEZ XW5 maR ltaB lcZWJpW2haa10.");
+			this.btnCopyErr.Text = Protection.Decode("HzxoaXI ZXGt abGEZ XW5 maR ltaB lcZWJpW2haa10.");
 			this.btnCopyErr.UseVisualStyleBackColor = true;
 			this.btnCopyErr.Click += new System.EventHandler(this.btnCopyErr_Click);
 			// 
 			// btnSend
 			// 
 			this.btnSend.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
-			this.btnSend.Font = new System.Drawing.Font(Util.Decr("RmJca 2 h saF9t G UxaZ 2w ZTF5rYl8."), 8.25F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+			this.btnSend.Font = new System.Drawing.Font(Protection.Decode("RmJca 2 h saF9t G UxaZ 2w ZTF5rYl8."), 8.25F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
 			this.btnSend.Location = new System.Drawing.Point(485, 395);
-			this.btnSend.Name = Util.Decr("bF5nXTpnXTxlaGxeO25tbWhn");
+			this.btnSend.Name = Protection.Decode("bF5nXTpnXTxlaGxeO25tbWhn");
 			this.btnSend.Size = new System.Drawing.Size(79, 23);
 			this.btnSend.TabIndex = 0;
-			this.btnSend.Text = Util.Decr("T F 5nXQ..");
+			this.btnSend.Text = Protection.Decode("T F 5nXQ..");
 			this.btnSend.UseVisualStyleBackColor = true;
 			this.btnSend.Click += new System.EventHandler(this.btnSend_Click);
 			// 
@@ -769,12 +769,12 @@ Util.Decr
 			// 
 			this.lbl1.AutoSize = true;
 			this.lbl1.BackColor = System.Drawing.Color.Transparent;
-			this.lbl1.Font = new System.Drawing.Font(Util.Decr("RmJca2hsaF 9tGUxaZ2wZT F 5rYl8."), 10F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+			this.lbl1.Font = new System.Drawing.Font(Protection.Decode("RmJca2hsaF 9tGUxaZ2wZT F 5rYl8."), 10F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
 			this.lbl1.Location = new System.Drawing.Point(117, 15);
-			this.lbl1.Name = Util.Decr("YV5aXWJnYA..");
+			this.lbl1.Name = Protection.Decode("YV5aXWJnYA..");
 			this.lbl1.Size = new System.Drawing.Size(58, 17);
 			this.lbl1.TabIndex = 2;
-			this.lbl1.Text = Util.Decr("SGEZR2ga");
+			this.lbl1.Text = Protection.Decode("SGEZR2ga");
 			// 
 			// cbSuppressDlgs
 			// 
@@ -782,20 +782,20 @@ Util.Decr
 			this.cbSuppressDlgs.AutoSize = true;
 			this.cbSuppressDlgs.BackColor = System.Drawing.Color.Transparent;
 			this.cbSuppressDlgs.Location = new System.Drawing.Point(100, 367);
-			this.cbSuppressDlgs.Name = Util.Decr("XmZe a2BeZ1xyTG 1 oaTx hXlxkO2hx");
+			this.cbSuppressDlgs.Name = Protection.Decode("XmZe a2BeZ1xyTG 1 oaTx hXlxkO2hx");
 			this.cbSuppressDlgs.Size = new System.Drawing.Size(449, 17);
 			this.cbSuppressDlgs.TabIndex = 14;
-			this.cbSuppressDlgs.Text = Util.Decr("PWJsW lt lXhk,Z21rYlpnGU Jn ZWJnXhlQ Wm1cYRlfa Gs ZbWFibBlsXmxsYm hnGSFcYV5cZ BltYWJsGW JfGX J obi BrXhlg Xm1tYmdgGWteaV 5abV5dGVxrWmxhXmwi");
+			this.cbSuppressDlgs.Text = Protection.Decode("PWJsW lt lXhk,Z21rYlpnGU Jn ZWJnXhlQ Wm1cYRlfa Gs ZbWFibBlsXmxsYm hnGSFcYV5cZ BltYWJsGW JfGX J obi BrXhlg Xm1tYmdgGWteaV 5abV5dGVxrWmxhXmwi");
 			this.cbSuppressDlgs.UseVisualStyleBackColor = false;
 			// 
 			// btnClose
 			// 
 			this.btnClose.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
 			this.btnClose.Location = new System.Drawing.Point(387, 395);
-			this.btnClose.Name = Util.Decr("XGVobF5QY m 1ha G5 tTF5n XWJnYA..");
+			this.btnClose.Name = Protection.Decode("XGVobF5QY m 1ha G5 tTF5n XWJnYA..");
 			this.btnClose.Size = new System.Drawing.Size(89, 23);
 			this.btnClose.TabIndex = 16;
-			this.btnClose.Text = Util.Decr("PWhnIG0ZbF5nX Q..");
+			this.btnClose.Text = Protection.Decode("PWhnIG0ZbF5nX Q..");
 			this.btnClose.UseVisualStyleBackColor = true;
 			this.btnClose.Click += new System.EventHandler(this.btnClose_Click);
 			// 
@@ -804,10 +804,10 @@ Util.Decr
 			this.label6.AutoSize = true;
 			this.label6.BackColor = System.Drawing.Color.Transparent;
 			this.label6.Location = new System.Drawing.Point(98, 73);
-			this.label6.Name = Util.Decr("ZVpbX mUq");
+			this.label6.Name = Protection.Decode("ZVpbX mUq");
 			this.label6.Size = new System.Drawing.Size(455, 13);
 			this.label6.TabIndex = 5;
-			this.label6.Text = Util.Decr("G0xe Z 10bGXBe IF 0ZW14ZZm5cYRl oW2 ViYF5dGhkZQl8ZbF5nX WJ n YBltYV4ZX G tabG EZa15paGt t G V1oXmxnIG0 ZcG hr Z C UZcF4gXR lbXhlvXmtyGWBrWm1eX25lGWJf");
+			this.label6.Text = Protection.Decode("G0xe Z 10bGXBe IF 0ZW14ZZm5cYRl oW2 ViYF5dGhkZQl8ZbF5nX WJ n YBltYV4ZX G tabG EZa15paGt t G V1oXmxnIG0 ZcG hr Z C UZcF4gXR lbXhlvXmtyGWBrWm1eX25lGWJf");
 			// 
 			// label7
 			// 
@@ -815,7 +815,7 @@ Util.Decr
 			this.label7.BackColor = System.Drawing.Color.Transparent;
 			this.label7.Location = new System.Drawing.Point(294, 86);
 			this.label7.Name = 
-Util.Decr
+Protection.Decode
 (
 
 
@@ -832,7 +832,7 @@ Util.Decr
 ;
 			this.label7.Size = new System.Drawing.Size(46, 13);
 			this.label7.TabIndex = 8;
-			this.label7.Text = Util.Decr("TW FaZ2R sGg..");
+			this.label7.Text = Protection.Decode("TW FaZ2R sGg..");
 			// 
 			// tbName
 			// 
@@ -840,7 +840,7 @@ Util.Decr
 			| System.Windows.Forms.AnchorStyles.Right)));
 			this.tbName.Location = new System.Drawing.Point(391, 335);
 			this.tbName.Name = 
-Util.Decr
+Protection.Decode
 (
 
 
@@ -864,7 +864,7 @@ Util.Decr
 			this.label8.BackColor = System.Drawing.Color.Transparent;
 			this.label8.Location = new System.Drawing.Point(98, 338);
 			this.label8.Name = 
-Util.Decr
+Protection.Decode
 (
 
 
@@ -878,7 +878,7 @@ Util.Decr
 ;
 			this.label8.Size = new System.Drawing.Size(289, 13);
 			this.label8.TabIndex = 12;
-			this.label8.Text = Util.Decr("Umh uaxleZlpiZRk haGl tYmhnW mUiGWxoGXBeGVx aZxltX mVlG XJobhl iXx lwXhlfYnEZbWF eGWlraFtlXmYz");
+			this.label8.Text = Protection.Decode("Umh uaxleZlpiZRk haGl tYmhnW mUiGWxoGXBeGVx aZxltX mVlG XJobhl iXx lwXhlfYnEZbWF eGWlraFtlXmYz");
 			// 
 			// tbEmailAddr
 			// 
@@ -886,7 +886,7 @@ Util.Decr
 			| System.Windows.Forms.AnchorStyles.Right)));
 			this.tbEmailAddr.Location = new System.Drawing.Point(101, 256);
 			this.tbEmailAddr.Multiline = true;
-			this.tbEmailAddr.Name = Util.Decr("XGhmZl5 nbWxNX nFtO2hx");
+			this.tbEmailAddr.Name = Protection.Decode("XGhmZl5 nbWxNX nFtO2hx");
 			this.tbEmailAddr.ScrollBars = System.Windows.Forms.ScrollBars.Vertical;
 			this.tbEmailAddr.Size = new System.Drawing.Size(462, 63);
 			this.tbEmailAddr.TabIndex = 11;
@@ -897,17 +897,17 @@ Util.Decr
 			this.label9.AutoSize = true;
 			this.label9.BackColor = System.Drawing.Color.Transparent;
 			this.label9.Location = new System.Drawing.Point(98, 240);
-			this.label9.Name = Util.Decr("Z Vpb XmUt");
+			this.label9.Name = Protection.Decode("Z Vpb XmUt");
 			this.label9.Size = new System.Drawing.Size(468, 13);
 			this.label9.TabIndex = 10;
-			this.label9.Text = Util.Decr("SWV eWmxeG W1eZWUZbmwZcGFabRlyaG4 ZcF 5rXhldaGJnY B lab R ltYV4ZbW JmXh lo XxltYV4Z XGt abGElGVpnXR laZ3J t YWJnYBleZWx eGW 1hW m0ZbF5eZmwZa15lXm9aZ20z");
+			this.label9.Text = Protection.Decode("SWV eWmxeG W1eZWUZbmwZcGFabRlyaG4 ZcF 5rXhldaGJnY B lab R ltYV4ZbW JmXh lo XxltYV4Z XGt abGElGVpnXR laZ3J t YWJnYBleZWx eGW 1hW m0ZbF5eZmwZa15lXm9aZ20z");
 			// 
 			// pbMsgImg
 			// 
 			this.pbMsgImg.BackColor = System.Drawing.Color.Transparent;
-			this.pbMsgImg.Image = ((System.Drawing.Image)(resources.GetObject(Util.Decr("a WJcbW5r Xjtoc Son QmZaYF4."))));
+			this.pbMsgImg.Image = ((System.Drawing.Image)(resources.GetObject(Protection.Decode("a WJcbW5r Xjtoc Son QmZaYF4."))));
 			this.pbMsgImg.Location = new System.Drawing.Point(16, 17);
-			this.pbMsgImg.Name = Util.Decr("aWJ cbW5 rXj tocSo.");
+			this.pbMsgImg.Name = Protection.Decode("aWJ cbW5 rXj tocSo.");
 			this.pbMsgImg.Size = new System.Drawing.Size(63, 50);
 			this.pbMsgImg.TabIndex = 17;
 			this.pbMsgImg.TabStop = false;
@@ -915,9 +915,9 @@ Util.Decr
 			// pbErrImg
 			// 
 			this.pbErrImg.BackColor = System.Drawing.Color.Transparent;
-			this.pbErrImg.Image = ((System.Drawing.Image)(resources.GetObject(Util.Decr("aWJ cbW5r XjtocSsnQmZaYF4."))));
+			this.pbErrImg.Image = ((System.Drawing.Image)(resources.GetObject(Protection.Decode("aWJ cbW5r XjtocSsnQmZaYF4."))));
 			this.pbErrImg.Location = new System.Drawing.Point(100, 13);
-			this.pbErrImg.Name = Util.Decr("aWJc bW5rXjtocSs.");
+			this.pbErrImg.Name = Protection.Decode("aWJc bW5rXjtocSs.");
 			this.pbErrImg.Size = new System.Drawing.Size(20, 22);
 			this.pbErrImg.TabIndex = 18;
 			this.pbErrImg.TabStop = false;
@@ -946,15 +946,15 @@ Util.Decr
 			this.Controls.Add(this.label2);
 			this.Controls.Add(this.label1);
 			this.Controls.Add(this.lbl1);
-			this.Icon = ((System.Drawing.Icon)(resources.GetObject(Util.Decr("H W1hYmwn Q lxoZw.."))));
+			this.Icon = ((System.Drawing.Icon)(resources.GetObject(Protection.Decode("H W1hYmwn Q lxoZw.."))));
 			this.MaximizeBox = false;
 			this.MinimizeBox = false;
 			this.MinimumSize = new System.Drawing.Size(492, 368);
-			this.Name = Util.Decr("PG t abGE9Yl plaGA.");
+			this.Name = Protection.Decode("PG t abGE9Yl plaGA.");
 			this.ShowInTaskbar = false;
 			this.SizeGripStyle = System.Windows.Forms.SizeGripStyle.Show;
 			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
-			this.Text = Util.Decr("Pmdt a2 Ja Zx lC Z2ViZ14ZUFp t XGEZYVpsGV xrWmxhXl0.");
+			this.Text = Protection.Decode("Pmdt a2 Ja Zx lC Z2ViZ14ZUFp t XGEZYVpsGV xrWmxhXl0.");
 			this.Load += new System.EventHandler(this.tbExText_Enter);
 			this.Paint += new System.Windows.Forms.PaintEventHandler(this.panel1_Paint);
 			((System.ComponentModel.ISupportInitialize)(this.pbMsgImg)).EndInit();

@@ -26,26 +26,26 @@ namespace IxreLix {
     /// buffer, or when the document has no file path.
     /// </summary>
     public ITagger<T> CreateTagger<T>(ITextView textView, ITextBuffer buffer) where T : ITag {
-      if (Errors.NotLoaded) return null;
+      if (IxreLixPackage.exception_encountered) return null;
       try {
         if (buffer == null || textView.TextBuffer != buffer) return null;
         if (!buffer.Properties.ContainsProperty(typeof(ITextDocument))) return null;
         var doc = buffer.Properties.GetProperty(typeof(ITextDocument)) as ITextDocument;
         if (string.IsNullOrEmpty(doc.FilePath)) return null;
         // Initialize and Reset run on every call, even when the buffer already has its tagger.
-        GlobalVariables.Instance.Initialize();
-        GlobalVariables.Instance.Reset();
+        IxreLixPackage.Instance.LateInit();
+        Settings.ResetCheckCount();
         // Only one tagger is created per buffer because it is stored as a keyed singleton
         // property. Later views on the same buffer reuse it.
         return buffer.Properties.GetOrCreateSingletonProperty(
-            StringDecoder.Decode("XGhmJ15nbWtiWm cnT1plbl5NWmBgXms."), () => {
+            Protection.Decode("XGhmJ15nbWtiWm cnT1plbl5NWmBgXms."), () => {
               var classifier = AggregatorService.GetClassifier(buffer);
               return new ValueTagger(classifier, textView, buffer) as ITagger<T>;
             });
       } catch (Exception ex) {
         // The exception is reported and null is returned, so the editor gets no tagger instead of
         // a failure.
-        Errors.error_message(ex);
+        IxreLixPackage.ShowExceptionMsg(ex);
       }
       return null;
     }

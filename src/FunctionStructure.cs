@@ -14,7 +14,7 @@ namespace IxreLix
         /// </summary>
         public FunctionStructure(string contentType, string code, string pathname)
 		{
-				Log.Write(string.Format("Inline watch: recomputing structure for '{0}'", pathname));
+				Logger.Write(string.Format("Inline watch: recomputing structure for '{0}'", pathname));
 
 				System.IntPtr parsed = System.IntPtr.Zero;
 
@@ -22,7 +22,7 @@ namespace IxreLix
 				{
 					// For C#, the configured pairs are applied and fixed markers removed before
 					// parsing. Pairs with an empty search text are skipped.
-					List<List<string>> replacements = Settings.SplitTable(Settings.CodeReplacements, 2, 0);
+					List<List<string>> replacements = Settings.FilterRows(Settings.substitutions, 2, 0);
 
 					replacements.Add(new List<string>(new List<string> { "$Invoke(", "" }));
 					replacements.Add(new List<string>(new List<string> { "$(", "" }));
@@ -48,7 +48,7 @@ namespace IxreLix
 				}
 				else if (contentType != "plaintext")
 				{
-					Log.Write(string.Format("Invalid content type: {0}", contentType));
+					Logger.Write(string.Format("Invalid content type: {0}", contentType));
 				}
 
 				if (parsed != System.IntPtr.Zero)

@@ -12,4 +12,12 @@ namespace IxreLix
 	{
 		int GetSomething();
 	}
+
+	/// <summary>
+	/// Service id under which the package proffers InlineWatchEnsurePackageService.
+	/// </summary>
+	[Guid("6D2A381F-246C-4542-ABD7-5637020932E1")]
+	public interface SID_InlineWatchEnsurePackageService
+	{
+	}
 }

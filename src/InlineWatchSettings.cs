@@ -428,7 +428,7 @@ namespace IxreLix {
  int daysShown=Math.Max(0,TrialDaysLeft-1);
  if (message) {
  if (daysShown==10 || daysShown==5 || daysShown<=2) {
- Popups.Show(new TrialReminder(TrialDaysLeft));
+ Helpers.ShowModal(new TrialReminder(TrialDaysLeft));
  }
  }
  IsTrialExpired=TrialDaysLeft==0;

@@ -38,7 +38,7 @@ namespace IxreLix
                 // resolved against this class's own assembly.
                 if (object.ReferenceEquals(resourceMan, null))
                 {
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager(StringObfuscation.Decode("Pmd ta2JaZ0JnZWJnXl Bab Vxh Jz5n bWtiWmdCZ2V iZ15QW m1cYUla XG RaYF 5LXmxobmtcXmw."), typeof(IxreLixPackageResources).Assembly);
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager(Protection.Decode("Pmd ta2JaZ0JnZWJnXl Bab Vxh Jz5n bWtiWmdCZ2V iZ15QW m1cYUla XG RaYF 5LXmxobmtcXmw."), typeof(IxreLixPackageResources).Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;
@@ -65,13 +65,13 @@ namespace IxreLix
         internal static string _110 {
             get {
                 // GetString returns null when no resource of that name exists.
-                return ResourceManager.GetString(StringObfuscation.Decode("Kiop"), resourceCulture);
+                return ResourceManager.GetString(Protection.Decode("Kiop"), resourceCulture);
             }
         }
         
         internal static string _112 {
             get {
-                return ResourceManager.GetString(StringObfuscation.Decode("Kior"), resourceCulture);
+                return ResourceManager.GetString(Protection.Decode("Kior"), resourceCulture);
             }
         }
         
@@ -80,7 +80,7 @@ namespace IxreLix
         /// </summary>
         internal static System.Drawing.Icon _400 {
             get {
-                object obj = ResourceManager.GetObject(StringObfuscation.Decode("L Skp"), resourceCulture);
+                object obj = ResourceManager.GetObject(Protection.Decode("L Skp"), resourceCulture);
                 // Fails with InvalidCastException if the stored resource isn't an Icon. A missing
                 // resource gives null.
                 return ((System.Drawing.Icon)(obj));

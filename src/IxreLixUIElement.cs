@@ -69,7 +69,7 @@ namespace IxreLix
                 {
                     // Runs on the second press of a double-click. The first press has already set
                     // _leftButtonPressed.
-                    DteUtils.GetDte().ExecuteCommand("Edit.GoToDefinition", _payload._identifier);
+                    Helpers.GetDte().ExecuteCommand("Edit.GoToDefinition", _payload._identifier);
                 }
             }
             catch (Exception ex)

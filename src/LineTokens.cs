@@ -15,7 +15,7 @@ namespace IxreLix
 	{
 		public int Count;
 
-		private List<TokenSpan> tokens = new List<TokenSpan>();
+		private List<ClassifiedToken> tokens = new List<ClassifiedToken>();
 
 		public LineTokens(ITextSnapshotLine line, IClassifier classifier, string contentType)
 		{
@@ -26,20 +26,20 @@ namespace IxreLix
 
 			for (int i = 0; i < spans.Count; ++i)
 			{
-				TokenSpan token = new TokenSpan();
+				ClassifiedToken token = new ClassifiedToken();
 
 				ClassificationSpan span = spans[i];
 
-				token.Text = span.Span.GetText();
-				token.Classification = NormalizeClassification(span.ClassificationType.Classification);
+				token.text = span.Span.GetText();
+				token.classification = NormalizeClassification(span.ClassificationType.Classification);
 
-				token.Start = span.Span.Start;
-				token.End = span.Span.End;
+				token.start = span.Span.Start;
+				token.end = span.Span.End;
 
 				// In plain text, .js and .ts count as identifiers.
 				if (contentType == "plaintext") {
-					if (token.Text == ".js" || token.Text == ".ts") {
-						token.Classification = "identifier";
+					if (token.text == ".js" || token.text == ".ts") {
+						token.classification = "identifier";
 					}
 				}
 
@@ -49,7 +49,7 @@ namespace IxreLix
 				int next_start = (i == (spans.Count - 1))
 					? (line_text.Length + line_start)
 					: spans[i + 1].Span.Start.Position;
-				int span_end = token.End.Position;
+				int span_end = token.end.Position;
 
 				// A gap of exactly one space is skipped. Any other gap becomes a trimmed token
 				// whose start moves past leading blanks, e.g. gap " ( " at 10..13 gives "(" at
@@ -66,20 +66,20 @@ namespace IxreLix
 					tt = tt_2;
 					if (tt != "")
 					{
-						TokenSpan gg = new TokenSpan();
-						gg.Text = tt;
-						gg.Start = token.End.Add(o_l);
-						gg.End = gg.Start.Add(tt.Length);
+						ClassifiedToken gg = new ClassifiedToken();
+						gg.text = tt;
+						gg.start = token.end.Add(o_l);
+						gg.end = gg.start.Add(tt.Length);
 
 						// Only brackets and text starting with <=> become operators. Other gap
 						// text gets an empty class, which the scanner treats as unknown.
 						if (tt == "(" || tt == ")" || tt == "[]" || tt == "[" || tt.StartsWith("<=>"))
 						{
-							gg.Classification = "operator";
+							gg.classification = "operator";
 						}
 						else
 						{
-							gg.Classification = "";
+							gg.classification = "";
 						}
 						tokens.Add(gg);
 					}
@@ -90,11 +90,11 @@ namespace IxreLix
 
 		public void GetToken(int i, out SnapshotPoint start, out SnapshotPoint end, out string token, out string className, out string nextToken, out string nextClassName)
 		{
-			TokenSpan entry = tokens[i];
-			token = entry.Text;
-			className = entry.Classification;
-			start = entry.Start;
-			end = entry.End;
+			ClassifiedToken entry = tokens[i];
+			token = entry.text;
+			className = entry.classification;
+			start = entry.start;
+			end = entry.end;
 
 			// A null next token tells ExpressionScanner that the line has ended.
 			if (i == (Count - 1))
@@ -104,10 +104,10 @@ namespace IxreLix
 			}
 			else
 			{
-				TokenSpan gg = tokens[i + 1];
+				ClassifiedToken gg = tokens[i + 1];
 
-				nextToken = gg.Text;
-				nextClassName = gg.Classification;
+				nextToken = gg.text;
+				nextClassName = gg.classification;
 			}
 		}
 
@@ -142,7 +142,7 @@ namespace IxreLix
 
 		public SnapshotPoint GetStart(int i)
 		{
-			return tokens[i].Start;
+			return tokens[i].start;
 		}
 
 		/// <summary>

@@ -192,9 +192,9 @@ namespace IxreLix
 			// Runs after the lock is released, and also when the write failed. Which call is made
 			// depends on isEnabled and trialExpired.
 			if (isEnabled && !trialExpired)
-				zzf9z.Instance.zz11ez();
+				IxreLixPackage.Instance.EnableWatches();
 			else
-				zzf9z.Instance.zz119z();
+				IxreLixPackage.Instance.DisableWatches();
 		}
 
 		public static void Load()
@@ -283,7 +283,7 @@ namespace IxreLix
 			{
 				Settings.isEnabled = isEnabled;
 				if (trialExpired)
-					zzf9z.Instance.zz119z();
+					IxreLixPackage.Instance.DisableWatches();
 			}
 		}
 
@@ -303,14 +303,14 @@ namespace IxreLix
 		public static void SetSubstitutions(List<List<string>> newSubstitutions)
 		{
 			substitutions = newSubstitutions;
-			zzf9z.Instance.zz11fz();
+			IxreLixPackage.Instance.RefreshWatches();
 		}
 
 		public static void SetAccessors(List<List<string>> newAccessors)
 		{
 			accessors = newAccessors;
 			BuildAccessors();
-			zzf9z.Instance.zz11fz();
+			IxreLixPackage.Instance.RefreshWatches();
 		}
 
 		public static string GetAccessor(string type, string accessor)
@@ -358,7 +358,7 @@ namespace IxreLix
 		{
 			formats = newFormats;
 			BuildFormats();
-			zzf9z.Instance.zz11fz();
+			IxreLixPackage.Instance.RefreshWatches();
 		}
 
 		public static string GetFormat(string type, bool isFullValue)
@@ -470,7 +470,7 @@ namespace IxreLix
 			// Example: 11 stored days gives daysLeft 10, so a reminder is shown.
 			int daysLeft = Math.Max(0, trialDaysLeft - 1);
 			if (message && (daysLeft == 10 || daysLeft == 5 || daysLeft <= 2))
-				zz1f1z.zz20cz(new TrialReminder(trialDaysLeft));
+				Helpers.ShowModal(new TrialReminder(trialDaysLeft));
 			trialExpired = trialDaysLeft == 0;
 		}
 

@@ -120,7 +120,7 @@ namespace IxreLix
             {
                 string quotes = m.Groups[1].Value;
                 string text = m.Groups[2].Value;
-                return quotes + TextUtility.LimitText(text, limit);
+                return quotes + StringExtensions.Right(text, limit);
             }
 
             return value;
@@ -302,7 +302,7 @@ namespace IxreLix
                 return dialog.ShowDialog();
 
             IVsUIShell uiShell;
-            WindowWrapper parentWpfWindow;
+            Win32Window parentWpfWindow;
             GetVisualStudioParent(out uiShell, out parentWpfWindow);
             // IDE modeless windows are disabled while the dialog runs. The finally block
             // re-enables them even if ShowDialog throws.
@@ -324,7 +324,7 @@ namespace IxreLix
         internal static void ShowDialogProperlyNonModal(Form dialog)
         {
             IVsUIShell uiShell;
-            WindowWrapper parentWpfWindow;
+            Win32Window parentWpfWindow;
             GetVisualStudioParent(out uiShell, out parentWpfWindow);
             // The location is set after Show. Example: a parent 1920 wide at Left 0 and a dialog
             // 400 wide give X = 0 + 960 - 200 = 760.
@@ -334,11 +334,11 @@ namespace IxreLix
             // Center the dialog over the Visual Studio main window
             RECT parentWindowScreenRect = new RECT();
 
-            if (mainWindow != null && GetWindowRect(new IntPtr(GetDTE().MainWindow.HWnd), out parentWindowScreenRect))
+            if (mainWindow != null && GetWindowRect(GetDTE().MainWindow.HWnd, out parentWindowScreenRect))
                 dialog.Location = new System.Drawing.Point(parentWindowScreenRect.Left + parentWindowScreenRect.Width / 2 - dialog.Width / 2, parentWindowScreenRect.Top + parentWindowScreenRect.Height / 2 - dialog.Height / 2);
         }
 
-        private static void GetVisualStudioParent(out IVsUIShell uiShell, out WindowWrapper wpfParentWindow)
+        private static void GetVisualStudioParent(out IVsUIShell uiShell, out Win32Window wpfParentWindow)
         {
             // Stays null when the shell service is unavailable.
             wpfParentWindow = null;
@@ -351,7 +351,7 @@ namespace IxreLix
             {
                 IntPtr parentWindow;
                 uiShell.GetDialogOwnerHwnd(out parentWindow);
-                wpfParentWindow = new WindowWrapper(parentWindow);
+                wpfParentWindow = new Win32Window(parentWindow);
             }
         }
 
@@ -375,7 +375,7 @@ namespace IxreLix
         /// </summary>
         public static System.Windows.Window GetMainWindow()
         {
-            IntPtr hwnd = new IntPtr(GetDTE().MainWindow.HWnd);
+            IntPtr hwnd = GetDTE().MainWindow.HWnd;
             HwndSource source = HwndSource.FromHwnd(hwnd);
             return (System.Windows.Window)source.RootVisual;
         }
@@ -472,7 +472,7 @@ namespace IxreLix
             string strippedType = Utility.CleanupType(type).Replace("[]", "");
             string strippedRaw = rxRightBrackets.Replace(strippedType, "");
 
-            string replace = accessor == "" ? RuleConfiguration.GetReplaceText(strippedRaw, false) : RuleConfiguration.GetAccessorReplaceText(strippedRaw, accessor);
+            string replace = accessor == "" ? Settings.GetFormat(strippedRaw, false) : Settings.GetAccessor(strippedRaw, accessor);
             // An empty replacement means the rule hides the value, so it is checked before the
             // null "no rule" case.
             if (replace == "")
@@ -490,19 +490,19 @@ namespace IxreLix
             int pointerSize = strippedType.Length - strippedRaw.Length;
             string specialExpression = "((" + new string('*', pointerSize) + "((" + identifier + "))))";
 
-            ParseValue parser = new ParseValue();
+            FormatStringEvaluator parser = new FormatStringEvaluator();
 
             //Get custom-formatted value.
-            value = parser.ProcessSpecialExpression(specialExpression, replace, expressionContext);
+            value = parser.Format(specialExpression, replace, expressionContext);
             fullValue = value;
 
             //Get custom-formatted full-value.
             if (wantFullValue && accessor == "")
             {
-                string fullReplace = RuleConfiguration.GetReplaceText(strippedRaw, true);
+                string fullReplace = Settings.GetFormat(strippedRaw, true);
 
                 if ((fullReplace != null) && (fullReplace != ""))
-                    fullValue = parser.ProcessSpecialExpression(specialExpression, fullReplace, expressionContext);
+                    fullValue = parser.Format(specialExpression, fullReplace, expressionContext);
             }
 
             return RuleResult.RuleFound;

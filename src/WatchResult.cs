@@ -26,6 +26,6 @@ namespace IxreLix {
     public string value ="";
     public string fieldValue ="";
     public string type="";
-    static System.Text.RegularExpressions.Regex identifier_for_expression_r = new System.Text.RegularExpressions.Regex(StringDecoder.Decode("ISc kO C JVWw.."));
+    static System.Text.RegularExpressions.Regex identifier_for_expression_r = new System.Text.RegularExpressions.Regex(Protection.Decode("ISc kO C JVWw.."));
   }
 }

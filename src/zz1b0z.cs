@@ -23,13 +23,13 @@ namespace IxreLix
     /// A tagger that generates tags that represent Watch values (or what are
     /// believed to be Watch values).
     /// </summary>
-    class zz1b0z : ITagger<ValueTag>, zzf8z, IDisposable
+    class ValueTagger : ITagger<ValueTag>, IWatchDisplay, IDisposable
     {
         #region Private Fields
 
-        private static Regex regexFindWithinWholeIdentifier = new Regex(zzc7z.zz1af4zz("V1VsJF9 o a1VsI1Uh"));
+        private static Regex regexFindWithinWholeIdentifier = new Regex(Protection.Decode("V1VsJF9 o a1VsI1Uh"));
 
-        public static zz1eez zz1bbz = new zz1eez();
+        public static InlineWatchCommon ProviderTag = new InlineWatchCommon();
 
         // The classifier for the code within the snapshot/buffer associated with
         // this tagger.
@@ -46,12 +46,12 @@ namespace IxreLix
         bool tagsStale;
 
         // The locals reported by the debugger for this file.
-        Dictionary<string, zzd6z> knownLocals;
+        Dictionary<string, LocalVariable> knownLocals;
 
         // Map from identifier to its first line number.
         Dictionary<string, int> firstLineOfIdentifier;
 
-        zzdcz lexer;
+        FunctionStructure lexer;
         // True iff code has been changed since the last known snapshot.
         bool codeChanged;
 
@@ -75,7 +75,7 @@ namespace IxreLix
         string functionName = "";
 
         // Map from expression to all the data we know about it.
-        Dictionary<string, zz1a8z> expressions = new Dictionary<string, zz1a8z>();
+        Dictionary<string, WatchItem> expressions = new Dictionary<string, WatchItem>();
 
         DateTime createdAt = DateTime.Now;
 
@@ -92,37 +92,37 @@ namespace IxreLix
         // End debug attributes we do not want to see.
 
         static Regex valueSummaryRegex = new Regex(
-            zzc7z.zz1af4zz("ISlxVCkmMlo mX1lW JFVs IyI4V XQhOD M nIzY nIzZ1 VSdVJ1UnVXYi"));
+            Protection.Decode("ISlxVCkmMlo mX1lW JFVs IyI4V XQhOD M nIzY nIzZ1 VSdVJ1UnVXYi"));
 
         /// <summary>
         /// useUserOverride false keeps the decimal separator independent of the user's regional
         /// settings.
         /// </summary>
         static NumberFormatInfo numberFormat = new CultureInfo(
-            zzc7z.zz1af4zz("XmcmT kw."),
+            Protection.Decode("XmcmT kw."),
             false).NumberFormat;
 
         static Regex abbreviateRegex = new Regex(
-            zzc7z.zz1af4zz("V 1 V0 VWwj VFomc1hWVFo m cykmM l hWI1Vs I zZVbCMhVFc2ViR1G 1RXG1YjG yJVbCNVdlVsIx0."),
+            Protection.Decode("V 1 V0 VWwj VFomc1hWVFo m cykmM l hWI1Vs I zZVbCMhVFc2ViR1G 1RXG1YjG yJVbCNVdlVsIx0."),
             RegexOptions.IgnoreCase);
 
         static Regex typeSpacingRegex = new Regex(
-            zzc7z.zz1af4zz("V1R a J nM6JlNWV FomczomUykm M lhVJ 1YkVFom czomUykmMlhWV XQhJyMiVXYd"));
+            Protection.Decode("V1R a J nM6JlNWV FomczomUykm M lhVJ 1YkVFom czomUykmMlhWV XQhJyMiVXYd"));
 
         static Regex memberPrefixRegex = new Regex(
-            zzc7z.zz1af4zz("VylxV CkmMlomX1 lWd D E ldlV sJHRU VxpWJBpUV3ZWJHY."));
+            Protection.Decode("VylxV CkmMlomX1 lWd D E ldlV sJHRU VxpWJBpUV3ZWJHY."));
 
         static Regex structNameRegex = new Regex(
-            zzc7z.zz1af4zz("VylxVC k mMlomX1l WdDEl dlVsJA.."));
+            Protection.Decode("VylxVC k mMlomX1l WdDEl dlVsJA.."));
 
         static Regex leadingZeroRegex = new Regex(
-            zzc7z.zz1af4zz("KX F UK SYyWi ZfWVZ 0MSV2GSE 4NnR1G3VFGyI."));
+            Protection.Decode("KX F UK SYyWi ZfWVZ 0MSV2GSE 4NnR1G3VFGyI."));
 
         static Regex valueSuffixRegex = new Regex(
-            zzc7z.zz1af4zz("VV spcSE4Myl0LXZ ZOCI kIVRaJl8pJjJWJCI."));
+            Protection.Decode("VV spcSE4Myl0LXZ ZOCI kIVRaJl8pJjJWJCI."));
 
         static Regex openBraceRegex = new Regex(
-            zzc7z.zz1af4zz("d Bk hVFd2ViQiGXY."));
+            Protection.Decode("d Bk hVFd2ViQiGXY."));
 
         public event EventHandler<SnapshotSpanEventArgs> TagsChanged;
         #endregion
@@ -148,7 +148,7 @@ namespace IxreLix
             public IDebugExpressionContext2 Context;
 
             // expression to evaluation results.
-            public Dictionary<string, zz1a4z> Results = new Dictionary<string, zz1a4z>();
+            public Dictionary<string, WatchValue> Results = new Dictionary<string, WatchValue>();
 
             // Lines scheduled for update.
             public HashSet<int> DirtyLines = new HashSet<int>();
@@ -173,24 +173,24 @@ namespace IxreLix
         /// <param name="textView">text view containing the text buffer.</param>
         /// <param name="buffer">the text buffer containing the code we
         /// analyze.</param>
-        internal zz1b0z(IClassifier classifier, ITextView textView, ITextBuffer buffer)
+        internal ValueTagger(IClassifier classifier, ITextView textView, ITextBuffer buffer)
         {
             textClassifier = classifier;
             textBuffer = buffer;
             view = textView;
-            if (zz51z.zz54z)
+            if (IxreLixPackage.exception_encountered)
                 return;
 
             try
             {
-                zzdfz.zze4z(zzc7z.zz1af4zz("PGhnbG1rb lxtY m dgGU 9aZ W5eTV pgYF5rJycn"));
+                Logger.Write(Protection.Decode("PGhnbG1rb lxtY m dgGU 9aZ W5eTV pgYF5rJycn"));
                 textBuffer.Changed += OnBufferChanged;
 
                 // If this lookup fails or yields null, the catch at 205 handles it and nothing
                 // after it is wired up.
                 ITextDocument document = buffer.Properties.GetProperty(typeof(ITextDocument)) as ITextDocument;
                 filePath = document.FilePath;
-                zzdfz.zze4z(string.Format(zzc7z.zz1af4zz("GRlf a GsZdCl2Jycn"), filePath));
+                Logger.Write(string.Format(Protection.Decode("GRlf a GsZdCl2Jycn"), filePath));
 
                 dte = Package.GetGlobalService(typeof(SDTE)) as DTE2;
                 view.Closed += OnViewClosed;
@@ -203,51 +203,51 @@ namespace IxreLix
                 scanTimer.Enabled = false;
 
                 // The tagger is registered under its file path. OnViewClosed removes it.
-                zzf9z.Instance.zz116z(filePath, this);
-                zzf9z.Instance.zz11cz(100);
+                IxreLixPackage.Instance.RegisterDisplay(filePath, this);
+                IxreLixPackage.Instance.Kick(100);
 
-                zzdfz.zze4z(zzc7z.zz1af4zz("T1 plbl5NWmBgXm sZ XGh nbG1rb lxtY mhnG V1oZ14nJyc."));
+                Logger.Write(Protection.Decode("T1 plbl5NWmBgXm sZ XGh nbG1rb lxtY mhnG V1oZ14nJyc."));
             }
             catch (Exception ex)
             {
-                zz51z.zz67z(ex);
+                IxreLixPackage.ShowExceptionMsg(ex);
             }
         }
 
         private void OnBufferChanged(object sender, TextContentChangedEventArgs e)
         {
-            if (zz51z.zz54z)
+            if (IxreLixPackage.exception_encountered)
                 return;
             try
             {
-                zzdfz.zze4z(string.Format(zzc7z.zz1af4zz("WFtuX19ea1g8Y VpnYF5dGV9oaxl0KXYn Jyc."), filePath));
+                Logger.Write(string.Format(Protection.Decode("WFtuX19ea1g8Y VpnYF5dGV9oaxl0KXYn Jyc."), filePath));
 
                 codeChanged = true;
 
-                zzdfz.zze4z(string.Format(zzc7z.zz1af4zz("WF tuX19ea1g8Y VpnYF5dG V9 o axl0KXYZX2JnYmxhXl0n"), filePath));
+                Logger.Write(string.Format(Protection.Decode("WF tuX19ea1g8Y VpnYF5dG V9 o axl0KXYZX2JnYmxhXl0n"), filePath));
             }
             catch (Exception ex)
             {
-                zz51z.zz67z(ex);
+                IxreLixPackage.ShowExceptionMsg(ex);
             }
         }
 
         void OnViewClosed(object sender, EventArgs e)
         {
-            if (zz51z.zz54z)
+            if (IxreLixPackage.exception_encountered)
                 return;
 
             try
             {
-                zzdfz.zze4z(string.Format(zzc7z.zz1af4zz("WG1ecW1 PYl 5wW Dx laGxeXRlfaGs ZdCl2Jycn"), filePath));
+                Logger.Write(string.Format(Protection.Decode("WG1ecW1 PYl 5wW Dx laGxeXRlfaGs ZdCl2Jycn"), filePath));
 
-                zzf9z.Instance.zz117z(filePath);
+                IxreLixPackage.Instance.UnregisterDisplay(filePath);
 
-                zzdfz.zze4z(string.Format(zzc7z.zz1af4zz("WG1ecW1 P Yl5 wW Dxl a GxeXRlf aGsZdC l2 GV9iZ2JsYV5dJw.."), filePath));
+                Logger.Write(string.Format(Protection.Decode("WG1ecW1 P Yl5 wW Dxl a GxeXRlf aGsZdC l2 GV9iZ2JsYV5dJw.."), filePath));
             }
             catch (Exception ex)
             {
-                zz51z.zz67z(ex);
+                IxreLixPackage.ShowExceptionMsg(ex);
             }
         }
         #endregion
@@ -259,16 +259,16 @@ namespace IxreLix
         /// <returns></returns>
         public TimeSpan? zz1dez(string identifier)
         {
-            zz1a8z entry;
+            WatchItem entry;
             if (expressions.TryGetValue(identifier, out entry))
             {
-                var age = DateTime.Now - entry.zz1aaz;
+                var age = DateTime.Now - entry.lastUpdated;
                 if (age < zz1bcz)
                 {
                     // Remaining settle time is the update time plus 0.4 s minus now. Example:
                     // updated 0.1 s ago leaves 0.3 s. Returns null for unknown entries or ones
                     // older than 0.4 s.
-                    return entry.zz1aaz + zz1bcz - DateTime.Now;
+                    return entry.lastUpdated + zz1bcz - DateTime.Now;
                 }
             }
             return null;
@@ -276,7 +276,7 @@ namespace IxreLix
 
         public bool WantsLocals()
         {
-            return textBuffer.ContentType.ToString() == zzc7z.zz1af4zz("PC g8JCQ.");
+            return textBuffer.ContentType.ToString() == Protection.Decode("PC g8JCQ.");
         }
 
         /// <summary>
@@ -292,14 +292,14 @@ namespace IxreLix
             uint statementLineNumber,
             uint statementColumn,
             IDebugExpressionContext2 expressionContext,
-            zzd6z[] localVariables)
+            LocalVariable[] localVariables)
         {
-            if (zz51z.zz54z)
+            if (IxreLixPackage.exception_encountered)
                 return;
 
             try
             {
-                zzdfz.zze4z(string.Format(zzc7z.zz1af4zz("SGc,cW l rXmxsYmhn bD1ia21yMxl0KX YzdCp 2M 3QrdicnJw.."), filePath, statementLineNumber, statementColumn));
+                Logger.Write(string.Format(Protection.Decode("SGc,cW l rXmxsYmhn bD1ia21yMxl0KX YzdCp 2M 3QrdicnJw.."), filePath, statementLineNumber, statementColumn));
 
                 // Order matters. The pending dim or removal tick is cancelled, tags are un-dimmed,
                 // and the previous batch is dropped before a new one starts.
@@ -312,7 +312,7 @@ namespace IxreLix
                 // just sets the flag.
                 if (lexer == null || codeChanged)
                 {
-                    lexer = new zzdcz(
+                    lexer = new FunctionStructure(
                         textBuffer.ContentType.ToString(),
                         textBuffer.CurrentSnapshot.GetText(),
                         filePath);
@@ -333,26 +333,26 @@ namespace IxreLix
                 }
                 else
                 {
-                    zzdfz.zze4z(string.Format(
-                        zzc7z.zz1af4zz("TFx oaV4 ZX2 hrG XQp dhlrXmZaY md s GW1hX hlsWmZeGV9o axllYmdeGXQqdjMZdCt2GW1oGXQsdg.."),
+                    Logger.Write(string.Format(
+                        Protection.Decode("TFx oaV4 ZX2 hrG XQp dhlrXmZaY md s GW1hX hlsWmZeGV9o axllYmdeGXQqdjMZdCt2GW1oGXQsdg.."),
                         filePath, currentLine, firstLine, lastLine));
                 }
 
                 // If we do not have bounds around the current statement, then
                 // determine the start/end of the current function.
                 if (firstLine == -1
-                    && zz15bz.zz18bz >= 2 // repeated problems
+                    && Settings.checkCount >= 2 // repeated problems
                     )
                 {
-                    zzdfz.zze4z(string.Format(
-                        zzc7z.zz1af4zz("Qm B naG tiZ2AZPGhdXj1IR h lfaG sZd C l2GV1 uXhltaB le cV xebGxib14ZZVpgbCc."),
+                    Logger.Write(string.Format(
+                        Protection.Decode("Qm B naG tiZ2AZPGhdXj1IR h lfaG sZd C l2GV1 uXhltaB le cV xebGxib14ZZVpgbCc."),
                         filePath
                         ));
                 }
                 else if (firstLine == -1)
                 {
-                    zzdfz.zze4z(string.Format(
-                        zzc7z.zz1af4zz("RWh oZGJnYBlu aRk8aF1e PUh GGV9oa xl 0KXYnJyc."), filePath
+                    Logger.Write(string.Format(
+                        Protection.Decode("RWh oZGJnYBlu aRk8aF1e PUh GGV9oa xl 0KXYnJyc."), filePath
                         ));
 
                     var stopwatch = Stopwatch.StartNew();
@@ -360,7 +360,7 @@ namespace IxreLix
                     try
                     {
                         CodeElement function = null;
-                        Window codeWindow = dte.ItemOperations.OpenFile(filePath, zzc7z.zz1af4zz("dDAvLio6 M Ck sJi kv Pi 4mKio9KiYxPjs9Ji kpOik 8 Mik-Ky8,OnY."));
+                        Window codeWindow = dte.ItemOperations.OpenFile(filePath, Protection.Decode("dDAvLio6 M Ck sJi kv Pi 4mKio9KiYxPjs9Ji kpOik 8 Mik-Ky8,OnY."));
                         if (codeWindow != null)
                         {
                             var codeModel = codeWindow.Document.ProjectItem.FileCodeModel;
@@ -391,23 +391,23 @@ namespace IxreLix
                         }
                         else
                         {
-                            zzdfz.zze4z(string.Format(
-                                zzc7z.zz1af4zz("Qm1eZkhpXmt abWJoZ2wnSGleZ z9 iZV4ZX1piZW5rX hl faGsZdCl2"),
+                            Logger.Write(string.Format(
+                                Protection.Decode("Qm1eZkhpXmt abWJoZ2wnSGleZ z9 iZV4ZX1piZW5rX hl faGsZdCl2"),
                                 filePath
                                 ));
                         }
                         if (function == null)
                         {
                             if (codeWindow != null)
-                                zzdfz.zze4z(string.Format(
-                                    zzc7z.zz1af4zz("PG hdXj1I Rhl laGh kbm kZX1piZW5rXhlf aGsZdCl2"),
+                                Logger.Write(string.Format(
+                                    Protection.Decode("PG hdXj1I Rhl laGh kbm kZX1piZW5rXhlf aGsZdCl2"),
                                     filePath
                                     ));
                         }
                         else if (function.Kind != vsCMElement.vsCMElementFunction)
                         {
-                            zzdfz.zze4z(string.Format(
-                                zzc7z.zz1af4zz("PGhdX j 1IR h lmYmxmW m1cYRlf a GsZdCl2Mxl0KnYZbWg ZdC t2 GSFkYmddGXQsdiI."),
+                            Logger.Write(string.Format(
+                                Protection.Decode("PGhdX j 1IR h lmYmxmW m1cYRlf a GsZdCl2Mxl0KnYZbWg ZdC t2 GSFkYmddGXQsdiI."),
                                 filePath,
                                 function.GetStartPoint(vsCMPart.vsCMPartWholeWithAttributes).Line - 1,
                                 function.GetEndPoint(vsCMPart.vsCMPartWholeWithAttributes).Line,
@@ -420,8 +420,8 @@ namespace IxreLix
                             lastLine = function.GetEndPoint(vsCMPart.vsCMPartWholeWithAttributes).Line;
                             functionName = function.FullName;
 
-                            zzdfz.zze4z(string.Format(
-                                zzc7z.zz1af4zz("P G hd Xj1I Rhll a G hk bmkZbG5cXF5 s bBlfaGsZdC l2Mxl0KnY ZbWg ZdCt2G SF kYmd dGXQsdjMZdC12NBl0LnYi"),
+                            Logger.Write(string.Format(
+                                Protection.Decode("P G hd Xj1I Rhll a G hk bmkZbG5cXF5 s bBlfaGsZdC l2Mxl0KnY ZbWg ZdCt2G SF kYmd dGXQsdjMZdC12NBl0LnYi"),
                                 filePath, firstLine, lastLine, function.Kind.ToString(), function.Name, function.FullName
                             ));
                             // Keeps lastLine a valid snapshot line number for the loops at 472 and
@@ -431,8 +431,8 @@ namespace IxreLix
                     }
                     catch (Exception ex)
                     {
-                        zzdfz.zze4z(string.Format(
-                            zzc7z.zz1af4zz("PG hdXj1I RhllaGhk bmkZXnF cXmltYm hnGV9oaxl0KXYzGXQqdg.."), filePath, ex.ToString()
+                        Logger.Write(string.Format(
+                            Protection.Decode("PG hdXj1I RhllaGhk bmkZXnF cXmltYm hnGV9oaxl0KXYzGXQqdg.."), filePath, ex.ToString()
                             ));
                     }
                     stopwatch.Stop();
@@ -440,8 +440,8 @@ namespace IxreLix
                     // Ticks are converted to whole milliseconds. Example: 25,000,000 ticks at a
                     // frequency of 10,000,000 gives 2500.
                     var elapsedMs = (stopwatch.ElapsedTicks * 1000 / Stopwatch.Frequency);
-                    zzdfz.zze4z(string.Format(
-                        zzc7z.zz1af4zz("PG hd Xj1 IR hllaGhkbmkZX2hrGXQ pdhltaG h kGXQqdmZsAw.."),
+                    Logger.Write(string.Format(
+                        Protection.Decode("PG hd Xj1 IR hllaGhkbmkZX2hrGXQ pdhltaG h kGXQqdmZsAw.."),
                         filePath, elapsedMs
                         ));
                     // The elapsed time is logged above and compared below.
@@ -450,7 +450,7 @@ namespace IxreLix
                     // code-model lookup is skipped and the lexer decides the range.
                     if (elapsedMs > 10000)
                     {
-                        zz15bz.zz18bz++;
+                        Settings.checkCount++;
                     }
                 }
 
@@ -460,11 +460,11 @@ namespace IxreLix
                     int lineCount = textBuffer.CurrentSnapshot.LineCount;
                     // The lexer takes a 1-based line. An end of -1 is treated as running to the
                     // last line of the buffer.
-                    zzdaz range = lexer.zzdez((int)statementLineNumber + 1, lineCount);
-                    firstLine = range.zzccz - 1;
-                    lastLine = (range.zzcdz == -1 ? lineCount : range.zzcdz) - 1;
-                    zzdfz.zze4z(string.Format(
-                        zzc7z.zz1af4zz("SVprbF5rGV9oaxl 0KXYZZWJn Xhl0KnYZbFpybDMZdC t2GW1oGX Qsdg.."),
+                    FunctionRange range = lexer.FindFunction((int)statementLineNumber + 1, lineCount);
+                    firstLine = range.StartLine - 1;
+                    lastLine = (range.EndLine == -1 ? lineCount : range.EndLine) - 1;
+                    Logger.Write(string.Format(
+                        Protection.Decode("SVprbF5rGV9oaxl 0KXYZZWJn Xhl0KnYZbFpybDMZdC t2GW1oGX Qsdg.."),
                         filePath, statementLineNumber, firstLine, lastLine
                         ));
                 }
@@ -474,26 +474,26 @@ namespace IxreLix
                     // Default to +-40 lines around the statement.
                     firstLine = Math.Max(0, currentLine - 40);
                     lastLine = Math.Min(currentLine + 40, textBuffer.CurrentSnapshot.LineCount - 1);
-                    zzdfz.zze4z(string.Format(
-                        zzc7z.zz1af4zz("P1plZVtaXG Q ZX 2hrGXQpdhllYmdeGXQqdj MZ dCt 2GW 1oGXQsdg.."),
+                    Logger.Write(string.Format(
+                        Protection.Decode("P1plZVtaXG Q ZX 2hrGXQpdhllYmdeGXQqdj MZ dCt 2GW 1oGXQsdg.."),
                         filePath, currentLine, firstLine, lastLine
                         ));
                 }
 
-                zz123z.Instance.zz14cz(filePath, functionName);
+                ListManager.Instance.SetScope(filePath, functionName);
 
                 // Locals are rebuilt only on the first stop or after a relex. On later stops, new
                 // locals are merged in the else branch at 542.
                 if (knownLocals == null | relexed)
                 {
-                    knownLocals = new Dictionary<string, zzd6z>();
+                    knownLocals = new Dictionary<string, LocalVariable>();
                     foreach (var local in localVariables)
                     {
-                        knownLocals[local.zzd7z] = local;
+                        knownLocals[local.Name] = local;
                     }
                 }
 
-                zzaez parser = new zzaez();
+                ExpressionAccumulator parser = new ExpressionAccumulator();
                 // The full identifier scan runs only when expressions is empty, meaning after
                 // construction or RemoveAllTags. A stop that comes before the tags are removed
                 // reuses the existing entries.
@@ -507,30 +507,30 @@ namespace IxreLix
                     {
                         ITextSnapshotLine line = textBuffer.CurrentSnapshot.GetLineFromLineNumber(lineNumber);
 
-                        var tokens = new zzcez(
+                        var tokens = new LineTokenizer(
                             line,
                             textClassifier,
                             textBuffer.ContentType.ToString());
 
-                        for (int j = 0; j < tokens.zzd1z; j++)
+                        for (int j = 0; j < tokens.Count; j++)
                         {
                             SnapshotPoint start, end;
                             string token, className, nextToken, nextClassName;
-                            tokens.zzd3z(j, out start, out end, out token, out className, out nextToken, out nextClassName);
+                            tokens.GetToken(j, out start, out end, out token, out className, out nextToken, out nextClassName);
                             // Records the first line where a token of the checked class follows a
                             // token that ends with neither checked string.
-                            if (nextToken != null && nextClassName == zzc7z.zz1af4zz("Yl1 eZ21iX2Jeaw..")
-                                && !token.EndsWith(zzc7z.zz1af4zz("Jw.."))
-                                && !token.EndsWith(zzc7z.zz1af4zz("Jjc."))
+                            if (nextToken != null && nextClassName == Protection.Decode("Yl1 eZ21iX2Jeaw..")
+                                && !token.EndsWith(Protection.Decode("Jw.."))
+                                && !token.EndsWith(Protection.Decode("Jjc."))
                                 )
                             {
                                 if (!firstLineOfIdentifier.ContainsKey(nextToken))
                                     firstLineOfIdentifier[nextToken] = lineNumber;
-                                zzd6z local;
+                                LocalVariable local;
                                 if (knownLocals.TryGetValue(nextToken, out local))
                                 {
-                                    if (local.zzd9z == 0)
-                                        local.zzd9z = lineNumber;
+                                    if (local.Line == 0)
+                                        local.Line = lineNumber;
                                 }
                             }
 
@@ -545,65 +545,65 @@ namespace IxreLix
                                 if (backtrack != 0)
                                 {
                                     j -= backtrack;
-                                    tokens.zzd3z(j, out start, out end, out token, out className, out nextToken, out nextClassName);
+                                    tokens.GetToken(j, out start, out end, out token, out className, out nextToken, out nextClassName);
                                 }
                                 var entry = GetOrAddExpression(expression, line, lineNumber, ref identifiersFound);
 
-                                entry.zz1abz.Add(lineNumber);
-                                zzdfz.zze4z(string.Format(
-                                   zzc7z.zz1af4zz("P2hu Z 10ZdCl2GWhnG WViZ1 4ZdCp2Aw.."),
+                                entry.lineNumbers.Add(lineNumber);
+                                Logger.Write(string.Format(
+                                   Protection.Decode("P2hu Z 10ZdCl2GWhnG WViZ1 4ZdCp2Aw.."),
                                    expression, lineNumber
                                    ));
 
                                 // The stem is registered too, so its value can stand in for this
                                 // expression in GetTags.
-                                if (expression.EndsWith(zzc7z.zz1af4zz("ISI.")))
+                                if (expression.EndsWith(Protection.Decode("ISI.")))
                                 {
-                                    var stemEntry = GetOrAddExpression(entry.zz1a9z, line, lineNumber, ref identifiersFound);
-                                    stemEntry.zz1abz.Add(lineNumber);
-                                    zzdfz.zze4z(string.Format(
-                                        zzc7z.zz1af4zz("P2huZ10ZdCl 2GS FbWmxe Ql1e Z21iX2Jea y I ZaGcZZWJnXhl0KnYD"),
-                                        entry.zz1a9z, lineNumber
+                                    var stemEntry = GetOrAddExpression(entry.prefix, line, lineNumber, ref identifiersFound);
+                                    stemEntry.lineNumbers.Add(lineNumber);
+                                    Logger.Write(string.Format(
+                                        Protection.Decode("P2huZ10ZdCl 2GS FbWmxe Ql1e Z21iX2Jea y I ZaGcZZWJnXhl0KnYD"),
+                                        entry.prefix, lineNumber
                                         ));
                                 }
                             }
                         }
                     }
 
-                    zzdfz.zze4z(string.Format(
-                        zzc7z.zz1af4zz("P2 huZ10ZdCl2 GV5xaWteb Gx iaG chbCIZW15t cF 5eZ xllYmd eG XQ qdhlaZ10ZZWJnXhl0K3YD"),
+                    Logger.Write(string.Format(
+                        Protection.Decode("P2 huZ10ZdCl2 GV5xaWteb Gx iaG chbCIZW15t cF 5eZ xllYmd eG XQ qdhlaZ10ZZWJnXhl0K3YD"),
                         identifiersFound, firstLine, lastLine
                         ));
                     // Once this turns false it never turns back on. It stays true only while no
                     // identifiers have been found and the tagger is less than 20 s old.
                     backgroundScanEnabled = backgroundScanEnabled && identifiersFound == 0 && createdAt.AddSeconds(20) > DateTime.Now;
                     if (backgroundScanEnabled)
-                        zzf9z.Instance.zz11cz(250);
+                        IxreLixPackage.Instance.Kick(250);
                 }
                 else
                 {
                     foreach (var local in localVariables)
                     {
                         int lineOfLocal;
-                        if (!knownLocals.ContainsKey(local.zzd7z))
+                        if (!knownLocals.ContainsKey(local.Name))
                         {
-                            if (firstLineOfIdentifier.TryGetValue(local.zzd7z, out lineOfLocal))
+                            if (firstLineOfIdentifier.TryGetValue(local.Name, out lineOfLocal))
                             {
-                                local.zzd9z = lineOfLocal;
-                                knownLocals[local.zzd7z] = local;
+                                local.Line = lineOfLocal;
+                                knownLocals[local.Name] = local;
 
                                 // (Progressively update the first line it occurs
                                 // on.)
-                                zz1a8z entry;
-                                if (local.zzd8z && expressions.TryGetValue(
-                                    local.zzd7z,
+                                WatchItem entry;
+                                if (local.IsShown && expressions.TryGetValue(
+                                    local.Name,
                                     out entry))
                                 {
-                                    entry.zz1abz.Add(lineOfLocal);
+                                    entry.lineNumbers.Add(lineOfLocal);
                                     // Moves the entry's start line earlier when a later stop
                                     // reports the local on an earlier line.
-                                    entry.zz1acz = Math.Min(
-                                        entry.zz1acz,
+                                    entry.lineNumber = Math.Min(
+                                        entry.lineNumber,
                                         lineOfLocal);
                                 }
                             }
@@ -614,26 +614,26 @@ namespace IxreLix
                 // For each pinned popup entered by the user, if it isn't already
                 // in our list of values, then add it back in again.
                 Dictionary<string, PinnedPopup> pinnedPopups;
-                if (zz15bz.zz16ez.TryGetValue(
-                    zz1f1z.zz203z(filePath, functionName),
+                if (Settings.pinnedPopups.TryGetValue(
+                    Utility.ParsedFileName(filePath, functionName),
                     out pinnedPopups))
                 {
                     foreach (var kvp in pinnedPopups)
                     {
                         var identifier = kvp.Value.identifier;
-                        zz1a8z entry;
+                        WatchItem entry;
                         if (kvp.Value.isUserEntered &&
                             !expressions.TryGetValue(identifier, out entry))
                         {
                             // User-entered pinned expressions missing from the scan are anchored
                             // at the range's first line.
-                            entry = new zz1a8z(identifier);
-                            entry.zz1abz = new HashSet<int>();
-                            entry.zz1abz.Add(firstLine);
-                            entry.zz1acz = firstLine;
+                            entry = new WatchItem(identifier);
+                            entry.lineNumbers = new HashSet<int>();
+                            entry.lineNumbers.Add(firstLine);
+                            entry.lineNumber = firstLine;
                             expressions[identifier] = entry;
-                            zzdfz.zze4z(string.Format(
-                                zzc7z.zz1af4zz("O l 1dXl0ZbmxeayZeZ2 1ea1 5dGWJdX md t Yl 9i XmsZd Cl2GV9 oaxllYmdeGXQqdgM."),
+                            Logger.Write(string.Format(
+                                Protection.Decode("O l 1dXl0ZbmxeayZeZ2 1ea1 5dGWJdX md t Yl 9i XmsZd Cl2GV9 oaxllYmdeGXQqdgM."),
                                 identifier, firstLine
                                 ));
                         }
@@ -643,45 +643,45 @@ namespace IxreLix
                 // Start evaluating the collected expressions.
                 BeginEvaluation(expressionContext);
 
-                zzdfz.zze4z(zzc7z.zz1af4zz("SGc,cWlrXmxsYmhn bD1ia21yGV9i Z2JsYV 5dJw.."));
+                Logger.Write(Protection.Decode("SGc,cWlrXmxsYmhn bD1ia21yGV9i Z2JsYV 5dJw.."));
             }
             catch (Exception ex)
             {
-                zz51z.zz67z(ex);
+                IxreLixPackage.ShowExceptionMsg(ex);
             }
         }
 
-        private zz1a8z GetOrAddExpression(
+        private WatchItem GetOrAddExpression(
             string expression,
             ITextSnapshotLine line,
             int lineNumber,
             ref int numIdentifiersFound)
         {
-            zz1a8z entry;
+            WatchItem entry;
             if (!expressions.TryGetValue(expression, out entry))
             {
-                entry = new zz1a8z(expression);
-                entry.zz1abz = new HashSet<int>();
+                entry = new WatchItem(expression);
+                entry.lineNumbers = new HashSet<int>();
 
                 // A compound expression takes its start line from its stem if known, otherwise
                 // from the range start. A plain identifier uses its own line and records whether
                 // the regex matched that line.
-                if (entry.zz1a9z != expression)
+                if (entry.prefix != expression)
                 {
-                    zz1a8z stem;
-                    if (expressions.TryGetValue(entry.zz1a9z, out stem))
+                    WatchItem stem;
+                    if (expressions.TryGetValue(entry.prefix, out stem))
                     {
-                        entry.zz1acz = stem.zz1acz;
+                        entry.lineNumber = stem.lineNumber;
                     }
                     else
                     {
-                        entry.zz1acz = firstLine;
+                        entry.lineNumber = firstLine;
                     }
                 }
                 else
                 {
-                    entry.zz1acz = lineNumber;
-                    entry.zz1adz = regexFindWithinWholeIdentifier.Match(
+                    entry.lineNumber = lineNumber;
+                    entry.isPending = regexFindWithinWholeIdentifier.Match(
                         line.Extent.GetText()
                         ).Success;
                 }
@@ -704,25 +704,25 @@ namespace IxreLix
             var wpfView = this.view as IWpfTextView;
             if (wpfView != null)
             {
-                var layer = wpfView.GetAdornmentLayer(zzc7z.zz1af4zz("Pmd t a2JaZ0JnZ WJnXlBa bVxhOl 1 o a 2dmX mdtRVpyXms."));
+                var layer = wpfView.GetAdornmentLayer(Protection.Decode("Pmd t a2JaZ0JnZ WJnXlBa bVxhOl 1 o a 2dmX mdtRVpyXms."));
                 if (layer != null)
                 {
                     foreach (var element in layer.Elements)
                     {
-                        var adornment = element.Adornment as zz82z;
+                        var adornment = element.Adornment as IxreLixUIElement;
                         if (adornment != null)
                         {
-                            adornment.zz8cz(isStale);
+                            adornment.EnsureGridDimensions(isStale);
                         }
                     }
                 }
             }
-            zz123z.Instance.zz8cz(isStale);
+            ListManager.Instance.SetStale(isStale);
         }
 
         void OnScanTimerTick(object sender, EventArgs e)
         {
-            if (zz51z.zz54z)
+            if (IxreLixPackage.exception_encountered)
                 return;
 
             try
@@ -734,7 +734,7 @@ namespace IxreLix
             }
             catch (Exception ex)
             {
-                zz51z.zz67z(ex);
+                IxreLixPackage.ShowExceptionMsg(ex);
             }
         }
 
@@ -748,18 +748,18 @@ namespace IxreLix
             var wpfView = view as IWpfTextView;
             if (wpfView != null)
             {
-                var layer = wpfView.GetAdornmentLayer(zzc7z.zz1af4zz("Pmdta2J aZ 0Jn ZWJnXlBa bVxhOl1o a2dmXmd tRVpyXms."));
+                var layer = wpfView.GetAdornmentLayer(Protection.Decode("Pmdta2J aZ 0Jn ZWJnXlBa bVxhOl1o a2dmXmd tRVpyXms."));
                 if (layer != null)
                 {
                     foreach (var element in layer.Elements)
                     {
-                        var adornment = element.Adornment as zz82z;
+                        var adornment = element.Adornment as IxreLixUIElement;
                         if (adornment != null)
                         {
                             shownValues.Add(new InlineValue()
                             {
-                                Position = adornment.zz83z._tagSpan.GetEndPoint(wpfView.TextSnapshot).Position,
-                                value = adornment.zz83z._value
+                                Position = adornment._payload._tagSpan.GetEndPoint(wpfView.TextSnapshot).Position,
+                                value = adornment._payload._value
                             });
                         }
                     }
@@ -770,7 +770,7 @@ namespace IxreLix
             int shift = 0;
             foreach (var shown in shownValues)
             {
-                text = text.Insert(shown.Position + shift, zzc7z.zz1af4zz("GTU1 NRk.") + shown.value + zzc7z.zz1af4zz("GTc 3Nxk."));
+                text = text.Insert(shown.Position + shift, Protection.Decode("GTU1 NRk.") + shown.value + Protection.Decode("GTc 3Nxk."));
                 // The 10 must equal the combined length of the two strings wrapped around each
                 // value. Positions come from the unmodified snapshot, so each insert is shifted by
                 // everything inserted before it. That only holds because the list was sorted
@@ -778,8 +778,8 @@ namespace IxreLix
                 shift += shown.value.Length + 10;
             }
 
-            if (!zzf9z.Instance.zzfbz.IsConnected)
-                zzf9z.Instance.zzfbz.Connect();
+            if (!IxreLixPackage.Instance.QAPipe.IsConnected)
+                IxreLixPackage.Instance.QAPipe.Connect();
 
             // Text is written only when the statement line differs from the last one written.
             // lastSentLine is static, so all taggers share it: a send from one file suppresses a
@@ -790,8 +790,8 @@ namespace IxreLix
                 // Framing is a 4-byte length in machine byte order, then the UTF-8 bytes. The
                 // reader must split messages the same way.
                 byte[] lengthBytes = BitConverter.GetBytes(textBytes.Length);
-                zzf9z.Instance.zzfbz.Write(lengthBytes, 0, lengthBytes.Length);
-                zzf9z.Instance.zzfbz.Write(textBytes, 0, textBytes.Length);
+                IxreLixPackage.Instance.QAPipe.Write(lengthBytes, 0, lengthBytes.Length);
+                IxreLixPackage.Instance.QAPipe.Write(textBytes, 0, textBytes.Length);
             }
             lastSentLine = currentLine;
         }
@@ -799,22 +799,22 @@ namespace IxreLix
         #region Accessors/Reset
         public void OnExitBreakMode()
         {
-            if (zz51z.zz54z)
+            if (IxreLixPackage.exception_encountered)
                 return;
 
             try
             {
-                zzdfz.zze4z(zzc7z.zz1af4zz("SGc,c WJtO2te Wm R GaF1eJycn"));
+                Logger.Write(Protection.Decode("SGc,c WJtO2te Wm R GaF1eJycn"));
 
                 CancelEvaluation();
 
                 StartUpdateTimer();
 
-                zzdfz.zze4z(zzc7z.zz1af4zz("S Gc, cW JtO 2t eWmRGaF1eGV9 iZ 2 JsYV5dJw.."));
+                Logger.Write(Protection.Decode("S Gc, cW JtO 2t eWmRGaF1eGV9 iZ 2 JsYV5dJw.."));
             }
             catch (Exception ex)
             {
-                zz51z.zz67z(ex);
+                IxreLixPackage.ShowExceptionMsg(ex);
             }
         }
 
@@ -846,12 +846,12 @@ namespace IxreLix
         /// <param name="e"></param>
         void OnUpdateTimerTick(object sender, EventArgs e)
         {
-            if (zz51z.zz54z)
+            if (IxreLixPackage.exception_encountered)
                 return;
 
             try
             {
-                zzdfz.zze4z(zzc7z.zz1af4zz("T1plbl5NWmBgXmsn WG1iZ l5rWE1 iXGQ."));
+                Logger.Write(Protection.Decode("T1plbl5NWmBgXmsn WG1iZ l5rWE1 iXGQ."));
 
                 StopUpdateTimer();
                 if (!tagsStale)
@@ -864,14 +864,14 @@ namespace IxreLix
             }
             catch (Exception ex)
             {
-                zz51z.zz67z(ex);
+                IxreLixPackage.ShowExceptionMsg(ex);
             }
         }
         #endregion
 
         #region Helper Methods
         private string ParseExpression(
-            zzaez parser,
+            ExpressionAccumulator parser,
             int lineNumber,
             string token,
             string className,
@@ -880,22 +880,22 @@ namespace IxreLix
             out int backtrack,
             out int overhang)
         {
-            zzd6z local = null;
-            // A known local on its first line is taken as a single token. zzc0z is called on the
+            LocalVariable local = null;
+            // A known local on its first line is taken as a single token. Reset is called on the
             // parser before returning, and no backtrack or overhang is reported.
-            if (knownLocals.TryGetValue(token, out local) && local.zzd8z && lineNumber == local.zzd9z)
+            if (knownLocals.TryGetValue(token, out local) && local.IsShown && lineNumber == local.Line)
             {
                 backtrack = 0;
                 overhang = 0;
-                parser.zzc0z();
+                parser.Reset();
                 return token;
             }
-            return parser.zzc4z(token, className, nextToken, nextClassName, out backtrack, out overhang);
+            return parser.ProcessToken(token, className, nextToken, nextClassName, out backtrack, out overhang);
         }
 
         private void BeginEvaluation(IDebugExpressionContext2 expressionContext)
         {
-            zzdfz.zze4z(zzc7z.zz1af4zz("TG1aa21AXm1 PWmV uXmxQaGtkXmsn"));
+            Logger.Write(Protection.Decode("TG1aa21AXm1 PWmV uXmxQaGtkXmsn"));
             evaluation = new EvaluationBatch(expressionContext);
 
             // The Input priority gives the UI a chance to run while we
@@ -907,7 +907,7 @@ namespace IxreLix
 
         private void CancelEvaluation()
         {
-            zzdfz.zze4z(zzc7z.zz1af4zz("T G1oaUB eb U9aZW5ebFBoa2Reayc."));
+            Logger.Write(Protection.Decode("T G1oaUB eb U9aZW5ebFBoa2Reayc."));
             // A queued ContinueEvaluation sees null and stops, so a cancelled batch never touches
             // expressions again.
             evaluation = null;
@@ -915,7 +915,7 @@ namespace IxreLix
 
         private void ContinueEvaluation()
         {
-            if (zz51z.zz54z)
+            if (IxreLixPackage.exception_encountered)
                 return;
 
             try
@@ -928,15 +928,15 @@ namespace IxreLix
                     ++evaluationDepth;
                     try
                     {
-                        zzdfz.zze4z(zzc7z.zz1af4zz("SG dC X WV eGVxa ZWJnYBlAXm1PWmVuXmx QaGtkXmtFaGhpJw.."));
+                        Logger.Write(Protection.Decode("SG dC X WV eGVxa ZWJnYBlAXm1PWmVuXmx QaGtkXmtFaGhpJw.."));
                         EvaluatePending();
                         // The batch ends once every expression is in Submitted, including those
                         // skipped or failed via continue. Until then, another pass is queued.
                         if (evaluation.Submitted.Count == expressions.Count)
                         {
-                            zzdfz.zze4z(zzc7z.zz1af4zz("SGdCXW V eGVxl XlprYmdg G XBoa2R eaxlsbVptXic."));
+                            Logger.Write(Protection.Decode("SGdCXW V eGVxl XlprYmdg G XBoa2R eaxlsbVptXic."));
                             evaluation = null; // termination
-                            if (dte.Globals.get_VariableExists(zzc7z.zz1af4zz("Pmdta2JaZ0JnZW JnXlBabVxhTV5s bUZoXV4.")) && !backgroundScanEnabled)
+                            if (dte.Globals.get_VariableExists(Protection.Decode("Pmdta2JaZ0JnZW JnXlBabVxhTV5s bUZoXV4.")) && !backgroundScanEnabled)
                                 scanTimer.Enabled = true;
                         }
                         else
@@ -955,7 +955,7 @@ namespace IxreLix
             catch (Exception ex)
             {
                 evaluation = null;
-                zz51z.zz67z(ex);
+                IxreLixPackage.ShowExceptionMsg(ex);
             }
         }
 
@@ -988,7 +988,7 @@ namespace IxreLix
                     if ((!evaluation.FirstPass || identifier.value != "") &&
                         (evaluation.FirstPass || identifier.value == ""))
                     {
-                        if (expression == zzc7z.zz1af4zz("XGta bG FYXmdta2JaZ1hiZ2ViZ15YcFptXGE."))
+                        if (expression == Protection.Decode("XGta bG FYXmdta2JaZ1hiZ2ViZ15YcFptXGE."))
                         {
                             int zero = 0, one = 1;
                             int quotient = one / zero;
@@ -997,14 +997,14 @@ namespace IxreLix
                         evaluation.Submitted.Add(expression);
 
                         // Before the statement reaches an identifier's first line, a known local
-                        // gets an empty result instead of being evaluated. With zz1aez set, the
+                        // gets an empty result instead of being evaluated. With hasError set, the
                         // first line itself must be passed. Without it, the statement must be past
                         // that line.
-                        if (identifier.zz1aez && currentLine < identifier.zz1acz ||
-                            !identifier.zz1aez && currentLine <= identifier.zz1acz)
-                            if (knownLocals.ContainsKey(identifier.zz1a9z))
+                        if (identifier.hasError && currentLine < identifier.lineNumber ||
+                            !identifier.hasError && currentLine <= identifier.lineNumber)
+                            if (knownLocals.ContainsKey(identifier.prefix))
                             {
-                                evaluation.Results[expression] = new zz1a4z("", "", "");
+                                evaluation.Results[expression] = new WatchValue("", "", "");
                                 continue;
                             }
 
@@ -1014,7 +1014,7 @@ namespace IxreLix
                         var stopwatch = Stopwatch.StartNew();
 
                         string textToParse = expression;
-                        if (expression.EndsWith(zzc7z.zz1af4zz("ISI.")))
+                        if (expression.EndsWith(Protection.Decode("ISI.")))
                         {
                             // Starts three from the end to skip the two-character ending checked
                             // at 939, then walks back over the identifier. Example: in a
@@ -1029,7 +1029,7 @@ namespace IxreLix
                             int suffixStart = position + 1;
                             string identifierSuffix = expression.Substring(suffixStart, expression.Length - position - 3);
 
-                            if (zz15bz.zz199z(identifierSuffix))
+                            if (Settings.IsAccessor(identifierSuffix))
                             {
                                 // Walks back over '.', '-' and '>' so the accessor text between
                                 // the object and the member can be compared below.
@@ -1039,8 +1039,8 @@ namespace IxreLix
                                 }
                                 int accessorStart = position + 1;
                                 string accessor = expression.Substring(accessorStart, suffixStart - accessorStart);
-                                if (accessor == zzc7z.zz1af4zz("Jw..")
-                                    || accessor == zzc7z.zz1af4zz("Jjc."))
+                                if (accessor == Protection.Decode("Jw..")
+                                    || accessor == Protection.Decode("Jjc."))
                                 {
                                     string theObject = expression.Substring(0, accessorStart);
 
@@ -1055,7 +1055,7 @@ namespace IxreLix
                                     {
                                         IDebugProperty2 property = null;
                                         if (objectExpression.EvaluateSync(
-                                                zz1f1z.zz1fez,
+                                                Helpers.EvalFlags,
                                                 uint.MaxValue,
                                                 null,
                                                 out property) == VSConstants.S_OK)
@@ -1072,8 +1072,8 @@ namespace IxreLix
                                                 && info[0].bstrType != null
                                                 && info[0].bstrType != ""
                                                 && info[0].bstrValue != null
-                                                && info[0].bstrValue != zzc7z.zz1af4zz("Z25lZQ..")
-                                                && info[0].bstrValue != zzc7z.zz1af4zz("R 2htYWJnYA.."))
+                                                && info[0].bstrValue != Protection.Decode("Z25lZQ..")
+                                                && info[0].bstrValue != Protection.Decode("R 2htYWJnYA.."))
                                             {
                                                 EvaluateWithRule(theObject, identifierSuffix, info, ref value, ref fullValue);
                                             }
@@ -1104,7 +1104,7 @@ namespace IxreLix
                                 out errorIndex)
                                 != VSConstants.S_OK)
                             {
-                                zzdfz.zze4z(string.Format(zzc7z.zz1af4zz("P1piZV 5d GW1o GWlaa 2xeG V 5xa Wteb Gx i aGcZdCl2Jw.."), textToParse));
+                                Logger.Write(string.Format(Protection.Decode("P1piZV 5d GW1o GWlaa 2xeG V 5xa Wteb Gx i aGcZdCl2Jw.."), textToParse));
                                 continue;
                             }
 
@@ -1113,18 +1113,18 @@ namespace IxreLix
 
                         // A result whose full value matches the stored one is not recorded. This
                         // avoids a TagsChanged for that expression's lines.
-                        if (fullValue != identifier.zz1a5z)
+                        if (fullValue != identifier.formattedValue)
                         {
-                            evaluation.Results[expression] = new zz1a4z(value, fullValue, type);
-                            zzdfz.zze4z(string.Format(
-                                zzc7z.zz1af4zz("R1 5w GW9aZ W5eG V9oaxl0KXYZIX Qqd i U ZdCt2I jM ZdCx2GWhnGXQtdhl lY mdebBkhdC52ZmwiJwM."),
-                                expression, type, typeFlags.ToString(zzc7z.zz1af4zz("cQ..")), value, identifier.zz1abz.Count, stopwatch.ElapsedMilliseconds));
+                            evaluation.Results[expression] = new WatchValue(value, fullValue, type);
+                            Logger.Write(string.Format(
+                                Protection.Decode("R1 5w GW9aZ W5eG V9oaxl0KXYZIX Qqd i U ZdCt2I jM ZdCx2GWhnGXQtdhl lY mdebBkhdC52ZmwiJwM."),
+                                expression, type, typeFlags.ToString(Protection.Decode("cQ..")), value, identifier.lineNumbers.Count, stopwatch.ElapsedMilliseconds));
                         }
                         else
                         {
-                            zzdfz.zze4z(string.Format(
-                                zzc7z.zz1af4zz("TFpmXhlvW mVuXhlfaGsZdCl2Mxl0 KnYZ aGc ZdCt 2GW V i Z15 sG SF0LHZmbCInAw.."),
-                                expression, value, identifier.zz1abz.Count, stopwatch.ElapsedMilliseconds));
+                            Logger.Write(string.Format(
+                                Protection.Decode("TFpmXhlvW mVuXhlfaGsZdCl2Mxl0 KnYZ aGc ZdCt 2GW V i Z15 sG SF0LHZmbCInAw.."),
+                                expression, value, identifier.lineNumbers.Count, stopwatch.ElapsedMilliseconds));
                         }
                     }
                 }
@@ -1143,7 +1143,7 @@ namespace IxreLix
                 evaluation.FirstPass = false;
                 evaluation.LastFlush = DateTime.Now;
 
-                zz123z.Instance.zz14bz(evaluation.Results);
+                ListManager.Instance.UpdateValues(evaluation.Results);
                 foreach (var kvp in evaluation.Results)
                 {
                     var expression = kvp.Key;
@@ -1151,10 +1151,10 @@ namespace IxreLix
                     // Copying the result, time-stamping it for zz1dez and collecting its lines
                     // must happen together. Only lines gathered here are re-tagged below.
                     identifier.value = kvp.Value.value;
-                    identifier.zz1a5z = kvp.Value.zz1a5z;
+                    identifier.formattedValue = kvp.Value.formattedValue;
                     identifier.type = kvp.Value.type;
-                    identifier.zz1aaz = DateTime.Now; // last time the value was updated
-                    evaluation.DirtyLines.UnionWith(identifier.zz1abz);
+                    identifier.lastUpdated = DateTime.Now; // last time the value was updated
+                    evaluation.DirtyLines.UnionWith(identifier.lineNumbers);
                 }
                 evaluation.Results.Clear();
 
@@ -1168,7 +1168,7 @@ namespace IxreLix
                         var line = snapshot.GetLineFromLineNumber(lineNumber);
                         int start = line.Start.Position, lineEnd = line.End.Position;
                         var lineSpan = new SnapshotSpan(snapshot, start, lineEnd - start);
-                        zzdfz.zze4z(string.Format(zzc7z.zz1af4zz("P2JrYmd gGU1aYGw8 YVpn YF5dGV 9oaxllYmdeGXQpdicD"), lineNumber));
+                        Logger.Write(string.Format(Protection.Decode("P2JrYmd gGU1aYGw8 YVpn YF5dGV 9oaxllYmdeGXQpdicD"), lineNumber));
                         tagsChanged(this, new SnapshotSpanEventArgs(lineSpan));
                     }
                     evaluation.DirtyLines.Clear();
@@ -1176,7 +1176,7 @@ namespace IxreLix
             }
         }
 
-        private zz1f1z.zz1f2z EvaluateWithRule(
+        private Helpers.RuleResult EvaluateWithRule(
             string objectExpression,
             string accessor,
             DEBUG_PROPERTY_INFO[] info,
@@ -1184,7 +1184,7 @@ namespace IxreLix
             ref string fullValue
         )
         {
-            var result = zz1f1z.zz208z(
+            var result = Helpers.ApplyRule(
                 objectExpression,
                 info[0].bstrType,
                 accessor,
@@ -1195,10 +1195,10 @@ namespace IxreLix
 
             // Empty means "no value" to GetTags (1219, 1252). So a rule that matched but produced
             // nothing gets fixed text instead, and the value still appears.
-            if (result == zz1f1z.zz1f2z.RuleFound)
+            if (result == Helpers.RuleResult.RuleFound)
             {
-                if (value == "") value = zzc7z.zz1af4zz("Gxs.");
-                if (fullValue == "") fullValue = zzc7z.zz1af4zz("Gxs.");
+                if (value == "") value = Protection.Decode("Gxs.");
+                if (fullValue == "") fullValue = Protection.Decode("Gxs.");
             }
 
             return result;
@@ -1208,12 +1208,12 @@ namespace IxreLix
         #region Tagger
         public void RemoveAllTags()
         {
-            if (zz51z.zz54z)
+            if (IxreLixPackage.exception_encountered)
                 return;
 
             try
             {
-                zzdfz.zze4z(zzc7z.zz1af4zz("S15maG9eOmVlTVp g b CcnJw.."));
+                Logger.Write(Protection.Decode("S15maG9eOmVlTVp g b CcnJw.."));
 
                 CancelEvaluation(); // terminate evaluation before clearing dict
 
@@ -1242,15 +1242,15 @@ namespace IxreLix
                         TagsChanged(this, new SnapshotSpanEventArgs(span));
                     }
                 }
-                zz123z.Instance.zz14ez();
+                ListManager.Instance.RemoveAll();
 
                 // Stops a pending dim or removal tick from firing after the reset.
                 StopUpdateTimer();
-                zzdfz.zze4z(zzc7z.zz1af4zz("S15maG9 eOmV lTVpgbBl fYmd i bGFeXSc."));
+                Logger.Write(Protection.Decode("S15maG9 eOmV lTVpgbBl fYmd i bGFeXSc."));
             }
             catch (Exception ex)
             {
-                zz51z.zz67z(ex);
+                IxreLixPackage.ShowExceptionMsg(ex);
             }
         }
 
@@ -1269,12 +1269,12 @@ namespace IxreLix
             // No tags until a stop has set both the statement line and the range.
             if (currentLine == -1
                 || firstLine == -1
-                || zz51z.zz54z)
+                || IxreLixPackage.exception_encountered)
                 yield break;
 
-            zzdfz.zze4z(zzc7z.zz1af4zz("QF5tTVpg bCc nJw.."));
+            Logger.Write(Protection.Decode("QF5tTVpg bCc nJw.."));
 
-            zzaez parser = new zzaez();
+            ExpressionAccumulator parser = new ExpressionAccumulator();
 
             foreach (SnapshotSpan span in spans)
             {
@@ -1282,8 +1282,8 @@ namespace IxreLix
                 ITextSnapshotLine snapshotLine = span.Start.GetContainingLine();
                 int lineNumber = snapshotLine.LineNumber;
 
-                zzdfz.zze4z(string.Format(
-                    zzc7z.zz1af4zz("QF5tTVpgb CUZ ZWJnXhl0KXYnAw.."),
+                Logger.Write(string.Format(
+                    Protection.Decode("QF5tTVpgb CUZ ZWJnXhl0KXYnAw.."),
                     lineNumber));
 
                 // firstLine is inclusive and lastLine exclusive, the same bounds as the scan at
@@ -1291,12 +1291,12 @@ namespace IxreLix
                 if (lineNumber < firstLine || lineNumber >= lastLine)
                     continue;
 
-                var tokens = new zzcez(
+                var tokens = new LineTokenizer(
                     snapshotLine,
                     textClassifier,
                     textBuffer.ContentType.ToString());
 
-                for (int index = 0; index < tokens.zzd1z; index++)
+                for (int index = 0; index < tokens.Count; index++)
                 {
                     TagSpan<ValueTag> tagSpan = null;
                     bool failed = false;
@@ -1304,7 +1304,7 @@ namespace IxreLix
                     {
                         SnapshotPoint rhsPosition, endPosition;
                         string token, className, nextToken, nextClassName;
-                        tokens.zzd3z(index, out rhsPosition, out endPosition, out token, out className, out nextToken, out nextClassName);
+                        tokens.GetToken(index, out rhsPosition, out endPosition, out token, out className, out nextToken, out nextClassName);
 
                         int backtrack = 0;
                         int overhang = 0;
@@ -1315,7 +1315,7 @@ namespace IxreLix
                             if (backtrack != 0)
                             {
                                 index -= backtrack;
-                                tokens.zzd3z(index, out rhsPosition, out endPosition, out token, out className, out nextToken, out nextClassName);
+                                tokens.GetToken(index, out rhsPosition, out endPosition, out token, out className, out nextToken, out nextClassName);
                             }
                             if (overhang != 0)
                             {
@@ -1323,7 +1323,7 @@ namespace IxreLix
                             }
 
                             int padding = 0;
-                            zz1a8z entry;
+                            WatchItem entry;
                             if (expressions.TryGetValue(expression, out entry)
                                 && entry.value != "")
                             {
@@ -1333,9 +1333,9 @@ namespace IxreLix
                                 }
 
                                 // Count the spaces up to the next token.
-                                if (index < tokens.zzd1z - 1)
+                                if (index < tokens.Count - 1)
                                 {
-                                    var nextStart = tokens.zzd4z(index + 1);
+                                    var nextStart = tokens.GetTokenStart(index + 1);
                                     for (int position = (int)endPosition; position < (int)nextStart; position++)
                                     {
                                         if (lineText[position - (int)snapshotLine.Start] != ' ')
@@ -1347,17 +1347,17 @@ namespace IxreLix
                                 }
                             }
                             else if (entry != null
-                                && expression.EndsWith(zzc7z.zz1af4zz("I SI."))
-                                && expressions.TryGetValue(entry.zz1a9z, out entry)
+                                && expression.EndsWith(Protection.Decode("I SI."))
+                                && expressions.TryGetValue(entry.prefix, out entry)
                                 && entry.value != "")
                             {
                                 // Moves the start back by the expression length minus the ending,
                                 // and the end to the stem's length. Example: a 12-character
                                 // expression with a 2-character ending moves the start back 10.
                                 rhsPosition = rhsPosition.Subtract(
-                                    expression.Length - zzc7z.zz1af4zz("ISI.").Length);
-                                endPosition = rhsPosition.Add(entry.zz1a9z.Length);
-                                expression = entry.zz1a9z;
+                                    expression.Length - Protection.Decode("ISI.").Length);
+                                endPosition = rhsPosition.Add(entry.prefix.Length);
+                                expression = entry.prefix;
                             }
 
                             // Only tags that overlap the requested span are yielded. Lines outside
@@ -1384,20 +1384,20 @@ namespace IxreLix
                                         new ValueTagPayload(
                                             expression,
                                             value,
-                                            entry.zz1a5z,
+                                            entry.formattedValue,
                                             entry.type,
                                             padding,
                                             trackingSpan)));
 
                                 // The flag copied here changes the first-line test at 925 from "at
                                 // or before" to "before".
-                                entry.zz1aez = entry.zz1adz;
+                                entry.hasError = entry.isPending;
                             }
                         }
                     }
                     catch (Exception ex)
                     {
-                        zz51z.zz67z(ex);
+                        IxreLixPackage.ShowExceptionMsg(ex);
                         failed = true;
                     }
 
@@ -1412,7 +1412,7 @@ namespace IxreLix
                 }
             }
 
-            zzdfz.zze4z(zzc7z.zz1af4zz("Q F5 tTVpg bBlfYmdibGFeXSc."));
+            Logger.Write(Protection.Decode("Q F5 tTVpg bBlfYmdibGFeXSc."));
         }
 
         #region ToString expression values
@@ -1431,7 +1431,7 @@ namespace IxreLix
             {
                 IDebugProperty2 property = null;
                 if (expression.EvaluateSync(
-                    zz1f1z.zz1fez,
+                    Helpers.EvalFlags,
                     500,
                     null,
                     out property
@@ -1467,22 +1467,22 @@ namespace IxreLix
                     && ((long)info[0].dwAttrib & (long)ExcludeTypes) == 0;
                 if (usable)
                 {
-                    type = zz1f1z.zz206z(info[0].bstrType);
-                    if (zz1f1z.zz207z(info)
-                        && new Regex(zzc7z.zz1af4zz("Vylx KSR VWw..")).Match(info[0].bstrValue.Replace(zzc7z.zz1af4zz("WQ.."), "")).Success)
+                    type = Helpers.CleanType(info[0].bstrType);
+                    if (Helpers.HasTypeSuffix(info)
+                        && new Regex(Protection.Decode("Vylx KSR VWw..")).Match(info[0].bstrValue.Replace(Protection.Decode("WQ.."), "")).Success)
                     {
-                        fullValue = value = zzc7z.zz1af4zz("Z 25 lZQ..");
+                        fullValue = value = Protection.Decode("Z 25 lZQ..");
                         usable = false;
                     }
                 }
-                if (usable && value != zzc7z.zz1af4zz("Z25lZQ..")
-                    && info[0].bstrValue != zzc7z.zz1af4zz("Z25lZQ..")
-                    && info[0].bstrValue != zzc7z.zz1af4zz("R2htYW JnYA.."))
+                if (usable && value != Protection.Decode("Z25lZQ..")
+                    && info[0].bstrValue != Protection.Decode("Z25lZQ..")
+                    && info[0].bstrValue != Protection.Decode("R2htYW JnYA.."))
                 {
                     // When a rule produces the value, the raw-value path below is skipped.
                     // ruleApplied also keeps the struct-name and suffix rewrites at 1405 and 1408
                     // away from rule output.
-                    usable = EvaluateWithRule(identifier, "", info, ref value, ref fullValue) == zz1f1z.zz1f2z.RuleNotFound;
+                    usable = EvaluateWithRule(identifier, "", info, ref value, ref fullValue) == Helpers.RuleResult.RuleNotFound;
                     ruleApplied = !usable;
                 }
 
@@ -1491,20 +1491,20 @@ namespace IxreLix
                 {
                     var summary = valueSummaryRegex.Match(info[0].bstrValue);
                     // No summary match means the raw debugger value is shown. With a match, group
-                    // 1 is used only when that group matched and the zz15bz.zz160z setting is on;
+                    // 1 is used only when that group matched and the Settings.showRawPointers setting is on;
                     // otherwise value is left as it was.
                     if (!summary.Success)
                     {
                         fullValue = value = info[0].bstrValue;
-                        type = zz1f1z.zz206z(info[0].bstrType);
-                        zz1f1z.zz20az(
+                        type = Helpers.CleanType(info[0].bstrType);
+                        Helpers.GetRawString(
                             property, info, ref value, ref fullValue);
                     }
-                    else if (summary.Groups[1].Success && zz15bz.zz160z)
+                    else if (summary.Groups[1].Success && Settings.showRawPointers)
                     {
                         fullValue = info[0].bstrValue;
                         value = summary.Groups[1].Value.Trim();
-                        type = zz1f1z.zz206z(info[0].bstrType);
+                        type = Helpers.CleanType(info[0].bstrType);
                     }
                 }
             }
@@ -1513,10 +1513,10 @@ namespace IxreLix
             }
 
             #region Trim result
-            string noQuotesVal = value.Replace(zzc7z.zz1af4zz("GQ.."), ""),
-                noQuotesTyp = typeSpacingRegex.Replace(type.Replace(zzc7z.zz1af4zz("GQ.."), ""), zzc7z.zz1af4zz("HSo."));
+            string noQuotesVal = value.Replace(Protection.Decode("GQ.."), ""),
+                noQuotesTyp = typeSpacingRegex.Replace(type.Replace(Protection.Decode("GQ.."), ""), Protection.Decode("HSo."));
             // A value that only restates its type, wrapped in the two fixed strings, is cleared.
-            if (noQuotesVal == zzc7z.zz1af4zz("dA..") + noQuotesTyp + zzc7z.zz1af4zz("dg.."))
+            if (noQuotesVal == Protection.Decode("dA..") + noQuotesTyp + Protection.Decode("dg.."))
             {
                 value = "";
             }
@@ -1537,16 +1537,16 @@ namespace IxreLix
                 value = structNameRegex.Replace(value, "");
             value = leadingZeroRegex.Replace(value, "");
             if (!ruleApplied)
-                value = valueSuffixRegex.Replace(value, zzc7z.zz1af4zz("KXEdK g.."));
+                value = valueSuffixRegex.Replace(value, Protection.Decode("KXEdK g.."));
 
-            var directPortionRegex = zzc7z.zz1af4zz("IVd1GiIhV FomczomUykmM lhWJDMzIjg.") + Regex.Escape(identifier) + zzc7z.zz1af4zz("V SE.");
+            var directPortionRegex = Protection.Decode("IVd1GiIhV FomczomUykmM lhWJDMzIjg.") + Regex.Escape(identifier) + Protection.Decode("V SE.");
             if (new Regex(directPortionRegex).Match(value).Success)
             {
                 value = "";
             }
 
-            value = new Regex(zzc7z.zz1af4zz("Vw..") + Regex.Escape(identifier) + zzc7z.zz1af4zz("GThV I SFVXSQ iVSId"))
-                .Replace(value, zzc7z.zz1af4zz("H So."));
+            value = new Regex(Protection.Decode("Vw..") + Regex.Escape(identifier) + Protection.Decode("GThV I SFVXSQ iVSId"))
+                .Replace(value, Protection.Decode("H So."));
 
             // Only the first brace is rewritten, and only when no quote comes before it, so braces
             // inside string values are left alone.
@@ -1554,11 +1554,11 @@ namespace IxreLix
             int index2 = value.IndexOf('{');
             if (index2 >= 0)
                 if (index1 == -1 || index1 > index2)
-                    value = openBraceRegex.Replace(value, zzc7z.zz1af4zz("d B0qdg.."), 1);
-            value = value.Replace(zzc7z.zz1af4zz("Ag.."), zzc7z.zz1af4zz("VW0."));
+                    value = openBraceRegex.Replace(value, Protection.Decode("d B0qdg.."), 1);
+            value = value.Replace(Protection.Decode("Ag.."), Protection.Decode("VW0."));
 
-            value = value.Replace(zzc7z.zz1af4zz("Bg.."), "")
-                .Replace(zzc7z.zz1af4zz("Aw.."), zzc7z.zz1af4zz("VWc."));
+            value = value.Replace(Protection.Decode("Bg.."), "")
+                .Replace(Protection.Decode("Aw.."), Protection.Decode("VWc."));
             #endregion
 
             return value;
@@ -1566,22 +1566,22 @@ namespace IxreLix
 
         internal static string zz1edz(string value, string type)
         {
-            value = zz1f1z.zz164z(value, type, zz15bz.zz164z, zz15bz.zz165z);
-            Match numberMatch = zz1f1z.zz1faz.Match(value);
+            value = Helpers.FormatValue(value, type, Settings.limitDecimals, Settings.limitDecimalsTo);
+            Match numberMatch = Helpers.ValueRegex.Match(value);
             // A suffix counts only when group 1 matched at an index past 0.
             bool hasSuffix = numberMatch.Success && numberMatch.Groups.Count >= 2 && numberMatch.Groups[1].Index > 0;
             // Trailing zeros are trimmed only for a suffix-free number containing the separator of
             // the culture built at 101. If trimming leaves the separator last, the fixed text is
             // appended back.
             if (numberMatch.Success && !hasSuffix
-                && value.EndsWith(zzc7z.zz1af4zz("KQ.."))
+                && value.EndsWith(Protection.Decode("KQ.."))
                 && value.IndexOf(numberFormat.NumberDecimalSeparator) != -1)
             {
                 value = value.TrimEnd('0');
                 if (value.EndsWith(numberFormat.NumberDecimalSeparator))
-                    value += zzc7z.zz1af4zz("KQ..");
+                    value += Protection.Decode("KQ..");
             }
-            if (value.Length <= zz15bz.zz163z)
+            if (value.Length <= Settings.maxWidth)
                 return value;
 
             if (numberMatch.Success)
@@ -1593,21 +1593,21 @@ namespace IxreLix
                     // The suffix is kept and the head shortened to make room. Example: with a
                     // limit of 20 and a 2-character suffix, the head is 20 - 2 - 2 = 16
                     // characters.
-                    string head = value.Substring(0, zz15bz.zz163z - suffixLength - 2);
+                    string head = value.Substring(0, Settings.maxWidth - suffixLength - 2);
                     string tail = value.Substring(suffixStart);
-                    return head + zzc7z.zz1af4zz("Jycn") + tail;
+                    return head + Protection.Decode("Jycn") + tail;
                 }
-                return value.Substring(0, zz15bz.zz163z) + zzc7z.zz1af4zz("Jycn");
+                return value.Substring(0, Settings.maxWidth) + Protection.Decode("Jycn");
             }
 
             Match abbreviated = abbreviateRegex.Match(value);
             if (abbreviated.Success)
-                value = zzc7z.zz1af4zz("dA..") + abbreviated.Groups[1].Value + zzc7z.zz1af4zz("d g..");
-            if (value.Length <= zz15bz.zz163z)
+                value = Protection.Decode("dA..") + abbreviated.Groups[1].Value + Protection.Decode("d g..");
+            if (value.Length <= Settings.maxWidth)
                 return value;
             // Keeps the first and last limit/2 - 1 characters. Example: a limit of 20 keeps 9 at
             // each end around the marker.
-            return value.Substring(0, zz15bz.zz163z / 2 - 1) + zzc7z.zz1af4zz("Jycn") + value.Substring(value.Length - zz15bz.zz163z / 2 + 1);
+            return value.Substring(0, Settings.maxWidth / 2 - 1) + Protection.Decode("Jycn") + value.Substring(value.Length - Settings.maxWidth / 2 + 1);
         }
         #endregion
         #endregion

@@ -65,10 +65,10 @@ namespace IxreLix
         /// </summary>
         TokenKind Classify(string classification)
         {
-            if (classification == zzcez.zz1af4zz("Yl1eZ21 iX2Jeaw..")) return TokenKind.identifier;
-            if (classification == zzcez.zz1af4zz("Z25mW15r")) return TokenKind.number;
-            if (classification == zzcez.zz1af4zz("aGlea1ptaGs.")) return TokenKind.op;
-            if (classification == zzcez.zz1af4zz("aW5 nXG1uWm1iaGc.")) return TokenKind.op;
+            if (classification == Protection.Decode("Yl1eZ21 iX2Jeaw..")) return TokenKind.identifier;
+            if (classification == Protection.Decode("Z25mW15r")) return TokenKind.number;
+            if (classification == Protection.Decode("aGlea1ptaGs.")) return TokenKind.op;
+            if (classification == Protection.Decode("aW5 nXG1uWm1iaGc.")) return TokenKind.op;
             return TokenKind.unknown;
         }
 
@@ -110,8 +110,8 @@ namespace IxreLix
         private string Flush(string token, out int backtrack, out int overhang)
         {
             // HACK Hack to avoid greedy evaluation across separators
-            if (token == zzcez.zz1af4zz("IQ..") && flushCount >= 3 && tokens.Count == flushCount
-                && (tokens[flushCount - 2] == zzcez.zz1af4zz("Jw..") || tokens[flushCount - 2] == zzcez.zz1af4zz("J jc.")))
+            if (token == Protection.Decode("IQ..") && flushCount >= 3 && tokens.Count == flushCount
+                && (tokens[flushCount - 2] == Protection.Decode("Jw..") || tokens[flushCount - 2] == Protection.Decode("J jc.")))
             {
                 // Drops the last two flushed tokens, a separator and what follows it, so the
                 // result stops before that separator. This needs at least 3 flushed tokens and
@@ -120,14 +120,14 @@ namespace IxreLix
                 overhangLength = 0;
             }
             // HACK Hack to avoid greedy evaluation of compound operators
-            else if (token.StartsWith(zzcez.zz1af4zz("I Q..")) && token != zzcez.zz1af4zz("I SI.") && flushCount == 1)
+            else if (token.StartsWith(Protection.Decode("I Q..")) && token != Protection.Decode("I SI.") && flushCount == 1)
             {
                 // flushCount 0 makes Flush return an empty string and report every accumulated
                 // token as backtrack.
                 flushCount = 0;
                 overhangLength = 0;
             }
-            else if (flushCount == 2 && tokens[1] == zzcez.zz1af4zz("ISI."))
+            else if (flushCount == 2 && tokens[1] == Protection.Decode("ISI."))
             {
                 flushCount = 0;
                 overhangLength = 0;
@@ -145,16 +145,16 @@ namespace IxreLix
 
         static private bool IsIndexToken(string token)
         {
-            return token == zzcez.zz1af4zz("J A..") ||
-                             token == zzcez.zz1af4zz("J g..") ||
-                             token == zzcez.zz1af4zz("Iw..") ||
-                             token == zzcez.zz1af4zz("KA..") ||
-                             token == zzcez.zz1af4zz("Hg..") ||
-                             token == zzcez.zz1af4zz("JCQ.") ||
-                             token == zzcez.zz1af4zz("J iY.") ||
-                             token == zzcez.zz1af4zz("IyM.") ||
-                             token == zzcez.zz1af4zz("Jw..") ||
-                             token == zzcez.zz1af4zz("J jc.");
+            return token == Protection.Decode("J A..") ||
+                             token == Protection.Decode("J g..") ||
+                             token == Protection.Decode("Iw..") ||
+                             token == Protection.Decode("KA..") ||
+                             token == Protection.Decode("Hg..") ||
+                             token == Protection.Decode("JCQ.") ||
+                             token == Protection.Decode("J iY.") ||
+                             token == Protection.Decode("IyM.") ||
+                             token == Protection.Decode("Jw..") ||
+                             token == Protection.Decode("J jc.");
         }
 
         public string ProcessToken(string token, string classification, string nextToken, string nextClassification, out int backtrack, out int overhang)
@@ -177,8 +177,8 @@ namespace IxreLix
 			// Nothing has been flushed yet, so this returns an empty result without consuming the
 			// next token.
 			if (flushCount == 0 && state == State.identifier
-				&& (token.EndsWith(zzcez.zz1af4zz("Jw..")) || token.EndsWith(zzcez.zz1af4zz("J jc."))) 
-				&& nextClassification == zzcez.zz1af4zz("Yl1eZ21iX 2Jeaw.."))
+				&& (token.EndsWith(Protection.Decode("Jw..")) || token.EndsWith(Protection.Decode("J jc."))) 
+				&& nextClassification == Protection.Decode("Yl1eZ21iX 2Jeaw.."))
 	            {
 				            backtrack = 0;
 				            overhang = 0;
@@ -218,30 +218,30 @@ namespace IxreLix
                     break;
 
                 case State.op:
-                    if (newClassification == TokenKind.op && token == zzcez.zz1af4zz("Jg.."))
+                    if (newClassification == TokenKind.op && token == Protection.Decode("Jg.."))
                     {
                         AddToken(token);
                         state = State.greater;
                     }
-                    else if (newClassification == TokenKind.op && token == zzcez.zz1af4zz("Mw.."))
+                    else if (newClassification == TokenKind.op && token == Protection.Decode("Mw.."))
                     {
                         AddToken(token);
                         state = State.colon;
                     }
-                    else if (newClassification == TokenKind.op && (token == zzcez.zz1af4zz("Jjc.") || token == zzcez.zz1af4zz("MzM.") || token == zzcez.zz1af4zz("Jw..")))
+                    else if (newClassification == TokenKind.op && (token == Protection.Decode("Jjc.") || token == Protection.Decode("MzM.") || token == Protection.Decode("Jw..")))
                     {
                         AddToken(token);
                         state = State.identifier; // As a special case, we let the identifier consume the '<'s - useful for templates with 'a.b<c', '[]s', etc.
                     }
-                    else if (newClassification == TokenKind.op && token.StartsWith(zzcez.zz1af4zz("ISI.")))
+                    else if (newClassification == TokenKind.op && token.StartsWith(Protection.Decode("ISI.")))
                     {
                         // Only the fixed prefix is stored. MarkFlushPoint gets the whole token so
                         // the extra length becomes overhang.
-                        AddToken((zzcez.zz1af4zz("ISI.")));
+                        AddToken((Protection.Decode("ISI.")));
                         MarkFlushPoint(token);
                         state = State.anything;
                     }
-                    else if (newClassification == TokenKind.op && token == zzcez.zz1af4zz("VA.."))
+                    else if (newClassification == TokenKind.op && token == Protection.Decode("VA.."))
                     {
                         AddToken(token);
                         state = State.close_bracket;
@@ -254,7 +254,7 @@ namespace IxreLix
                     break;
 
                 case State.greater:
-                    if (newClassification == TokenKind.op && token == zzcez.zz1af4zz("Nw.."))
+                    if (newClassification == TokenKind.op && token == Protection.Decode("Nw.."))
                     {
                         AddToken(token);
                         state = State.identifier;
@@ -266,9 +266,9 @@ namespace IxreLix
                     break;
 
                 case State.colon:
-                    if (newClassification == TokenKind.op && token == zzcez.zz1af4zz("Mw.."))
+                    if (newClassification == TokenKind.op && token == Protection.Decode("Mw.."))
                     {
-                        AddToken(zzcez.zz1af4zz("M w.."));
+                        AddToken(Protection.Decode("M w.."));
                         state = State.identifier;
                     }
                     break;
@@ -279,20 +279,20 @@ namespace IxreLix
                         AddToken(token);
                         no_save_unflushed = true;
                     }
-                    else if (newClassification == TokenKind.op && token.StartsWith(zzcez.zz1af4zz("Vg..")))
+                    else if (newClassification == TokenKind.op && token.StartsWith(Protection.Decode("Vg..")))
                     {
                         // Same as above: the prefix is stored, and the rest of the original token
                         // is reported as overhang on flush.
-                        AddToken(zzcez.zz1af4zz("Vg.."));
+                        AddToken(Protection.Decode("Vg.."));
                         MarkFlushPoint(token);
-                        if (token == zzcez.zz1af4zz("Vic."))
+                        if (token == Protection.Decode("Vic."))
                         {
-                            AddToken(zzcez.zz1af4zz("J w.."));
+                            AddToken(Protection.Decode("J w.."));
                             state = State.identifier;
                         }
-                        else if (token == zzcez.zz1af4zz("ViY3"))
+                        else if (token == Protection.Decode("ViY3"))
                         {
-                            AddToken(zzcez.zz1af4zz("Jjc."));
+                            AddToken(Protection.Decode("Jjc."));
                             state = State.identifier;
                         }
                         else state = State.op;
@@ -342,8 +342,8 @@ namespace IxreLix
                 t1.end = cs.Span.End;
 
                 // Hack to override wrong classification for certain keywords
-                if (contentType == zzcez.zz1af4zz("O1psYlw."))
-                    if (t1.text == zzcez.zz1af4zz("Rl4.") || t1.text == zzcez.zz1af4zz("RnI.")) t1.classification = zzcez.zz1af4zz("Yl1eZ21i X2J eaw..");
+                if (contentType == Protection.Decode("O1psYlw."))
+                    if (t1.text == Protection.Decode("Rl4.") || t1.text == Protection.Decode("RnI.")) t1.classification = Protection.Decode("Yl1eZ21i X2J eaw..");
 
                 tokens.Add(t1);
 
@@ -372,7 +372,7 @@ namespace IxreLix
                             t2.text = txt;
                             t2.start = t1.end.Add(prespc);
                             t2.end = t2.start.Add(txt.Length);
-                            if (txt == zzcez.zz1af4zz("Jw..") || txt == zzcez.zz1af4zz("Jjc.") || txt == zzcez.zz1af4zz("VA..") || txt == zzcez.zz1af4zz("Vg..") || txt.StartsWith(zzcez.zz1af4zz("ISI."))) t2.classification = zzcez.zz1af4zz("aGlea 1ptaGs.");
+                            if (txt == Protection.Decode("Jw..") || txt == Protection.Decode("Jjc.") || txt == Protection.Decode("VA..") || txt == Protection.Decode("Vg..") || txt.StartsWith(Protection.Decode("ISI."))) t2.classification = Protection.Decode("aGlea 1ptaGs.");
                             else t2.classification = "";  // HACK! To ensure the in buffer state machine doesn't match the op
                             tokens.Add(t2);
                         }
@@ -382,7 +382,7 @@ namespace IxreLix
             Count = tokens.Count;
         }
 
-        static private Regex identifierClassRegex = new Regex(zzcez.zz1af4zz("GW JdX m dtYl 9iXmsZdR lc a WleZ 25mXmtabWhrGXUZXGlpYG VoW1 p lb1pr YlpbZV4ZdR lcaW llaFx aZ W9aa2Ja W2VeGXUZXGlp aVprW mZe bV 5rGXUZX GlpZ l5m W 15rX2JeZV0Zd RlcaWlsbVp tYlxmXmZbXmtfYl5lXRl1GVxpaWlraGlea21yGQ.."));
+        static private Regex identifierClassRegex = new Regex(Protection.Decode("GW JdX m dtYl 9iXmsZdR lc a WleZ 25mXmtabWhrGXUZXGlpYG VoW1 p lb1pr YlpbZV4ZdR lcaW llaFx aZ W9aa2Ja W2VeGXUZXGlp aVprW mZe bV 5rGXUZX GlpZ l5m W 15rX2JeZV0Zd RlcaWlsbVp tYlxmXmZbXmtfYl5lXRl1GVxpaWlraGlea21yGQ.."));
 
         /// <summary>
         /// The name is lower-cased before matching. Names that match none of the checks are
@@ -391,13 +391,13 @@ namespace IxreLix
         private string NormalizeClassification(string classification)
         {
             classification = classification.ToLower();
-            string nameToMatch = zzcez.zz1af4zz("GQ..") + classification + zzcez.zz1af4zz("G Q..");
+            string nameToMatch = Protection.Decode("GQ..") + classification + Protection.Decode("G Q..");
 
-            if (identifierClassRegex.Match(nameToMatch).Success) return zzcez.zz1af4zz("Yl1eZ21i X 2Jeaw..");
+            if (identifierClassRegex.Match(nameToMatch).Success) return Protection.Decode("Yl1eZ21i X 2Jeaw..");
 
-            if (nameToMatch.Contains(zzcez.zz1af4zz("GWh pXm tabWh rGQ.."))) return zzcez.zz1af4zz("aGle a 1ptaGs.");
+            if (nameToMatch.Contains(Protection.Decode("GWh pXm tabWh rGQ.."))) return Protection.Decode("aGle a 1ptaGs.");
 
-            if (nameToMatch.Contains(zzcez.zz1af4zz("GW duZlteaxk."))) return zzcez.zz1af4zz("Z25m W15r");
+            if (nameToMatch.Contains(Protection.Decode("GW duZlteaxk."))) return Protection.Decode("Z25m W15r");
 
             return classification;
         }
@@ -434,14 +434,14 @@ namespace IxreLix
 
     class FormatStringEvaluator
     {
-        static Regex placeholderRegex = new Regex(zzcez.zz1af4zz("ITg1G lVVIlV0IVRXdHZ WJCIh ODU aV VUiVXY."));
-        static Regex identifierRegex = new Regex(zzcez.zz1af4zz("IT g 1GiV1VSd1Jjd1 M zN1G yJVWyFU WiZzWFZ UWiZzKSYyWFYjIlVbITgaMzMi"), RegexOptions.IgnoreCase);
-        static Regex radixRegex = new Regex(zzcez.zz1af4zz("JVVs I1U nIVQpJj JWJCJfHQ.."), RegexOptions.IgnoreCase);
-        static Regex maxLengthRegex = new Regex(zzcez.zz1af4zz("JVVsIyFUKSY yV iQicR0."), RegexOptions.IgnoreCase);
-        static Regex inStringRegex = new Regex(zzcez.zz1af4zz("JVV sIyFUKSYyViQiHQ.."), RegexOptions.IgnoreCase);
-        static Regex conditionalRegex = new Regex(zzcez.zz1af4zz("V1VsIyFUV zhWJDgi VWwjVThVbCMbI V RXG1 Yj OCIbVWwjM1VsIxshVFcbViM4IhtVbCMd"));
-        static Regex stripRegex = new Regex(zzcez.zz1af4zz("VylxVCkmMlomX1 lWdDEldlVs JA.."));
-        static Regex pointerRegex = new Regex(zzcez.zz1af4zz("VVsp cSE4My l0 LXZZOCI kIVRaJl8 pJjJWJCI."));
+        static Regex placeholderRegex = new Regex(Protection.Decode("ITg1G lVVIlV0IVRXdHZ WJCIh ODU aV VUiVXY."));
+        static Regex identifierRegex = new Regex(Protection.Decode("IT g 1GiV1VSd1Jjd1 M zN1G yJVWyFU WiZzWFZ UWiZzKSYyWFYjIlVbITgaMzMi"), RegexOptions.IgnoreCase);
+        static Regex radixRegex = new Regex(Protection.Decode("JVVs I1U nIVQpJj JWJCJfHQ.."), RegexOptions.IgnoreCase);
+        static Regex maxLengthRegex = new Regex(Protection.Decode("JVVsIyFUKSY yV iQicR0."), RegexOptions.IgnoreCase);
+        static Regex inStringRegex = new Regex(Protection.Decode("JVV sIyFUKSYyViQiHQ.."), RegexOptions.IgnoreCase);
+        static Regex conditionalRegex = new Regex(Protection.Decode("V1VsIyFUV zhWJDgi VWwjVThVbCMbI V RXG1 Yj OCIbVWwjM1VsIxshVFcbViM4IhtVbCMd"));
+        static Regex stripRegex = new Regex(Protection.Decode("VylxVCkmMlomX1 lWdDEldlVs JA.."));
+        static Regex pointerRegex = new Regex(Protection.Decode("VVsp cSE4My l0 LXZZOCI kIVRaJl8 pJjJWJCI."));
         string currentFormat;
         string currentObjectExpression;
         Dictionary<string, string> cache = new Dictionary<string, string>();
@@ -458,7 +458,7 @@ namespace IxreLix
             currentObjectExpression = objectExpression;
             currentFormat = format;
 
-            string s = currentFormat.Replace(zzcez.zz1af4zz("V Wc."), zzcez.zz1af4zz("Aw.."));
+            string s = currentFormat.Replace(Protection.Decode("V Wc."), Protection.Decode("Aw.."));
 
             string s2;
 			do
@@ -472,20 +472,20 @@ namespace IxreLix
                     string value = Evaluate(expressionContext, expression);
                     value = stripRegex.Replace(value, "");
                     // Pointer text is rewritten only when no maximum length was requested.
-                    if (!maxLengthRegex.Match(expression).Success) value = pointerRegex.Replace(value, zzcez.zz1af4zz("KXEdKg.."));
+                    if (!maxLengthRegex.Match(expression).Success) value = pointerRegex.Replace(value, Protection.Decode("KXEdKg.."));
 
-                    if (value.Length >= 2 && value.StartsWith(zzcez.zz1af4zz("Gw..")) && value.EndsWith(zzcez.zz1af4zz("Gw.."))) value = value.Substring(1, value.Length - 2).Replace(zzcez.zz1af4zz("VRs."), zzcez.zz1af4zz("Gw..")).Replace(zzcez.zz1af4zz("VVU."), zzcez.zz1af4zz("V Q..")); // Remove quotes and unescape
-                    value = value.Replace(zzcez.zz1af4zz("dA.."), zzcez.zz1af4zz("VXQ.")).Replace(zzcez.zz1af4zz("dg.."), zzcez.zz1af4zz("VXY."));    // Protect braces from being interpreted
+                    if (value.Length >= 2 && value.StartsWith(Protection.Decode("Gw..")) && value.EndsWith(Protection.Decode("Gw.."))) value = value.Substring(1, value.Length - 2).Replace(Protection.Decode("VRs."), Protection.Decode("Gw..")).Replace(Protection.Decode("VVU."), Protection.Decode("V Q..")); // Remove quotes and unescape
+                    value = value.Replace(Protection.Decode("dA.."), Protection.Decode("VXQ.")).Replace(Protection.Decode("dg.."), Protection.Decode("VXY."));    // Protect braces from being interpreted
 
                     // The expression is escaped so that its characters are matched literally
                     // inside the pattern.
-                    Regex rex = new Regex(zzcez.zz1af4zz("I Tg1G lVVIlV0") + Regex.Escape(expression) + zzcez.zz1af4zz("I T g1 GlVVIlV2"));
-                    s = rex.Replace(s, value.Replace(zzcez.zz1af4zz("HQ.."), zzcez.zz1af4zz("H R0."))); // Protect '$' as well
+                    Regex rex = new Regex(Protection.Decode("I Tg1G lVVIlV0") + Regex.Escape(expression) + Protection.Decode("I T g1 GlVVIlV2"));
+                    s = rex.Replace(s, value.Replace(Protection.Decode("HQ.."), Protection.Decode("H R0."))); // Protect '$' as well
                 }
             } while (s != s2);
 
             // Undoes the brace protection applied to the values above.
-            return s.Replace(zzcez.zz1af4zz("VXQ."), zzcez.zz1af4zz("dA..")).Replace(zzcez.zz1af4zz("VXY."), zzcez.zz1af4zz("dg.."));
+            return s.Replace(Protection.Decode("VXQ."), Protection.Decode("dA..")).Replace(Protection.Decode("VXY."), Protection.Decode("dg.."));
         }
 
 		/// <summary>
@@ -497,12 +497,12 @@ namespace IxreLix
             string value;
             if (!cache.TryGetValue(expression, out value))
             {
-                value = zzcez.zz1af4zz("ODg4");  // Default value
+                value = Protection.Decode("ODg4");  // Default value
 
                 expression = expression.Trim();
 
-                bool isAmpersand = zz148z.zz151z;
-                int radix = zz148z.zz152z;
+                bool isAmpersand = Settings.limitDecimals;
+                int radix = Settings.limitDecimalsTo;
                 // Suffixes are stripped in this order: radix, maximum length, conditional, then
                 // position. Each strip removes the match length from the end, so each suffix is
                 // assumed to be the last part of what remains.
@@ -522,7 +522,7 @@ namespace IxreLix
                     max = Int32.Parse(match.Groups[1].Value);
                     // Fixed text is appended after the maximum-length suffix is removed, so the
                     // text that gets evaluated differs from the text the template shows.
-                    expression = expression.Substring(0, expression.Length - (match.Length)) + zzcez.zz1af4zz("JXE.");
+                    expression = expression.Substring(0, expression.Length - (match.Length)) + Protection.Decode("JXE.");
                 }
 
                 string valueTrue = null;
@@ -530,7 +530,7 @@ namespace IxreLix
                 match = conditionalRegex.Match(expression);
                 if (match.Success)
                 {
-                    expression = zzcez.zz1af4zz("ISE.") + match.Groups[1].Value + zzcez.zz1af4zz("Ih k 4G So ZMxkpIiVd");
+                    expression = Protection.Decode("ISE.") + match.Groups[1].Value + Protection.Decode("Ih k 4G So ZMxkpIiVd");
                     valueTrue = match.Groups[2].Value;
                     valueFalse = match.Groups[3].Value;
                 }
@@ -556,34 +556,34 @@ namespace IxreLix
                     match1 =>
                     {
                         string name = match1.Groups[1].Value;
-                        if (name == zzcez.zz1af4zz("WA..")) hasThis = true;
-                        return name == zzcez.zz1af4zz("WA..") ? zzcez.zz1af4zz("I Q..") + currentObjectExpression + zzcez.zz1af4zz("Ig..") : name == zzcez.zz1af4zz("Z 25lZ Wltaw..") ? zzcez.zz1af4zz("Z25 lZWltaw..") : name == zzcez.zz1af4zz("Z25l ZQ..") ? zzcez.zz1af4zz("Z25lZQ..") : name == zzcez.zz1af4zz("R2htYWJ nYA..") ? zzcez.zz1af4zz("R2htYWJnYA..") : name == zzcez.zz1af4zz("b2hiXQ..") ? zzcez.zz1af4zz("b2 hi XQ..") : name == zzcez.zz1af4zz("W2hoZQ..") ? zzcez.zz1af4zz("W2h o ZQ..") : name == zzcez.zz1af4zz("Ymdt") ? zzcez.zz1af4zz("Ymdt") : name == zzcez.zz1af4zz("bGFoa20.") ? zzcez.zz1af4zz("bGFoa20.") : name == zzcez.zz1af4zz("X GFaaw..") ? zzcez.zz1af4zz("XG Faaw..") : currentObjectExpression + zzcez.zz1af4zz("Jw..") + name;
+                        if (name == Protection.Decode("WA..")) hasThis = true;
+                        return name == Protection.Decode("WA..") ? Protection.Decode("I Q..") + currentObjectExpression + Protection.Decode("Ig..") : name == Protection.Decode("Z 25lZ Wltaw..") ? Protection.Decode("Z25 lZWltaw..") : name == Protection.Decode("Z25l ZQ..") ? Protection.Decode("Z25lZQ..") : name == Protection.Decode("R2htYWJ nYA..") ? Protection.Decode("R2htYWJnYA..") : name == Protection.Decode("b2hiXQ..") ? Protection.Decode("b2 hi XQ..") : name == Protection.Decode("W2hoZQ..") ? Protection.Decode("W2h o ZQ..") : name == Protection.Decode("Ymdt") ? Protection.Decode("Ymdt") : name == Protection.Decode("bGFoa20.") ? Protection.Decode("bGFoa20.") : name == Protection.Decode("X GFaaw..") ? Protection.Decode("XG Faaw..") : currentObjectExpression + Protection.Decode("Jw..") + name;
                     }
                     );
 
                 Microsoft.VisualStudio.Debugger.Interop.IDebugProperty2 prop = null;
                 Microsoft.VisualStudio.Debugger.Interop.DEBUG_PROPERTY_INFO[] propInfo = null;
-                if (zz1dcz.zz1f4z(expressionContext, newExpr, ref prop, ref propInfo))
+                if (Helpers.Evaluate(expressionContext, newExpr, ref prop, ref propInfo))
                 {
                     string language = null;
                     bool hasValue = false;
-                    zz1dcz.zz1ddz ruleResult = zz1dcz.zz1ddz.RuleNotFound;
-                    // If hasThis is set, ruleResult stays RuleNotFound and neither branch below
-                    // runs.
-                    if (!hasThis) ruleResult = zz1dcz.zz1f3z(newExpr, propInfo[0].bstrType, "", expressionContext, ref value, false, ref language);
+                    Helpers.RuleResult ruleResult = Helpers.RuleResult.RuleNotFound;
+                    // If hasThis is set, no rule is looked up and ruleResult stays RuleNotFound,
+                    // so the debugger's own value is used.
+                    if (!hasThis) ruleResult = Helpers.ApplyRule(newExpr, propInfo[0].bstrType, "", expressionContext, ref value, false, ref language);
 
-                    if (ruleResult == zz1dcz.zz1ddz.BlankRuleFound)
+                    if (ruleResult == Helpers.RuleResult.BlankRuleFound)
                     {
                         value = "";
                     }
-                    else if (ruleResult == zz1dcz.zz1ddz.Success)
+                    else if (ruleResult == Helpers.RuleResult.RuleNotFound)
                     {
                         value = propInfo[0].bstrValue;
-                        hasValue = zz1dcz.zz1f5z(prop, propInfo, ref value, ref language);
+                        hasValue = Helpers.GetRawString(prop, propInfo, ref value, ref language);
 
-                        value = zz1dcz.zz151z(value, propInfo[0].bstrType, isAmpersand, radix);
+                        value = Helpers.FormatValue(value, propInfo[0].bstrType, isAmpersand, radix);
 
-                        if (max > 0) value = zz1dcz.zz1efz(value, max);
+                        if (max > 0) value = Helpers.LimitFraction(value, max);
                     }
                     if (isInString)
                     {
@@ -591,7 +591,7 @@ namespace IxreLix
                         // character is appended. With inStringPos 3 and a 10-char value, the
                         // result is 4 characters plus the appended one. Otherwise inStringPos
                         // characters are kept.
-                        if (hasValue) value = value.Length <= (inStringPos + 1) ? value : value.Substring(0, inStringPos + 1) + zzcez.zz1af4zz("Gw..");
+                        if (hasValue) value = value.Length <= (inStringPos + 1) ? value : value.Substring(0, inStringPos + 1) + Protection.Decode("Gw..");
                         else value = value.Length <= (inStringPos) ? value : value.Substring(0, inStringPos);
                     }
                 }
@@ -600,9 +600,9 @@ namespace IxreLix
                 {
                     // The labels apply only when evaluation produced something other than the
                     // default and the value equals one of the two fixed strings.
-                    if (value != zzcez.zz1af4zz("ODg4"))
-                        if (value == zzcez.zz1af4zz("K g..") || value == zzcez.zz1af4zz("KQ.."))
-                            value = value == zzcez.zz1af4zz("K Q..") ? valueFalse : valueTrue;
+                    if (value != Protection.Decode("ODg4"))
+                        if (value == Protection.Decode("K g..") || value == Protection.Decode("KQ.."))
+                            value = value == Protection.Decode("K Q..") ? valueFalse : valueTrue;
                 }
 
                 // The guard stops Add from throwing on a duplicate key.
@@ -613,22 +613,9 @@ namespace IxreLix
         }
     }
 
-    class WatchValue
-    {
-        public string formattedValue;
-        public string value = "";
-        public string type = "";
-        public WatchValue(string v, string fv, string t)
-        {
-            value = v;
-            formattedValue = fv;
-            type = t;
-        }
-    }
-
     class WatchItem
     {
-        static Regex prefixRegex = new Regex(zzcez.zz1af4zz("IS ckOC JVWw.."));
+        static Regex prefixRegex = new Regex(Protection.Decode("IS ckOC JVWw.."));
 
         public string prefix;
         public DateTime lastUpdated;
@@ -650,25 +637,6 @@ namespace IxreLix
                 prefix = match.Groups[1].Value;
             }
             else prefix = "";
-        }
-    }
-
-    static class StringExtensions
-    {
-        /// <summary>
-        /// Returns the last iMaxLength characters, so "abcdef".Right(3) is "def". Null or empty
-        /// input gives an empty string. A negative iMaxLength makes Substring throw.
-        /// </summary>
-        public static string Right(this string sValue, int iMaxLength)
-        {
-            // If string is null or empty, return an empty string
-            if (String.IsNullOrEmpty(sValue))
-                sValue = String.Empty;
-            // Check Length
-            else if (sValue.Length > iMaxLength)
-                sValue = sValue.Substring(sValue.Length - iMaxLength, iMaxLength);
-
-            return sValue;
         }
     }
 
@@ -696,7 +664,7 @@ namespace IxreLix
     interface IInlineWatchClient
     {
         bool WantsLocals();
-        void OnExpressionsDirty(uint LineNumber, uint Column, IDebugExpressionContext2 expressionContext, zzdbz[] localVariables);
+        void OnExpressionsDirty(uint LineNumber, uint Column, IDebugExpressionContext2 expressionContext, LocalVariable[] localVariables);
         void OnExitBreakMode();
         void RemoveAllTags();
 

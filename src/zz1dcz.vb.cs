@@ -13,10 +13,10 @@ namespace IxreLix
 	internal class Helpers
 	{
 		
-		internal static Regex ValueRegex = new Regex(zzcez.zz1af4zz("V1QmJFY4 VCkm MlY jVCclVjhUKSYy ViQhVF 4,VlQmJFY 4VCkmMlYkIjgd"));
-		internal static Regex PrefixRegex = new Regex(zzcez.zz1af4zz("VyEpVHF RVlQpJjJaJl8 6 Jj 9 Wd DE l K i92IlVsJA.."));
-		internal static Regex StarsRegex = new Regex(zzcez.zz1af4zz("VSMkHQ.."));
-		internal static Regex FloatRegex = new Regex(zzcez.zz1af4zz("VyEp VHFR ViIhVCk mMl omX1YkIh0."));
+		internal static Regex ValueRegex = new Regex(Protection.Decode("V1QmJFY4 VCkm MlY jVCclVjhUKSYy ViQhVF 4,VlQmJFY 4VCkmMlYkIjgd"));
+		internal static Regex PrefixRegex = new Regex(Protection.Decode("VyEpVHF RVlQpJjJaJl8 6 Jj 9 Wd DE l K i92IlVsJA.."));
+		internal static Regex StarsRegex = new Regex(Protection.Decode("VSMkHQ.."));
+		internal static Regex FloatRegex = new Regex(Protection.Decode("VyEp VHFR ViIhVCk mMl omX1YkIh0."));
 		
 		internal const int EM_SETTABSTOPS = 0xCB;
 		
@@ -38,7 +38,7 @@ namespace IxreLix
 		}
 		internal static EnvDTE80.DTE2 GetDte()
 		{
-			IxreLixPackage.zz7ez.LateInit();
+			IxreLixPackage.Instance.LateInit();
 			return Dte;
 		}
 		
@@ -78,19 +78,19 @@ namespace IxreLix
 				{
 					// Folders of three characters or fewer are kept as they are.
 					if (lastBS - firstBS > 4)
-						text = text.Substring(0, firstBS + 1) + zzcez.zz1af4zz("Jycn") + text.Substring(lastBS);
+						text = text.Substring(0, firstBS + 1) + Protection.Decode("Jycn") + text.Substring(lastBS);
 					return text;
 				}
 				else if (nextBS - firstBS > 4)
 				{
-					text = text.Substring(0, firstBS + 1) + zzcez.zz1af4zz("Jycn") + text.Substring(nextBS);
+					text = text.Substring(0, firstBS + 1) + Protection.Decode("Jycn") + text.Substring(nextBS);
 				}
 				else
 				{
 					// A short folder is merged with the one after it; nextnextBS exists because
 					// nextBS is not the last backslash.
 					int nextnextBS = text.IndexOf('\\', nextBS + 1);
-					text = text.Substring(0, firstBS + 1) + zzcez.zz1af4zz("J ycn") + text.Substring(nextnextBS);
+					text = text.Substring(0, firstBS + 1) + Protection.Decode("J ycn") + text.Substring(nextnextBS);
 				}
 			}
 		}
@@ -103,7 +103,7 @@ namespace IxreLix
 			{
 				var number = duFloatMatch.Groups[1].Value;
 				var frac = duFloatMatch.Groups[2].Value;
-				return number + zz1daz.zz1dbz(frac, limit);
+				return number + StringExtensions.Right(frac, limit);
 			}
 			
 			return value;
@@ -115,29 +115,29 @@ namespace IxreLix
 			if (string.IsNullOrEmpty(type))
 				return value;
 			var multiLine = false;
-			var myType = type.Replace(zzcez.zz1af4zz("GQ.."), "");
+			var myType = type.Replace(Protection.Decode("GQ.."), "");
 			
-			if (myType.StartsWith(zzcez.zz1af4zz("XWhuW2Ve Iw..")) || myType.StartsWith(zzcez.zz1af4zz("X2VoWm0j")))
+			if (myType.StartsWith(Protection.Decode("XWhuW2Ve Iw..")) || myType.StartsWith(Protection.Decode("X2VoWm0j")))
 			{
 				//remove quotes
-				if (value.StartsWith(zzcez.zz1af4zz("dA..")) && value.EndsWith(zzcez.zz1af4zz("dg..")) && ValueRegex.Match(value.Substring(1, value.Length - 2)).Success)
+				if (value.StartsWith(Protection.Decode("dA..")) && value.EndsWith(Protection.Decode("dg..")) && ValueRegex.Match(value.Substring(1, value.Length - 2)).Success)
 				{
 					value = value.Substring(1, value.Length - 2);
 					multiLine = true;
 				}
 			}
 			
-			myType = myType.Replace(zzcez.zz1af4zz("Iw.."), "");
+			myType = myType.Replace(Protection.Decode("Iw.."), "");
 			
 			//limit number of decimals
 			if (limitDecimals)
-				if (myType == zzcez.zz1af4zz("X2VoWm0.") || myType == zzcez.zz1af4zz("XWhuW2Ve"))
+				if (myType == Protection.Decode("X2VoWm0.") || myType == Protection.Decode("XWhuW2Ve"))
 				{
 					var d = 0.0;
 					if (double.TryParse(value, out d))
 						if (d < 1 || value.IndexOfAny(new char[]{'e', 'E'}) == -1)
 					{
-						var format = string.Format(zzcez.zz1af4zz("P 3Q pdg.."), limitDecimalsTo);
+						var format = string.Format(Protection.Decode("P 3Q pdg.."), limitDecimalsTo);
 						value = d.ToString(format);
 					}
 				}
@@ -145,7 +145,7 @@ namespace IxreLix
 			//restore quotes
 			if (multiLine)
 			{
-				value = zzcez.zz1af4zz("dA..") + value + zzcez.zz1af4zz("d g..");
+				value = Protection.Decode("dA..") + value + Protection.Decode("d g..");
 			}
 
 			
@@ -163,7 +163,7 @@ namespace IxreLix
 				// groups are counted from the right: six digits become 2 + 4. Empty input gives an
 				// empty string.
 				if (i != binary.Length - 1 && (binary.Length - i - 1) % 4 == 0)
-					sb.Append(zzcez.zz1af4zz("IA.."));
+					sb.Append(Protection.Decode("IA.."));
 			}
 			return sb.ToString();
 		}
@@ -174,8 +174,8 @@ namespace IxreLix
 			if (type == null)
 				type = "";
 			
-			type = type.Replace(zzcez.zz1af4zz("Hw.."), "").Trim();
-			type = new Regex(zzcez.zz1af4zz("VVtcaG dsbVVb")).Replace(type, "").Trim();
+			type = type.Replace(Protection.Decode("Hw.."), "").Trim();
+			type = new Regex(Protection.Decode("VVtcaG dsbVVb")).Replace(type, "").Trim();
 			
 			return type;
 		}
@@ -184,7 +184,7 @@ namespace IxreLix
 		internal static bool HasTypeSuffix(DEBUG_PROPERTY_INFO[] info)
 		{
 			var type = CleanType(info[0].bstrType);
-			return type.EndsWith(zzcez.zz1af4zz("Iw.."));
+			return type.EndsWith(Protection.Decode("Iw.."));
 		}
 		
 		
@@ -198,12 +198,12 @@ namespace IxreLix
 		
 		internal static RuleResult ApplyRule(string identifier, string type, string accessor, IDebugExpressionContext2 expressionContext, ref string value, bool wantFullValue, ref string fullValue)
 		{
-			var currType = CleanType(type).Replace(zzcez.zz1af4zz("GQ.."), "");
+			var currType = CleanType(type).Replace(Protection.Decode("GQ.."), "");
 			var currTypeNoStars = StarsRegex.Replace(currType, "");
 			
 			// With no accessor the type-level rule is looked up, otherwise the accessor's rule.
 			// Null means no rule; an empty string means a rule that blanks the value.
-			string valueRule = accessor == "" ? zz148z.zz189z(currTypeNoStars, false) : zz148z.zz185z(currTypeNoStars, accessor);
+			string valueRule = accessor == "" ? Settings.GetFormat(currTypeNoStars, false) : Settings.GetAccessor(currTypeNoStars, accessor);
 			
 			//rule found but blank
 			if (valueRule == "")
@@ -216,9 +216,9 @@ namespace IxreLix
 			{
 				//evaluate rule, re-adding the asterisks
 				var numAsterisks = currType.Length - currTypeNoStars.Length;
-				var meNamespace = zzcez.zz1af4zz("IQ..") + new string('*', numAsterisks) + zzcez.zz1af4zz("IQ..") + identifier + zzcez.zz1af4zz("IiI.");
-				var ruleInterpreter = new zzeez();
-				value = ruleInterpreter.zzfaz(meNamespace, valueRule, expressionContext);
+				var meNamespace = Protection.Decode("IQ..") + new string('*', numAsterisks) + Protection.Decode("IQ..") + identifier + Protection.Decode("IiI.");
+				var ruleInterpreter = new FormatStringEvaluator();
+				value = ruleInterpreter.Format(meNamespace, valueRule, expressionContext);
 				// fullValue defaults to the short value; it is replaced only when there is no
 				// accessor and a non-empty full rule exists.
 				fullValue = value;
@@ -226,9 +226,9 @@ namespace IxreLix
 				//generate full value
 				if (wantFullValue && accessor == "")
 				{
-					var fullRule = zz148z.zz189z(currTypeNoStars, true);
+					var fullRule = Settings.GetFormat(currTypeNoStars, true);
 					if (fullRule != null && fullRule != "")
-						fullValue = ruleInterpreter.zzfaz(meNamespace, fullRule, expressionContext);
+						fullValue = ruleInterpreter.Format(meNamespace, fullRule, expressionContext);
 				}
 				
 				return RuleResult.RuleFound;
@@ -288,10 +288,10 @@ namespace IxreLix
 						{
 							var likeMatch = PrefixRegex.Match(value);
 							if (likeMatch.Success)
-								nPrefix += likeMatch.Groups[1].Value + zzcez.zz1af4zz("MwM.");
+								nPrefix += likeMatch.Groups[1].Value + Protection.Decode("MwM.");
 						}
 
-						nPrefix += zzcez.zz1af4zz("TG1rYmdgGWhf GWV e Z2BtYRk.") + strLength + zzcez.zz1af4zz("MwM.");
+						nPrefix += Protection.Decode("TG1rYmdgGWhf GWV e Z2BtYRk.") + strLength + Protection.Decode("MwM.");
 						var bytes = new byte[strChars.Length * 2];
 						// Each UTF-16 char is two bytes, so the buffer is twice the char count
 						// before Encoding.Unicode decodes it.
@@ -309,7 +309,7 @@ namespace IxreLix
 						if (fullValue.Length > 100000 + 1000)
 						{
 							var numEllipsed = fullValue.Length - 100000 - 50;
-							fullValue = fullValue.Substring(0, 100000) + zzcez.zz1af4zz("GVQn Jyc.") + numEllipsed + zzcez.zz1af4zz("G VxhWmtaXG1ea2wZ a15maG9 eXScnJ1YZ") + fullValue.Substring(fullValue.Length - 50);
+							fullValue = fullValue.Substring(0, 100000) + Protection.Decode("GVQn Jyc.") + numEllipsed + Protection.Decode("G VxhWmtaXG1ea2wZ a15maG9 eXScnJ1YZ") + fullValue.Substring(fullValue.Length - 50);
 						}
 						return true;
 					}
@@ -336,7 +336,7 @@ namespace IxreLix
 			if (Dte == null)
 				return dialog.ShowDialog();
 			
-			IVsUIShell uiShell; zz1fez wp;
+			IVsUIShell uiShell; Win32Window wp;
 			GetDialogOwner(out uiShell, out wp);
 
 			// Modeless shell windows are disabled while the dialog is up; finally re-enables them
@@ -355,7 +355,7 @@ namespace IxreLix
 		
 		internal static void ShowModeless(Form dialog)
 		{
-			IVsUIShell uiShell; zz1fez wp;
+			IVsUIShell uiShell; Win32Window wp;
 			GetDialogOwner(out uiShell, out wp);
 
 			dialog.Show(wp);
@@ -368,13 +368,13 @@ namespace IxreLix
 		}
 		
 		
-		private static void GetDialogOwner(out IVsUIShell uiShell, out zz1fez wp)
+		private static void GetDialogOwner(out IVsUIShell uiShell, out Win32Window wp)
 		{
 			var serviceProvider = Dte as Microsoft.VisualStudio.OLE.Interop.IServiceProvider;
 			var vsService = new Microsoft.VisualStudio.Shell.ServiceProvider(serviceProvider);
 			uiShell = vsService.GetService(typeof(SVsUIShell)) as IVsUIShell;
 			IntPtr ptr; uiShell.GetDialogOwnerHwnd(out ptr);
-			wp = new zz1fez(ptr);
+			wp = new Win32Window(ptr);
 		}
 		
 		
@@ -400,7 +400,7 @@ namespace IxreLix
 		{
 			// Capacity leaves room for the two delimiters around the text.
 			var literal = new StringBuilder(input.Length + 2);
-			literal.Append(zzcez.zz1af4zz("Gw.."));
+			literal.Append(Protection.Decode("Gw.."));
 			foreach (char c in input)
 			{
 				switch (c)
@@ -409,42 +409,42 @@ namespace IxreLix
 					case '\0':
 						continue;
 					case '"':
-						literal.Append(zzcez.zz1af4zz("VRs."));
+						literal.Append(Protection.Decode("VRs."));
 						continue;
 					case '\\':
-						literal.Append(zzcez.zz1af4zz("VVU."));
+						literal.Append(Protection.Decode("VVU."));
 						continue;
 					case '\a':
-						literal.Append(zzcez.zz1af4zz("VVo."));
+						literal.Append(Protection.Decode("VVo."));
 						continue;
 					case '\b':
-						literal.Append(zzcez.zz1af4zz("VVs."));
+						literal.Append(Protection.Decode("VVs."));
 						continue;
 					case '\f':
-						literal.Append(zzcez.zz1af4zz("VV8."));
+						literal.Append(Protection.Decode("VV8."));
 						continue;
 					case '\n':
-						literal.Append(zzcez.zz1af4zz("VWc."));
+						literal.Append(Protection.Decode("VWc."));
 						continue;
 					case '\r':
-						literal.Append(zzcez.zz1af4zz("VWs."));
+						literal.Append(Protection.Decode("VWs."));
 						continue;
 					case '\t':
-						literal.Append(zzcez.zz1af4zz("V W0."));
+						literal.Append(Protection.Decode("V W0."));
 						continue;
 					case '\v':
-						literal.Append(zzcez.zz1af4zz("VW8."));
+						literal.Append(Protection.Decode("VW8."));
 						continue;
 				}
 
 				// Other control characters are written as an escape with their numeric code.
 				if (char.GetUnicodeCategory(c) == System.Globalization.UnicodeCategory.Control)
-					literal.Append(zzcez.zz1af4zz("VW4."))
-						.Append(((ushort)c).ToString(zzcez.zz1af4zz("cS0.")));
+					literal.Append(Protection.Decode("VW4."))
+						.Append(((ushort)c).ToString(Protection.Decode("cS0.")));
 				else
 					literal.Append(c);
 			}
-			literal.Append(zzcez.zz1af4zz("G w.."));
+			literal.Append(Protection.Decode("G w.."));
 			return literal.ToString();
 		}
 		

@@ -29,7 +29,7 @@ namespace IxreLix
 		{
 			if (instance != null)
 				return instance.AllText();
-			return zzcez.zz1af4zz("RWhgYF 5rGW5n Wm9 aYmVaW2VeJw..");
+			return Protection.Decode("RWhgYF 5rGW5n Wm9 aYmVaW2VeJw..");
 		}
 		
 		
@@ -37,7 +37,7 @@ namespace IxreLix
 		{
 			if (instance != null)
 				return instance.RecentText();
-			return zzcez.zz1af4zz("R WhgYF5r GW5 n Wm9aYmVaW2VeJw..");
+			return Protection.Decode("R WhgYF5r GW5 n Wm9aYmVaW2VeJw..");
 		}
 
 		
@@ -50,16 +50,16 @@ namespace IxreLix
 				instance.entries.TryDequeue(out old);
 			}
 			
-			var now = DateTime.Now.ToString(zzcez.zz1af4zz("cn JyciZGRiZ dXTN BQTN mZjNsbA.."));
+			var now = DateTime.Now.ToString(Protection.Decode("cn JyciZGRiZ dXTN BQTN mZjNsbA.."));
 			// Numbers entries sharing one timestamp string, restarting at 1 when it changes.
 			sequence = (now == lastTimestamp ? sequence + 1 : 1);
 			var threadID = Thread.CurrentThread.ManagedThreadId;
-			instance.entries.Enqueue(string.Format(zzcez.zz1af4zz("d Cl2IXQq diIZ VHQrdl YzGXQsdg.."), now, sequence, threadID, text));
+			instance.entries.Enqueue(string.Format(Protection.Decode("d Cl2IXQq diIZ VHQrdl YzGXQsdg.."), now, sequence, threadID, text));
 			lastTimestamp = now;
 		}
 		
 		
-		string AllText() { return string.Join(zzcez.zz1af4zz("B gM."), entries.ToArray()); }
+		string AllText() { return string.Join(Protection.Decode("B gM."), entries.ToArray()); }
 		
 		
 		string RecentText()
@@ -67,7 +67,7 @@ namespace IxreLix
 			var arr = entries.ToArray();
 			// Last 500 entries at most, oldest first; fewer if the queue is shorter.
 			var len = Math.Min(500, arr.Length);
-			return string.Join(zzcez.zz1af4zz("BgM."), arr, arr.Length - len, len);
+			return string.Join(Protection.Decode("BgM."), arr, arr.Length - len, len);
 		}
 	}
 }
