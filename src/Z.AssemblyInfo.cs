@@ -15,3 +15,4 @@ using System.Runtime.CompilerServices;
 [assembly: AssemblyVersion("1.0.16.474")]
 // "Informational version" is what the user sees
 [assembly: AssemblyInformationalVersion("1.0.16.474")]
+[assembly: InternalsVisibleTo("IxreLix.Tests")]
