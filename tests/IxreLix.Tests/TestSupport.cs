@@ -85,6 +85,17 @@ namespace IxreLix.Tests
 			return null;
 		}
 
+		public static bool WaitUntil(Func<bool> condition, int milliseconds = 15000)
+		{
+			for (var waited = 0; waited < milliseconds; waited += 50)
+			{
+				if (condition())
+					return true;
+				Thread.Sleep(50);
+			}
+			return condition();
+		}
+
 		/// <summary>
 		/// Runs the action on this thread while a watcher closes every form that opens and is not
 		/// open already, such as a message box or a dialog shown modally. Returns the forms closed.
