@@ -1,6 +1,6 @@
 // Stand-in for Visual Studio's debugger, for the tests: an expression context over a table of
 // variables set up by the test. It parses and evaluates the expressions the extension builds
-// (names, members with . and ->, indexes, dereferences, parentheses, comparisons with numbers) and
+// (names, members with . and ->, indexes, dereferences, parentheses, numbers) and
 // answers with properties that give type, value, attributes and, for raw strings, their
 // characters. Members the extension does not call throw NotSupportedException.
 using System;
@@ -82,9 +82,9 @@ namespace IxreLix.Tests
 	}
 
 	/// <summary>
-	/// Recursive descent over: comparison := unary [(== | !=) unary]; unary := * unary | postfix;
-	/// postfix := primary { . name | -> name | [ comparison ] }; primary := name | number |
-	/// ( comparison ). The result evaluates to null where a name, member or element is missing.
+	/// Recursive descent over: unary := * unary | postfix; postfix := primary { . name | -> name |
+	/// [ unary ] }; primary := name | number | ( unary ). The result evaluates to null where a
+	/// name, member or element is missing.
 	/// </summary>
 	class ExpressionParser
 	{
@@ -98,7 +98,7 @@ namespace IxreLix.Tests
 
 		public bool TryParse(out Func<Dictionary<string, Variable>, Variable> evaluate)
 		{
-			evaluate = Comparison();
+			evaluate = Unary();
 			Skip();
 			return evaluate != null && Position == text.Length;
 		}
@@ -125,23 +125,6 @@ namespace IxreLix.Tests
 			while (Position < text.Length && (char.IsLetterOrDigit(text[Position]) || text[Position] == '_'))
 				Position++;
 			return Position > start && !char.IsDigit(text[start]) ? text.Substring(start, Position - start) : null;
-		}
-
-		Func<Dictionary<string, Variable>, Variable> Comparison()
-		{
-			var left = Unary();
-			bool equal = Take("==");
-			if (left == null || (!equal && !Take("!=")))
-				return left;
-			var right = Unary();
-			if (right == null)
-				return null;
-			return variables =>
-			{
-				var a = left(variables);
-				var b = right(variables);
-				return a == null || b == null ? null : new Variable("bool", (a.Value == b.Value) == equal ? "true" : "false");
-			};
 		}
 
 		Func<Dictionary<string, Variable>, Variable> Unary()
@@ -180,7 +163,7 @@ namespace IxreLix.Tests
 				}
 				else if (Take("["))
 				{
-					var index = Comparison();
+					var index = Unary();
 					if (index == null || !Take("]"))
 						return null;
 					result = variables =>
@@ -201,7 +184,7 @@ namespace IxreLix.Tests
 		{
 			if (Take("("))
 			{
-				var inner = Comparison();
+				var inner = Unary();
 				return inner != null && Take(")") ? inner : null;
 			}
 			Skip();
