@@ -393,7 +393,7 @@ static int *parse_tokens(const token_list *list)
 		} else if (candidate && ident_is(tok, "where")) {
 			where = 1;
 			i++;
-		} else if (candidate && ident_in(tok, type_words) && !ident_is(tok, "new")) {
+		} else if (candidate && !where && ident_in(tok, type_words) && !ident_is(tok, "new")) {
 			/* A class after something that looked like a call, e.g. a macro without ;. */
 			candidate = init_list = where = blocked = 0;
 			i++;

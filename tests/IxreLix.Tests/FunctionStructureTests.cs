@@ -22,13 +22,16 @@ namespace IxreLix.Tests
 		[Fact]
 		public void CSharpMethodStartsAtItsNameAndEndsBeforeTheNext()
 		{
-			var code = "namespace N\n{\n  class C\n  {\n    void A()\n    {\n      if (x) { }\n    }\n    int B(int y) { return y; }\n  }\n}\n";
+			var code = "namespace N\n{\n  class C\n  {\n    void A()\n    {\n      if (x) { }\n    }\n    int B(int y) { return y; }\n"
+				+ "    T M<T>() where T : struct { return default(T); }\n    T N<T>() where T : class { return null; }\n  }\n}\n";
 			var structure = new FunctionStructure("CSharp", code, "C.cs");
-			var range = structure.FindFunction(7, 12);
+			var range = structure.FindFunction(7, 14);
 			Assert.Equal(5, range.StartLine);
 			Assert.Equal(8, range.EndLine);
-			Assert.Equal(9, structure.FindFunction(10, 12).StartLine);
-			Assert.Equal(-1, structure.FindFunction(10, 12).EndLine);
+			Assert.Equal(9, structure.FindFunction(9, 14).StartLine);
+			Assert.Equal(10, structure.FindFunction(10, 14).StartLine);
+			Assert.Equal(11, structure.FindFunction(12, 14).StartLine);
+			Assert.Equal(-1, structure.FindFunction(12, 14).EndLine);
 		}
 
 		[Fact]
