@@ -32,6 +32,7 @@ namespace IxreLix {
         if (!buffer.Properties.ContainsProperty(typeof(ITextDocument))) return null;
         var doc = buffer.Properties.GetProperty(typeof(ITextDocument)) as ITextDocument;
         if (string.IsNullOrEmpty(doc.FilePath)) return null;
+        Package.GetGlobalService(typeof(SID_InlineWatchEnsurePackageService)); // loads the package, which sets Instance
         // Initialize and Reset run on every call, even when the buffer already has its tagger.
         IxreLixPackage.Instance.LateInit();
         Settings.ResetCheckCount();
