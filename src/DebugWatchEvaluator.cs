@@ -175,7 +175,7 @@ namespace IxreLix
         {
           bool isSimpleString = false;
           string defaultText = null;
-          zz1efz.zz1f0z rule = zz1efz.zz1f0z.RuleNotFound;
+          zz1efz.zz1f0z rule = zz1efz.zz1f0z.NoRuleFound;
 
           if (!this.hasThis)
           {

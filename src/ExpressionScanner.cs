@@ -160,7 +160,7 @@ namespace IxreLix
 						Push(token);
 						state = StrState.greater;
 					}
-					else if (tc == TokenClass.op && token == "::")
+					else if (tc == TokenClass.op && token == ":")
 					{
 						Push(token);
 						state = StrState.colon;
@@ -200,7 +200,7 @@ namespace IxreLix
 				{
 					if (tc == TokenClass.op && token == ":")
 					{
-						Push("::");
+						Push(token);
 						state = StrState.identifier;
 					}
 					break;

@@ -69,8 +69,8 @@ namespace IxreLix
 					// @% and @o are masked while substituting and restored on return.
 					str = str.Replace("@%", "@($)").Replace("@o", "@{$}");
 
-                    Regex r = new Regex(@"(?<!\\)\$" + Regex.Escape(expr) + @"(?<!\\)\$");
-                    o = r.Replace(o, str.Replace("&", @"\&"));
+                    Regex r = new Regex(@"(?<!\\)\$\$" + Regex.Escape(expr) + @"(?<!\\)\$\$");
+                    o = r.Replace(o, str.Replace("$", "$$"));
                 }
             }
             while (o != last_o);
@@ -81,8 +81,9 @@ namespace IxreLix
         private string Evaluate(IDebugExpressionContext2 expressionContext, string expression)
         {
             string result;
+            string cacheKey = expression;
             // A cached result skips suffix handling and evaluation entirely.
-            if (valueCache.TryGetValue(expression, out result))
+            if (valueCache.TryGetValue(cacheKey, out result))
                 return result;
 
             // Marker for a failed evaluation. The choice step leaves it untouched.
@@ -198,14 +199,13 @@ namespace IxreLix
 
             if (opt1 != null && result != "????")
             {
-                // Only exact zero results are mapped: "0" gives the text after :, and sixteen
-                // zeros give the text before it. Other values stay as they are.
-                if (result == "0" || result == "0000000000000000")
-                    result = result == "0" ? opt2 : opt1;
+                // A zero result, "0" or a null pointer as sixteen zeros, gives the text after :,
+                // and any other value the text before it.
+                result = result == "0" || result == "0000000000000000" ? opt2 : opt1;
             }
 
-            if (!valueCache.ContainsKey(expression))
-                valueCache.Add(expression, result);
+            if (!valueCache.ContainsKey(cacheKey))
+                valueCache.Add(cacheKey, result);
 
             return result;
         }

@@ -68,7 +68,8 @@ namespace IxreLix {
         static Regex rxIfThen = new Regex(StringDecoder.Decode("V1 Vs IyFUVzhWJ DgiVWwjVThVbCMbIV RXG1Yj OCIbVW wj M1VsIxshVFcbViM4IhtVbCMd"));
         string GetAtomValue(IDebugExpressionContext2 expressionContext, string expression) {
             string result;
-            if (cache.TryGetValue(expression, out result))
+            string cacheKey = expression;
+            if (cache.TryGetValue(cacheKey, out result))
                 return result; // Return the cached value
             // This is the default result. It stays in place when evaluation fails, and the if-then
             // step checks for it.
@@ -146,9 +147,9 @@ namespace IxreLix {
             {
                 bool foundValue = false;
                 string devRef = null;
-                DebuggerHook.QueryResultType ruleStatus = DebuggerHook.QueryResultType.RuleNotFound;
+                DebuggerHook.QueryResultType ruleStatus = DebuggerHook.QueryResultType.NotAMatch;
                 // Text rules may write result through ref. When hasThis is set, ruleStatus stays
-                // RuleNotFound and result keeps its default or rule value.
+                // NotAMatch and the debugger's own value is used.
                 if (!hasThis)
                     ruleStatus = DebuggerHook.ApplyTextRules(newArg, propInfo[0].bstrType, "", expressionContext, ref result, false, ref devRef);
                 if (ruleStatus == DebuggerHook.QueryResultType.BlankRuleFound)
@@ -181,8 +182,8 @@ namespace IxreLix {
             }
 
             // Dictionary.Add throws on a duplicate key, hence the guard.
-            if (!cache.ContainsKey(expression))
-                cache.Add(expression, result);
+            if (!cache.ContainsKey(cacheKey))
+                cache.Add(cacheKey, result);
             return result;
         }
 

@@ -90,9 +90,9 @@ namespace IxreLix
                     return text;
                 }
 
-                // The first folder after the drive becomes "....". When that folder has three
-                // characters or fewer, the folder after it is dropped too.
-                if (iFolderIndex - iDriveIndex > 4)
+                // The first folder after the drive becomes "....". When that folder has four
+                // characters or fewer, as the marker has, the folder after it is dropped too.
+                if (iFolderIndex - iDriveIndex > 5)
                     text = text.Substring(0, iDriveIndex + 1) + @"...." + text.Substring(iFolderIndex);
                 else
                 {
@@ -211,7 +211,7 @@ namespace IxreLix
         /// </summary>
         internal static bool IsCDebugPropertyString(DEBUG_PROPERTY_INFO[] info)
         {
-            string type = Utility.CleanupType(info[0].bstrType);
+            string type = (info[0].bstrType ?? "").Trim();
             return type.EndsWith("*");
         }
 
@@ -283,7 +283,7 @@ namespace IxreLix
         internal static System.Windows.Media.Color LightenWhiteHighlightColor(System.Windows.Media.Color c)
         {
             // shift towards white individually based on the color using weight and percentage
-            double percentage = c.R * 0.299 + c.G * 0.587 + c.B * 0.144;
+            double percentage = c.R * 0.299 + c.G * 0.587 + c.B * 0.114;
             // Capped at 255 so each blended channel (c + 3 * percentage) / 4 still fits in a byte.
             // For pure red (255,0,0): 76.245 * 2 = 152.49, giving about (178, 114, 114).
             percentage = Math.Min(255, percentage * 2);

@@ -495,7 +495,8 @@ namespace IxreLix
 		private string Evaluate(IDebugExpressionContext2 expressionContext, string expression)
         {
             string value;
-            if (!cache.TryGetValue(expression, out value))
+            string cacheKey = expression;
+            if (!cache.TryGetValue(cacheKey, out value))
             {
                 value = Protection.Decode("ODg4");  // Default value
 
@@ -606,7 +607,7 @@ namespace IxreLix
                 }
 
                 // The guard stops Add from throwing on a duplicate key.
-                if (!cache.ContainsKey(expression)) cache.Add(expression, value);
+                if (!cache.ContainsKey(cacheKey)) cache.Add(cacheKey, value);
             }
 
             return value;

@@ -323,7 +323,7 @@ namespace IxreLix
 		{
 			// Grey level is doubled and capped at 255, then mixed one part colour to three parts
 			// grey. Red (200,0,0): grey 59.8, doubled 119.6, giving (139,89,89).
-			var g = c.R * .299 + c.G * .587 + c.B * .144;
+			var g = c.R * .299 + c.G * .587 + c.B * .114;
 			g = Math.Min(255, g * 2);
 			return System.Windows.Media.Color.FromRgb(
 				(byte)((c.R + g * 3) / 4), (byte)((c.G + g * 3) / 4), (byte)((c.B + g * 3) / 4));
@@ -355,6 +355,13 @@ namespace IxreLix
 		
 		internal static void ShowModeless(Form dialog)
 		{
+			// Without a DTE there is no shell owner window, so a plain Show is used.
+			if (Dte == null)
+			{
+				dialog.Show();
+				return;
+			}
+			
 			IVsUIShell uiShell; Win32Window wp;
 			GetDialogOwner(out uiShell, out wp);
 

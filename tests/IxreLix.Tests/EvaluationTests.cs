@@ -1,3 +1,5 @@
+using System.Drawing;
+using System.Threading.Tasks;
 using Microsoft.VisualStudio.Debugger.Interop;
 using Xunit;
 
@@ -57,6 +59,7 @@ namespace IxreLix.Tests
 			Assert.True(Helpers.Evaluate(context, "s", ref property, ref info));
 			string value = info[0].bstrValue, fullValue = value;
 			Assert.True(Helpers.GetRawString(property, info, ref value, ref fullValue));
+			Assert.True(Utility.IsCDebugPropertyString(info));
 			Assert.Equal(Helpers.ToLiteral("a\"b\nc"), value);
 			Assert.DoesNotContain("\n", value);
 			// The full value is the text itself after a prefix that gives its length.
@@ -116,6 +119,19 @@ namespace IxreLix.Tests
 			finally
 			{
 				Settings.maxWidth = maxWidth;
+			}
+		}
+
+		[Fact]
+		public void APathTooWideIsShortenedFolderByFolder()
+		{
+			using (var bitmap = new Bitmap(1, 1))
+			using (var graphics = Graphics.FromImage(bitmap))
+			using (var font = new Font(FontFamily.GenericSansSerif, 10))
+			{
+				var shortened = Task.Run(() => Utility.LimitText(@"C:\Projects\Library\Source\Main.cs", 1, graphics, font));
+				Assert.True(shortened.Wait(10000));
+				Assert.Equal(@"C:\....\Main.cs", shortened.Result);
 			}
 		}
 	}

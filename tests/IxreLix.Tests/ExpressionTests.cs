@@ -23,6 +23,12 @@ namespace IxreLix.Tests
 			Assert.Equal(expected, Expressions(line, "CSharp"));
 		}
 
+		[Fact]
+		public void ExpressionScannerKeepsAScopeQualifiedName()
+		{
+			Assert.Equal(new[] { "y", "m::n.o", "k" }, Expressions("y = m::n.o + k;", "CSharp", new ExpressionScanner().NextToken));
+		}
+
 		[Theory]
 		[InlineData("s = \"a.b\" + t; // c.d", new[] { "s", "t" })]
 		[InlineData("return 42 + k;", new[] { "k" })]

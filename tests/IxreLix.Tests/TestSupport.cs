@@ -39,15 +39,18 @@ namespace IxreLix.Tests
 			}
 		}
 
+		public delegate string TokenFeed(string token, string className, string nextToken, string nextClassName, out int backtrack, out int overhang);
+
 		/// <summary>
 		/// Feeds a line token by token as ValueTagger does and returns the expressions found, each
-		/// with its overhang when there is one ("list.Count()|1").
+		/// with its overhang when there is one ("list.Count()|1"). The feed is ExpressionAccumulator
+		/// unless another scanner is given.
 		/// </summary>
-		public static List<string> Expressions(string line, string contentType)
+		public static List<string> Expressions(string line, string contentType, TokenFeed feed = null)
 		{
 			var snapshot = new TextSnapshot(line);
 			var tokens = new LineTokenizer(snapshot.GetLineFromLineNumber(0), new Classifier(contentType), contentType);
-			var accumulator = new ExpressionAccumulator();
+			feed = feed ?? new ExpressionAccumulator().ProcessToken;
 			var found = new List<string>();
 			for (int j = 0; j < tokens.Count; j++)
 			{
@@ -55,7 +58,7 @@ namespace IxreLix.Tests
 				string token, className, nextToken, nextClassName;
 				tokens.GetToken(j, out start, out end, out token, out className, out nextToken, out nextClassName);
 				int backtrack, overhang;
-				var expression = accumulator.ProcessToken(token, className, nextToken, nextClassName, out backtrack, out overhang);
+				var expression = feed(token, className, nextToken, nextClassName, out backtrack, out overhang);
 				if (expression != "")
 				{
 					j -= backtrack;
