@@ -25,7 +25,7 @@ namespace IxreLix
             //We need to know exactly how much space is taken by the value since we don't want to overlap any other values. To do so we
             //measure the value's text in the test font & scale it for the screen's DPI.
             string text = "V" + value.Replace("\n", "\\n") + "V";
-            int trimmedLength = System.Windows.Forms.TextRenderer.MeasureText("VVV", _testFont).Width;
+            int trimmedLength = System.Windows.Forms.TextRenderer.MeasureText("VV", _testFont).Width;
             _width = System.Windows.Forms.TextRenderer.MeasureText(text, _testFont).Width - trimmedLength;
             double dpiScaling = dpi.M11;
             // Turns device pixels into device-independent units. At M11 = 1.5, 150 → 100, +15 →

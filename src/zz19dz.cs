@@ -27,9 +27,9 @@ namespace IxreLix
 		public static zz1d9z zz1a8z = new zz1d9z();
 
 		/// <summary>
-		/// Static, so every instance shares one record of the last line sent over the pipe.
+		/// The last line this tagger sent over the pipe.
 		/// </summary>
-		private static int _lastSentLine = -1;
+		private int _lastSentLine = -1;
 		private static Regex DecoratedValuePattern = new Regex(zzcez.zz1af4zz("ISlxVCk mMlomX1l WJFVsIy I4VXQhODMnIzYnIzZ1VSdVJ1UnVXYi"));
 		private static NumberFormatInfo NumberFormat = new CultureInfo(zzcez.zz1af4zz("X mcmTkw."), false).NumberFormat;
 		private static Regex ShortStringPattern = new Regex(zzcez.zz1af4zz("V1V0 VWwjVFom c1hW VFomc ykmMlhWI1 VsI zZVbCM hV Fc2V iR1G1RXG1YjG yJVbCNVdlVsIx0."), RegexOptions.IgnoreCase);
@@ -241,7 +241,7 @@ namespace IxreLix
 
 				// The previous scope is reused only when the text has not changed and the new line
 				// still falls inside it.
-				if (!dependentVariablesChanged && _scopeStart <= _currentLine && _currentLine <= _scopeEnd)
+				if (!dependentVariablesChanged && _scopeStart <= _currentLine && _currentLine < _scopeEnd)
 				{
 					zze4z.zze8z(string.Format(zzcez.zz1af4zz("TFx oaV4ZX2 hr GXQ pdhlrXmZaYmdsGW 1hX hls WmZeG V9oaxllYmdeGXQqdjMZdC t 2GW1oGXQsdg.."), _filePath, _currentLine, _scopeStart, _scopeEnd));
 				}
@@ -924,7 +924,7 @@ namespace IxreLix
 									if (_evaluation.Context.ParseText(objectText, enum_PARSEFLAGS.PARSE_EXPRESSION, 10, out expression, out error, out errorIndex) == 0)
 									{
 										IDebugProperty2 property = null;
-										if (expression.EvaluateSync(zz1dcz.zz1e9z, uint.MaxValue, null, out property) == 0)
+										if (expression.EvaluateSync(zz1dcz.zz1e9z, 500, null, out property) == 0)
 										{
 											DEBUG_PROPERTY_INFO[] propertyInfo = new DEBUG_PROPERTY_INFO[1];
 											if (property.GetPropertyInfo(enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_TYPE | enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_VALUE, 10, 250, null, 0, propertyInfo) == 0 && propertyInfo[0].bstrType != null && propertyInfo[0].bstrType != "" && propertyInfo[0].bstrValue != null && propertyInfo[0].bstrValue != zzcez.zz1af4zz("Z25lZQ..") && propertyInfo[0].bstrValue != zzcez.zz1af4zz("R2htY WJ nYA.."))
@@ -1195,8 +1195,9 @@ namespace IxreLix
 
 									result = new TagSpan<ValueTag>(resultSpan, new ValueTag(valueTagPayload));
 
-									// Copies the assignment flag from the scan, which turns on the
-									// stricter line check during later evaluation.
+									// Copies the assignment flag from the scan, which changes the
+									// first-line check during later evaluation from "at or before"
+									// to "before".
 									cacheitem.zz19bz = cacheitem.zz19az;
 								}
 							}

@@ -85,7 +85,7 @@ namespace IxreLix
         Timer scanTimer;
 
         // The statement line whose text was last sent.
-        static int lastSentLine = -1;
+        int lastSentLine = -1;
 
         // Start debug attributes we do not want to see.
         const enum_DBG_ATTRIB_FLAGS ExcludeTypes = (enum_DBG_ATTRIB_FLAGS)0xFA0000000020UL;
@@ -325,7 +325,7 @@ namespace IxreLix
 
                 // The cached range is kept only when the code was not relexed and the new
                 // statement lies inside it. Otherwise it is rebuilt below.
-                if (relexed || firstLine > currentLine || currentLine > lastLine)
+                if (relexed || firstLine > currentLine || currentLine >= lastLine)
                 {
                     firstLine = -1;
                     lastLine = -1;
@@ -444,8 +444,9 @@ namespace IxreLix
                         Protection.Decode("PG hd Xj1 IR hllaGhkbmkZX2hrGXQ pdhltaG h kGXQqdmZsAw.."),
                         filePath, elapsedMs
                         ));
-                    // The elapsed time is logged above and compared below.
-                    createdAt.AddMilliseconds(elapsedMs);
+                    // The elapsed time is logged above and compared below. It moves createdAt on,
+                    // so slow lookups do not use up the background-scan window.
+                    createdAt = createdAt.AddMilliseconds(elapsedMs);
                     // A lookup over 10 s bumps the counter tested at 329. Once it reaches 2, the
                     // code-model lookup is skipped and the lexer decides the range.
                     if (elapsedMs > 10000)
@@ -781,9 +782,8 @@ namespace IxreLix
             if (!IxreLixPackage.Instance.QAPipe.IsConnected)
                 IxreLixPackage.Instance.QAPipe.Connect();
 
-            // Text is written only when the statement line differs from the last one written.
-            // lastSentLine is static, so all taggers share it: a send from one file suppresses a
-            // send from another file stopped on the same line number.
+            // Text is written only when the statement line differs from the last one this tagger
+            // wrote.
             if (lastSentLine != currentLine)
             {
                 byte[] textBytes = Encoding.UTF8.GetBytes(text);
@@ -1056,7 +1056,7 @@ namespace IxreLix
                                         IDebugProperty2 property = null;
                                         if (objectExpression.EvaluateSync(
                                                 Helpers.EvalFlags,
-                                                uint.MaxValue,
+                                                500,
                                                 null,
                                                 out property) == VSConstants.S_OK)
                                         {
