@@ -195,10 +195,11 @@ Protection.Decode
 					// Retrieve the WRONG stack (uhg)
 					//  (I feel like there MUST be a way to fix this without messing with Exception objects, but
 					//   none has presented itself)
-					List<StackFrame> wrongFrames = new List<StackFrame>(exStackTrc.GetFrames());
-					// StackTrace.GetFrames returns null when there are no frames, and
-					// AddRange(null) would throw. The caller's frames are appended to every
-					// exception in the chain, not just the outermost.
+					List<StackFrame> wrongFrames = new List<StackFrame>(exStackTrc.GetFrames() ?? new StackFrame[0]);
+					// StackTrace.GetFrames returns null when there are no frames, as for an
+					// exception that was never thrown, and AddRange(null) would throw. The
+					// caller's frames are appended to every exception in the chain, not just the
+					// outermost.
 					if ( parentStack.FrameCount > 0 )
 						wrongFrames.AddRange(parentStack.GetFrames());		// append caller stack
 

@@ -37,6 +37,7 @@ namespace IxreLix {
  string dropped;
  instance.entries.TryDequeue(out dropped);
  }
+ lock (entries) {
  string timestamp=DateTime.Now.ToString(Licensing.DecodeString("c nJyciZGRiZdXTNBQTNmZjNsbA.."));
  // Numbers the entries that share a formatted timestamp, restarting at 1 when the timestamp
  // changes.
@@ -45,15 +46,15 @@ namespace IxreLix {
  instance.entries.Enqueue(String.Format(Licensing.DecodeString("dCl2 IXQqd iIZVHQrdlYzGXQsdg.."),timestamp,sameTimestampCount,threadId,text));
  lastTimestamp=timestamp;
  }
+ }
  private string JoinAll() {
  return String.Join(Licensing.DecodeString("BgM."), entries.ToArray());
  }
  private string JoinRecent() {
- string[] lines=new string[entries.Count];
- entries.CopyTo(lines,0);
+ string[] lines=entries.ToArray();
  // The last 500 entries, or all of them if there are fewer.
- var count=Math.Min(500,entries.Count);
- return String.Join(Licensing.DecodeString("BgM."), lines, entries.Count-count, count);
+ var count=Math.Min(500,lines.Length);
+ return String.Join(Licensing.DecodeString("BgM."), lines, lines.Length-count, count);
  }
  }
 }

@@ -71,8 +71,8 @@ namespace IxreLix {
  IsFirstRun=true;
  IsEnabled=true;
  ShowRawPointers=false;
- Done086Upgrade=false;
- Done095Upgrade=false;
+ Done086Upgrade=true;
+ Done095Upgrade=true;
  MaxWidth=20;
  LimitDecimals=false;
  LimitDecimalsTo=4;
@@ -264,7 +264,10 @@ namespace IxreLix {
  public static void SetEnabled(bool isEnabled) {
  if (IsEnabled != isEnabled) {
  IsEnabled = isEnabled;
- if(IsTrialExpired){
+ if(isEnabled && !IsTrialExpired){
+ IxreLixPackage.Instance.EnableWatches();
+ }
+ else{
  IxreLixPackage.Instance.DisableWatches();
  }
  }

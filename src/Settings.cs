@@ -79,8 +79,8 @@ namespace IxreLix
 			isFirstRun = true;
 			isEnabled = true;
 			showRawPointers = false;
-			done086Upgrade = false;
-			done095Upgrade = false;
+			done086Upgrade = true;
+			done095Upgrade = true;
 			maxWidth = 20;
 			limitDecimals = false;
 			limitDecimalsTo = 4;
@@ -282,7 +282,9 @@ namespace IxreLix
 			if (Settings.isEnabled != isEnabled)
 			{
 				Settings.isEnabled = isEnabled;
-				if (trialExpired)
+				if (isEnabled && !trialExpired)
+					IxreLixPackage.Instance.EnableWatches();
+				else
 					IxreLixPackage.Instance.DisableWatches();
 			}
 		}

@@ -50,12 +50,15 @@ namespace IxreLix
 				instance.entries.TryDequeue(out old);
 			}
 			
-			var now = DateTime.Now.ToString(Protection.Decode("cn JyciZGRiZ dXTN BQTN mZjNsbA.."));
-			// Numbers entries sharing one timestamp string, restarting at 1 when it changes.
-			sequence = (now == lastTimestamp ? sequence + 1 : 1);
-			var threadID = Thread.CurrentThread.ManagedThreadId;
-			instance.entries.Enqueue(string.Format(Protection.Decode("d Cl2IXQq diIZ VHQrdl YzGXQsdg.."), now, sequence, threadID, text));
-			lastTimestamp = now;
+			lock (entries)
+			{
+				var now = DateTime.Now.ToString(Protection.Decode("cn JyciZGRiZ dXTN BQTN mZjNsbA.."));
+				// Numbers entries sharing one timestamp string, restarting at 1 when it changes.
+				sequence = (now == lastTimestamp ? sequence + 1 : 1);
+				var threadID = Thread.CurrentThread.ManagedThreadId;
+				instance.entries.Enqueue(string.Format(Protection.Decode("d Cl2IXQq diIZ VHQrdl YzGXQsdg.."), now, sequence, threadID, text));
+				lastTimestamp = now;
+			}
 		}
 		
 		

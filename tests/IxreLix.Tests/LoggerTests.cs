@@ -34,5 +34,29 @@ namespace IxreLix.Tests
 			Assert.Contains("<9600>", recent);
 			Assert.Contains("<10099>", recent);
 		}
+
+		[Fact]
+		public void TheRecentEntriesOfTheOlderLogCanBeReadWhileAnotherThreadWrites()
+		{
+			new DebugLog();
+			DebugLog.Write("entry");
+			var writing = true;
+			var writer = new Thread(() =>
+			{
+				while (Volatile.Read(ref writing))
+					DebugLog.Write("entry");
+			});
+			writer.Start();
+			try
+			{
+				for (int i = 0; i < 500; i++)
+					Assert.EndsWith("entry", DebugLog.GetRecent());
+			}
+			finally
+			{
+				Volatile.Write(ref writing, false);
+				writer.Join();
+			}
+		}
 	}
 }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using Microsoft.VisualStudio.Debugger.Interop;
 using Xunit;
 using static IxreLix.Tests.TestSupport;
 
@@ -114,6 +115,52 @@ namespace IxreLix.Tests
 			Assert.Equal(new[] { 1, 2, 3 }, Settings.FilterRows(table, 1, 2).ConvertAll(row => row.Count).ToArray());
 			Assert.Equal(new[] { 3 }, Settings.FilterRows(table, 3, 0).ConvertAll(row => row.Count).ToArray());
 			Assert.Equal(5, table.Count);
+		}
+
+		class Display : IWatchDisplay
+		{
+			public int removals;
+			public bool WantsLocals() { return false; }
+			public void OnExpressionsDirty(uint LineNumber, uint Column, IDebugExpressionContext2 expressionContext, LocalVariable[] localVariables) { }
+			public void OnExitBreakMode() { }
+			public void RemoveAllTags() { removals++; }
+			public void HardReset() { }
+		}
+
+		[Fact]
+		public void TurningTheValuesOffRemovesThemFromEveryDisplay()
+		{
+			EnsurePackage();
+			var display = new Display();
+			IxreLixPackage.Instance.RegisterDisplay("toggle.cs", display);
+			var trialExpired = Settings.trialExpired;
+			Settings.trialExpired = false;
+			Settings.isEnabled = true;
+			try
+			{
+				Settings.SetEnabled(false);
+				Assert.Equal(1, display.removals);
+				Settings.SetEnabled(true);
+				Assert.Equal(1, display.removals);
+			}
+			finally
+			{
+				IxreLixPackage.Instance.UnregisterDisplay("toggle.cs");
+				Settings.trialExpired = trialExpired;
+				Settings.isEnabled = true;
+			}
+		}
+
+		[Fact]
+		public void OnAFirstRunTheRulesAreKeptAsGiven()
+		{
+			EnsurePackage();
+			File.Delete(SettingsPath);
+			// The settings of a fresh start, with no file to load.
+			typeof(Settings).TypeInitializer.Invoke(null, null);
+			CloseFormsWhile(Settings.Load);
+			Settings.SetAccessors(new List<List<string>> { Row("T", "n", "x") });
+			Assert.Equal("x", Settings.GetAccessor("T", "n"));
 		}
 
 		[Fact]
