@@ -21,7 +21,7 @@ namespace IxreLix
 	/// is rebuilt only when the cache is empty. Evaluation runs in short dispatcher slices, and the
 	/// values turn stale once execution resumes.
 	/// </summary>
-	internal class zz19dz : ITagger<ValueTag>, zzfdz, IDisposable
+	internal class LegacyValueTagger : ITagger<ValueTag>, zzfdz, IDisposable
 	{
 		private static Regex AssignmentPattern = new Regex(zzcez.zz1af4zz("V1VsJF9oa1VsI1Uh"));
 		public static zz1d9z zz1a8z = new zz1d9z();
@@ -98,7 +98,7 @@ namespace IxreLix
 		private int _evaluationDepth;
 		private System.Windows.Forms.Timer _pipeTimer;
 
-		internal zz19dz(IClassifier classifier, ITextView textView, ITextBuffer buffer)
+		internal LegacyValueTagger(IClassifier classifier, ITextView textView, ITextBuffer buffer)
 		{
 			_classifier = classifier;
 			_buffer = buffer;
