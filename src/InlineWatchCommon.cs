@@ -626,8 +626,8 @@ namespace IxreLix
         public HashSet<int> lineNumbers;
         public int lineNumber;
         public string type = "";
-        public bool isPending;
-        public bool hasError;
+        public bool firstLineMatched;
+        public bool evaluateOnFirstLine;
 
         public WatchItem(string expression)
         {

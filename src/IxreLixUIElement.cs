@@ -135,7 +135,7 @@ namespace IxreLix
         /// Switch the colours between the stale and the current look
         /// </summary>
         /// <param name="isStale"></param>
-        internal void EnsureGridDimensions(bool isStale)
+        internal void SetStale(bool isStale)
         {
             // Brushes are only reassigned when the state flips. The field starts false, so a first
             // call with false leaves the current brushes as they are.

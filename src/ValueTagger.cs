@@ -58,7 +58,7 @@ namespace IxreLix
         // Timer used to throttle tag updates.
         Timer updateTimer;
 
-        internal TimeSpan zz1bcz = TimeSpan.FromSeconds(.4);
+        internal TimeSpan settleTime = TimeSpan.FromSeconds(.4);
 
         EvaluationBatch evaluation;
         int evaluationDepth;
@@ -186,7 +186,7 @@ namespace IxreLix
                 Logger.Write(Protection.Decode("PGhnbG1rb lxtY m dgGU 9aZ W5eTV pgYF5rJycn"));
                 textBuffer.Changed += OnBufferChanged;
 
-                // If this lookup fails or yields null, the catch at 205 handles it and nothing
+                // If this lookup fails or yields null, the catch below handles it and nothing
                 // after it is wired up.
                 ITextDocument document = buffer.Properties.GetProperty(typeof(ITextDocument)) as ITextDocument;
                 filePath = document.FilePath;
@@ -196,8 +196,8 @@ namespace IxreLix
                 view.Closed += OnViewClosed;
 
                 scanTimer = new Timer();
-                // The scan timer is enabled only at 871 and disables itself in its tick, so each
-                // enable yields a single send.
+                // The scan timer is enabled only when an evaluation completes and disables itself
+                // in its tick, so each enable yields a single send.
                 scanTimer.Interval = 40; /*ms*/
                 scanTimer.Tick += OnScanTimerTick;
                 scanTimer.Enabled = false;
@@ -257,18 +257,18 @@ namespace IxreLix
         /// </summary>
         /// <param name="identifier"></param>
         /// <returns></returns>
-        public TimeSpan? zz1dez(string identifier)
+        public TimeSpan? GetSettleTimeLeft(string identifier)
         {
             WatchItem entry;
             if (expressions.TryGetValue(identifier, out entry))
             {
                 var age = DateTime.Now - entry.lastUpdated;
-                if (age < zz1bcz)
+                if (age < settleTime)
                 {
                     // Remaining settle time is the update time plus 0.4 s minus now. Example:
                     // updated 0.1 s ago leaves 0.3 s. Returns null for unknown entries or ones
                     // older than 0.4 s.
-                    return entry.lastUpdated + zz1bcz - DateTime.Now;
+                    return entry.lastUpdated + settleTime - DateTime.Now;
                 }
             }
             return null;
@@ -304,7 +304,7 @@ namespace IxreLix
                 // Order matters. The pending dim or removal tick is cancelled, tags are un-dimmed,
                 // and the previous batch is dropped before a new one starts.
                 StopUpdateTimer();
-                zz8cz(false);
+                SetStale(false);
                 CancelEvaluation();
 
                 bool relexed = false;
@@ -377,7 +377,7 @@ namespace IxreLix
                                 if (offset == 0)
                                 {
                                     // Only the first attempt swallows its exception. A throw on
-                                    // the second reaches the catch at 410, which leaves firstLine
+                                    // the second reaches the outer catch, which leaves firstLine
                                     // at -1 so the lexer range is used.
                                     try
                                     {
@@ -424,8 +424,8 @@ namespace IxreLix
                                 Protection.Decode("P G hd Xj1I Rhll a G hk bmkZbG5cXF5 s bBlfaGsZdC l2Mxl0KnY ZbWg ZdCt2G SF kYmd dGXQsdjMZdC12NBl0LnYi"),
                                 filePath, firstLine, lastLine, function.Kind.ToString(), function.Name, function.FullName
                             ));
-                            // Keeps lastLine a valid snapshot line number for the loops at 472 and
-                            // 1183.
+                            // Keeps lastLine a valid snapshot line number for the scan below and
+                            // the lines re-tagged after evaluation.
                             lastLine = Math.Min(lastLine, textBuffer.CurrentSnapshot.LineCount - 1);
                         }
                     }
@@ -447,7 +447,7 @@ namespace IxreLix
                     // The elapsed time is logged above and compared below. It moves createdAt on,
                     // so slow lookups do not use up the background-scan window.
                     createdAt = createdAt.AddMilliseconds(elapsedMs);
-                    // A lookup over 10 s bumps the counter tested at 329. Once it reaches 2, the
+                    // A lookup over 10 s bumps the counter tested above. Once it reaches 2, the
                     // code-model lookup is skipped and the lexer decides the range.
                     if (elapsedMs > 10000)
                     {
@@ -484,7 +484,7 @@ namespace IxreLix
                 ListManager.Instance.SetScope(filePath, functionName);
 
                 // Locals are rebuilt only on the first stop or after a relex. On later stops, new
-                // locals are merged in the else branch at 542.
+                // locals are merged in the else branch of the scan below.
                 if (knownLocals == null | relexed)
                 {
                     knownLocals = new Dictionary<string, LocalVariable>();
@@ -682,7 +682,7 @@ namespace IxreLix
                 else
                 {
                     entry.lineNumber = lineNumber;
-                    entry.isPending = regexFindWithinWholeIdentifier.Match(
+                    entry.firstLineMatched = regexFindWithinWholeIdentifier.Match(
                         line.Extent.GetText()
                         ).Success;
                 }
@@ -694,12 +694,12 @@ namespace IxreLix
             return entry;
         }
 
-        public bool zz1e0z()
+        public bool AreTagsStale()
         {
             return tagsStale;
         }
 
-        public void zz8cz(bool isStale)
+        public void SetStale(bool isStale)
         {
             tagsStale = isStale;
             var wpfView = this.view as IWpfTextView;
@@ -713,7 +713,7 @@ namespace IxreLix
                         var adornment = element.Adornment as IxreLixUIElement;
                         if (adornment != null)
                         {
-                            adornment.EnsureGridDimensions(isStale);
+                            adornment.SetStale(isStale);
                         }
                     }
                 }
@@ -728,10 +728,10 @@ namespace IxreLix
 
             try
             {
-                // Disabled before sending so the 40 ms timer does not fire again while zz1e2z
-                // runs.
+                // Disabled before sending so the 40 ms timer does not fire again while
+                // SendAnnotatedText runs.
                 scanTimer.Enabled = false;
-                zz1e2z();
+                SendAnnotatedText();
             }
             catch (Exception ex)
             {
@@ -743,7 +743,7 @@ namespace IxreLix
         /// Sends the text of the file with the values currently shown in the
         /// view inserted after their expressions.
         /// </summary>
-        public void zz1e2z()
+        public void SendAnnotatedText()
         {
             var shownValues = new List<InlineValue>();
             var wpfView = view as IWpfTextView;
@@ -775,7 +775,7 @@ namespace IxreLix
                 // The 10 must equal the combined length of the two strings wrapped around each
                 // value. Positions come from the unmodified snapshot, so each insert is shifted by
                 // everything inserted before it. That only holds because the list was sorted
-                // ascending at 715.
+                // ascending above.
                 shift += shown.value.Length + 10;
             }
 
@@ -856,7 +856,7 @@ namespace IxreLix
                 StopUpdateTimer();
                 if (!tagsStale)
                 {
-                    zz8cz(true);
+                    SetStale(true);
                     StartUpdateTimer();
                 }
                 else
@@ -967,7 +967,7 @@ namespace IxreLix
             foreach (var pair in expressions)
             {
                 // Each dispatcher callback spends at most about 12 ms here. The remaining
-                // expressions are picked up by the next ContinueEvaluation queued at 876.
+                // expressions are picked up by the next ContinueEvaluation queued after this call.
                 if (total.ElapsedMilliseconds > 12)
                 {
                     timedOut = true;
@@ -997,11 +997,11 @@ namespace IxreLix
                         evaluation.Submitted.Add(expression);
 
                         // Before the statement reaches an identifier's first line, a known local
-                        // gets an empty result instead of being evaluated. With hasError set, the
-                        // first line itself must be passed. Without it, the statement must be past
-                        // that line.
-                        if (identifier.hasError && currentLine < identifier.lineNumber ||
-                            !identifier.hasError && currentLine <= identifier.lineNumber)
+                        // gets an empty result instead of being evaluated. With evaluateOnFirstLine
+                        // set, reaching the first line is enough. Without it, the statement must be
+                        // past that line.
+                        if (identifier.evaluateOnFirstLine && currentLine < identifier.lineNumber ||
+                            !identifier.evaluateOnFirstLine && currentLine <= identifier.lineNumber)
                             if (knownLocals.ContainsKey(identifier.prefix))
                             {
                                 evaluation.Results[expression] = new WatchValue("", "", "");
@@ -1017,7 +1017,7 @@ namespace IxreLix
                         if (expression.EndsWith(Protection.Decode("ISI.")))
                         {
                             // Starts three from the end to skip the two-character ending checked
-                            // at 939, then walks back over the identifier. Example: in a
+                            // above, then walks back over the identifier. Example: in a
                             // 10-character expression whose last identifier covers indices 4 to 7,
                             // position stops at 3, suffixStart is 4, and the suffix length is 10 -
                             // 3 - 3 = 4.
@@ -1148,8 +1148,8 @@ namespace IxreLix
                 {
                     var expression = kvp.Key;
                     var identifier = expressions[expression];
-                    // Copying the result, time-stamping it for zz1dez and collecting its lines
-                    // must happen together. Only lines gathered here are re-tagged below.
+                    // Copying the result, time-stamping it for GetSettleTimeLeft and collecting its
+                    // lines must happen together. Only lines gathered here are re-tagged below.
                     identifier.value = kvp.Value.value;
                     identifier.formattedValue = kvp.Value.formattedValue;
                     identifier.type = kvp.Value.type;
@@ -1193,7 +1193,7 @@ namespace IxreLix
                 true,
                 ref fullValue);
 
-            // Empty means "no value" to GetTags (1219, 1252). So a rule that matched but produced
+            // Empty means "no value" to GetTags. So a rule that matched but produced
             // nothing gets fixed text instead, and the value still appears.
             if (result == Helpers.RuleResult.RuleFound)
             {
@@ -1222,8 +1222,8 @@ namespace IxreLix
                 // -1 makes GetTags yield nothing until the next stop.
                 currentLine = -1;
                 expressions.Clear();
-                // Nulling these forces the locals rebuild at 456. The cleared expressions force
-                // the rescan at 466.
+                // Nulling these forces the locals rebuild in OnExpressionsDirty. The cleared
+                // expressions force its rescan.
                 knownLocals = null;
                 firstLineOfIdentifier = null;
 
@@ -1369,7 +1369,7 @@ namespace IxreLix
                             {
                                 string value = entry.value;
 
-                                value = zz1edz(value, entry.type);
+                                value = GetDisplayText(value, entry.type);
 
                                 // The tag itself has zero length at the expression's end. The
                                 // EdgeInclusive tracking span covers the expression and grows with
@@ -1389,9 +1389,9 @@ namespace IxreLix
                                             padding,
                                             trackingSpan)));
 
-                                // The flag copied here changes the first-line test at 925 from "at
-                                // or before" to "before".
-                                entry.hasError = entry.isPending;
+                                // The flag copied here changes the first-line test in
+                                // EvaluatePending from "at or before" to "before".
+                                entry.evaluateOnFirstLine = entry.firstLineMatched;
                             }
                         }
                     }
@@ -1480,8 +1480,8 @@ namespace IxreLix
                     && info[0].bstrValue != Protection.Decode("R2htYW JnYA.."))
                 {
                     // When a rule produces the value, the raw-value path below is skipped.
-                    // ruleApplied also keeps the struct-name and suffix rewrites at 1405 and 1408
-                    // away from rule output.
+                    // ruleApplied also keeps the struct-name and suffix rewrites below away from
+                    // rule output.
                     usable = EvaluateWithRule(identifier, "", info, ref value, ref fullValue) == Helpers.RuleResult.RuleNotFound;
                     ruleApplied = !usable;
                 }
@@ -1564,14 +1564,14 @@ namespace IxreLix
             return value;
         }
 
-        internal static string zz1edz(string value, string type)
+        internal static string GetDisplayText(string value, string type)
         {
             value = Helpers.FormatValue(value, type, Settings.limitDecimals, Settings.limitDecimalsTo);
             Match numberMatch = Helpers.ValueRegex.Match(value);
             // A suffix counts only when group 1 matched at an index past 0.
             bool hasSuffix = numberMatch.Success && numberMatch.Groups.Count >= 2 && numberMatch.Groups[1].Index > 0;
             // Trailing zeros are trimmed only for a suffix-free number containing the separator of
-            // the culture built at 101. If trimming leaves the separator last, the fixed text is
+            // numberFormat's culture. If trimming leaves the separator last, the fixed text is
             // appended back.
             if (numberMatch.Success && !hasSuffix
                 && value.EndsWith(Protection.Decode("KQ.."))

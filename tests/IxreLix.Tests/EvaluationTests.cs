@@ -34,7 +34,7 @@ namespace IxreLix.Tests
 			string value = info[0].bstrValue, fullValue = value;
 			Assert.False(Helpers.GetRawString(property, info, ref value, ref fullValue));
 			value = Helpers.FormatValue(value, info[0].bstrType, true, 3);
-			Assert.Equal("0.333", ValueTagger.zz1edz(value, info[0].bstrType));
+			Assert.Equal("0.333", ValueTagger.GetDisplayText(value, info[0].bstrType));
 		}
 
 		[Theory]
@@ -105,16 +105,16 @@ namespace IxreLix.Tests
 			try
 			{
 				Settings.maxWidth = 20;
-				Assert.Equal("3.14", ValueTagger.zz1edz("3.140000", "int"));
-				Assert.Equal("12345678901234567890" + Ellipsis, ValueTagger.zz1edz("12345678901234567890123", "int"));
+				Assert.Equal("3.14", ValueTagger.GetDisplayText("3.140000", "int"));
+				Assert.Equal("12345678901234567890" + Ellipsis, ValueTagger.GetDisplayText("12345678901234567890123", "int"));
 				// A number's suffix stays, and so do both ends of other text: the width less two,
 				// then the marker.
-				var withSuffix = ValueTagger.zz1edz("12345678901234567890123UL", "int");
+				var withSuffix = ValueTagger.GetDisplayText("12345678901234567890123UL", "int");
 				Assert.EndsWith("UL", withSuffix);
 				Assert.Equal(18, withSuffix.Replace(Ellipsis, "").Length);
-				Assert.Equal("{x=1 y=2 " + Ellipsis + " v=5 u=6}", ValueTagger.zz1edz("{x=1 y=2 z=3 w=4 v=5 u=6}", "Point"));
+				Assert.Equal("{x=1 y=2 " + Ellipsis + " v=5 u=6}", ValueTagger.GetDisplayText("{x=1 y=2 z=3 w=4 v=5 u=6}", "Point"));
 				Settings.maxWidth = 30;
-				Assert.Equal("{x=1 y=2 z=3 w=4 v=5 u=6}", ValueTagger.zz1edz("{x=1 y=2 z=3 w=4 v=5 u=6}", "Point"));
+				Assert.Equal("{x=1 y=2 z=3 w=4 v=5 u=6}", ValueTagger.GetDisplayText("{x=1 y=2 z=3 w=4 v=5 u=6}", "Point"));
 			}
 			finally
 			{
