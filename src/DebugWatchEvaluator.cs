@@ -30,7 +30,7 @@ namespace IxreLix
       this.objectExpression = objectExpression;
       this.format = format;
 
-      string expectedText = this.format.Replace(zzd4z.zz1af4zz("VWc."), zzd4z.zz1af4zz("Aw.."));
+      string expectedText = this.format.Replace(Protection.Decode("VWc."), Protection.Decode("Aw.."));
       
       // A value that brings in another placeholder is expanded on a later pass. The loop ends only
       // when a whole pass leaves the text the same.
@@ -53,26 +53,26 @@ namespace IxreLix
           // Tidy up the result unless the expression carries a number hint
           if (!numberHintRegex.Match(expression).Success)
           {
-            evaluation = quoteRegex.Replace(evaluation, zzd4z.zz1af4zz("K XEdKg.."));
+            evaluation = quoteRegex.Replace(evaluation, Protection.Decode("K XEdKg.."));
           }
 
           // Remove any leading/trailing quotes that are visible to the user
-          if (evaluation.Length > 1 && evaluation.StartsWith(zzd4z.zz1af4zz("Gw..")) && evaluation.EndsWith(zzd4z.zz1af4zz("Gw..")))
+          if (evaluation.Length > 1 && evaluation.StartsWith(Protection.Decode("Gw..")) && evaluation.EndsWith(Protection.Decode("Gw..")))
           {
             evaluation = evaluation.Substring(1, evaluation.Length - 2)
-                .Replace(zzd4z.zz1af4zz("VRs."), zzd4z.zz1af4zz("G w..")) 
-                .Replace(zzd4z.zz1af4zz("VVU."), zzd4z.zz1af4zz("VQ.."));
+                .Replace(Protection.Decode("VRs."), Protection.Decode("G w..")) 
+                .Replace(Protection.Decode("VVU."), Protection.Decode("VQ.."));
           }
 
           // HACK: Somewhere along the way things are being unescaped twice, or things
           // have already been unescaped at the point they are passed through here
-          evaluation = evaluation.Replace(zzd4z.zz1af4zz("dA.."), zzd4z.zz1af4zz("VXQ.")).Replace(zzd4z.zz1af4zz("d g.."), zzd4z.zz1af4zz("VXY."));
+          evaluation = evaluation.Replace(Protection.Decode("dA.."), Protection.Decode("VXQ.")).Replace(Protection.Decode("d g.."), Protection.Decode("VXY."));
 
           // Replace all matches with the evaluation
-          Regex exactExpression = new Regex(zzd4z.zz1af4zz("ITg1GlVV IlV0") + Regex.Escape(expression) + zzd4z.zz1af4zz("ITg1GlVVIlV2"));
+          Regex exactExpression = new Regex(Protection.Decode("ITg1GlVV IlV0") + Regex.Escape(expression) + Protection.Decode("ITg1GlVVIlV2"));
           // Regex.Escape makes characters in the expression match literally rather than as pattern
           // syntax.
-          expectedText = exactExpression.Replace(expectedText, evaluation.Replace(zzd4z.zz1af4zz("HQ.."), zzd4z.zz1af4zz("HR0.")));
+          expectedText = exactExpression.Replace(expectedText, evaluation.Replace(Protection.Decode("HQ.."), Protection.Decode("HR0.")));
         }
 
         // Loop until nothing is changed
@@ -84,27 +84,27 @@ namespace IxreLix
 
       // HACK: Somewhere along the way things are being unescaped twice, or things
       // have already been unescaped at the point they are passed through here
-      return expectedText.Replace(zzd4z.zz1af4zz("V XQ."), zzd4z.zz1af4zz("dA..")).Replace(zzd4z.zz1af4zz("V XY."), zzd4z.zz1af4zz("dg.."));
+      return expectedText.Replace(Protection.Decode("V XQ."), Protection.Decode("dA..")).Replace(Protection.Decode("V XY."), Protection.Decode("dg.."));
     }
 
     /// <summary>
     /// Group 1 of a match is the expression passed to EvaluateExpression.
     /// </summary>
-    private static Regex placeholderRegex = new Regex(zzd4z.zz1af4zz("ITg1GlVV IlV0IVRXd HZWJCI hODUaVVUiVXY."));
+    private static Regex placeholderRegex = new Regex(Protection.Decode("ITg1GlVV IlV0IVRXd HZWJCI hODUaVVUiVXY."));
 
-    private static Regex parameterRegex = new Regex(zzd4z.zz1af4zz("ITg1Gi V 1VSd1Jjd1MzN1GyJV WyFUWiZzWF ZUWiZzKSYy WFYj Il VbITgaMzMi"), RegexOptions.IgnoreCase);
+    private static Regex parameterRegex = new Regex(Protection.Decode("ITg1Gi V 1VSd1Jjd1MzN1GyJV WyFUWiZzWF ZUWiZzKSYy WFYj Il VbITgaMzMi"), RegexOptions.IgnoreCase);
 
-    private static Regex stringHintRegex = new Regex(zzd4z.zz1af4zz("JVVsI1Un IVQpJjJWJCJfHQ.."), RegexOptions.IgnoreCase);
+    private static Regex stringHintRegex = new Regex(Protection.Decode("JVVsI1Un IVQpJjJWJCJfHQ.."), RegexOptions.IgnoreCase);
 
-    private static Regex numberHintRegex = new Regex(zzd4z.zz1af4zz("JVVsIyFUKS YyViQicR0."), RegexOptions.IgnoreCase);
+    private static Regex numberHintRegex = new Regex(Protection.Decode("JVVsIyFUKS YyViQicR0."), RegexOptions.IgnoreCase);
 
-    private static Regex truncateHintRegex = new Regex(zzd4z.zz1af4zz("JV VsIyFUKSYyV iQiHQ.."), RegexOptions.IgnoreCase);
+    private static Regex truncateHintRegex = new Regex(Protection.Decode("JV VsIyFUKSYyV iQiHQ.."), RegexOptions.IgnoreCase);
 
-    private static Regex choiceHintRegex = new Regex(zzd4z.zz1af4zz("V1 VsIyFU VzhWJDgiVWwjVThVbCMb IVRXG1YjOCIbVWwj M1VsIxshVFcbViM4IhtVbCMd"));
+    private static Regex choiceHintRegex = new Regex(Protection.Decode("V1 VsIyFU VzhWJDgiVWwjVThVbCMb IVRXG1YjOCIbVWwj M1VsIxshVFcbViM4IhtVbCMd"));
 
-    private static Regex cleanupRegex = new Regex(zzd4z.zz1af4zz("Vylx VCkmMlomX1lW d DEld lVsJA.."));
+    private static Regex cleanupRegex = new Regex(Protection.Decode("Vylx VCkmMlomX1lW d DEld lVsJA.."));
 
-    private static Regex quoteRegex = new Regex(zzd4z.zz1af4zz("V VspcSE4Myl 0LXZZO CIkIVRaJl8pJjJWJCI."));
+    private static Regex quoteRegex = new Regex(Protection.Decode("V VspcSE4Myl 0LXZZO CIkIVRaJl8pJjJWJCI."));
 
     private string EvaluateExpression(IDebugExpressionContext2 expressionContext, string expression)
     {
@@ -115,16 +115,16 @@ namespace IxreLix
         // matches the raw group text later lookups pass in.
         string cacheKey = expression;
         bool isStringHintSpecified = false;
-        bool stringHint = zz15bz.zz164z;
-        int stringHintLength = zz15bz.zz165z;
+        bool stringHint = Settings.limitDecimals;
+        int stringHintLength = Settings.limitDecimalsTo;
         int truncateLength = 0;
         int numberHint = -1;
-        string numberHintFormatString = null;
-        string numberHintPaddingChar = null;
+        string valueTrue = null;
+        string valueFalse = null;
 
         // Starting value kept when evaluation fails. The choice mapping below compares against the
         // same text to skip failed results.
-        text = zzd4z.zz1af4zz("ODg4");
+        text = Protection.Decode("ODg4");
         expression = expression.Trim();
 
         // Hints are stripped in this order, each regex seeing what earlier steps left. Cutting
@@ -141,17 +141,16 @@ namespace IxreLix
         if (m.Success)
         {
           numberHint = int.Parse(m.Groups[1].Value);
-          expression = expression.Substring(0, expression.Length - m.Length) + zzd4z.zz1af4zz("JXE.");
+          expression = expression.Substring(0, expression.Length - m.Length) + Protection.Decode("JXE.");
         }
 
         m = choiceHintRegex.Match(expression);
         if (m.Success)
         {
-          expression = zzd4z.zz1af4zz("ISE.") + m.Groups[1].Value + zzd4z.zz1af4zz("I hk4GSoZM x kpIiVd");
-          // These hold the two choice texts, not number formatting. Only the choice mapping after
-          // evaluation reads them.
-          numberHintFormatString = m.Groups[2].Value;
-          numberHintPaddingChar = m.Groups[3].Value;
+          expression = Protection.Decode("ISE.") + m.Groups[1].Value + Protection.Decode("I hk4GSoZM x kpIiVd");
+          // Only the choice mapping after evaluation reads them.
+          valueTrue = m.Groups[2].Value;
+          valueFalse = m.Groups[3].Value;
         }
 
         m = truncateHintRegex.Match(expression);
@@ -171,37 +170,37 @@ namespace IxreLix
         DEBUG_PROPERTY_INFO[] debugInfo = null;
         // On failure, text keeps its starting value and is still cached, so a failed expression is
         // not evaluated again.
-        if (zz1efz.zz208z(expressionContext, eval, ref ideProp, ref debugInfo))
+        if (Helpers.Evaluate(expressionContext, eval, ref ideProp, ref debugInfo))
         {
           bool isSimpleString = false;
           string defaultText = null;
-          zz1efz.zz1f0z rule = zz1efz.zz1f0z.NoRuleFound;
+          Helpers.RuleResult rule = Helpers.RuleResult.RuleNotFound;
 
           if (!this.hasThis)
           {
-            rule = zz1efz.zz207z(eval, debugInfo[0].bstrType, "", expressionContext, ref text, false, ref defaultText);
+            rule = Helpers.ApplyRule(eval, debugInfo[0].bstrType, "", expressionContext, ref text, false, ref defaultText);
           }
 
-          if (rule == zz1efz.zz1f0z.BlankRuleFound)
+          if (rule == Helpers.RuleResult.BlankRuleFound)
           {
             // Empty it and carry on
             text = "";
           }
-          else if (rule == zz1efz.zz1f0z.NoRuleFound)
+          else if (rule == Helpers.RuleResult.RuleNotFound)
           {
             // Use the value
             text = debugInfo[0].bstrValue;
 
             // Tweak obscured/hidden/faked strings
-            isSimpleString = zz1efz.zz209z(ideProp, debugInfo, ref text, ref defaultText);
+            isSimpleString = Helpers.GetRawString(ideProp, debugInfo, ref text, ref defaultText);
 
             // Format it nicely
-            text = zz1efz.zz164z(text, debugInfo[0].bstrType, stringHint, stringHintLength);
+            text = Helpers.FormatValue(text, debugInfo[0].bstrType, stringHint, stringHintLength);
 
             // Pad numbers
             if (numberHint > 0)
             {
-              text = zz1efz.zz203z(text, numberHint);
+              text = Helpers.LimitFraction(text, numberHint);
             }
           }
 
@@ -212,7 +211,7 @@ namespace IxreLix
             {
               // Simple strings are quoted, so allow for the leading quote
               // and put the closing quote back after truncating
-              text = (text.Length <= truncateLength + 1 ? text : text.Substring(0, truncateLength + 1) + zzd4z.zz1af4zz("Gw.."));
+              text = (text.Length <= truncateLength + 1 ? text : text.Substring(0, truncateLength + 1) + Protection.Decode("Gw.."));
             }
             else
             {
@@ -223,12 +222,12 @@ namespace IxreLix
         }
 
         // Map the choice hint results
-        if (numberHintFormatString != null && text != zzd4z.zz1af4zz("ODg4"))
+        if (valueTrue != null && text != Protection.Decode("ODg4"))
         {
           // Only these two exact results are mapped. Any other text passes through unchanged.
-          if (text == zzd4z.zz1af4zz("Kg..") || text == zzd4z.zz1af4zz("KQ.."))
+          if (text == Protection.Decode("Kg..") || text == Protection.Decode("KQ.."))
           {
-            text = (text == zzd4z.zz1af4zz("KQ..") ? numberHintPaddingChar : numberHintFormatString);
+            text = (text == Protection.Decode("KQ..") ? valueFalse : valueTrue);
           }
         }
 
@@ -246,20 +245,20 @@ namespace IxreLix
     private string MapParameter(Match match)
     {
       string eval = match.Groups[1].Value;
-      if (eval == zzd4z.zz1af4zz("WA..")) this.hasThis = true;
+      if (eval == Protection.Decode("WA..")) this.hasThis = true;
 
       // Handle mappings
-      if (eval == zzd4z.zz1af4zz("WA..")) return zzd4z.zz1af4zz("I Q..") + this.objectExpression + zzd4z.zz1af4zz("Ig..");
-      if (eval == zzd4z.zz1af4zz("Z 25lZWltaw..")) return zzd4z.zz1af4zz("Z25lZWltaw..");
-      if (eval == zzd4z.zz1af4zz("Z25lZQ..")) return zzd4z.zz1af4zz("Z25lZQ..");
-      if (eval == zzd4z.zz1af4zz("R 2ht YWJnYA..")) return zzd4z.zz1af4zz("R2htYWJnYA..");
-      if (eval == zzd4z.zz1af4zz("b2h iXQ..")) return zzd4z.zz1af4zz("b2 hiXQ..");
-      if (eval == zzd4z.zz1af4zz("W2 hoZQ..")) return zzd4z.zz1af4zz("W2h oZQ..");
-	    if (eval == zzd4z.zz1af4zz("Ymdt")) return zzd4z.zz1af4zz("Ymdt");
-	    if (eval == zzd4z.zz1af4zz("bGFoa20.")) return zzd4z.zz1af4zz("bGFoa20.");
-	    if (eval == zzd4z.zz1af4zz("XGFaa w.."))	return zzd4z.zz1af4zz("XGF a aw..");
+      if (eval == Protection.Decode("WA..")) return Protection.Decode("I Q..") + this.objectExpression + Protection.Decode("Ig..");
+      if (eval == Protection.Decode("Z 25lZWltaw..")) return Protection.Decode("Z25lZWltaw..");
+      if (eval == Protection.Decode("Z25lZQ..")) return Protection.Decode("Z25lZQ..");
+      if (eval == Protection.Decode("R 2ht YWJnYA..")) return Protection.Decode("R2htYWJnYA..");
+      if (eval == Protection.Decode("b2h iXQ..")) return Protection.Decode("b2 hiXQ..");
+      if (eval == Protection.Decode("W2 hoZQ..")) return Protection.Decode("W2h oZQ..");
+	    if (eval == Protection.Decode("Ymdt")) return Protection.Decode("Ymdt");
+	    if (eval == Protection.Decode("bGFoa20.")) return Protection.Decode("bGFoa20.");
+	    if (eval == Protection.Decode("XGFaa w.."))	return Protection.Decode("XGF a aw..");
 
-      return this.objectExpression + zzd4z.zz1af4zz("Jw..") + eval;
+      return this.objectExpression + Protection.Decode("Jw..") + eval;
     }
 
     private bool hasThis = false;

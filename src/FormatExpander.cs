@@ -93,8 +93,8 @@ namespace IxreLix
 
             // Settings give the defaults. A ${Un} suffix forces hex with N minimum digits, e.g.
             // x${U8} evaluates x.
-            bool is_hex = Settings.HexDisplay;
-            int min_pad = Settings.MinimumDigits;
+            bool is_hex = Settings.limitDecimals;
+            int min_pad = Settings.limitDecimalsTo;
             {
                 Match match = hexPattern.Match(expression);
                 if (match.Success)
@@ -161,29 +161,29 @@ namespace IxreLix
             IDebugProperty2 pp = null;
             DEBUG_PROPERTY_INFO[] ppii = null;
 
-            if (DebuggerUtils.EvaluateExpression(expressionContext, expression1, ref pp, ref ppii))
+            if (Helpers.Evaluate(expressionContext, expression1, ref pp, ref ppii))
             {
                 bool quoted = false;
                 string ruleOption = null;
-                DebuggerUtils.RuleResult rule = DebuggerUtils.RuleResult.RuleNotFound;
+                Helpers.RuleResult rule = Helpers.RuleResult.RuleNotFound;
 
                 if (hasThis == false)
                 {
-                    rule = DebuggerUtils.ApplyRules(expression1, ppii[0].bstrType, "", expressionContext, ref result, false, ref ruleOption);
+                    rule = Helpers.ApplyRule(expression1, ppii[0].bstrType, "", expressionContext, ref result, false, ref ruleOption);
                 }
                 // BlankRuleFound gives an empty value. RuleNotFound falls back to the debugger's
                 // value, expanded and formatted, then limited by ${Nk}. Any other outcome keeps
                 // what ApplyRules wrote.
-                if (rule == DebuggerUtils.RuleResult.BlankRuleFound)
+                if (rule == Helpers.RuleResult.BlankRuleFound)
                     result = "";
-                else if (rule == DebuggerUtils.RuleResult.RuleNotFound)
+                else if (rule == Helpers.RuleResult.RuleNotFound)
                 {
                     result = ppii[0].bstrValue;
-                    quoted = DebuggerUtils.ExpandValue(pp, ppii, ref result, ref ruleOption);
-                    result = DebuggerUtils.FormatValue(result, ppii[0].bstrType, is_hex, min_pad);
+                    quoted = Helpers.GetRawString(pp, ppii, ref result, ref ruleOption);
+                    result = Helpers.FormatValue(result, ppii[0].bstrType, is_hex, min_pad);
 
                     if (hex_len > 0)
-                        result = DebuggerUtils.LimitLength(result, hex_len);
+                        result = Helpers.LimitFraction(result, hex_len);
                 }
 
                 // Quoted values keep one extra character for the opening quote and get ..., e.g.

@@ -21,24 +21,24 @@ namespace IxreLix
 	/// is rebuilt only when the cache is empty. Evaluation runs in short dispatcher slices, and the
 	/// values turn stale once execution resumes.
 	/// </summary>
-	internal class LegacyValueTagger : ITagger<ValueTag>, zzfdz, IDisposable
+	internal class LegacyValueTagger : ITagger<ValueTag>, IWatchDisplay, IDisposable
 	{
-		private static Regex AssignmentPattern = new Regex(zzcez.zz1af4zz("V1VsJF9oa1VsI1Uh"));
-		public static zz1d9z zz1a8z = new zz1d9z();
+		private static Regex AssignmentPattern = new Regex(Protection.Decode("V1VsJF9oa1VsI1Uh"));
+		public static InlineWatchCommon ProviderTag = new InlineWatchCommon();
 
 		/// <summary>
 		/// The last line this tagger sent over the pipe.
 		/// </summary>
 		private int _lastSentLine = -1;
-		private static Regex DecoratedValuePattern = new Regex(zzcez.zz1af4zz("ISlxVCk mMlomX1l WJFVsIy I4VXQhODMnIzYnIzZ1VSdVJ1UnVXYi"));
-		private static NumberFormatInfo NumberFormat = new CultureInfo(zzcez.zz1af4zz("X mcmTkw."), false).NumberFormat;
-		private static Regex ShortStringPattern = new Regex(zzcez.zz1af4zz("V1V0 VWwjVFom c1hW VFomc ykmMlhWI1 VsI zZVbCM hV Fc2V iR1G1RXG1YjG yJVbCNVdlVsIx0."), RegexOptions.IgnoreCase);
-		private static Regex TypeSpacingPattern = new Regex(zzcez.zz1af4zz("V1RaJnM6JlNWVF omczomUy kmM lhVJ1YkVFomczomUykmMlhW VXQh JyMiVXYd"));
-		private static Regex PrefixPattern = new Regex(zzcez.zz1af4zz("Vyl xVCkmMlomX1lWdDEldl V sJHRUVxpWJBpUV3ZWJHY."));
-		private static Regex AddressPattern = new Regex(zzcez.zz1af4zz("VylxVCkmMlomX1lWd D Eldl VsJA.."));
-		private static Regex SuffixPattern = new Regex(zzcez.zz1af4zz("KXF UKS YyWiZfWVZ0MSV2G SE4 NnR1G3VFGyI."));
-		private static Regex PointerPattern = new Regex(zzcez.zz1af4zz("VVspcSE4Myl0 LXZZOC IkIVRaJl 8 pJ jJWJCI."));
-		private static Regex BracePattern = new Regex(zzcez.zz1af4zz("dB k hVFd2ViQiGXY."));
+		private static Regex DecoratedValuePattern = new Regex(Protection.Decode("ISlxVCk mMlomX1l WJFVsIy I4VXQhODMnIzYnIzZ1VSdVJ1UnVXYi"));
+		private static NumberFormatInfo NumberFormat = new CultureInfo(Protection.Decode("X mcmTkw."), false).NumberFormat;
+		private static Regex ShortStringPattern = new Regex(Protection.Decode("V1V0 VWwjVFom c1hW VFomc ykmMlhWI1 VsI zZVbCM hV Fc2V iR1G1RXG1YjG yJVbCNVdlVsIx0."), RegexOptions.IgnoreCase);
+		private static Regex TypeSpacingPattern = new Regex(Protection.Decode("V1RaJnM6JlNWVF omczomUy kmM lhVJ1YkVFomczomUykmMlhW VXQh JyMiVXYd"));
+		private static Regex PrefixPattern = new Regex(Protection.Decode("Vyl xVCkmMlomX1lWdDEldl V sJHRUVxpWJBpUV3ZWJHY."));
+		private static Regex AddressPattern = new Regex(Protection.Decode("VylxVCkmMlomX1lWd D Eldl VsJA.."));
+		private static Regex SuffixPattern = new Regex(Protection.Decode("KXF UKS YyWiZfWVZ0MSV2G SE4 NnR1G3VFGyI."));
+		private static Regex PointerPattern = new Regex(Protection.Decode("VVspcSE4Myl0 LXZZOC IkIVRaJl 8 pJ jJWJCI."));
+		private static Regex BracePattern = new Regex(Protection.Decode("dB k hVFd2ViQiGXY."));
 
 		/// <summary>
 		/// Any of these bits in a property's attributes makes the raw debugger value unusable for
@@ -47,9 +47,9 @@ namespace IxreLix
 		private const long ExcludeTypes = 0xFA0000000020L;
 
 		/// <summary>
-		/// How long an evaluated value counts as fresh for zz1caz.
+		/// How long an evaluated value counts as fresh for GetSettleTimeLeft.
 		/// </summary>
-		internal TimeSpan zz1a9z = TimeSpan.FromSeconds(0.4);
+		internal TimeSpan settleTime = TimeSpan.FromSeconds(0.4);
 
 		private IClassifier _classifier;
 		private ITextBuffer _buffer;
@@ -73,18 +73,18 @@ namespace IxreLix
 		private string _filePath;
 
 		// State about what the local variables are
-		private Dictionary<string, zzdbz> _locals;
+		private Dictionary<string, LocalVariable> _locals;
 
 		private Dictionary<string, int> _identifierLines;
 
-		private zze1z _parseTree;
+		private FunctionStructure _parseTree;
 		private bool _documentChanged;
 
 		/// <summary>
 		/// Keyed by expression text and shared by the scan, the evaluation and GetTags. Emptying it
 		/// forces a full rescan on the next break.
 		/// </summary>
-		private Dictionary<string, zz195z> _cache = new Dictionary<string, zz195z>();
+		private Dictionary<string, WatchItem> _cache = new Dictionary<string, WatchItem>();
 
 		private DateTime _startTime = DateTime.Now;
 		/// <summary>
@@ -104,10 +104,10 @@ namespace IxreLix
 			_buffer = buffer;
 			_textView = textView;
 
-			if (zz51z.zz54z) return;
+			if (IxreLixPackage.exception_encountered) return;
 			try
 			{
-				zze4z.zze8z(zzcez.zz1af4zz("PGh nbG1u XG1iZ 2AZT1plbl5NWmBgXmsnJyc."));
+				Logger.Write(Protection.Decode("PGh nbG1u XG1iZ 2AZT1plbl5NWmBgXmsnJyc."));
 
 				// Register for changes to the buffer ourselves
 				_buffer.Changed += OnBufferChanged;
@@ -116,10 +116,10 @@ namespace IxreLix
 				ITextDocument textDocument = buffer.Properties.GetProperty(typeof(ITextDocument)) as ITextDocument;
 				_filePath = textDocument.FilePath;
 
-				zze4z.zze8z(string.Format(zzcez.zz1af4zz("G Rlf aGsZ dCl2Jycn"), _filePath));
+				Logger.Write(string.Format(Protection.Decode("G Rlf aGsZ dCl2Jycn"), _filePath));
 
 				// Find the DTE
-				_dte = IxreLixPackage.zz7ez.zz82z(typeof(Microsoft.VisualStudio.Shell.Interop.SDTE)) as DTE2;
+				_dte = Microsoft.VisualStudio.Shell.Package.GetGlobalService(typeof(Microsoft.VisualStudio.Shell.Interop.SDTE)) as DTE2;
 
 				// Register for when this TextView closes
 				_textView.Closed += OnTextViewClosed;
@@ -133,46 +133,46 @@ namespace IxreLix
 				_pipeTimer.Enabled = false;
 
 				// Done
-				IxreLixPackage.zz7ez.zz84z(_filePath, this);
-				IxreLixPackage.zz7ez.zz88z(100); // Give it a mini kick
+				IxreLixPackage.Instance.RegisterDisplay(_filePath, this);
+				IxreLixPackage.Instance.Kick(100); // Give it a mini kick
 
-				zze4z.zze8z(zzcez.zz1af4zz("T1pl bl 5 NWm BgXmsZ XGhnbG 1rblxtYmhnGV1oZ14nJyc."));
+				Logger.Write(Protection.Decode("T1pl bl 5 NWm BgXmsZ XGhnbG 1rblxtYmhnGV1oZ14nJyc."));
 			}
 			catch (Exception ex)
 			{
-				zz51z.zz67z(ex);
+				IxreLixPackage.ShowExceptionMsg(ex);
 			}
 		}
 
 		private void OnBufferChanged(object sender, TextContentChangedEventArgs e)
 		{
-			if (zz51z.zz54z) return;
+			if (IxreLixPackage.exception_encountered) return;
 			try
 			{
 				// Check for document change
-				zze4z.zze8z(string.Format(zzcez.zz1af4zz("WFtuX 19 ea 1g8YVp nYF5d G V9oaxl0KXYnJyc."), _filePath));
+				Logger.Write(string.Format(Protection.Decode("WFtuX 19 ea 1g8YVp nYF5d G V9oaxl0KXYnJyc."), _filePath));
 				_documentChanged = true;
-				zze4z.zze8z(string.Format(zzcez.zz1af4zz("WFt uX19ea1 g8YV pnYF5 dGV9oax l0KXYZX2J nYmxhXl0n"), _filePath));
+				Logger.Write(string.Format(Protection.Decode("WFt uX19ea1 g8YV pnYF5 dGV9oax l0KXYZX2J nYmxhXl0n"), _filePath));
 			}
 			catch (Exception ex)
 			{
-				zz51z.zz67z(ex);
+				IxreLixPackage.ShowExceptionMsg(ex);
 			}
 		}
 
 		private void OnTextViewClosed(object sender, EventArgs e)
 		{
-			if (zz51z.zz54z) return;
+			if (IxreLixPackage.exception_encountered) return;
 			try
 			{
 				// Fires when the VS Text View is closing
-				zze4z.zze8z(string.Format(zzcez.zz1af4zz("WG 1ecW 1 PYl5wW Dxl aGxe X Rlf aGsZdCl2Jycn"), _filePath));
-				IxreLixPackage.zz7ez.zz85z(_filePath);
-				zze4z.zze8z(string.Format(zzcez.zz1af4zz("WG1ecW1 PYl5wWDxlaGx eXRlfaGsZdCl2GV9iZ2JsYV5dJw.."), _filePath));
+				Logger.Write(string.Format(Protection.Decode("WG 1ecW 1 PYl5wW Dxl aGxe X Rlf aGsZdCl2Jycn"), _filePath));
+				IxreLixPackage.Instance.UnregisterDisplay(_filePath);
+				Logger.Write(string.Format(Protection.Decode("WG1ecW1 PYl5wWDxlaGx eXRlfaGsZdCl2GV9iZ2JsYV5dJw.."), _filePath));
 			}
 			catch (Exception ex)
 			{
-				zz51z.zz67z(ex);
+				IxreLixPackage.ShowExceptionMsg(ex);
 			}
 		}
 
@@ -180,15 +180,15 @@ namespace IxreLix
 		/// Returns how much freshness is left, or null if the value is unknown or expired. For
 		/// example, with the 0.4 s window, a value evaluated 0.1 s ago returns 0.3 s.
 		/// </summary>
-		public TimeSpan? zz1caz(string identifier)
+		public TimeSpan? GetSettleTimeLeft(string identifier)
 		{
-			zz195z cacheItem;
+			WatchItem cacheItem;
 			if (_cache.TryGetValue(identifier, out cacheItem))
 			{
 				// Only present if we've evaluated this one
-				if (DateTime.Now - cacheItem.zz197z < zz1a9z)
+				if (DateTime.Now - cacheItem.lastUpdated < settleTime)
 				{
-					return cacheItem.zz197z + zz1a9z - DateTime.Now;
+					return cacheItem.lastUpdated + settleTime - DateTime.Now;
 				}
 			}
 			return null;
@@ -199,19 +199,19 @@ namespace IxreLix
 		/// </summary>
 		public bool WantsLocals()
 		{
-			return _buffer.ContentType.ToString() == zzcez.zz1af4zz("PCg8JCQ.");
+			return _buffer.ContentType.ToString() == Protection.Decode("PCg8JCQ.");
 		}
 
 		/// <summary>
 		/// Runs on each break. It refreshes the parse tree and the scope, rescans or remaps
 		/// identifiers, and then starts a new evaluation pass.
 		/// </summary>
-		public void OnExpressionsDirty(uint statementLineNumber, uint statementColumn, IDebugExpressionContext2 expressionContext, zzdbz[] localVariables)
+		public void OnExpressionsDirty(uint statementLineNumber, uint statementColumn, IDebugExpressionContext2 expressionContext, LocalVariable[] localVariables)
 		{
-			if (zz51z.zz54z) return;
+			if (IxreLixPackage.exception_encountered) return;
 			try
 			{
-				zze4z.zze8z(string.Format(zzcez.zz1af4zz("SGc,cWlrX mxsYmhnb D1ia2 1yMxl0K XYzd Cp2M 3QrdicnJw.."), _filePath, statementLineNumber, statementColumn));
+				Logger.Write(string.Format(Protection.Decode("SGc,cWlrX mxsYmhnb D1ia2 1yMxl0K XYzd Cp2M 3QrdicnJw.."), _filePath, statementLineNumber, statementColumn));
 
 				bool dependentVariablesChanged = false;
 
@@ -219,7 +219,7 @@ namespace IxreLix
 				StopStaleTimer();
 
 				// Turn off the "stale" rendering
-				zz99z(false);
+				SetStale(false);
 
 				// Cancel any pending evaluation
 				CancelEvaluation();
@@ -227,7 +227,7 @@ namespace IxreLix
 				// Turn this into a parse tree
 				if (_parseTree == null || _documentChanged)
 				{
-					_parseTree = new zze1z(_buffer.ContentType.ToString(), _buffer.CurrentSnapshot.GetText(), _filePath);
+					_parseTree = new FunctionStructure(_buffer.ContentType.ToString(), _buffer.CurrentSnapshot.GetText(), _filePath);
 
 					_documentChanged = false;
 
@@ -243,7 +243,7 @@ namespace IxreLix
 				// still falls inside it.
 				if (!dependentVariablesChanged && _scopeStart <= _currentLine && _currentLine < _scopeEnd)
 				{
-					zze4z.zze8z(string.Format(zzcez.zz1af4zz("TFx oaV4ZX2 hr GXQ pdhlrXmZaYmdsGW 1hX hls WmZeG V9oaxllYmdeGXQqdjMZdC t 2GW1oGXQsdg.."), _filePath, _currentLine, _scopeStart, _scopeEnd));
+					Logger.Write(string.Format(Protection.Decode("TFx oaV4ZX2 hr GXQ pdhlrXmZaYmdsGW 1hX hls WmZeG V9oaxllYmdeGXQqdjMZdC t 2GW1oGXQsdg.."), _filePath, _currentLine, _scopeStart, _scopeEnd));
 				}
 				else
 				{
@@ -258,23 +258,23 @@ namespace IxreLix
 				{
 					// After two code model lookups over 10 s, the code model is no longer used and
 					// the parse-tree fallback below takes over.
-					if (zz148z.zz178z >= 2)
+					if (Settings.checkCount >= 2)
 					{
-						zze4z.zze8z(string.Format(zzcez.zz1af4zz("QmBnaGtiZ 2AZPGhdX j1I Rhl faG sZdCl2GV1u Xhl taB lecV xe bGxib14ZZVpgbCc."), _filePath));
+						Logger.Write(string.Format(Protection.Decode("QmBnaGtiZ 2AZPGhdX j1I Rhl faG sZdCl2GV1u Xhl taB lecV xe bGxib14ZZVpgbCc."), _filePath));
 					}
 					else
 					{
-						zze4z.zze8z(string.Format(zzcez.zz1af4zz("RWhoZGJnY BluaRk 8aF1ePUhGGV 9oaxl0 KXYnJyc."), _filePath));
+						Logger.Write(string.Format(Protection.Decode("RWhoZGJnY BluaRk 8aF1ePUhGGV 9oaxl0 KXYnJyc."), _filePath));
 
 						Stopwatch codeDomTimer = Stopwatch.StartNew();
 
 						try
 						{
-							EnvDTE.Window window = _dte.ItemOperations.OpenFile(_filePath, zzcez.zz1af4zz("dDA vLio6 MCksJikvP i4mK io9KiYxP js9JikpOik8Mik- Ky8,OnY."));
+							EnvDTE.Window window = _dte.ItemOperations.OpenFile(_filePath, Protection.Decode("dDA vLio6 MCksJikvP i4mK io9KiYxP js9JikpOik8Mik- Ky8,OnY."));
 							if (window != null)
 							{
 								// Get the file code model
-								FileCodeModel dte = window.Document.ProjectItem.FileCodeModel;
+								FileCodeModel codeModel = window.Document.ProjectItem.FileCodeModel;
 								// Get the editpoint at the statement we are breaked at
 								TextSelection selection = (TextSelection)window.Document.Selection;
 								EditPoint editPoint = selection.ActivePoint.CreateEditPoint();
@@ -292,7 +292,7 @@ namespace IxreLix
 										// First try the statement line itself, ignoring failures
 										try
 										{
-											activeElement = dte.CodeElementFromPoint(editPoint, vsCMElement.vsCMElementFunction);
+											activeElement = codeModel.CodeElementFromPoint(editPoint, vsCMElement.vsCMElementFunction);
 										}
 										catch (Exception)
 										{
@@ -301,23 +301,23 @@ namespace IxreLix
 									else
 									{
 										// Then the line after it
-										activeElement = dte.CodeElementFromPoint(editPoint, vsCMElement.vsCMElementFunction);
+										activeElement = codeModel.CodeElementFromPoint(editPoint, vsCMElement.vsCMElementFunction);
 									}
 								}
 							}
 							else
 							{
-								zze4z.zze8z(string.Format(zzcez.zz1af4zz("Qm 1 e ZkhpXmta bWJoZ 2wnS Gle Zz9iZV4 ZX1 piZW5 rXhlfaGsZdCl2"), _filePath));
+								Logger.Write(string.Format(Protection.Decode("Qm 1 e ZkhpXmta bWJoZ 2wnS Gle Zz9iZV4 ZX1 piZW5 rXhlfaGsZdCl2"), _filePath));
 							}
 
 							if (activeElement == null)
 							{
 								if (window != null)
-									zze4z.zze8z(string.Format(zzcez.zz1af4zz("PGhdXj1IRhllaGh kbmkZX1piZ W5 rXhlfaGsZdCl2"), _filePath));
+									Logger.Write(string.Format(Protection.Decode("PGhdXj1IRhllaGh kbmkZX1piZ W5 rXhlfaGsZdCl2"), _filePath));
 							}
 							else if (activeElement.Kind != vsCMElement.vsCMElementFunction)
 							{
-								zze4z.zze8z(string.Format(zzcez.zz1af4zz("PGhdXj1I Rhlm YmxmWm1 cYRl faGsZdCl2M xl0KnYZb WgZ dCt2G SFkYmddGXQsdiI."), _filePath, activeElement.GetStartPoint(vsCMPart.vsCMPartWholeWithAttributes).Line - 1, activeElement.GetEndPoint(vsCMPart.vsCMPartWholeWithAttributes).Line, activeElement.Kind.ToString()));
+								Logger.Write(string.Format(Protection.Decode("PGhdXj1I Rhlm YmxmWm1 cYRl faGsZdCl2M xl0KnYZb WgZ dCt2G SFkYmddGXQsdiI."), _filePath, activeElement.GetStartPoint(vsCMPart.vsCMPartWholeWithAttributes).Line - 1, activeElement.GetEndPoint(vsCMPart.vsCMPartWholeWithAttributes).Line, activeElement.Kind.ToString()));
 							}
 							else
 							{
@@ -328,28 +328,28 @@ namespace IxreLix
 								_scopeEnd = activeElement.GetEndPoint(vsCMPart.vsCMPartWholeWithAttributes).Line;
 
 								_scopeName = activeElement.FullName;
-								zze4z.zze8z(string.Format(zzcez.zz1af4zz("PGhd Xj1IRhll aGhkbmkZbG5 cX F5sbBlfaG sZd C l 2Mxl0K nYZbWgZdCt2GSFkYmddG XQ sdj MZdC12NBl0LnYi"), _filePath, _scopeStart, _scopeEnd, activeElement.Kind.ToString(), activeElement.Name, activeElement.FullName));
+								Logger.Write(string.Format(Protection.Decode("PGhd Xj1IRhll aGhkbmkZbG5 cX F5sbBlfaG sZd C l 2Mxl0K nYZbWgZdCt2GSFkYmddG XQ sdj MZdC12NBl0LnYi"), _filePath, _scopeStart, _scopeEnd, activeElement.Kind.ToString(), activeElement.Name, activeElement.FullName));
 								// Keep the end within the snapshot
 								_scopeEnd = Math.Min(_scopeEnd, _buffer.CurrentSnapshot.LineCount - 1);
 							}
 						}
 						catch (System.Exception e)
 						{
-							zze4z.zze8z(string.Format(zzcez.zz1af4zz("PGhdXj1IR hllaGhkbmkZ XnFc XmltYmh nGV9oaxl0K X YzGXQqdg.."), _filePath, e.ToString()));
+							Logger.Write(string.Format(Protection.Decode("PGhdXj1IR hllaGhkbmkZ XnFc XmltYmh nGV9oaxl0K X YzGXQqdg.."), _filePath, e.ToString()));
 						}
 
 						codeDomTimer.Stop();
 						// For example, 25,000,000 ticks at a frequency of 10,000,000 gives 2,500
 						// ms.
 						long milliseconds = (codeDomTimer.ElapsedTicks * 1000) / Stopwatch.Frequency;
-						zze4z.zze8z(string.Format(zzcez.zz1af4zz("PGhd X j1IRhlla G hkbm k Z X2hrGXQ pdhltaGhkGXQqdmZsAw.."), _filePath, milliseconds));
+						Logger.Write(string.Format(Protection.Decode("PGhd X j1IRhlla G hkbm k Z X2hrGXQ pdhltaGhkGXQqdmZsAw.."), _filePath, milliseconds));
 
 						// Moves the warm-up start forward by the time spent here, so slow code
 						// model calls do not use up the 20-second window.
 						_startTime = _startTime.AddMilliseconds(milliseconds);
 						if (milliseconds > 10000)
 						{
-							zz148z.zz178z += 1;
+							Settings.checkCount += 1;
 						}
 					}
 				}
@@ -358,38 +358,38 @@ namespace IxreLix
 				if (_scopeStart == -1)
 				{
 					int last = _buffer.CurrentSnapshot.LineCount;
-					// The parse tree takes 1-based lines. A zzd4z of -1 means no end was found, so
+					// The parse tree takes 1-based lines. An EndLine of -1 means no end was found, so
 					// the scope runs to the end of the buffer. With 200 lines that gives _scopeEnd
 					// = 199.
-					zzdfz scope = _parseTree.zze3z((int)statementLineNumber + 1, last);
-					_scopeStart = scope.zzd3z - 1;
-					_scopeEnd = ((scope.zzd4z == -1) ? last : scope.zzd4z) - 1;
+					FunctionRange scope = _parseTree.FindFunction((int)statementLineNumber + 1, last);
+					_scopeStart = scope.StartLine - 1;
+					_scopeEnd = ((scope.EndLine == -1) ? last : scope.EndLine) - 1;
 
-					zze4z.zze8z(string.Format(zzcez.zz1af4zz("SVprbF 5rGV9 oaxl 0KXY Z ZWJnXh l0KnYZbFpybD MZd Ct2G W1oGXQsdg.."), _filePath, statementLineNumber, _scopeStart, _scopeEnd));
+					Logger.Write(string.Format(Protection.Decode("SVprbF 5rGV9 oaxl 0KXY Z ZWJnXh l0KnYZbFpybD MZd Ct2G W1oGXQsdg.."), _filePath, statementLineNumber, _scopeStart, _scopeEnd));
 				}
 				if (_scopeStart == -1)
 				{
 					// fallback.. just give 40 lines around
 					_scopeStart = Math.Max(0, _currentLine - 40);
 					_scopeEnd = Math.Min(_currentLine + 40, _buffer.CurrentSnapshot.LineCount - 1);
-					zze4z.zze8z(string.Format(zzcez.zz1af4zz("P1pl ZVtaXG QZX2h rGXQpdhllYmde GXQqdj M ZdCt2G W1oGXQsdg.."), _filePath, _currentLine, _scopeStart, _scopeEnd));
+					Logger.Write(string.Format(Protection.Decode("P1pl ZVtaXG QZX2h rGXQpdhllYmde GXQqdj M ZdCt2G W1oGXQsdg.."), _filePath, _currentLine, _scopeStart, _scopeEnd));
 				}
 
 				// Export the results
-				zz11cz.Instance.zz13az(_filePath, _scopeName);
+				ListManager.Instance.SetScope(_filePath, _scopeName);
 
 				// Parse out what local variables are available
 				if (_locals == null | dependentVariablesChanged)
 				{
-					_locals = new Dictionary<string, zzdbz>();
-					foreach (zzdbz varType in localVariables)
+					_locals = new Dictionary<string, LocalVariable>();
+					foreach (LocalVariable local in localVariables)
 					{
-						_locals[varType.zzdcz] = varType;
+						_locals[local.Name] = local;
 					}
 				}
 
 				// Create a token parser
-				zzb5z lineParser = new zzb5z();
+				ExpressionAccumulator lineParser = new ExpressionAccumulator();
 
 				if (_cache.Count == 0)
 				{
@@ -406,10 +406,10 @@ namespace IxreLix
 						ITextSnapshotLine current = _buffer.CurrentSnapshot.GetLineFromLineNumber(lineNumber);
 
 						// Split this line into tokens
-						zzd5z lineDocument = new zzd5z(current, _classifier, _buffer.ContentType.ToString());
+						LineTokenizer lineDocument = new LineTokenizer(current, _classifier, _buffer.ContentType.ToString());
 
 						// Violate encapsulation to iterate token state for this line
-						for (int i = 0; i < lineDocument.zzd6z; i++)
+						for (int i = 0; i < lineDocument.Count; i++)
 						{
 							SnapshotPoint start;
 							SnapshotPoint end;
@@ -417,74 +417,74 @@ namespace IxreLix
 							string className;
 							string text2;
 							string className2;
-							lineDocument.zzd8z(i, out start, out end, out text, out className, out text2, out className2);
+							lineDocument.GetToken(i, out start, out end, out text, out className, out text2, out className2);
 
-							zzdbz zea;
-							// The first line a local appears on is recorded only once, while zzdez
+							LocalVariable local;
+							// The first line a local appears on is recorded only once, while Line
 							// is still 0.
-							if (text2 != null && className2 == zzcez.zz1af4zz("Yl 1 eZ21iX2Jeaw..") && !text.EndsWith(zzcez.zz1af4zz("Jw..")) && !text.EndsWith(zzcez.zz1af4zz("Jjc.")))
+							if (text2 != null && className2 == Protection.Decode("Yl 1 eZ21iX2Jeaw..") && !text.EndsWith(Protection.Decode("Jw..")) && !text.EndsWith(Protection.Decode("Jjc.")))
 							{
 								if (!_identifierLines.ContainsKey(text2))
 									_identifierLines[text2] = lineNumber;
 
-								if (_locals.TryGetValue(text2, out zea) && zea.zzdez == 0)
-									zea.zzdez = lineNumber;
+								if (_locals.TryGetValue(text2, out local) && local.Line == 0)
+									local.Line = lineNumber;
 							}
 
 							int backup;
 							int overhang;
-							string s2 = ParseToken(lineParser, lineNumber, text, className, text2, className2, out backup, out overhang);
+							string expression = ParseToken(lineParser, lineNumber, text, className, text2, className2, out backup, out overhang);
 
 							// Got one
-							if (s2 != string.Empty)
+							if (expression != string.Empty)
 							{
 								if (backup != 0)
 								{
 									// Backup the parser
 									i -= backup;
 
-									lineDocument.zzd8z(i, out start, out end, out text, out className, out text2, out className2);
+									lineDocument.GetToken(i, out start, out end, out text, out className, out text2, out className2);
 								}
 
-								zz195z value = GetOrAddCacheItem(s2, current, lineNumber, ref cacheItemsAdded);
-								value.zz198z.Add(lineNumber);
+								WatchItem value = GetOrAddCacheItem(expression, current, lineNumber, ref cacheItemsAdded);
+								value.lineNumbers.Add(lineNumber);
 
-								zze4z.zze8z(string.Format(zzcez.zz1af4zz("P2 huZ10ZdCl2GWhnG WV iZ14Z d Cp2Aw.."), s2, lineNumber));
+								Logger.Write(string.Format(Protection.Decode("P2 huZ10ZdCl2GWhnG WV iZ14Z d Cp2Aw.."), expression, lineNumber));
 
 								// Deep dot reference: also cache the inner expression
-								if (s2.EndsWith(zzcez.zz1af4zz("ISI.")))
+								if (expression.EndsWith(Protection.Decode("ISI.")))
 								{
-									zz195z value2 = GetOrAddCacheItem(value.zz196z, current, lineNumber, ref cacheItemsAdded);
-									value2.zz198z.Add(lineNumber);
-									zze4z.zze8z(string.Format(zzcez.zz1af4zz("P2huZ 10ZdC l2 GSF bWmxeQl1eZ21iX2 JeayIZaGc ZZWJnXhl0KnYD"), value.zz196z, lineNumber));
+									WatchItem value2 = GetOrAddCacheItem(value.prefix, current, lineNumber, ref cacheItemsAdded);
+									value2.lineNumbers.Add(lineNumber);
+									Logger.Write(string.Format(Protection.Decode("P2huZ 10ZdC l2 GSF bWmxeQl1eZ21iX2 JeayIZaGc ZZWJnXhl0KnYD"), value.prefix, lineNumber));
 								}
 							}
 						}
 					}
 
-					zze4z.zze8z(string.Format(zzcez.zz1af4zz("P2huZ 10ZdCl2GV5xaWtebGxiaG chbCIZW15tcF5eZxllYm d eGX Q qdhlaZ10Z Z WJnXhl0K3YD"), cacheItemsAdded, _scopeStart, _scopeEnd));
+					Logger.Write(string.Format(Protection.Decode("P2huZ 10ZdCl2GV5xaWtebGxiaG chbCIZW15tcF5eZxllYm d eGX Q qdhlaZ10Z Z WJnXhl0K3YD"), cacheItemsAdded, _scopeStart, _scopeEnd));
 					_warmingUp &= cacheItemsAdded == 0 && _startTime.AddSeconds(20) > DateTime.Now;
 
 					if (_warmingUp) // If we still need more time, kick again
-						IxreLixPackage.zz7ez.zz88z(250);
+						IxreLixPackage.Instance.Kick(250);
 				}
 				else
 				{
 					// Check to see if the latest maps better to any of our items
-					foreach (zzdbz var in localVariables)
+					foreach (LocalVariable local in localVariables)
 					{
-						int seqId;
-						if (!_locals.ContainsKey(var.zzdcz) && _identifierLines.TryGetValue(var.zzdcz, out seqId))
+						int lineOfLocal;
+						if (!_locals.ContainsKey(local.Name) && _identifierLines.TryGetValue(local.Name, out lineOfLocal))
 						{
-							var.zzdez = seqId;
+							local.Line = lineOfLocal;
 
-							_locals[var.zzdcz] = var;
+							_locals[local.Name] = local;
 
-							zz195z zea;
-							if (var.zzddz && _cache.TryGetValue(var.zzdcz, out zea))
+							WatchItem entry;
+							if (local.IsShown && _cache.TryGetValue(local.Name, out entry))
 							{
-								zea.zz198z.Add(seqId);
-								zea.zz199z = Math.Min(zea.zz199z, seqId);
+								entry.lineNumbers.Add(lineOfLocal);
+								entry.lineNumber = Math.Min(entry.lineNumber, lineOfLocal);
 							}
 						}
 					}
@@ -493,11 +493,11 @@ namespace IxreLix
 				// Do this every time, the frame may be different every time and the parents might be avail. now but were not avail. last time.
 				BeginEvaluation(expressionContext);
 
-				zze4z.zze8z(zzcez.zz1af4zz("SGc,cWl rXm xsYmhnb D1i a21 yGV9i Z2JsYV5dJw.."));
+				Logger.Write(Protection.Decode("SGc,cWl rXm xsYmhnb D1i a21 yGV9i Z2JsYV5dJw.."));
 			}
 			catch (Exception ex)
 			{
-				zz51z.zz67z(ex);
+				IxreLixPackage.ShowExceptionMsg(ex);
 			}
 		}
 
@@ -505,32 +505,32 @@ namespace IxreLix
 		/// Returns the existing entry for the expression or creates one. numIdentifiersFound counts
 		/// only entries created here.
 		/// </summary>
-		private zz195z GetOrAddCacheItem(string expression, ITextSnapshotLine line, int lineNumber, ref int numIdentifiersFound)
+		private WatchItem GetOrAddCacheItem(string expression, ITextSnapshotLine line, int lineNumber, ref int numIdentifiersFound)
 		{
-			zz195z value;
+			WatchItem value;
 			if (!_cache.TryGetValue(expression, out value))
 			{
-				value = new zz195z(expression);
-				value.zz198z = new HashSet<int>();
+				value = new WatchItem(expression);
+				value.lineNumbers = new HashSet<int>();
 
 				// Only if a single identifier
-				if (value.zz196z != expression)
+				if (value.prefix != expression)
 				{
-					zz195z zea;
-					if (_cache.TryGetValue(value.zz196z, out zea))
+					WatchItem stem;
+					if (_cache.TryGetValue(value.prefix, out stem))
 					{
-						value.zz199z = zea.zz199z;
+						value.lineNumber = stem.lineNumber;
 					}
 					else
 					{
-						value.zz199z = _scopeStart;
+						value.lineNumber = _scopeStart;
 					}
 				}
 				else
 				{
 					// Is this expression being actively assigned too?
-					value.zz199z = lineNumber;
-					value.zz19az = AssignmentPattern.Match(line.Extent.GetText()).Success;
+					value.lineNumber = lineNumber;
+					value.firstLineMatched = AssignmentPattern.Match(line.Extent.GetText()).Success;
 				}
 
 				_cache[expression] = value;
@@ -541,7 +541,7 @@ namespace IxreLix
 			return value;
 		}
 
-		public bool zz1ccz()
+		public bool AreTagsStale()
 		{
 			return _isStale;
 		}
@@ -554,7 +554,7 @@ namespace IxreLix
 		/// Sets the flag and pushes it to every value adornment in the layer and to the window, so
 		/// all of them stay in step.
 		/// </summary>
-		public void zz99z(bool isStale)
+		public void SetStale(bool isStale)
 		{
 			// Set the staleness on all of the managed adornments
 			_isStale = isStale;
@@ -562,33 +562,33 @@ namespace IxreLix
 			IWpfTextView wpfTextView = _textView as IWpfTextView;
 			if (wpfTextView != null)
 			{
-				IAdornmentLayer adornmentLayer = wpfTextView.GetAdornmentLayer(zzcez.zz1af4zz("Pmdta2Ja Z 0JnZWJnX l BabVxhOl 1oa 2 dmXmdtRVpyXms."));
+				IAdornmentLayer adornmentLayer = wpfTextView.GetAdornmentLayer(Protection.Decode("Pmdta2Ja Z 0JnZWJnX l BabVxhOl 1oa 2 dmXmdtRVpyXms."));
 				if (adornmentLayer != null)
 				{
 					foreach (IAdornmentLayerElement adornmentLayerElement in adornmentLayer.Elements)
 					{
-						zz8fz adornment = adornmentLayerElement.Adornment as zz8fz;
+						IxreLixUIElement adornment = adornmentLayerElement.Adornment as IxreLixUIElement;
 						if (adornment != null)
-							adornment.zz99z(isStale);
+							adornment.SetStale(isStale);
 					}
 				}
 			}
 
 			// Update the window as well
-			zz11cz.Instance.zz99z(isStale);
+			ListManager.Instance.SetStale(isStale);
 		}
 
 		private void OnPipeTimerTick(object sender, EventArgs e)
 		{
-			if (zz51z.zz54z) return;
+			if (IxreLixPackage.exception_encountered) return;
 			try
 			{
 				_pipeTimer.Enabled = false;
-				zz1cez();
+				SendAnnotatedText();
 			}
 			catch (Exception ex)
 			{
-				zz51z.zz67z(ex);
+				IxreLixPackage.ShowExceptionMsg(ex);
 			}
 		}
 
@@ -596,21 +596,21 @@ namespace IxreLix
 		/// Inserts each shown value into a copy of the buffer text and sends the result over the
 		/// pipe as a length-prefixed UTF-8 block.
 		/// </summary>
-		public void zz1cez()
+		public void SendAnnotatedText()
 		{
 			// Collect the values shown in the adornments
 			List<PendingInsert> newNamedPipeCache = new List<PendingInsert>();
 			IWpfTextView wpfTextView = _textView as IWpfTextView;
 			if (wpfTextView != null)
 			{
-				IAdornmentLayer adornmentLayer = wpfTextView.GetAdornmentLayer(zzcez.zz1af4zz("P mdta2J aZ0J n ZWJnXlBabVxhOl1oa 2d mX mdtRVpyXms."));
+				IAdornmentLayer adornmentLayer = wpfTextView.GetAdornmentLayer(Protection.Decode("P mdta2J aZ0J n ZWJnXlBabVxhOl1oa 2d mX mdtRVpyXms."));
 				if (adornmentLayer != null)
 				{
 					foreach (IAdornmentLayerElement adornmentLayerElement in adornmentLayer.Elements)
 					{
-						zz8fz valueAdornment = adornmentLayerElement.Adornment as zz8fz;
+						IxreLixUIElement valueAdornment = adornmentLayerElement.Adornment as IxreLixUIElement;
 						if (valueAdornment != null)
-							newNamedPipeCache.Add(new PendingInsert() { Position = valueAdornment.zz90z._end, Value = valueAdornment.zz90z._value });
+							newNamedPipeCache.Add(new PendingInsert() { Position = valueAdornment._payload._end, Value = valueAdornment._payload._value });
 					}
 				}
 			}
@@ -622,15 +622,15 @@ namespace IxreLix
 			int addIndex = 0;
 			foreach (PendingInsert variable in newNamedPipeCache)
 			{
-				newCache = newCache.Insert(variable.Position + addIndex, zzcez.zz1af4zz("GTU1NRk.") + variable.Value + zzcez.zz1af4zz("GTc3N xk."));
+				newCache = newCache.Insert(variable.Position + addIndex, Protection.Decode("GTU1NRk.") + variable.Value + Protection.Decode("GTc3N xk."));
 				// Each insert shifts later positions by the value's length plus 10, the fixed
 				// length this code counts for the two markers.
 				addIndex += variable.Value.Length + 10;
 			}
 
 			// Check the pipe connection
-			if (!IxreLixPackage.zz7ez.QAPipe.IsConnected)
-				IxreLixPackage.zz7ez.QAPipe.Connect();
+			if (!IxreLixPackage.Instance.QAPipe.IsConnected)
+				IxreLixPackage.Instance.QAPipe.Connect();
 
 			// Only send when the line changed since the last update
 			if (_lastSentLine != _currentLine)
@@ -641,8 +641,8 @@ namespace IxreLix
 				byte[] lenBytes = BitConverter.GetBytes(newBytes.Length);
 
 				// Send it
-				IxreLixPackage.zz7ez.QAPipe.Write(lenBytes, 0, lenBytes.Length);
-				IxreLixPackage.zz7ez.QAPipe.Write(newBytes, 0, newBytes.Length);
+				IxreLixPackage.Instance.QAPipe.Write(lenBytes, 0, lenBytes.Length);
+				IxreLixPackage.Instance.QAPipe.Write(newBytes, 0, newBytes.Length);
 			}
 
 			_lastSentLine = _currentLine;
@@ -650,18 +650,18 @@ namespace IxreLix
 
 		public void OnExitBreakMode()
 		{
-			if (zz51z.zz54z) return;
+			if (IxreLixPackage.exception_encountered) return;
 			try
 			{
 				// The program is running
-				zze4z.zze8z(zzcez.zz1af4zz("SGc,cW JtO2te WmR G aF1eJycn"));
+				Logger.Write(Protection.Decode("SGc,cW JtO2te WmR G aF1eJycn"));
 				CancelEvaluation();
 				StartStaleTimer();
-				zze4z.zze8z(zzcez.zz1af4zz("SG c,cWJtO2teWmRGa F1eGV9iZ2JsYV5 dJw.."));
+				Logger.Write(Protection.Decode("SG c,cWJtO2teWmRGa F1eGV9iZ2JsYV5 dJw.."));
 			}
 			catch (Exception ex)
 			{
-				zz51z.zz67z(ex);
+				IxreLixPackage.ShowExceptionMsg(ex);
 			}
 		}
 
@@ -690,16 +690,16 @@ namespace IxreLix
 
 		private void OnStaleTimerTick(object sender, EventArgs e)
 		{
-			if (zz51z.zz54z) return;
+			if (IxreLixPackage.exception_encountered) return;
 			try
 			{
-				zze4z.zze8z(zzcez.zz1af4zz("T1plbl5NWmBgXmsnWG1iZ l5rWE 1iXGQ."));
+				Logger.Write(Protection.Decode("T1plbl5NWmBgXmsnWG1iZ l5rWE 1iXGQ."));
 				StopStaleTimer();
 
 				// Mark the values as stale and check again later
 				if (!_isStale)
 				{
-					zz99z(true);
+					SetStale(true);
 
 					StartStaleTimer();
 				}
@@ -710,7 +710,7 @@ namespace IxreLix
 			}
 			catch (Exception ex)
 			{
-				zz51z.zz67z(ex);
+				IxreLixPackage.ShowExceptionMsg(ex);
 			}
 		}
 
@@ -719,26 +719,26 @@ namespace IxreLix
 		/// parser is reset. Every other token goes through the parser, which may report backtrack
 		/// and overhang.
 		/// </summary>
-		private string ParseToken(zzb5z parser, int lineNumber, string token, string className, string nextToken, string nextClassName, out int backtrack, out int overhang)
+		private string ParseToken(ExpressionAccumulator parser, int lineNumber, string token, string className, string nextToken, string nextClassName, out int backtrack, out int overhang)
 		{
-			zzdbz zea = null;
-			if (_locals.TryGetValue(token, out zea) && zea.zzddz && lineNumber == zea.zzdez)
+			LocalVariable local = null;
+			if (_locals.TryGetValue(token, out local) && local.IsShown && lineNumber == local.Line)
 			{
 				backtrack = 0;
 				overhang = 0;
-				parser.zzc7z();
+				parser.Reset();
 
 				return token;
 			}
 			else
 			{
-				return parser.zzcbz(token, className, nextToken, nextClassName, out backtrack, out overhang);
+				return parser.ProcessToken(token, className, nextToken, nextClassName, out backtrack, out overhang);
 			}
 		}
 
 		private void BeginEvaluation(IDebugExpressionContext2 expressionContext)
 		{
-			zze4z.zze8z(zzcez.zz1af4zz("TG1aa21AXm1PWmVuXmxQaG tkXmsn"));
+			Logger.Write(Protection.Decode("TG1aa21AXm1PWmVuXmxQaG tkXmsn"));
 			_evaluation = new EvaluationState(expressionContext);
 			// Input priority keeps each slice behind user input, so the editor stays responsive
 			// while values load.
@@ -747,13 +747,13 @@ namespace IxreLix
 
 		private void CancelEvaluation()
 		{
-			zze4z.zze8z(zzcez.zz1af4zz("TG 1o aUBebU9aZW5eb F Boa2Reayc."));
+			Logger.Write(Protection.Decode("TG 1o aUBebU9aZW5eb F Boa2Reayc."));
 			_evaluation = null;
 		}
 
 		private void ContinueEvaluation()
 		{
-			if (zz51z.zz54z) return;
+			if (IxreLixPackage.exception_encountered) return;
 			try
 			{
 				if (_evaluation != null)
@@ -766,17 +766,17 @@ namespace IxreLix
 					_evaluationDepth++;
 					try
 					{
-						zze4z.zze8z(zzcez.zz1af4zz("S GdCXWVeGVxa Z WJnYB lAXm1PW m VuX mxQaG t kXmtFaGhpJw.."));
+						Logger.Write(Protection.Decode("S GdCXWVeGVxa Z WJnYB lAXm1PW m VuX mxQaG t kXmtFaGhpJw.."));
 						EvaluatePending();
 
 						// If we resolved every single value, we're done
 						if (_evaluation.Visited.Count == _cache.Count)
 						{
-							zze4z.zze8z(zzcez.zz1af4zz("SGdCXW VeGV xlXlprYmdgGXBoa 2ReaxlsbVptXic."));
+							Logger.Write(Protection.Decode("SGdCXW VeGV xlXlprYmdgGXBoa 2ReaxlsbVptXic."));
 							_evaluation = null;
 
 							// Start the timer that sends the annotated text
-							if (_dte.Globals.get_VariableExists(zzcez.zz1af4zz("Pm d ta2 J aZ0JnZWJ nXlB abVx hTV5sbUZoXV4.")) && !_warmingUp)
+							if (_dte.Globals.get_VariableExists(Protection.Decode("Pm d ta2 J aZ0JnZWJ nXlB abVx hTV5sbUZoXV4.")) && !_warmingUp)
 								_pipeTimer.Enabled = true;
 						}
 						else
@@ -795,7 +795,7 @@ namespace IxreLix
 			{
 				// Failure
 				_evaluation = null;
-				zz51z.zz67z(ex);
+				IxreLixPackage.ShowExceptionMsg(ex);
 			}
 		}
 
@@ -817,7 +817,7 @@ namespace IxreLix
 		private class EvaluationState
 		{
 			public IDebugExpressionContext2 Context;
-			public Dictionary<string, zz191z> Results = new Dictionary<string, zz191z>();
+			public Dictionary<string, WatchValue> Results = new Dictionary<string, WatchValue>();
 			public HashSet<int> DirtyLines = new HashSet<int>();
 
 			public HashSet<string> Visited = new HashSet<string>();
@@ -841,7 +841,7 @@ namespace IxreLix
 			Stopwatch timer = Stopwatch.StartNew();
 
 			// Resolve each value we haven't tried to resolve yet
-			foreach (KeyValuePair<string, zz195z> kvp in _cache)
+			foreach (KeyValuePair<string, WatchItem> kvp in _cache)
 			{
 				if (timer.ElapsedMilliseconds > 12)
 				{
@@ -851,14 +851,14 @@ namespace IxreLix
 				}
 
 				string expressionText = kvp.Key;
-				zz195z zea = kvp.Value;
+				WatchItem entry = kvp.Value;
 
 				if (!_evaluation.Visited.Contains(expressionText))
 				{
 					// The first pass refreshes known values, the later ones fill in the missing values
-					if (_evaluation.FirstPass && zea.value != "" || !_evaluation.FirstPass && zea.value == "")
+					if (_evaluation.FirstPass && entry.value != "" || !_evaluation.FirstPass && entry.value == "")
 					{
-						if (expressionText == zzcez.zz1af4zz("X Gta bGFYXmdta2JaZ 1h i Z 2ViZ15YcFptXGE."))
+						if (expressionText == Protection.Decode("X Gta bGFYXmdta2JaZ 1h i Z 2ViZ15YcFptXGE."))
 						{
 							int zero = 0;
 							int one = 1;
@@ -869,12 +869,12 @@ namespace IxreLix
 						_evaluation.Visited.Add(expressionText);
 
 						// Don't examine it if it's currently being assigned too
-						if (zea.zz19bz && _currentLine < zea.zz199z || !zea.zz19bz && _currentLine <= zea.zz199z)
+						if (entry.evaluateOnFirstLine && _currentLine < entry.lineNumber || !entry.evaluateOnFirstLine && _currentLine <= entry.lineNumber)
 						{
-							if (_locals.ContainsKey(zea.zz196z))
+							if (_locals.ContainsKey(entry.prefix))
 							{
 								// Cache it as empty so it isn't recomputed each time
-								_evaluation.Results[expressionText] = new zz191z("", "", "");
+								_evaluation.Results[expressionText] = new WatchValue("", "", "");
 								continue;
 							}
 						}
@@ -889,7 +889,7 @@ namespace IxreLix
 						// applied only when the member name is accepted, the separator is
 						// recognised and the object evaluates to a usable type and value. If no
 						// rule gives a value, the entry is skipped.
-						if (expressionText.EndsWith(zzcez.zz1af4zz("ISI.")))
+						if (expressionText.EndsWith(Protection.Decode("ISI.")))
 						{
 							// Find the start of the last identifier
 							int i = expressionText.Length - 3;
@@ -903,7 +903,7 @@ namespace IxreLix
 							int iPlusOne = i + 1;
 							string ident = expressionText.Substring(iPlusOne, expressionText.Length - i - 3);
 
-							if (zz148z.zz186z(ident))
+							if (Settings.IsAccessor(ident))
 							{
 								// Jump over the period or arrow
 								while (i >= 0 && (expressionText[i] == '.' || expressionText[i] == '-' || expressionText[i] == '>'))
@@ -914,7 +914,7 @@ namespace IxreLix
 								int iPlusZero = i + 1;
 								string periodOrArrow = expressionText.Substring(iPlusZero, iPlusOne - iPlusZero);
 
-								if (periodOrArrow == zzcez.zz1af4zz("J w..") || periodOrArrow == zzcez.zz1af4zz("Jjc."))
+								if (periodOrArrow == Protection.Decode("J w..") || periodOrArrow == Protection.Decode("Jjc."))
 								{
 									string objectText = expressionText.Substring(0, iPlusZero);
 
@@ -924,10 +924,10 @@ namespace IxreLix
 									if (_evaluation.Context.ParseText(objectText, enum_PARSEFLAGS.PARSE_EXPRESSION, 10, out expression, out error, out errorIndex) == 0)
 									{
 										IDebugProperty2 property = null;
-										if (expression.EvaluateSync(zz1dcz.zz1e9z, 500, null, out property) == 0)
+										if (expression.EvaluateSync(Helpers.EvalFlags, 500, null, out property) == 0)
 										{
 											DEBUG_PROPERTY_INFO[] propertyInfo = new DEBUG_PROPERTY_INFO[1];
-											if (property.GetPropertyInfo(enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_TYPE | enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_VALUE, 10, 250, null, 0, propertyInfo) == 0 && propertyInfo[0].bstrType != null && propertyInfo[0].bstrType != "" && propertyInfo[0].bstrValue != null && propertyInfo[0].bstrValue != zzcez.zz1af4zz("Z25lZQ..") && propertyInfo[0].bstrValue != zzcez.zz1af4zz("R2htY WJ nYA.."))
+											if (property.GetPropertyInfo(enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_TYPE | enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_VALUE, 10, 250, null, 0, propertyInfo) == 0 && propertyInfo[0].bstrType != null && propertyInfo[0].bstrType != "" && propertyInfo[0].bstrValue != null && propertyInfo[0].bstrValue != Protection.Decode("Z25lZQ..") && propertyInfo[0].bstrValue != Protection.Decode("R2htY WJ nYA.."))
 												ApplyRule(objectText, ident, propertyInfo, ref value, ref fullValue);
 										}
 									}
@@ -948,7 +948,7 @@ namespace IxreLix
 							uint errorIndex;
 							if (_evaluation.Context.ParseText(text, enum_PARSEFLAGS.PARSE_EXPRESSION, 10, out expression, out error, out errorIndex) != 0)
 							{
-								zze4z.zze8z(string.Format(zzcez.zz1af4zz("P1piZ V5dGW1 oGWl a a2xeGV5xa WtebGx iaG cZdCl2Jw.."), text));
+								Logger.Write(string.Format(Protection.Decode("P1piZ V5dGW1 oGWl a a2xeGV5xa WtebGx iaG cZdCl2Jw.."), text));
 
 								continue;
 							}
@@ -958,14 +958,14 @@ namespace IxreLix
 
 						// Only a changed value is queued, so an unchanged value does not cause the
 						// line to be repainted.
-						if (fullValue != zea.zz192z)
+						if (fullValue != entry.formattedValue)
 						{
-							_evaluation.Results[expressionText] = new zz191z(value, fullValue, type);
-							zze4z.zze8z(string.Format(zzcez.zz1af4zz("R 15wGW 9aZW5eGV 9oaxl0K XYZIXQqd iUZdCt2IjMZdCx 2GWhnGXQt d h llYm debBkhdC52ZmwiJwM."), expressionText, type, typeFlags.ToString(zzcez.zz1af4zz("c Q..")), value, zea.zz198z.Count, valueTimer.ElapsedMilliseconds));
+							_evaluation.Results[expressionText] = new WatchValue(value, fullValue, type);
+							Logger.Write(string.Format(Protection.Decode("R 15wGW 9aZW5eGV 9oaxl0K XYZIXQqd iUZdCt2IjMZdCx 2GWhnGXQt d h llYm debBkhdC52ZmwiJwM."), expressionText, type, typeFlags.ToString(Protection.Decode("c Q..")), value, entry.lineNumbers.Count, valueTimer.ElapsedMilliseconds));
 						}
 						else
 						{
-							zze4z.zze8z(string.Format(zzcez.zz1af4zz("TFpmXhlv W mV uXhlfaGsZdCl2 Mxl0Kn Y ZaGc ZdCt2 G WViZ15sG SF0LHZmbCInAw.."), expressionText, value, zea.zz198z.Count, valueTimer.ElapsedMilliseconds));
+							Logger.Write(string.Format(Protection.Decode("TFpmXhlv W mV uXhlfaGsZdCl2 Mxl0Kn Y ZaGc ZdCt2 G WViZ15sG SF0LHZmbCInAw.."), expressionText, value, entry.lineNumbers.Count, valueTimer.ElapsedMilliseconds));
 						}
 					}
 				}
@@ -977,24 +977,24 @@ namespace IxreLix
 				_evaluation.FirstPass = false;
 				_evaluation.LastFlush = DateTime.Now;
 
-				zz11cz.Instance.zz139z(_evaluation.Results);
+				ListManager.Instance.UpdateValues(_evaluation.Results);
 
-				foreach (KeyValuePair<string, zz191z> kvp in _evaluation.Results)
+				foreach (KeyValuePair<string, WatchValue> kvp in _evaluation.Results)
 				{
 					string key = kvp.Key;
 					string value = kvp.Value.value;
-					string fullValue = kvp.Value.zz192z;
+					string fullValue = kvp.Value.formattedValue;
 					string type = kvp.Value.type;
 
-					zz195z zea = _cache[key];
-					zea.value = value;
-					zea.zz192z = fullValue;
-					zea.type = type;
-					zea.zz197z = DateTime.Now;
+					WatchItem entry = _cache[key];
+					entry.value = value;
+					entry.formattedValue = fullValue;
+					entry.type = type;
+					entry.lastUpdated = DateTime.Now;
 
 					// Every line where a changed expression appears gets a TagsChanged event, so
 					// GetTags runs again for it.
-					_evaluation.DirtyLines.UnionWith(zea.zz198z);
+					_evaluation.DirtyLines.UnionWith(entry.lineNumbers);
 				}
 				_evaluation.Results.Clear();
 
@@ -1009,7 +1009,7 @@ namespace IxreLix
 						int start = textLine.Start.Position;
 						int end = textLine.End.Position;
 						SnapshotSpan span = new SnapshotSpan(textSnapshot, start, end - start);
-						zze4z.zze8z(string.Format(zzcez.zz1af4zz("P2JrYmd gGU1aYGw8YVpn YF5 dGV9oa x llYmde GXQpdicD"), lineNumber));
+						Logger.Write(string.Format(Protection.Decode("P2JrYmd gGU1aYGw8YVpn YF5 dGV9oa x llYmde GXQpdicD"), lineNumber));
 						handleTagsChanged(this, new SnapshotSpanEventArgs(span));
 					}
 					_evaluation.DirtyLines.Clear();
@@ -1021,20 +1021,20 @@ namespace IxreLix
 		/// On a rule match, empty strings are replaced with a fixed placeholder, so an empty result
 		/// is not taken to mean no value.
 		/// </summary>
-		private zz1dcz.zz1ddz ApplyRule(string objectExpression, string accessor, DEBUG_PROPERTY_INFO[] info, ref string value, ref string fullValue)
+		private Helpers.RuleResult ApplyRule(string objectExpression, string accessor, DEBUG_PROPERTY_INFO[] info, ref string value, ref string fullValue)
 		{
-			zz1dcz.zz1ddz result = zz1dcz.zz1f3z(objectExpression, info[0].bstrType, accessor, _evaluation.Context, ref value, true, ref fullValue);
-			if (result == zz1dcz.zz1ddz.RuleFound)
+			Helpers.RuleResult result = Helpers.ApplyRule(objectExpression, info[0].bstrType, accessor, _evaluation.Context, ref value, true, ref fullValue);
+			if (result == Helpers.RuleResult.RuleFound)
 			{
 				// Normalize
 				if (value == "")
 				{
-					value = zzcez.zz1af4zz("Gxs.");
+					value = Protection.Decode("Gxs.");
 				}
 
 				if (fullValue == "")
 				{
-					fullValue = zzcez.zz1af4zz("Gxs.");
+					fullValue = Protection.Decode("Gxs.");
 				}
 			}
 			return result;
@@ -1042,10 +1042,10 @@ namespace IxreLix
 
 		public void RemoveAllTags()
 		{
-			if (zz51z.zz54z) return;
+			if (IxreLixPackage.exception_encountered) return;
 			try
 			{
-				zze4z.zze8z(zzcez.zz1af4zz("S15 maG9eOmVlTVpgbCcnJw.."));
+				Logger.Write(Protection.Decode("S15 maG9eOmVlTVpgbCcnJw.."));
 
 				// Cancel an outstanding operation
 				CancelEvaluation();
@@ -1074,14 +1074,14 @@ namespace IxreLix
 				}
 
 				// Drop from the window as well
-				zz11cz.Instance.zz13bz();
+				ListManager.Instance.RemoveAll();
 				StopStaleTimer();
 
-				zze4z.zze8z(zzcez.zz1af4zz("S 15maG9eOmVlTVpgbBlfYmd i bGFeXSc."));
+				Logger.Write(Protection.Decode("S 15maG9eOmVlTVpgbBlfYmd i bGFeXSc."));
 			}
 			catch (Exception ex)
 			{
-				zz51z.zz67z(ex);
+				IxreLixPackage.ShowExceptionMsg(ex);
 			}
 		}
 
@@ -1095,53 +1095,53 @@ namespace IxreLix
 
 		IEnumerable<ITagSpan<ValueTag>> ITagger<ValueTag>.GetTags(NormalizedSnapshotSpanCollection spans)
 		{
-			if (_currentLine == -1 || _scopeStart == -1 || zz51z.zz54z)
+			if (_currentLine == -1 || _scopeStart == -1 || IxreLixPackage.exception_encountered)
 				yield break;
 
-			zze4z.zze8z(zzcez.zz1af4zz("QF5tTVpgbCcnJ w.."));
+			Logger.Write(Protection.Decode("QF5tTVpgbCcnJ w.."));
 
 			// Run through all the spans being asked here and return any tokens that we have values for
-			zzb5z parser = new zzb5z();
+			ExpressionAccumulator parser = new ExpressionAccumulator();
 			foreach (SnapshotSpan span in spans)
 			{
 				string text = null;
 				ITextSnapshotLine current = span.Start.GetContainingLine();
 				int lineNumber = current.LineNumber;
 
-				zze4z.zze8z(string.Format(zzcez.zz1af4zz("QF5tTVpgbCU Z ZWJnXhl0KXYnAw.."), lineNumber));
+				Logger.Write(string.Format(Protection.Decode("QF5tTVpgbCU Z ZWJnXhl0KXYnAw.."), lineNumber));
 
 				// The end of the scope is exclusive, which matches the scan.
 				if (lineNumber >= _scopeStart && lineNumber < _scopeEnd)
 				{
-					zzd5z lineDocument = new zzd5z(current, _classifier, _buffer.ContentType.ToString());
+					LineTokenizer lineDocument = new LineTokenizer(current, _classifier, _buffer.ContentType.ToString());
 
 					// Violate encapsulation to iterate token state for this line
-					for (int i = 0; i < lineDocument.zzd6z; i++)
+					for (int i = 0; i < lineDocument.Count; i++)
 					{
 						TagSpan<ValueTag> result = null;
 						try
 						{
 							SnapshotPoint start;
 							SnapshotPoint end;
-							string s3;
+							string token;
 							string className;
-							string s2;
+							string nextToken;
 							string className2;
-							lineDocument.zzd8z(i, out start, out end, out s3, out className, out s2, out className2);
+							lineDocument.GetToken(i, out start, out end, out token, out className, out nextToken, out className2);
 
 							int backtrack;
 							int overhang;
-							string s4 = ParseToken(parser, lineNumber, s3, className, s2, className2, out backtrack, out overhang);
+							string expression = ParseToken(parser, lineNumber, token, className, nextToken, className2, out backtrack, out overhang);
 
 							// Got one
-							if (s4 != string.Empty)
+							if (expression != string.Empty)
 							{
 								if (backtrack != 0)
 								{
 									// Backup the parser
 									i -= backtrack;
 
-									lineDocument.zzd8z(i, out start, out end, out s3, out className, out s2, out className2);
+									lineDocument.GetToken(i, out start, out end, out token, out className, out nextToken, out className2);
 								}
 
 								// Back off the presentation as well
@@ -1154,8 +1154,8 @@ namespace IxreLix
 								// that room to line up.
 								int sizeFollowedBySpaces = 0;
 
-								zz195z cacheitem;
-								if (_cache.TryGetValue(s4, out cacheitem) && cacheitem.value != "")
+								WatchItem cacheitem;
+								if (_cache.TryGetValue(expression, out cacheitem) && cacheitem.value != "")
 								{
 									// The left-over spaces can be used to line up the value.
 									if (text == null)
@@ -1163,9 +1163,9 @@ namespace IxreLix
 										text = span.GetText();
 									}
 
-									if (i < lineDocument.zzd6z - 1)
+									if (i < lineDocument.Count - 1)
 									{
-										SnapshotPoint next = lineDocument.zzd9z(i + 1);
+										SnapshotPoint next = lineDocument.GetTokenStart(i + 1);
 
 										for (int j = (int)end; j < (int)next; j++)
 										{
@@ -1176,35 +1176,35 @@ namespace IxreLix
 										}
 									}
 								}
-								else if (cacheitem != null && s4.EndsWith(zzcez.zz1af4zz("ISI.")) && _cache.TryGetValue(cacheitem.zz196z, out cacheitem) && cacheitem.value != "")
+								else if (cacheitem != null && expression.EndsWith(Protection.Decode("ISI.")) && _cache.TryGetValue(cacheitem.prefix, out cacheitem) && cacheitem.value != "")
 								{
-									start = start.Subtract(s4.Length - zzcez.zz1af4zz("ISI.").Length);
-									end = start.Add(cacheitem.zz196z.Length);
-									s4 = cacheitem.zz196z;
+									start = start.Subtract(expression.Length - Protection.Decode("ISI.").Length);
+									end = start.Add(cacheitem.prefix.Length);
+									expression = cacheitem.prefix;
 								}
 
 								// Got a result, make a tagspan for it
 								if (cacheitem != null && cacheitem.value != "")
 								{
 									string resultText = cacheitem.value;
-									resultText = zz1d8z(resultText, cacheitem.type);
+									resultText = GetDisplayText(resultText, cacheitem.type);
 									// The tag is one character wide, placed at the end of the
 									// token. The full range goes in the payload.
 									SnapshotSpan resultSpan = new SnapshotSpan(end, 1);
-									ValueTagPayload valueTagPayload = new ValueTagPayload(s4, resultText, cacheitem.zz192z, cacheitem.type, sizeFollowedBySpaces, (int)start, (int)end);
+									ValueTagPayload valueTagPayload = new ValueTagPayload(expression, resultText, cacheitem.formattedValue, cacheitem.type, sizeFollowedBySpaces, (int)start, (int)end);
 
 									result = new TagSpan<ValueTag>(resultSpan, new ValueTag(valueTagPayload));
 
 									// Copies the assignment flag from the scan, which changes the
 									// first-line check during later evaluation from "at or before"
 									// to "before".
-									cacheitem.zz19bz = cacheitem.zz19az;
+									cacheitem.evaluateOnFirstLine = cacheitem.firstLineMatched;
 								}
 							}
 						}
 						catch (Exception ex)
 						{
-							zz51z.zz67z(ex);
+							IxreLixPackage.ShowExceptionMsg(ex);
 
 							// This could be an exception thrown from the debugger - so stop here
 							yield break;
@@ -1218,7 +1218,7 @@ namespace IxreLix
 				}
 			}
 
-			zze4z.zze8z(zzcez.zz1af4zz("QF5t TVpgb B lfY mdibGFeXSc."));
+			Logger.Write(Protection.Decode("QF5t TVpgb B lfY mdibGFeXSc."));
 		}
 
 		/// <summary>
@@ -1234,7 +1234,7 @@ namespace IxreLix
 			try
 			{
 				IDebugProperty2 property = null;
-				if (expression.EvaluateSync(zz1dcz.zz1e9z, 500, null, out property) != 0)
+				if (expression.EvaluateSync(Helpers.EvalFlags, 500, null, out property) != 0)
 					return "";
 
 				DEBUG_PROPERTY_INFO[] info = new DEBUG_PROPERTY_INFO[1];
@@ -1247,17 +1247,17 @@ namespace IxreLix
 				bool useValue = info[0].bstrType != null && info[0].bstrType.Length > 0 && ((long)info[0].dwAttrib & ExcludeTypes) == 0;
 				if (useValue)
 				{
-					type = zz1dcz.zz1f1z(info[0].bstrType);
-					if (zz1dcz.zz1f2z(info) && new Regex(zzcez.zz1af4zz("Vy lxKSR VWw..")).Match(info[0].bstrValue.Replace(zzcez.zz1af4zz("WQ.."), "")).Success)
+					type = Helpers.CleanType(info[0].bstrType);
+					if (Helpers.HasTypeSuffix(info) && new Regex(Protection.Decode("Vy lxKSR VWw..")).Match(info[0].bstrValue.Replace(Protection.Decode("WQ.."), "")).Success)
 					{
-						fullValue = result = zzcez.zz1af4zz("Z25l ZQ..");
+						fullValue = result = Protection.Decode("Z25l ZQ..");
 						useValue = false;
 					}
 				}
 
-				if (useValue && result != zzcez.zz1af4zz("Z 25lZQ..") && info[0].bstrValue != zzcez.zz1af4zz("Z25lZQ..") && info[0].bstrValue != zzcez.zz1af4zz("R2htYWJnYA.."))
+				if (useValue && result != Protection.Decode("Z 25lZQ..") && info[0].bstrValue != Protection.Decode("Z25lZQ..") && info[0].bstrValue != Protection.Decode("R2htYWJnYA.."))
 				{
-					useValue = ApplyRule(identifier, "", info, ref result, ref fullValue) == zz1dcz.zz1ddz.RuleNotFound;
+					useValue = ApplyRule(identifier, "", info, ref result, ref fullValue) == Helpers.RuleResult.RuleNotFound;
 					ruleApplied = !useValue;
 				}
 
@@ -1268,14 +1268,14 @@ namespace IxreLix
 					if (!match.Success)
 					{
 						fullValue = result = info[0].bstrValue;
-						type = zz1dcz.zz1f1z(info[0].bstrType);
-						zz1dcz.zz1f5z(property, info, ref result, ref fullValue);
+						type = Helpers.CleanType(info[0].bstrType);
+						Helpers.GetRawString(property, info, ref result, ref fullValue);
 					}
-					else if (match.Groups[1].Success && zz148z.zz14dz)
+					else if (match.Groups[1].Success && Settings.showRawPointers)
 					{
 						fullValue = info[0].bstrValue;
 						result = match.Groups[1].Value.Trim();
-						type = zz1dcz.zz1f1z(info[0].bstrType);
+						type = Helpers.CleanType(info[0].bstrType);
 					}
 				}
 			}
@@ -1284,9 +1284,9 @@ namespace IxreLix
 			}
 
 			// A value that only repeats the type name says nothing
-			string compactValue = result.Replace(zzcez.zz1af4zz("GQ.."), "");
-			string compactType = TypeSpacingPattern.Replace(type.Replace(zzcez.zz1af4zz("GQ.."), ""), zzcez.zz1af4zz("H So."));
-			if (compactValue == zzcez.zz1af4zz("dA..") + compactType + zzcez.zz1af4zz("dg.."))
+			string compactValue = result.Replace(Protection.Decode("GQ.."), "");
+			string compactType = TypeSpacingPattern.Replace(type.Replace(Protection.Decode("GQ.."), ""), Protection.Decode("H So."));
+			if (compactValue == Protection.Decode("dA..") + compactType + Protection.Decode("dg.."))
 				result = "";
 
 			int lastDot = identifier.LastIndexOf('.');
@@ -1305,50 +1305,50 @@ namespace IxreLix
 				result = AddressPattern.Replace(result, "");
 			result = SuffixPattern.Replace(result, "");
 			if (!ruleApplied)
-				result = PointerPattern.Replace(result, zzcez.zz1af4zz("KXE d Kg.."));
+				result = PointerPattern.Replace(result, Protection.Decode("KXE d Kg.."));
 
-			string selfPattern = zzcez.zz1af4zz("IVd1GiI hV Fomc z omUykmMlh WJDMzIjg.") + Regex.Escape(identifier) + zzcez.zz1af4zz("VSE.");
+			string selfPattern = Protection.Decode("IVd1GiI hV Fomc z omUykmMlh WJDMzIjg.") + Regex.Escape(identifier) + Protection.Decode("VSE.");
 			if (new Regex(selfPattern).Match(result).Success)
 				result = "";
 
-			result = new Regex(zzcez.zz1af4zz("V w..") + Regex.Escape(identifier) + zzcez.zz1af4zz("GTh VISFVXSQ iVSId")).Replace(result, zzcez.zz1af4zz("HSo."));
+			result = new Regex(Protection.Decode("V w..") + Regex.Escape(identifier) + Protection.Decode("GTh VISFVXSQ iVSId")).Replace(result, Protection.Decode("HSo."));
 
 			int quote = result.IndexOf('"');
 			int brace = result.IndexOf('{');
 			// The brace rewrite runs once, and only when the brace comes before any quote, so
 			// braces inside string values stay as they are.
 			if (brace >= 0 && (quote == -1 || quote > brace))
-				result = BracePattern.Replace(result, zzcez.zz1af4zz("d B0 qdg.."), 1);
+				result = BracePattern.Replace(result, Protection.Decode("d B0 qdg.."), 1);
 
-			result = result.Replace(zzcez.zz1af4zz("Ag.."), zzcez.zz1af4zz("VW0."));
-			result = result.Replace(zzcez.zz1af4zz("Bg.."), "").Replace(zzcez.zz1af4zz("Aw.."), zzcez.zz1af4zz("VWc."));
+			result = result.Replace(Protection.Decode("Ag.."), Protection.Decode("VW0."));
+			result = result.Replace(Protection.Decode("Bg.."), "").Replace(Protection.Decode("Aw.."), Protection.Decode("VWc."));
 			return result;
 		}
 
 		/// <summary>
 		/// Formats a value for inline display. Trailing zeros after the decimal separator are
-		/// removed, and anything longer than zz148z.zz150z is shortened.
+		/// removed, and anything longer than Settings.maxWidth is shortened.
 		/// </summary>
-		internal static string zz1d8z(string value, string type)
+		internal static string GetDisplayText(string value, string type)
 		{
-			value = zz1dcz.zz151z(value, type, zz148z.zz151z, zz148z.zz152z);
+			value = Helpers.FormatValue(value, type, Settings.limitDecimals, Settings.limitDecimalsTo);
 
 			// Special case for floating point numbers - trim trailing zeros
-			Match numberMatch = zz1dcz.zz1e5z.Match(value);
+			Match numberMatch = Helpers.ValueRegex.Match(value);
 			// Thousands separators are present when the first captured group starts after the
 			// beginning of the value.
 			bool thousandsSeperators = numberMatch.Success && numberMatch.Groups.Count >= 2 && numberMatch.Groups[1].Index > 0;
-			if (numberMatch.Success && !thousandsSeperators && value.EndsWith(zzcez.zz1af4zz("KQ..")))
+			if (numberMatch.Success && !thousandsSeperators && value.EndsWith(Protection.Decode("KQ..")))
 			{
 				if (value.IndexOf(NumberFormat.NumberDecimalSeparator) != -1)
 				{
 					value = value.TrimEnd(new char[] { '0' });
 					if (value.EndsWith(NumberFormat.NumberDecimalSeparator))
-						value += zzcez.zz1af4zz("KQ..");
+						value += Protection.Decode("KQ..");
 				}
 			}
 
-			if (value.Length > zz148z.zz150z)
+			if (value.Length > Settings.maxWidth)
 			{
 				if (numberMatch.Success)
 				{
@@ -1361,30 +1361,30 @@ namespace IxreLix
 						int exponentLength = value.Length - exponentStart;
 
 						// General number of chacaters to get decent clipping, plus clipping marks
-						string baseNumber = value.Substring(0, zz148z.zz150z - exponentLength - 2);
+						string baseNumber = value.Substring(0, Settings.maxWidth - exponentLength - 2);
 
 						// Get the exponent (with comma marks)
 						string exponent = value.Substring(exponentStart);
 
-						return baseNumber + zzcez.zz1af4zz("Jycn") + exponent;
+						return baseNumber + Protection.Decode("Jycn") + exponent;
 					}
 					else
 					{
 						// Still have to clip it
-						return value.Substring(0, zz148z.zz150z) + zzcez.zz1af4zz("Jycn");
+						return value.Substring(0, Settings.maxWidth) + Protection.Decode("Jycn");
 					}
 				}
 
 				Match shortStringMatch = ShortStringPattern.Match(value);
 				if (shortStringMatch.Success)
-					value = zzcez.zz1af4zz("dA..") + shortStringMatch.Groups[1].Value + zzcez.zz1af4zz("dg..");
+					value = Protection.Decode("dA..") + shortStringMatch.Groups[1].Value + Protection.Decode("dg..");
 
 				// Truncate value for display as this is clearly too long
-				if (value.Length > zz148z.zz150z)
+				if (value.Length > Settings.maxWidth)
 				{
 					// Keeps both ends around the marker. With a limit of 40, that is the first 19
 					// and the last 19 characters.
-					return value.Substring(0, zz148z.zz150z / 2 - 1) + zzcez.zz1af4zz("Jycn") + value.Substring(value.Length - zz148z.zz150z / 2 + 1);
+					return value.Substring(0, Settings.maxWidth / 2 - 1) + Protection.Decode("Jycn") + value.Substring(value.Length - Settings.maxWidth / 2 + 1);
 				}
 			}
 
