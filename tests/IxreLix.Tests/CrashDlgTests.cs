@@ -9,7 +9,7 @@ using static IxreLix.Tests.TestSupport;
 namespace IxreLix.Tests
 {
 	/// <summary>
-	/// Job 8: the crash report. The dialog runs on its own STA thread; the tests drive it there and
+	/// The crash report. The dialog runs on its own STA thread; the tests drive it there and
 	/// close the message boxes it opens.
 	/// </summary>
 	public class CrashDlgTests : IDisposable

@@ -4,7 +4,7 @@ using Xunit;
 namespace IxreLix.Tests
 {
 	/// <summary>
-	/// Job 4: display rules per type, looked up in Settings and applied by Helpers.ApplyRule through
+	/// Display rules per type, looked up in Settings and applied by Helpers.ApplyRule through
 	/// FormatStringEvaluator.
 	/// </summary>
 	public class DisplayRuleTests

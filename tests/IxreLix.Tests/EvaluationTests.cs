@@ -6,7 +6,7 @@ using Xunit;
 namespace IxreLix.Tests
 {
 	/// <summary>
-	/// Job 3: evaluating an expression and the text that shows its value.
+	/// Evaluating an expression and the text that shows its value.
 	/// </summary>
 	public class EvaluationTests
 	{

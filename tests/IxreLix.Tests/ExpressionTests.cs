@@ -4,7 +4,7 @@ using static IxreLix.Tests.TestSupport;
 namespace IxreLix.Tests
 {
 	/// <summary>
-	/// Job 1: the expressions of a line, from LineTokenizer and ExpressionAccumulator.
+	/// The expressions of a line, from LineTokenizer and ExpressionAccumulator.
 	/// </summary>
 	public class ExpressionTests
 	{

@@ -5,7 +5,7 @@ using Xunit;
 namespace IxreLix.Tests
 {
 	/// <summary>
-	/// Job 2: the range of the current function, from FunctionStructure and the native parser.
+	/// The range of the current function, from FunctionStructure and the native parser.
 	/// </summary>
 	public class FunctionStructureTests
 	{

@@ -4,7 +4,7 @@ using Xunit;
 namespace IxreLix.Tests
 {
 	/// <summary>
-	/// Job 7: the debug log.
+	/// The debug log.
 	/// </summary>
 	public class LoggerTests
 	{

@@ -8,7 +8,7 @@ using static IxreLix.Tests.TestSupport;
 namespace IxreLix.Tests
 {
 	/// <summary>
-	/// Job 5: the settings tables and the settings file. The file's licence check cannot pass here
+	/// The settings tables and the settings file. The file's licence check cannot pass here
 	/// (its key is a resource under a hidden name), so Save and Load end in the code's own error
 	/// box, which the tests close.
 	/// </summary>

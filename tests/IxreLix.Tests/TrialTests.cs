@@ -8,7 +8,7 @@ using static IxreLix.Tests.TestSupport;
 namespace IxreLix.Tests
 {
 	/// <summary>
-	/// Job 6: the trial, counted in the registry (Mono keeps it under the temporary $HOME).
+	/// The trial, counted in the registry (Mono keeps it under the temporary $HOME).
 	/// </summary>
 	public class TrialTests
 	{
