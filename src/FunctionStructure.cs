@@ -24,11 +24,11 @@ namespace IxreLix
 					// parsing. Pairs with an empty search text are skipped.
 					List<List<string>> replacements = Settings.FilterRows(Settings.substitutions, 2, 0);
 
-					replacements.Add(new List<string>(new List<string> { "$Invoke(", "" }));
-					replacements.Add(new List<string>(new List<string> { "$(", "" }));
-					replacements.Add(new List<string>(new List<string> { "$OrigObjsOrError", "" }));
-					replacements.Add(new List<string>(new List<string> { "lambda", "" }));
-					replacements.Add(new List<string>(new List<string> { "lambda", "" }));
+					replacements.Add(new List<string> { "$Invoke(", "" });
+					replacements.Add(new List<string> { "$(", "" });
+					replacements.Add(new List<string> { "$OrigObjsOrError", "" });
+					replacements.Add(new List<string> { "lambda", "" });
+					replacements.Add(new List<string> { "lambda", "" });
 
 					foreach (List<string> pair in replacements)
 					{

@@ -5,6 +5,7 @@ using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Forms;
+using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.Debugger.Interop;
@@ -133,7 +134,7 @@ namespace IxreLix
 			if (limitDecimals)
 				if (myType == Protection.Decode("X2VoWm0.") || myType == Protection.Decode("XWhuW2Ve"))
 				{
-					var d = 0.0;
+					double d;
 					if (double.TryParse(value, out d))
 						if (d < 1 || value.IndexOfAny(new char[]{'e', 'E'}) == -1)
 					{
@@ -241,21 +242,21 @@ namespace IxreLix
 		
 		internal static bool Evaluate(IDebugExpressionContext2 expressionContext, string expression, ref IDebugProperty2 debugProperty, ref DEBUG_PROPERTY_INFO[] info)
 		{
-			var error = null as string;
-			var errorCode = (uint)0;
-			var expr = null as IDebugExpression2;
+			string error;
+			uint errorCode;
+			IDebugExpression2 expr;
 			// Radix 10, then a 500 ms evaluation timeout and 250 ms for property info. True only
 			// when every step succeeds and the value string is non-empty.
-			if (expressionContext.ParseText(expression, enum_PARSEFLAGS.PARSE_EXPRESSION, (uint)10, out expr, out error, out errorCode) == 0)
+			if (expressionContext.ParseText(expression, enum_PARSEFLAGS.PARSE_EXPRESSION, 10, out expr, out error, out errorCode) == VSConstants.S_OK)
 			{
 				debugProperty = null;
-				if (expr.EvaluateSync(EvalFlags, 500, null, out debugProperty) == 0)
+				if (expr.EvaluateSync(EvalFlags, 500, null, out debugProperty) == VSConstants.S_OK)
 				{
 					info = new DEBUG_PROPERTY_INFO[1];
 					if (debugProperty.GetPropertyInfo(enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_TYPE
 						| enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_VALUE
 						| enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_ATTRIB
-						| enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_VALUE_AUTOEXPAND, 10, 250, null, 0, info) == 0)
+						| enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_VALUE_AUTOEXPAND, 10, 250, null, 0, info) == VSConstants.S_OK)
 						if (info[0].bstrValue != null && info[0].bstrValue != "")
 					{
 						return true;
@@ -266,22 +267,19 @@ namespace IxreLix
 		}
 		
 		
-		const long RawStringAttribute = 0x4000L;
-		
-		
 		internal static bool GetRawString(IDebugProperty2 debugProperty, DEBUG_PROPERTY_INFO[] info, ref string value, ref string fullValue)
 		{
 			// Only properties carrying the raw string attribute bit are read; otherwise value and
 			// fullValue are left as they were and false is returned.
-			if (((long)info[0].dwAttrib & RawStringAttribute) != 0)
+			if ((info[0].dwAttrib & enum_DBG_ATTRIB_FLAGS.DBG_ATTRIB_VALUE_RAW_STRING) != 0)
 			{
 				var dbgProp3 = debugProperty as IDebugProperty3;
-				var strLength = (uint)0;
-				if (dbgProp3 != null && dbgProp3.GetStringCharLength(out strLength) == 0)
+				uint strLength;
+				if (dbgProp3 != null && dbgProp3.GetStringCharLength(out strLength) == VSConstants.S_OK)
 				{
 					var strChars = new ushort[strLength];
-					var actualLength = (uint)0;
-					if (dbgProp3.GetStringChars(strLength, strChars, out actualLength) == 0)
+					uint actualLength;
+					if (dbgProp3.GetStringChars(strLength, strChars, out actualLength) == VSConstants.S_OK)
 					{
 						var nPrefix = "";
 						if (HasTypeSuffix(info))
@@ -370,7 +368,7 @@ namespace IxreLix
 			//center it in Visual Studio
 			Window window = GetMainWindow();
 			RECT anchor = new RECT();
-			if (window != null && GetWindowRect((IntPtr)GetDte().MainWindow.HWnd, out anchor))
+			if (window != null && GetWindowRect(GetDte().MainWindow.HWnd, out anchor))
 				dialog.Location = new System.Drawing.Point(anchor.Left + anchor.Width / 2 - dialog.Width / 2,	anchor.Top + anchor.Height / 2 - dialog.Height / 2);
 		}
 		
@@ -397,7 +395,7 @@ namespace IxreLix
 		
 		public static Window GetMainWindow()
 		{
-			var hwnd = (IntPtr)GetDte().MainWindow.HWnd;
+			var hwnd = GetDte().MainWindow.HWnd;
 			var source = System.Windows.Interop.HwndSource.FromHwnd(hwnd);
 			return (Window)source.RootVisual;
 		}

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Classification;
 using Microsoft.VisualStudio.Text.Tagging;
@@ -921,13 +922,13 @@ namespace IxreLix
 									IDebugExpression2 expression;
 									string error;
 									uint errorIndex;
-									if (_evaluation.Context.ParseText(objectText, enum_PARSEFLAGS.PARSE_EXPRESSION, 10, out expression, out error, out errorIndex) == 0)
+									if (_evaluation.Context.ParseText(objectText, enum_PARSEFLAGS.PARSE_EXPRESSION, 10, out expression, out error, out errorIndex) == VSConstants.S_OK)
 									{
 										IDebugProperty2 property = null;
-										if (expression.EvaluateSync(Helpers.EvalFlags, 500, null, out property) == 0)
+										if (expression.EvaluateSync(Helpers.EvalFlags, 500, null, out property) == VSConstants.S_OK)
 										{
 											DEBUG_PROPERTY_INFO[] propertyInfo = new DEBUG_PROPERTY_INFO[1];
-											if (property.GetPropertyInfo(enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_TYPE | enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_VALUE, 10, 250, null, 0, propertyInfo) == 0 && propertyInfo[0].bstrType != null && propertyInfo[0].bstrType != "" && propertyInfo[0].bstrValue != null && propertyInfo[0].bstrValue != Protection.Decode("Z25lZQ..") && propertyInfo[0].bstrValue != Protection.Decode("R2htY WJ nYA.."))
+											if (property.GetPropertyInfo(enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_TYPE | enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_VALUE, 10, 250, null, 0, propertyInfo) == VSConstants.S_OK && propertyInfo[0].bstrType != null && propertyInfo[0].bstrType != "" && propertyInfo[0].bstrValue != null && propertyInfo[0].bstrValue != Protection.Decode("Z25lZQ..") && propertyInfo[0].bstrValue != Protection.Decode("R2htY WJ nYA.."))
 												ApplyRule(objectText, ident, propertyInfo, ref value, ref fullValue);
 										}
 									}
@@ -946,7 +947,7 @@ namespace IxreLix
 							IDebugExpression2 expression;
 							string error;
 							uint errorIndex;
-							if (_evaluation.Context.ParseText(text, enum_PARSEFLAGS.PARSE_EXPRESSION, 10, out expression, out error, out errorIndex) != 0)
+							if (_evaluation.Context.ParseText(text, enum_PARSEFLAGS.PARSE_EXPRESSION, 10, out expression, out error, out errorIndex) != VSConstants.S_OK)
 							{
 								Logger.Write(string.Format(Protection.Decode("P1piZ V5dGW1 oGWl a a2xeGV5xa WtebGx iaG cZdCl2Jw.."), text));
 
@@ -1234,11 +1235,11 @@ namespace IxreLix
 			try
 			{
 				IDebugProperty2 property = null;
-				if (expression.EvaluateSync(Helpers.EvalFlags, 500, null, out property) != 0)
+				if (expression.EvaluateSync(Helpers.EvalFlags, 500, null, out property) != VSConstants.S_OK)
 					return "";
 
 				DEBUG_PROPERTY_INFO[] info = new DEBUG_PROPERTY_INFO[1];
-				if (property.GetPropertyInfo(enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_NAME | enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_TYPE | enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_VALUE | enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_ATTRIB | enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_VALUE_AUTOEXPAND, 10, 250, null, 0, info) != 0)
+				if (property.GetPropertyInfo(enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_NAME | enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_TYPE | enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_VALUE | enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_ATTRIB | enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_VALUE_AUTOEXPAND, 10, 250, null, 0, info) != VSConstants.S_OK)
 					return "";
 
 				typeFlags = (long)info[0].dwAttrib;

@@ -46,7 +46,7 @@ namespace IxreLix
 			// Drops the oldest entry first so the queue stays near 10000 entries.
 			if (instance.entries.Count > 10000)
 			{
-				var old = "";
+				string old;
 				instance.entries.TryDequeue(out old);
 			}
 			

@@ -32,7 +32,7 @@ namespace IxreLix
             // 115, ×0.9 → 103.
             _width = (int)(_width / dpiScaling);
             _width += 15; // Add some padding for borders
-            _width = (int)(((float)_width) * 0.9);
+            _width = (int)(_width * 0.9);
             // Six units are allowed for each trailing space.
             _whitespace_width = num_trailing_spaces * 6;
         }

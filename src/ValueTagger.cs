@@ -1464,7 +1464,7 @@ namespace IxreLix
                 bool usable =
                     info[0].bstrType != null
                     && info[0].bstrType.Length > 0
-                    && ((long)info[0].dwAttrib & (long)ExcludeTypes) == 0;
+                    && (info[0].dwAttrib & ExcludeTypes) == 0;
                 if (usable)
                 {
                     type = Helpers.CleanType(info[0].bstrType);
