@@ -589,17 +589,17 @@ Protection.Decode
 
 		////////////////////////////////////////////////////////////////////////////////////////////////////
 
-		void tbExText_Enter(object sender, EventArgs e)
+		void CrashDlg_Load(object sender, EventArgs e)
 		{
-			// Wired to the form's Load event. It clears the initial selection, which HideSelection
-			// = false would otherwise leave highlighted.
+			// Clears the initial selection, which HideSelection = false would otherwise leave
+			// highlighted.
 			tbExText.SelectionStart = 0;
 			tbExText.SelectionLength = 0;
 		}
 
 		////////////////////////////////////////////////////////////////////////////////////////////////////
 
-		void panel1_Paint(object sender, PaintEventArgs e)
+		void CrashDlg_Paint(object sender, PaintEventArgs e)
 		{
 			// The labels and checkbox use a transparent BackColor so this gradient shows through
 			// them.
@@ -956,8 +956,8 @@ Protection.Decode
 			this.SizeGripStyle = System.Windows.Forms.SizeGripStyle.Show;
 			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
 			this.Text = Protection.Decode("Pmdt a2 Ja Zx lC Z2ViZ14ZUFp t XGEZYVpsGV xrWmxhXl0.");
-			this.Load += new System.EventHandler(this.tbExText_Enter);
-			this.Paint += new System.Windows.Forms.PaintEventHandler(this.panel1_Paint);
+			this.Load += new System.EventHandler(this.CrashDlg_Load);
+			this.Paint += new System.Windows.Forms.PaintEventHandler(this.CrashDlg_Paint);
 			((System.ComponentModel.ISupportInitialize)(this.pbMsgImg)).EndInit();
 			((System.ComponentModel.ISupportInitialize)(this.pbErrImg)).EndInit();
 			this.ResumeLayout(false);

@@ -94,7 +94,7 @@ namespace IxreLix
 
     private static Regex parameterRegex = new Regex(Protection.Decode("ITg1Gi V 1VSd1Jjd1MzN1GyJV WyFUWiZzWF ZUWiZzKSYy WFYj Il VbITgaMzMi"), RegexOptions.IgnoreCase);
 
-    private static Regex stringHintRegex = new Regex(Protection.Decode("JVVsI1Un IVQpJjJWJCJfHQ.."), RegexOptions.IgnoreCase);
+    private static Regex decimalsHintRegex = new Regex(Protection.Decode("JVVsI1Un IVQpJjJWJCJfHQ.."), RegexOptions.IgnoreCase);
 
     private static Regex numberHintRegex = new Regex(Protection.Decode("JVVsIyFUKS YyViQicR0."), RegexOptions.IgnoreCase);
 
@@ -115,8 +115,8 @@ namespace IxreLix
         // matches the raw group text later lookups pass in.
         string cacheKey = expression;
         bool isStringHintSpecified = false;
-        bool stringHint = Settings.limitDecimals;
-        int stringHintLength = Settings.limitDecimalsTo;
+        bool limitDecimals = Settings.limitDecimals;
+        int limitDecimalsTo = Settings.limitDecimalsTo;
         int truncateLength = 0;
         int numberHint = -1;
         string valueTrue = null;
@@ -129,11 +129,11 @@ namespace IxreLix
 
         // Hints are stripped in this order, each regex seeing what earlier steps left. Cutting
         // m.Length characters off the end assumes the hint sits at the end.
-        Match m = stringHintRegex.Match(expression);
+        Match m = decimalsHintRegex.Match(expression);
         if (m.Success)
         {
-          stringHint = true;
-          stringHintLength = int.Parse(m.Groups[1].Value);
+          limitDecimals = true;
+          limitDecimalsTo = int.Parse(m.Groups[1].Value);
           expression = expression.Substring(0, expression.Length - m.Length);
         }
 
@@ -195,7 +195,7 @@ namespace IxreLix
             isSimpleString = Helpers.GetRawString(ideProp, debugInfo, ref text, ref defaultText);
 
             // Format it nicely
-            text = Helpers.FormatValue(text, debugInfo[0].bstrType, stringHint, stringHintLength);
+            text = Helpers.FormatValue(text, debugInfo[0].bstrType, limitDecimals, limitDecimalsTo);
 
             // Pad numbers
             if (numberHint > 0)

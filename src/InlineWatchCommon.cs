@@ -436,7 +436,7 @@ namespace IxreLix
     {
         static Regex placeholderRegex = new Regex(Protection.Decode("ITg1G lVVIlV0IVRXdHZ WJCIh ODU aV VUiVXY."));
         static Regex identifierRegex = new Regex(Protection.Decode("IT g 1GiV1VSd1Jjd1 M zN1G yJVWyFU WiZzWFZ UWiZzKSYyWFYjIlVbITgaMzMi"), RegexOptions.IgnoreCase);
-        static Regex radixRegex = new Regex(Protection.Decode("JVVs I1U nIVQpJj JWJCJfHQ.."), RegexOptions.IgnoreCase);
+        static Regex decimalsRegex = new Regex(Protection.Decode("JVVs I1U nIVQpJj JWJCJfHQ.."), RegexOptions.IgnoreCase);
         static Regex maxLengthRegex = new Regex(Protection.Decode("JVVsIyFUKSY yV iQicR0."), RegexOptions.IgnoreCase);
         static Regex inStringRegex = new Regex(Protection.Decode("JVV sIyFUKSYyViQiHQ.."), RegexOptions.IgnoreCase);
         static Regex conditionalRegex = new Regex(Protection.Decode("V1VsIyFUV zhWJDgi VWwjVThVbCMbI V RXG1 Yj OCIbVWwjM1VsIxshVFcbViM4IhtVbCMd"));
@@ -502,17 +502,17 @@ namespace IxreLix
 
                 expression = expression.Trim();
 
-                bool isAmpersand = Settings.limitDecimals;
-                int radix = Settings.limitDecimalsTo;
-                // Suffixes are stripped in this order: radix, maximum length, conditional, then
+                bool limitDecimals = Settings.limitDecimals;
+                int limitDecimalsTo = Settings.limitDecimalsTo;
+                // Suffixes are stripped in this order: decimals, maximum length, conditional, then
                 // position. Each strip removes the match length from the end, so each suffix is
                 // assumed to be the last part of what remains.
-                Match match = radixRegex.Match(expression);
+                Match match = decimalsRegex.Match(expression);
                 if (match.Success)
                 {
-                    isAmpersand = true;
+                    limitDecimals = true;
                     // Int32.Parse throws on digits that do not fit an int.
-                    radix = Int32.Parse(match.Groups[1].Value);
+                    limitDecimalsTo = Int32.Parse(match.Groups[1].Value);
                     expression = expression.Substring(0, expression.Length - (match.Length));
                 }
 
@@ -582,7 +582,7 @@ namespace IxreLix
                         value = propInfo[0].bstrValue;
                         hasValue = Helpers.GetRawString(prop, propInfo, ref value, ref language);
 
-                        value = Helpers.FormatValue(value, propInfo[0].bstrType, isAmpersand, radix);
+                        value = Helpers.FormatValue(value, propInfo[0].bstrType, limitDecimals, limitDecimalsTo);
 
                         if (max > 0) value = Helpers.LimitFraction(value, max);
                     }

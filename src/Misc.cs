@@ -18,7 +18,7 @@ namespace IxreLix {
     //****************
     //* Extensions
     // Returns the last iMaxLength characters of sValue
-    public static string PageSize(this string sValue, int iMaxLength) {
+    public static string Right(this string sValue, int iMaxLength) {
       // A null or empty input returns an empty string. For example, "abcdef" with 3 returns "def".
       if (string.IsNullOrEmpty(sValue))
         sValue = string.Empty;
