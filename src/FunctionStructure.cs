@@ -94,13 +94,13 @@ namespace IxreLix
 			// range if none does. The stored instance is returned, so changes to its Locals
 			// persist.
 			FunctionRange found = functions[0];
-			foreach (FunctionRange tt in functions)
+			foreach (FunctionRange range in functions)
 			{
-				if (tt.StartLine > lineNumber)
+				if (range.StartLine > lineNumber)
 				{
 					return found;
 				}
-				found = tt;
+				found = range;
 			}
 			return found;
 		}

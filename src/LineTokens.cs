@@ -56,32 +56,32 @@ namespace IxreLix
 				// 11..12.
 				if (next_start != span_end && (next_start != span_end + 1 || line_text[span_end - line_start] != ' '))
 				{
-					string tt = line_text.Substring(span_end - line_start, next_start - span_end);
-					string tt_2 = tt.TrimStart();
-					int o_l = tt.Length - tt_2.Length;
-					tt = tt_2;
-					tt_2 = tt.TrimEnd();
+					string gapText = line_text.Substring(span_end - line_start, next_start - span_end);
+					string trimmed = gapText.TrimStart();
+					int leadingBlanks = gapText.Length - trimmed.Length;
+					gapText = trimmed;
+					trimmed = gapText.TrimEnd();
 
-					int o_r = tt.Length - tt_2.Length;
-					tt = tt_2;
-					if (tt != "")
+					int trailingBlanks = gapText.Length - trimmed.Length;
+					gapText = trimmed;
+					if (gapText != "")
 					{
-						ClassifiedToken gg = new ClassifiedToken();
-						gg.text = tt;
-						gg.start = token.end.Add(o_l);
-						gg.end = gg.start.Add(tt.Length);
+						ClassifiedToken gapToken = new ClassifiedToken();
+						gapToken.text = gapText;
+						gapToken.start = token.end.Add(leadingBlanks);
+						gapToken.end = gapToken.start.Add(gapText.Length);
 
 						// Only brackets and text starting with <=> become operators. Other gap
 						// text gets an empty class, which the scanner treats as unknown.
-						if (tt == "(" || tt == ")" || tt == "[]" || tt == "[" || tt.StartsWith("<=>"))
+						if (gapText == "(" || gapText == ")" || gapText == "[]" || gapText == "[" || gapText.StartsWith("<=>"))
 						{
-							gg.classification = "operator";
+							gapToken.classification = "operator";
 						}
 						else
 						{
-							gg.classification = "";
+							gapToken.classification = "";
 						}
-						tokens.Add(gg);
+						tokens.Add(gapToken);
 					}
 				}
 			}
@@ -104,10 +104,10 @@ namespace IxreLix
 			}
 			else
 			{
-				ClassifiedToken gg = tokens[i + 1];
+				ClassifiedToken next = tokens[i + 1];
 
-				nextToken = gg.text;
-				nextClassName = gg.classification;
+				nextToken = next.text;
+				nextClassName = next.classification;
 			}
 		}
 
