@@ -22,8 +22,8 @@ namespace IxreLix {
     [Import]
     internal IClassifierAggregatorService AggregatorService = null;
     /// <summary>
-    /// It returns null when errors are not loaded, when the buffer is not the view's own text
-    /// buffer, or when the document has no file path.
+    /// It returns null when the extension is off for this session, when the buffer is not the
+    /// view's own text buffer, or when the document has no file path.
     /// </summary>
     public ITagger<T> CreateTagger<T>(ITextView textView, ITextBuffer buffer) where T : ITag {
       if (IxreLixPackage.exception_encountered) return null;
@@ -33,7 +33,7 @@ namespace IxreLix {
         var doc = buffer.Properties.GetProperty(typeof(ITextDocument)) as ITextDocument;
         if (string.IsNullOrEmpty(doc.FilePath)) return null;
         Package.GetGlobalService(typeof(SID_InlineWatchEnsurePackageService)); // loads the package, which sets Instance
-        // Initialize and Reset run on every call, even when the buffer already has its tagger.
+        // LateInit and ResetCheckCount run on every call, even when the buffer already has its tagger.
         IxreLixPackage.Instance.LateInit();
         Settings.ResetCheckCount();
         // Only one tagger is created per buffer because it is stored as a keyed singleton

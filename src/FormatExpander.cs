@@ -158,10 +158,10 @@ namespace IxreLix
                 hasThis = evaluator.hasThis;
             }
 
-            IDebugProperty2 pp = null;
-            DEBUG_PROPERTY_INFO[] ppii = null;
+            IDebugProperty2 property = null;
+            DEBUG_PROPERTY_INFO[] propertyInfo = null;
 
-            if (Helpers.Evaluate(expressionContext, expression1, ref pp, ref ppii))
+            if (Helpers.Evaluate(expressionContext, expression1, ref property, ref propertyInfo))
             {
                 bool quoted = false;
                 string ruleOption = null;
@@ -169,18 +169,18 @@ namespace IxreLix
 
                 if (hasThis == false)
                 {
-                    rule = Helpers.ApplyRule(expression1, ppii[0].bstrType, "", expressionContext, ref result, false, ref ruleOption);
+                    rule = Helpers.ApplyRule(expression1, propertyInfo[0].bstrType, "", expressionContext, ref result, false, ref ruleOption);
                 }
                 // BlankRuleFound gives an empty value. RuleNotFound falls back to the debugger's
                 // value, expanded and formatted, then limited by ${Nk}. Any other outcome keeps
-                // what ApplyRules wrote.
+                // what ApplyRule wrote.
                 if (rule == Helpers.RuleResult.BlankRuleFound)
                     result = "";
                 else if (rule == Helpers.RuleResult.RuleNotFound)
                 {
-                    result = ppii[0].bstrValue;
-                    quoted = Helpers.GetRawString(pp, ppii, ref result, ref ruleOption);
-                    result = Helpers.FormatValue(result, ppii[0].bstrType, is_hex, min_pad);
+                    result = propertyInfo[0].bstrValue;
+                    quoted = Helpers.GetRawString(property, propertyInfo, ref result, ref ruleOption);
+                    result = Helpers.FormatValue(result, propertyInfo[0].bstrType, is_hex, min_pad);
 
                     if (hex_len > 0)
                         result = Helpers.LimitFraction(result, hex_len);

@@ -146,18 +146,18 @@ namespace IxreLix {
             if (Helpers.Evaluate(expressionContext, newArg, ref prop, ref propInfo))
             {
                 bool foundValue = false;
-                string devRef = null;
+                string fullValue = null;
                 Helpers.RuleResult ruleStatus = Helpers.RuleResult.RuleNotFound;
                 // Text rules may write result through ref. When hasThis is set, ruleStatus stays
-                // NotAMatch and the debugger's own value is used.
+                // RuleNotFound and the debugger's own value is used.
                 if (!hasThis)
-                    ruleStatus = Helpers.ApplyRule(newArg, propInfo[0].bstrType, "", expressionContext, ref result, false, ref devRef);
+                    ruleStatus = Helpers.ApplyRule(newArg, propInfo[0].bstrType, "", expressionContext, ref result, false, ref fullValue);
                 if (ruleStatus == Helpers.RuleResult.BlankRuleFound)
                     result = "";
                 else if (ruleStatus == Helpers.RuleResult.RuleNotFound)
                 {
                     result = propInfo[0].bstrValue;
-                    foundValue = Helpers.GetRawString(prop, propInfo, ref result, ref devRef);
+                    foundValue = Helpers.GetRawString(prop, propInfo, ref result, ref fullValue);
                     result = Helpers.FormatValue(result, propInfo[0].bstrType, hasPrecision, precision);
                     // A captured digit count of 0 is ignored, and only a positive count rounds the
                     // value.

@@ -17,7 +17,7 @@ namespace IxreLix {
         public bool limitDecimals = false;
         public int limitDecimalsTo = 4;
         /// <summary>
-        /// Flat list of every pinned popup; readSettings regroups them by scope and identifier.
+        /// Flat list of every pinned popup; Settings.Load regroups them by scope and identifier.
         /// </summary>
         public System.Collections.Generic.List<PinnedPopup> pinnedPopups = new System.Collections.Generic.List<PinnedPopup>();
         public bool hoverPopups = true;
