@@ -99,11 +99,11 @@ namespace IxreLix
 		
 		internal static string LimitFraction(string value, int limit)
 		{
-			Match duFloatMatch = FloatRegex.Match(value);
-			if (duFloatMatch.Success)
+			Match floatMatch = FloatRegex.Match(value);
+			if (floatMatch.Success)
 			{
-				var number = duFloatMatch.Groups[1].Value;
-				var frac = duFloatMatch.Groups[2].Value;
+				var number = floatMatch.Groups[1].Value;
+				var frac = floatMatch.Groups[2].Value;
 				return number + StringExtensions.Right(frac, limit);
 			}
 			
@@ -115,7 +115,7 @@ namespace IxreLix
 		{
 			if (string.IsNullOrEmpty(type))
 				return value;
-			var multiLine = false;
+			var wasQuoted = false;
 			var myType = type.Replace(Protection.Decode("GQ.."), "");
 			
 			if (myType.StartsWith(Protection.Decode("XWhuW2Ve Iw..")) || myType.StartsWith(Protection.Decode("X2VoWm0j")))
@@ -124,7 +124,7 @@ namespace IxreLix
 				if (value.StartsWith(Protection.Decode("dA..")) && value.EndsWith(Protection.Decode("dg..")) && ValueRegex.Match(value.Substring(1, value.Length - 2)).Success)
 				{
 					value = value.Substring(1, value.Length - 2);
-					multiLine = true;
+					wasQuoted = true;
 				}
 			}
 			
@@ -144,7 +144,7 @@ namespace IxreLix
 				}
 
 			//restore quotes
-			if (multiLine)
+			if (wasQuoted)
 			{
 				value = Protection.Decode("dA..") + value + Protection.Decode("d g..");
 			}
@@ -217,9 +217,9 @@ namespace IxreLix
 			{
 				//evaluate rule, re-adding the asterisks
 				var numAsterisks = currType.Length - currTypeNoStars.Length;
-				var meNamespace = Protection.Decode("IQ..") + new string('*', numAsterisks) + Protection.Decode("IQ..") + identifier + Protection.Decode("IiI.");
+				var objectExpression = Protection.Decode("IQ..") + new string('*', numAsterisks) + Protection.Decode("IQ..") + identifier + Protection.Decode("IiI.");
 				var ruleInterpreter = new FormatStringEvaluator();
-				value = ruleInterpreter.Format(meNamespace, valueRule, expressionContext);
+				value = ruleInterpreter.Format(objectExpression, valueRule, expressionContext);
 				// fullValue defaults to the short value; it is replaced only when there is no
 				// accessor and a non-empty full rule exists.
 				fullValue = value;
@@ -229,7 +229,7 @@ namespace IxreLix
 				{
 					var fullRule = Settings.GetFormat(currTypeNoStars, true);
 					if (fullRule != null && fullRule != "")
-						fullValue = ruleInterpreter.Format(meNamespace, fullRule, expressionContext);
+						fullValue = ruleInterpreter.Format(objectExpression, fullRule, expressionContext);
 				}
 				
 				return RuleResult.RuleFound;
