@@ -511,7 +511,7 @@ namespace IxreLix
         /// <summary>
         /// Evaluates the expression and reads its property info.
         /// </summary>
-        internal static bool TryEvaluate(IDebugExpressionContext2 expressionContext, string expression,
+        internal static bool Evaluate(IDebugExpressionContext2 expressionContext, string expression,
             ref IDebugProperty2 debugProperty, ref DEBUG_PROPERTY_INFO[] info)
         {
             // The expression is parsed in radix 10. Evaluation allows 500 ms and property info 250
